@@ -1,0 +1,6 @@
+using UnityEngine.Events;
+using UnityEngine;
+
+public class ModelWithIndexSelectedEvent : UnityEvent<int, RayHitInfo>
+{
+}

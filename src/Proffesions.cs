@@ -1,0 +1,6 @@
+using System;
+
+/// <summary>
+/// Enum describing all available user proffesions
+/// </summary>
+public enum Proffesions { STUDENT, DOCTOR, MEDIK}
