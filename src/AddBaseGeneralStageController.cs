@@ -350,7 +350,7 @@ public abstract class AddBaseGeneralStageController : _StageController {
     /// Only the floor Y is carried; X and Z are always zero. An entry is null when that jaw's
     /// handler is absent.
     /// </summary>
-    internal (Vector3?, Vector3?) getHeightPoints() {
+    internal (Vector3? upper, Vector3? lower) getHeightPoints() {
         Vector3? upperPos = null;
         Vector3? lowerPos = null;
         if (upperJawHandler != null) {

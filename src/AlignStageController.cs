@@ -661,7 +661,7 @@ public class AlignStageController : _StageController, TeethToolPanelControllerDe
         hasMovedWithTooth = true;
     }
 
-    public (Vector3, Quaternion)? getToolOutputPosRot(TeethTool tool, float toolValue)
+    public (Vector3 pos, Quaternion rot)? getToolOutputPosRot(TeethTool tool, float toolValue)
     {
         var data = getCurrentToothPosRot();
         if (!data.HasValue) return null;
@@ -702,7 +702,7 @@ public class AlignStageController : _StageController, TeethToolPanelControllerDe
         return ((tm.longAxisRotation * localRot) * pos + rotCentroid - (rotatedRotPoint - rotPoint), localRot);
     }
 
-    public (Vector3, Vector3, ToothModel)? getCurrentToothPosRot()
+    public (Vector3 pos, Vector3 rot, ToothModel tooth)? getCurrentToothPosRot()
     {
         ToothModel tm = null;
         if (isOneToothSelected())

@@ -16,7 +16,7 @@ using TMPro;
 public class ApplicationExiter : MonoBehaviour, CaptureDelegate
 {
     private const float UPLOAD_TIMEOUT_SECONDS = 30f;
-    private const string SUPABASE_URL = "https://dental-sync.example/";
+    private static string SUPABASE_URL => FindAnyObjectByType<NetworkingDataSource>(FindObjectsInactive.Include).baseUrl;
     private const string SUPABASE_KEY = "YOUR_SUPABASE_KEY";
     private static readonly HttpClient httpClient = new HttpClient();
 

@@ -1,3 +1,5 @@
+using Lean.Touch;
+
 public class ModelColorizer : UnityEngine.MonoBehaviour {
     // Nested type: ModelColorizer.ColorScheme
     public enum ColorScheme : int {
@@ -623,7 +625,7 @@ public class ToothControlPoints : IWorkspaceLoadable {
             g3.Ray3d ray;
             // The ray is cast down for the upper jaw and up for the lower, starting from the local
             // midpoint.
-            if (modelHandler.jawType == JawType.UPPER) {
+            if (modelHandler.jawType == ModelHandler.ModelJawType.UPPER) {
                 ray = new g3.Ray3d((g3.Vector3f)midpoint, (g3.Vector3f)UnityEngine.Vector3.down);
             } else {
                 ray = new g3.Ray3d((g3.Vector3f)midpoint, (g3.Vector3f)UnityEngine.Vector3.up);

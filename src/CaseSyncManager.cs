@@ -916,7 +916,7 @@ public class CaseSyncManager : MonoBehaviour {
             try
             {
                 // PATCH via PostgREST directly
-                string url = "https://sync-project.example/rest/v1/patients?id=eq." + supabaseId;
+                string url = networkingDataSource.baseUrl + "rest/v1/patients?id=eq." + supabaseId;
                 string json = $"{{\"category\":\"{category.Replace("\"", "\\\"")}\"}}";
                 var req = new System.Net.Http.HttpRequestMessage(
                     new System.Net.Http.HttpMethod("PATCH"), url);
@@ -2136,7 +2136,7 @@ public class CaseSyncManager : MonoBehaviour {
             }
             else
             {
-                return LockResult.AlreadyLockedByOther;
+                return LockResult.HeldByOther;
             }
         }
         catch (Exception ex)

@@ -647,7 +647,7 @@ public class CollisionDetector : MonoBehaviour
             jc.teethModels[toothIndex2].boundModelGO.transform.position) / 2;
         // The control is lifted 2 units above upper teeth or below lower teeth so it sits clear of
         // the contact.
-        centralPointOfUnion += (jc.mh.jawType == JawTypes.UPPER ? Vector3.up : Vector3.down) * 2;
+        centralPointOfUnion += (jc.mh.jawType == ModelHandler.ModelJawType.UPPER ? Vector3.up : Vector3.down) * 2;
         var gameObject = getCollisionOverriderObject(jawIndex, toothIndex, jawIndex, toothIndex2);
         if (gameObject != null)
             gameObject.transform.position = centralPointOfUnion;

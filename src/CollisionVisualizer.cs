@@ -152,7 +152,7 @@ public class CollisionVisualizer : MonoBehaviour
         Vector3 forwardDir = Vector3.Cross(dir.normalized, Vector3.up);
         // Upper jaw bubbles go up by 10, lower jaw bubbles go down by 10, both then pushed 8 along
         // the across-arch direction.
-        Vector3 upDir = (jc.mh.jawType == ModelHandler.JawType.Upper ? 1 : -1) * BUBBLE_UPWARD_OFFSET * Vector3.up;
+        Vector3 upDir = (jc.mh.jawType == ModelHandler.ModelJawType.UPPER ? 1 : -1) * BUBBLE_UPWARD_OFFSET * Vector3.up;
         Vector3 forwardOffset = BUBBLE_FORWARD_OFFSET * forwardDir;
         return upDir + forwardOffset + centerPos;
     }

@@ -12,7 +12,7 @@ using UnityEngine.Networking;
 /// </summary>
 public class DeepLinkManager : MonoBehaviour
 {
-    const string SUPABASE_URL  = "https://project.supabase.example/";
+    static string SUPABASE_URL => FindAnyObjectByType<NetworkingDataSource>(FindObjectsInactive.Include).baseUrl;
     const string ANON_KEY       = "YOUR_SUPABASE_ANON_KEY";
     const string STORAGE_BUCKET = "cases-backup";
     const string URL_PREFIX     = "teldezo://case/";

@@ -68,10 +68,10 @@ public class JawFiltersModel
     }
 
     /// <summary>
-    /// The many results are returned as one tuple; the last five are nested in an inner tuple
-    /// because a tuple holds at most seven items before a Rest field.
+    /// The many results are returned as one flat tuple; the last five are read through its Rest
+    /// field (Rest.Item1 to Rest.Item5).
     /// </summary>
-    public (List<MeshFilter>, MeshFilter, MeshFilter, List<DMesh3>, Vector3, List<GameObject>, List<DMesh3>, (List<ToothModel>, List<int>[], List<MeshFilter>, bool, float)) getAll(bool includeAttachments)
+    public (List<MeshFilter>, MeshFilter, MeshFilter, List<DMesh3>, Vector3, List<GameObject>, List<DMesh3>, List<ToothModel>, List<int>[], List<MeshFilter>, bool, float) getAll(bool includeAttachments)
     {
         List<MeshFilter> sinteringModelMeshFilters = new List<MeshFilter>();
         List<DMesh3> exportModelExtraMeshes = new List<DMesh3>();
@@ -111,7 +111,7 @@ public class JawFiltersModel
         }
 
         return (sinteringModelMeshFilters, jawModel, jawMillingBase, teethDMeshes, baseNormal, teethGameObjects, exportModelExtraMeshes,
-            (teeth, closestTeethPoints, cutoutMeshes, isVertical, verticalZ));
+            teeth, closestTeethPoints, cutoutMeshes, isVertical, verticalZ);
     }
 
     public List<MeshFilter> textLetterFilters => textLetters ?? new List<MeshFilter>();

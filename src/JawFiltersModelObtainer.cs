@@ -41,7 +41,7 @@ internal class JawFiltersModelObtainer
         List<MeshFilter> wingsMeshFilters = null;
         if (WingsManager.instance != null && WingsManager.instance.wingsEnabled)
         {
-            bool isUpper = modelHandler.jawType == JawType.Upper;
+            bool isUpper = modelHandler.jawType == ModelHandler.ModelJawType.UPPER;
             // Stays null when wings are disabled or there is no WingsManager, so consumers must
             // handle a null list.
             wingsMeshFilters = isUpper

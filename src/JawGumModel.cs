@@ -27,8 +27,8 @@ public class JawGumModel : IWorkspaceLoadable
 
     public float floorY;
 
-    public Queue<(Vector3f, Vector3, Color?)> happyArray = new Queue<(Vector3f, Vector3, Color?)>();
-    public volatile List<(int, int, int, Color?)> happierArray = new List<(int, int, int, Color?)>();
+    public Queue<(Vector3f fromPoint, Vector3 toPoint, Color? color)> happyArray = new Queue<(Vector3f, Vector3, Color?)>();
+    public volatile List<(int triangleIndex, int a, int b, Color? color)> happierArray = new List<(int, int, int, Color?)>();
 
     public JawGumModel(SeparatedComposite sc)
     {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using g3;
+using Lean.Touch;
 using UnityEngine;
 using UnityEngine.Events;
 

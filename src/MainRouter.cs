@@ -254,7 +254,7 @@ public class MainRouter: MonoBehaviour
             // silently and leaves the queue entry.
             if (userInfo == null || string.IsNullOrEmpty(userInfo.token)) return;
 
-            var url = $"https://project.supabase.example/rest/v1/patients?id=eq.{Uri.EscapeDataString(supabaseId)}";
+            var url = $"{FindAnyObjectByType<NetworkingDataSource>(FindObjectsInactive.Include).baseUrl}rest/v1/patients?id=eq.{Uri.EscapeDataString(supabaseId)}";
             // Only double quotes are escaped; a category "Re\"do" becomes {"category":"Re\"do"}.
             var safeCategory = newCategory.Replace("\"", "\\\"");
             var patch = "{\"category\":\"" + safeCategory + "\"}";

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using Lean.Touch;
 
 public class MillingBaseController : MonoBehaviour
 {

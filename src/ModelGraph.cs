@@ -829,7 +829,7 @@ public class ModelGraph {
         return actuals.ToList();
     }
 
-    public List<Vrtx> flowSelect(List<Vrtx> boundary, Vector3d startPoint, List<List<Vrtx>> alreadyUsedVrtxs, Vrtx startVrtx = null) {
+    public List<Vrtx> flowSelect(List<Vrtx> boundary, Vector3d startPoint, List<List<Vrtx>> alreadyUsedVrtxs = null, Vrtx startVrtx = null) {
         int loops = 75;
         HashSet<Vrtx> selection = new HashSet<Vrtx>();
         HashSet<Vrtx> actuals = new HashSet<Vrtx>();

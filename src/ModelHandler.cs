@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using g3;
 using gs;
+using Lean.Touch;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

@@ -207,7 +207,7 @@ public abstract class OcclusalPlaneGeneralStageController : _StageController {
     /// The rotation first tilts the plane normal onto up, then spins about Y so that the direction
     /// from the centroid to point 0 faces forward.
     /// </summary>
-    public (Vector3, Quaternion) getAlignTransformation() {
+    public (Vector3 shiftVector, Quaternion rotation) getAlignTransformation() {
         Vector3 planePointsMid = (occlusalPlane.points[0].transform.position + occlusalPlane.points[1].transform.position +
             occlusalPlane.points[2].transform.position) / 3;
         Plane plane = new Plane(occlusalPlane.points[0].transform.position,

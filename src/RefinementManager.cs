@@ -76,7 +76,7 @@ public static class RefinementManager
         ModelHandler.ModelJawType jawType, int refStep, string scanPath, int slotIndex)
     {
         var pj = new PendingJaw { jawTypeInt = (int)jawType, scanPath = scanPath, refStep = refStep, slotIndex = slotIndex };
-        var keysteps = (jawType == ModelHandler.ModelJawType.upper) ? tc.getUpperKeysteps() : tc.getLowerKeysteps();
+        var keysteps = (jawType == ModelHandler.ModelJawType.UPPER) ? tc.getUpperKeysteps() : tc.getLowerKeysteps();
         // Only keysteps after the reference step are stored. posesK[i] corresponds to keysteps[i].
         foreach (int ks in keysteps) if (ks > refStep) pj.keysteps.Add(ks);
         foreach (var tm in jc.teethModels)

@@ -36,7 +36,7 @@ public class SplashScreenController : MonoBehaviour
 	        {
 	            Debug.Log("[version-gate] Verze " + Application.version + " je pod minimem — blokuji start.");
 	            // A required update blocks everything after it; no login or licence check runs.
-	            UpdateGateOverlay.Show(updateRequired: true);
+	            UpdateGateOverlay.Show(hardBlock: true);
 	            return;
 	        }
 	        else if (gateVerdict == VersionGate.Verdict.UpdateAvailable && VersionGate.ShouldShowSoftNag())
@@ -44,7 +44,7 @@ public class SplashScreenController : MonoBehaviour
 	            Debug.Log("[version-gate] Je k dispozici novější verze — jednorázové upozornění.");
 	            VersionGate.MarkSoftNagShown();
 	            // The soft nag does not stop startup; the checks continue behind the overlay.
-	            UpdateGateOverlay.Show(updateRequired: false);
+	            UpdateGateOverlay.Show(hardBlock: false);
 	        }
         }
 

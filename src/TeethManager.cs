@@ -19,7 +19,7 @@ public class TeethManager : MonoBehaviour
 
     List<GameObject> teethGoList = new List<GameObject>();
 
-    public void insertTooth(g3.DMesh3 dmesh, Material mat)
+    public void insertTooth(g3.DMesh3 dmesh, Material mat = null)
     {
         // Created under this object. The local position is then reset to the origin of the parent.
         GameObject go = UnityEngine.GameObject.Instantiate(templateGO, new Vector3(0, 0, 0), Quaternion.identity, this.transform);

@@ -14,7 +14,7 @@ public interface TeethToolPanelControllerDelegate
     /// The end callback gets both values, spanning the whole change since begin.
     /// </summary>
     void toolValueChangeEnd(TeethTool tool, float beginValue, float endValue);
-    (Vector3, Vector3, ToothModel)? getCurrentToothPosRot();
+    (Vector3 pos, Vector3 rot, ToothModel tooth)? getCurrentToothPosRot();
     void switchToToothMode();
     void switchToAttachementMode();
     void switchToArchCurveMode();

@@ -206,9 +206,9 @@ public class TimelineStepModel {
     public bool hasColision;
     public CollisionSeverity collisionSeverity;
 
-    // Constructor that takes a bool — maps true -> Minor, false -> None.
+    // Constructor that takes a bool — maps true -> Warning, false -> None.
     public TimelineStepModel(int index, TimelineStepType upperStepType, TimelineStepType lowerStepType, bool hasColision)
-        : this(index, upperStepType, lowerStepType, hasColision, hasColision ? CollisionSeverity.Minor : CollisionSeverity.None)
+        : this(index, upperStepType, lowerStepType, hasColision, hasColision ? CollisionSeverity.Warning : CollisionSeverity.None)
     {
     }
 

@@ -522,7 +522,7 @@ public class TimelineController : MonoBehaviour, AlignerSpeedDelegate, ExportDel
         ExportJawsManager em = gameObject.AddComponent<ExportJawsManager>();
         var jawMeshFilters = getJawMeshFilters();
         maxSteps = getNumberOfExportSteps();
-        em.startExport(jawMeshFilters.Item1, jawMeshFilters.Item2, this, fileName: fileName);
+        em.startExport(jawMeshFilters.Item1, jawMeshFilters.Item2, this, fileName, true);
     }
 
     private (JawFiltersModel, JawFiltersModel) getJawMeshFilters()

@@ -187,7 +187,7 @@ public static class VisWebExporter
         foreach (int step in steps)
         {
             // Collisions are reset so each step's bake holds only the contacts at that step.
-            tc.setTimelineStep(step, finalizeTimelineStep: false, resetCollisions: true);
+            tc.setTimelineStep(step, resetCollisions: true);
 
             // Walks the jaws and teeth in the same order as the geometry pass, so the running
             // counter lines up with entries in teeth.

@@ -381,8 +381,8 @@ public class WingsManager : MonoBehaviour
         // Only the first model of each jaw is checked; a missing first model hides that jaw's
         // bars.
         ModelHandler.ModelJawType jawType = isUpper
-            ? ModelHandler.ModelJawType.UpperFirst
-            : ModelHandler.ModelJawType.LowerFirst;
+            ? ModelHandler.ModelJawType.UPPER
+            : ModelHandler.ModelJawType.LOWER;
         return jawModelInitializer.getMHByJawType(jawType) != null;
     }
 

@@ -188,7 +188,7 @@ public class WorkspaceLoader: ILicenseDependent {
 				JawMarginalPositionDisplayer jmpDisplayer = jawModelInitializer.GetComponent<JawMarginalPositionDisplayer>();
 				foreach(GameObject jawGameObject in jawModelInitializer.loadedGameObjects) {
 					ModelHandler modelHandler = jawGameObject.GetComponent<ModelHandler>();
-					if(modelHandler.jawType == ModelHandler.JawType.UPPER) {
+					if(modelHandler.jawType == ModelHandler.ModelJawType.UPPER) {
 						jmpDisplayer.upperJawLoaded(jawGameObject.GetComponent<TeethMarginalPositionDisplayer>());
 					} else {
 						jmpDisplayer.lowerJawLoaded(jawGameObject.GetComponent<TeethMarginalPositionDisplayer>());
@@ -519,7 +519,7 @@ public class WorkspaceLoader: ILicenseDependent {
 	static readonly HttpClient heartbeatClient = new HttpClient();
 	private static async Task SendHeartbeatAsync(WorkspaceLoader owner, string token, string patientId, string deviceId) {
 		try {
-			const string baseUrl = "https://backend.example/rest/v1/rpc/heartbeat_patient_lock";
+			string baseUrl = FindAnyObjectByType<NetworkingDataSource>(FindObjectsInactive.Include).baseUrl + "rest/v1/rpc/heartbeat_patient_lock";
 			string json = $"{{\"p_patient_id\":\"{patientId}\",\"p_device_id\":\"{deviceId}\"}}";
 			var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, baseUrl);
 			req.Headers.Add("apikey", "YOUR_SUPABASE_ANON_KEY");

@@ -30,6 +30,11 @@ public abstract class _UndoAction
         doSaveToVis(vfw);
     }
 
+    internal string getVisHistoryName()
+    {
+        return "History-" + historyIndex.ToString();
+    }
+
     /// <summary>
     /// A negative argIndex is left out. For example, index 3, arg 1 and tag "x" give
     /// "History-3,1,x", and arg -1 gives "History-3,x".

@@ -877,7 +877,7 @@ namespace ModelPart
                 {
                     // Front and back are the farthest and nearest outline points from the arch
                     // centre in plan view.
-                    float dist = Vector3.Distance(new Vector3(outlineV.position.x, 0, outlineV.position.z), new Vector3(avgCenter.x, 0, avgCenter.z));
+                    float dist = Vector3.Distance(new Vector3((float)outlineV.position.x, 0, (float)outlineV.position.z), new Vector3(avgCenter.x, 0, avgCenter.z));
                     if (dist > maxSum)
                     {
                         maxSum = dist;

@@ -79,7 +79,7 @@ namespace Undo{
             // bases.
             sm.occlusalPlaneAddBaseStageController.setJawBasesEnabled(targetBasesState);
             sm.occlusalPlaneAddBaseStageController.beginStage();
-            sm.occlusalPlaneAddBaseStageController.regenerateBases();
+            sm.occlusalPlaneAddBaseStageController.regenerateBases(null);
         }
     }
 }

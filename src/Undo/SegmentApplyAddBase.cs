@@ -19,7 +19,7 @@ namespace Undo{
             sm.alignStageController.endStage();
             sm.segmentAddBaseStageController.beginStage();
             // Bases are regenerated when re-entering so the add-base stage shows them again.
-            sm.segmentAddBaseStageController.regenerateBases();
+            sm.segmentAddBaseStageController.regenerateBases(null);
             sm.setActiveStage(StateManager.ActiveStage.SEGMENT_ADD_BASE);
         }
 

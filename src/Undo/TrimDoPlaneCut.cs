@@ -7,7 +7,7 @@ namespace Undo
 	/// Records one plane cut; lowerMesh and upperMesh hold the jaw meshes from before the cut, so
 	/// undo can restore them.
 	/// </summary>
-	public class TrimDoPlaneCut : Undo._UndoAction
+	public class TrimDoPlaneCut : _UndoAction
 	{
 		public SMesh lowerMesh;
 		public Vector3 planeNormal;

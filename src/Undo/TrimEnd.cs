@@ -7,7 +7,7 @@ namespace Undo
 	/// Leaves the trim stage for the idle model stage; it stores no data, so nothing is saved or
 	/// loaded.
 	/// </summary>
-	public class TrimEnd : Undo._UndoAction
+	public class TrimEnd : _UndoAction
 	{
 		protected override void doLoadFromVis(VisFileReader vfr)
 		{

@@ -7,7 +7,7 @@ namespace Undo
 	/// Moves the cutting plane; the "p" and "previous" fields hold the pose before the move, used
 	/// only by undo.
 	/// </summary>
-	public class TrimSetCuttingPlane : Undo._UndoAction
+	public class TrimSetCuttingPlane : _UndoAction
 	{
 		public Vector3 linePos1;
 		public Vector3 linePos2;

@@ -9,7 +9,7 @@ namespace Undo
 	/// Freehand cut loop in screen space, stored with the world-to-screen matrix in force when it
 	/// was drawn so it maps onto the mesh again later.
 	/// </summary>
-	public class TrimSetFreeHandPath : Undo._UndoAction
+	public class TrimSetFreeHandPath : _UndoAction
 	{
 		public List<Vector2d> previousVectors;
 		public Matrix4x4 previousWorldToScreenMatrix;

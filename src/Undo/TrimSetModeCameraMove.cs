@@ -6,7 +6,7 @@ namespace Undo
 	/// <summary>
 	/// Only the mode before the switch is stored; redo always goes to camera mode.
 	/// </summary>
-	public class TrimSetModeCameraMove : Undo._UndoAction
+	public class TrimSetModeCameraMove : _UndoAction
 	{
 		public TrimGeneralStageController.TrimMode previousMode;
 

@@ -7,7 +7,7 @@ namespace Undo
 	/// <summary>
 	/// Undo always returns to camera mode, whatever mode was active before.
 	/// </summary>
-	public class TrimSetModePlaneCut : Undo._UndoAction
+	public class TrimSetModePlaneCut : _UndoAction
 	{
 		protected virtual TrimGeneralStageController trimController(StateManager sm)
 		{

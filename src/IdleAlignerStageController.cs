@@ -1,0 +1,29 @@
+// Stand-in for the app's missing IdleAlignerStageController, written from its callers (StateManager, Undo/BeginAlign, Undo/SegmentBegin*, Undo/CommandUndo) and its sibling IdleModelStageController.
+using UnityEngine;
+
+/// <summary>
+/// Resting stage of aligner mode: the jaws are shown and segmentation or planning can start from here.
+/// </summary>
+public class IdleAlignerStageController : _StageController
+{
+    public JawModelInitializer jawModelInitializer;
+
+    public override string stageName { get; } = "IdleAlignerStageController";
+
+    protected override void onBeginStage()
+    {
+        jawModelInitializer.showAll();
+        // Separated jaws show their teeth colours, the others stay plain.
+        jawModelInitializer.modelHandlers.ForEach(mh =>
+        {
+            mh.GetComponent<ModelColorizer>().applyColorScheme(mh.isSeparated
+                ? ModelColorizer.ColorScheme.SEPARATED
+                : ModelColorizer.ColorScheme.PLAIN);
+        });
+    }
+
+    protected override void onEndStage()
+    {
+        jawModelInitializer.hideAll();
+    }
+}

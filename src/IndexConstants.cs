@@ -1,0 +1,10 @@
+// Stand-in for the app's missing IndexConstants, written from its caller (InterproximalClearanceEngine).
+
+/// <summary>
+/// Index values shared with the mesh library: InvalidID is what a mesh query returns when it finds
+/// no element (the same -1 as DMesh3.InvalidID).
+/// </summary>
+public static class IndexConstants
+{
+    public const int InvalidID = -1;
+}

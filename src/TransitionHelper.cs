@@ -1,0 +1,110 @@
+// Stand-in for the app's missing TransitionHelper, written from its callers.
+using System.Collections;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+/// <summary>
+/// Switches between the native screens scene and the 3-D workspace scene. It lives on the object
+/// named "TransitionHelper" and is kept across scene loads, so it can hand the opened case to the
+/// workspace once that scene is up. The opened case stays in the private field "patient", which
+/// ViewerStatusChanger reads by name.
+/// </summary>
+public class TransitionHelper : MonoBehaviour
+{
+    public const string nativeScreensSceneName = "NativeScreens";
+    public const string workspaceSceneName = "Workspace";
+
+    static TransitionHelper current;
+
+    private Patient patient;
+    private bool isReadOnly;
+
+    /// <summary>
+    /// Each load of the native screens scene brings its own helper; the newest one replaces the one
+    /// kept from before, so the screens always talk to a live helper.
+    /// </summary>
+    void Awake()
+    {
+        if (current != null && current != this)
+            Destroy(current.gameObject);
+        current = this;
+        DontDestroyOnLoad(gameObject);
+    }
+
+    void OnDestroy()
+    {
+        if (current == this) current = null;
+    }
+
+    /// <summary>
+    /// Opens the case in the workspace; readOnly opens it for viewing only (no saving, no editing
+    /// stages).
+    /// </summary>
+    public void showPatient(Patient patient, bool readOnly)
+    {
+        Debug.Log($"[TransitionHelper] Opening {patient?.name} (read-only: {readOnly})");
+        this.patient = patient;
+        this.isReadOnly = readOnly;
+        SceneManager.LoadScene(workspaceSceneName);
+        StartCoroutine(handOverPatientWhenLoaded());
+    }
+
+    /// <summary>
+    /// The workspace components read their own references in Awake and Start, so the case is
+    /// handed over only after the scene has run its first frame.
+    /// </summary>
+    IEnumerator handOverPatientWhenLoaded()
+    {
+        yield return new WaitUntil(() => FindAnyObjectByType<WorkspaceLoader>() != null);
+        yield return null;
+
+        WorkspaceLoader loader = FindAnyObjectByType<WorkspaceLoader>();
+        loader.setReadOnly(isReadOnly);
+        loader.setPatientName(patient.name ?? "");
+        loader.setPreviewUrl(patient.previewUrl);
+        loader.setPatientSupabaseId(patient.supabaseId);
+        // Loads the case when its .vis already holds data; a new case keeps the path as its save
+        // target and starts from its jaw scans instead.
+        loader.setVisFileUrl(patient.visFileUrl);
+
+        if (!patient.hasNonEmptyVisFile() && patient.hasAtLeastOneJaw())
+        {
+            JawModelFileSelector selector = FindAnyObjectByType<JawModelFileSelector>();
+            if (selector != null)
+                selector.setJawsUrl(patient.upperJawUrl ?? "", patient.lowerJawUrl ?? "");
+        }
+    }
+
+    /// <summary>
+    /// Back to the native screens, where the start-up routing shows the viewer homepage to a user
+    /// who is not signed in.
+    /// </summary>
+    public void showViewerHomepage()
+    {
+        showNativeScreens();
+    }
+
+    /// <summary>
+    /// Back to the native screens after the case was saved, where a signed-in user lands on the
+    /// case list.
+    /// </summary>
+    public void showPatientHandling()
+    {
+        showNativeScreens();
+    }
+
+    /// <summary>
+    /// Leaves a read-only quick preview without saving anything.
+    /// </summary>
+    public void turnOffTemporaryViewer()
+    {
+        showNativeScreens();
+    }
+
+    private void showNativeScreens()
+    {
+        Debug.Log("[TransitionHelper] Showing native screens");
+        patient = null;
+        SceneManager.LoadScene(nativeScreensSceneName);
+    }
+}
