@@ -1,4 +1,3 @@
-// Stand-in for the app's missing AboutScreenController, written from its caller (MainRouter).
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

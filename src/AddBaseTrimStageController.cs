@@ -1,4 +1,3 @@
-// Stand-in for the app's missing AddBaseTrimStageController, written from its callers (StateManager, Undo/AddBaseTrim*) and its sibling SegmentTrimStageController.
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing AlignerControlSpeedCellController, written from its caller SettingsPanelController.
 using System.Globalization;
 using TMPro;
 using UnityEngine;

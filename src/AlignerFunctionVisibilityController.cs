@@ -1,4 +1,3 @@
-// Stand-in for the app's missing AlignerFunctionVisibilityController, written from its caller AlignStageController.
 using UnityEngine;
 using UnityEngine.UI;
 

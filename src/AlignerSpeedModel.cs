@@ -1,4 +1,3 @@
-// Stand-in for the app's missing AlignerSpeedModel, written from its callers (VisFileReader/Writer, SerializeDatabase, SettingsPanelController, TimelineController).
 using System;
 
 /// <summary>

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing AlignerSpeedRepository, written from its callers (SettingsPanelController, TimelineController, WorkspaceLoader) and the AlignerSpeedRepositoryInterface.
 using UnityEngine;
 
 /// <summary>

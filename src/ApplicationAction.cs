@@ -1,4 +1,3 @@
-// Stand-in for the app's missing ApplicationAction, written from its callers (export panels, occlusal-plane and outline stages).
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing AttachementMenuHandler, written from its caller AttachementSelectorsController and the attachment undo actions.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing AttachementsSelector, written from its callers AttachementSelectorsController and TeethToolPanelController.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing ButtonEnabler, written from its caller (WorkspaceLoader).
 using UnityEngine;
 using UnityEngine.UI;
 

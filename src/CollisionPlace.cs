@@ -1,4 +1,3 @@
-// Stand-in for the app's missing CollisionPlace, written from its callers CollisionVisualizer, CollisionDetector and JawVisibilityController.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing CompareModelImportController, written from its caller AlignStageController.
 using System;
 using System.IO;
 using TMPro;

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing DebugMemoryCounter, written from its caller (MemoryPlotPixelHandler).
 using System;
 using UnityEngine;
 

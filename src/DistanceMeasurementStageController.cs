@@ -1,4 +1,3 @@
-// Stand-in for the app's missing DistanceMeasurementStageController, written from its callers (StateManager, Undo/BeginMeasureDistance, Undo/EndMeasureDistance) and its siblings (OcclusalPlaneGeneralStageController's click handling).
 using System.Collections.Generic;
 using System.Globalization;
 using TMPro;

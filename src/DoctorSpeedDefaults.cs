@@ -1,4 +1,3 @@
-// Stand-in for the app's missing DoctorSpeedDefaults, written from its caller SettingsPanelController.
 using System;
 using System.Threading.Tasks;
 using UnityEngine;

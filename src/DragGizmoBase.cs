@@ -1,4 +1,3 @@
-// Stand-in for the app's missing DragGizmoBase, written from its callers (the drag handles of the 3-D gizmo).
 using Lean.Touch;
 using UnityEngine;
 

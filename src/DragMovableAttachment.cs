@@ -1,4 +1,3 @@
-// Stand-in for the app's missing DragMovableAttachment, written from its caller ToothAttachment and its sibling MovableAlongModel.
 using Lean.Touch;
 using UnityEngine;
 

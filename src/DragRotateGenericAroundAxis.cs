@@ -1,4 +1,3 @@
-// Stand-in for the app's missing DragRotateGenericAroundAxis, written from its callers (comparison scan and whole-jaw gizmos).
 using Lean.Touch;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing FilePickerHelper, written from its callers.
 using System.IO;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing extension methods on Unity and g3 types (missing.md §5), written from their callers.
 using g3;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing IdleAlignerStageController, written from its callers (StateManager, Undo/BeginAlign, Undo/SegmentBegin*, Undo/CommandUndo) and its sibling IdleModelStageController.
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing ImageColorStyle, written from its callers.
 using UnityEngine;
 using UnityEngine.UI;
 

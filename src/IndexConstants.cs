@@ -1,5 +1,3 @@
-// Stand-in for the app's missing IndexConstants, written from its caller (InterproximalClearanceEngine).
-
 /// <summary>
 /// Index values shared with the mesh library: InvalidID is what a mesh query returns when it finds
 /// no element (the same -1 as DMesh3.InvalidID).

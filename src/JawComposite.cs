@@ -380,8 +380,8 @@ public class JawComposite : MonoBehaviour, IWorkspaceLoadable
     /// <summary>
     /// Cuts the jaw along the outlines on a background thread. Update then puts the teeth and the
     /// gum in place (the crowns get their roots from ToothCervicalFillReconstruction, the gum is
-    /// touched up by InterproximalReconstruction) and calls OnBuildingDoneCallBack with -1, or with the index of the first tooth
-    /// whose interior could not be found (nothing is changed then).
+    /// touched up by InterproximalReconstruction) and calls OnBuildingDoneCallBack with -1, or
+    /// with the index of the first tooth whose interior could not be found (nothing is changed).
     /// </summary>
     public void buildTeeth()
     {
@@ -493,9 +493,9 @@ public class JawComposite : MonoBehaviour, IWorkspaceLoadable
             tm.setLongAxis(outline.longAxisVector, new Vector3((float)buccal.x, 0f, (float)buccal.z));
         }
         mh.dMesh = r.gum;
-        mh.rebuildFoundationObjectsFromDmesh(false);
         ToothCervicalFillReconstruction.runCervicalFillReconstruction(this);
         InterproximalReconstruction.runExperimentalInterproximalReconstruction(this);
+        mh.rebuildFoundationObjectsFromDmesh(false);
         foreach (ToothModel tm in teethModels)
         {
             tm.closeRoot();
@@ -534,6 +534,9 @@ public class JawComposite : MonoBehaviour, IWorkspaceLoadable
         return tm;
     }
 
+    /// <summary>
+    /// The tooth's axis gizmo under axisGroupGO, at the centroid; its forward is the long axis.
+    /// </summary>
     private GameObject newAxisGO(ToothModel tm)
     {
         GameObject template = GameObjectTemplates.instance != null ? GameObjectTemplates.instance.axisVisualTemplateGO : null;
@@ -541,6 +544,14 @@ public class JawComposite : MonoBehaviour, IWorkspaceLoadable
         go.name = "Axis " + tm.medicalIndex;
         go.transform.SetParent(axisGroupGO.transform, false);
         go.transform.localPosition = (Vector3)tm.centroid;
+        ensure<ToothRotateHelper>(go).targetTooth = tm;
+        ToothAxisHandler handler = ensure<ToothAxisHandler>(go);
+        if (handler.handlersGO == null)
+        {
+            handler.handlersGO = new GameObject("Handlers");
+            handler.handlersGO.transform.SetParent(go.transform, false);
+            handler.handlersGO.SetActive(false);
+        }
         return go;
     }
 

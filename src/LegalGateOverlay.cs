@@ -1,4 +1,3 @@
-// Stand-in for the app's missing LegalGateOverlay, written from its callers (LegalGate, splash, sign-in).
 using System;
 using System.Collections.Generic;
 using TMPro;

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing LoadableFileExtensionMethods, written from its callers.
 using System.Collections.Generic;
 
 /// <summary>

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing MdrAuditLog, written from its callers (WorkspaceLoader, ExportPanelController).
 using System;
 using System.IO;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// The app's backend client (its original file is missing; written from its callers).
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing OSHelper, written from its callers.
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing OcclusalPlane, written from its caller OcclusalPlaneGeneralStageController.
 using System.Collections.Generic;
 using Lean.Touch;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing OcclusalPlaneAddBaseStageController, written from its callers (StateManager, Undo/AddBaseTrimEnd, Undo/ApplyAddBaseInOcclusalPlane, Undo/EditAddedBaseInOcclusalPlane) and its sibling SegmentAddBaseStageController.
 using UnityEngine;
 
 /// <summary>

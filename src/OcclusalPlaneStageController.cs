@@ -1,4 +1,3 @@
-// Stand-in for the app's missing OcclusalPlaneStageController, written from its callers (StateManager, Undo/BeginOcclusalPlane, Undo/AddOcclusalPlanePoint, Undo/MoveOcclusalPoint, Undo/AddBaseApplyOcclusalPlaneBeginTrim) and its sibling SegmentOcclusalPlaneStageController.
 using UnityEngine;
 
 /// <summary>

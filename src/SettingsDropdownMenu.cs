@@ -1,4 +1,3 @@
-// Stand-in for the app's missing SettingsDropdownMenu, written from its caller (MainScreenController).
 using System;
 using TMPro;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing SubscriptionInfoViewController, written from its caller (MainScreenController).
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

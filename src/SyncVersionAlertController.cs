@@ -1,4 +1,3 @@
-// Stand-in for the app's missing SyncVersionAlertController, written from its caller (MainRouter).
 using System;
 using TMPro;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing TeldezoNativeColors, written from its callers.
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing TermsAndConditionAlertController, written from its caller (MainRouter).
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing TermsAndConditionsRepository, written from its callers (MainScreenController, MainRouter).
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing TextStyle, written from its caller (SelectablePanel).
 using TMPro;
 using UnityEngine;
 

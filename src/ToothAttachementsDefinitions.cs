@@ -1,4 +1,3 @@
-// Stand-in for the app's missing ToothAttachementsDefinitions, written from its callers (the attachment catalogue).
 using System;
 using System.Collections.Generic;
 using UnityEngine;

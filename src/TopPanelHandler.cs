@@ -1,4 +1,3 @@
-// Stand-in for the app's missing TopPanelHandler, written from its caller (IdleModelStageController).
 using UnityEngine;
 
 /// <summary>

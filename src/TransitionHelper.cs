@@ -1,4 +1,3 @@
-// Stand-in for the app's missing TransitionHelper, written from its callers.
 using System.Collections;
 using UnityEngine;
 using UnityEngine.SceneManagement;

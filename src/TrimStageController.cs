@@ -1,4 +1,3 @@
-// Stand-in for the app's missing TrimStageController, written from its callers (StateManager, Undo/ModelIdleBeginTrim, Undo/TrimEnd) and its sibling SegmentTrimStageController.
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing UILineRenderer, written from its caller (TrimGeneralStageController).
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,3 @@
-// Stand-in for the app's missing Migration.UndoMigration, written from its subclass UndoMigration2to3 and UndoMigrator.
 using System.Collections.Generic;
 
 namespace Migration

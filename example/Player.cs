@@ -1,0 +1,115 @@
+// The start's input reader: the user's actions as lines (click, type, key, drop, pick, wait, show, quit), with frames run in between.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+
+namespace Example
+{
+    public static class Player
+    {
+        // Frames run at most this fast (0: as fast as they go), so that `wait N` also gives the network N frames of time.
+        public static double FrameMilliseconds = 1000.0 / 60.0;
+        public static int FrameCap = 3600;
+
+        public static void Run(TextReader input, TextWriter output)
+        {
+            string line;
+            while (!Host.IsQuitting && (line = input.ReadLine()) != null) Do(line, output);
+            Frames(FrameCap);
+            Application.Quit();
+        }
+
+        public static void Frames(int count)
+        {
+            var clock = Stopwatch.StartNew();
+            for (int i = 1; i <= count && !Host.IsQuitting; i++)
+            {
+                Host.Frame();
+                int rest = (int)(i * FrameMilliseconds - clock.Elapsed.TotalMilliseconds);
+                if (rest > 0) Thread.Sleep(rest);
+            }
+        }
+
+        // One action; every action but `show` and `wait` is followed by one frame.
+        public static void Do(string line, TextWriter output)
+        {
+            var parts = line.Trim().Split(new[] { ' ' }, 2);
+            string verb = parts[0], arg = parts.Length > 1 ? parts[1].Trim() : "";
+            switch (verb)
+            {
+                case "": case "#": return;
+                case "wait": Frames(arg == "" ? 1 : int.Parse(arg)); return;
+                case "show": Show(output); return;
+                case "quit": Application.Quit(); return;
+                case "click": Click(Find(arg, output)); break;
+                case "type":
+                    var sp = arg.IndexOf(' ');
+                    Type(Find(sp < 0 ? arg : arg.Substring(0, sp), output), sp < 0 ? "" : arg.Substring(sp + 1), output);
+                    break;
+                case "key": Input.SetKeyDown((KeyCode)Enum.Parse(typeof(KeyCode), arg, true)); break;
+                case "drop": UniversalDragDrop.DragDrop.Drop(Path.GetFullPath(arg)); break;
+                case "pick": SimpleFileBrowser.FileDialogAnswers.Enqueue(arg == "" ? null : Path.GetFullPath(arg)); break;
+                default: output.WriteLine("? unknown action: " + line); return;
+            }
+            Frames(1);
+        }
+
+        // An active object by its path from a scene root, e.g. MainRouter/signInScreen/loginButton.
+        public static GameObject Find(string path, TextWriter output)
+        {
+            var g = GameObject.Find("/" + path.Trim('/'));
+            if (g == null) output.WriteLine("? no active object at " + path);
+            return g;
+        }
+
+        // A pointer press and release on the object, as the event system sends them to the nearest handler up the hierarchy.
+        public static void Click(GameObject g)
+        {
+            if (g == null) return;
+            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            ExecuteEvents.ExecuteHierarchy(g, data, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.ExecuteHierarchy(g, data, ExecuteEvents.pointerUpHandler);
+            ExecuteEvents.ExecuteHierarchy(g, data, ExecuteEvents.pointerClickHandler);
+        }
+
+        // Sets the field's text as the user's typing would and ends the edit.
+        public static void Type(GameObject g, string text, TextWriter output)
+        {
+            var field = g?.GetComponent<TMP_InputField>();
+            if (field == null) { if (g != null) output.WriteLine("? no input field at " + g.name); return; }
+            field.Select();
+            field.ActivateInputField();
+            field.text = text;
+            field.DeactivateInputField();
+        }
+
+        // The active objects under the scene roots, indented, with their texts.
+        public static void Show(TextWriter output)
+        {
+            foreach (var root in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null)) Show(root, 0, output);
+        }
+
+        static void Show(Transform t, int depth, TextWriter output)
+        {
+            if (!t.gameObject.activeInHierarchy) return;
+            string line = new string(' ', 2 * depth) + t.name;
+            var field = t.GetComponent<TMP_InputField>();
+            if (field != null) line += " [" + (field.inputType == TMP_InputField.InputType.Password ? new string('*', field.text.Length) : field.text) + "]" + (field.isFocused ? " (focused)" : "");
+            else
+            {
+                var text = t.GetComponent<TMP_Text>()?.text ?? t.GetComponent<Text>()?.text;
+                if (!string.IsNullOrEmpty(text)) line += ": " + text.Replace("\n", "\\n");
+            }
+            if (t.GetComponent<Button>() != null) line += " (button)";
+            output.WriteLine(line);
+            foreach (Transform c in t) Show(c, depth + 1, output);
+        }
+    }
+}
