@@ -37,7 +37,7 @@ namespace Example
             }
         }
 
-        // One action; every action but `show` and `wait` is followed by one frame.
+        // One action; every action but `show` and `wait` is followed by one frame. `key LeftControl+Z` presses the keys together.
         public static void Do(string line, TextWriter output)
         {
             var parts = line.Trim().Split(new[] { ' ' }, 2);
@@ -53,7 +53,7 @@ namespace Example
                     var sp = arg.IndexOf(' ');
                     Type(Find(sp < 0 ? arg : arg.Substring(0, sp), output), sp < 0 ? "" : arg.Substring(sp + 1), output);
                     break;
-                case "key": Input.SetKeyDown((KeyCode)Enum.Parse(typeof(KeyCode), arg, true)); break;
+                case "key": foreach (var k in arg.Split('+')) Input.SetKeyDown((KeyCode)Enum.Parse(typeof(KeyCode), k, true)); break;
                 case "drop": UniversalDragDrop.DragDrop.Drop(Path.GetFullPath(arg)); break;
                 case "pick": SimpleFileBrowser.FileDialogAnswers.Enqueue(arg == "" ? null : Path.GetFullPath(arg)); break;
                 default: output.WriteLine("? unknown action: " + line); return;

@@ -21,12 +21,22 @@ namespace Example
             Wiring.NotCreated.Add(typeof(MainRouter));
             Wiring.PrefabComponents["patientCellPrefab"] = new[] { typeof(RectTransform), typeof(PatientCellScript) };
             Wiring.PrefabComponents["categoryRowPrefab"] = new[] { typeof(RectTransform), typeof(CategoryRowScript) };
-            Wiring.PrefabComponents["templateObject"] = new[] { typeof(ModelHandler), typeof(JawComposite), typeof(ModelSelector), typeof(TeethMarginalPositionDisplayer) };
+            // The jaw model: its mesh, click detector, base, letters and colouring sit on the model's own object.
+            Wiring.PrefabComponents["templateObject"] = new[] { typeof(MeshFilter), typeof(MeshRenderer), typeof(ModelPreciseClickDetector), typeof(ModelHandler), typeof(JawComposite),
+                typeof(JawBase), typeof(LetterCreator), typeof(ModelColorizer), typeof(ModelSelector), typeof(TeethMarginalPositionDisplayer) };
             Wiring.PrefabComponents["toothGizmoPrefab"] = new[] { typeof(ToothGizmoController), typeof(ToothKeyboardController) };
             Wiring.PrefabComponents["cellPrefab"] = new[] { typeof(RectTransform), typeof(TimelineCellController) };
             Wiring.PrefabComponents["templateGO"] = new[] { typeof(MeshFilter), typeof(MeshRenderer) };
+            Wiring.PrefabComponents["errorMessagePrefab"] = new[] { typeof(RectTransform), typeof(ErrorMessageHandler) };
+            // Segmentation: a seed point, its expansion sphere and axis arrow are shown meshes; an outline's control point is dragged
+            // along the jaw; a redrawn outline is shown as a tube.
+            foreach (var shown in new[] { "pointTemplateGO", "expansionSpherePreviewTemplateGO", "arrowTemplateGO" })
+                Wiring.PrefabComponents[shown] = new[] { typeof(MeshFilter), typeof(MeshRenderer) };
+            Wiring.PrefabComponents["outlineControlPointTemplateGO"] = new[] { typeof(MeshFilter), typeof(MeshRenderer), typeof(LeanSelectable), typeof(MovableAlongModel) };
+            Wiring.PrefabComponents["temporaryOutlineTemplateGO"] = new[] { typeof(TubeRenderer) };
             Host.RegisterScene(TransitionHelper.nativeScreensSceneName, BuildNativeScreens);
             Host.RegisterScene(TransitionHelper.workspaceSceneName, BuildWorkspace);
+            AlignmentPanels.Register();
         }
 
         // Registers the scenes and loads the first one, as the player does on launch.
@@ -51,15 +61,22 @@ namespace Example
         }
 
         // The objects both scenes carry: repositories on "Dependencies", data sources on "DataSource", the event system.
+        // MainRouter.TrySyncCategoryNow asks "Dependencies" for SerializeDatabase, the rest ask "DataSource" or any object:
+        // both carry one (it keeps its data in files, so both read the same).
         static void DataObjects()
         {
             Root("Dependencies", "Dependencies", typeof(PatientRepository), typeof(SubscriptionRepository), typeof(AuthorizationRepository),
-                typeof(TermsAndConditionsRepository), typeof(CaseSyncManager));
+                typeof(TermsAndConditionsRepository), typeof(SerializeDatabase));
+            // The sync managers are one kept object, "DataSources" (the app finds it across scenes: the open case, its list,
+            // its upload queue, the case's photos); the first scene makes it, KeepSyncManager keeps it once wired.
+            if (UnityEngine.Object.FindObjectOfType<CaseSyncManager>() == null) Root("DataSources", null, typeof(CaseSyncManager), typeof(PhotoGallerySyncManager));
             var data = Root("DataSource", "DataSource", typeof(SerializeDatabase), typeof(NetworkingDataSource), typeof(FileLoaderDataSource));
             data.GetComponent<NetworkingDataSource>().baseUrl = BackendUrl;
             Root("EventSystem", null, typeof(EventSystem));
             if (LocalCacheManager.instance == null) Root("LocalCacheManager", null, typeof(LocalCacheManager));
         }
+
+        static void KeepSyncManager() => UnityEngine.Object.DontDestroyOnLoad(UnityEngine.Object.FindObjectOfType<CaseSyncManager>().gameObject);
 
         public static void BuildNativeScreens()
         {
@@ -74,9 +91,17 @@ namespace Example
             router.addNewPatientScreen = Child(ui, "addNewPatientScreen", typeof(RectTransform), typeof(AddNewPatientController), typeof(FilePickerHelper));
             router.viewerDragAndDropScreen = Child(ui, "viewerDragAndDropScreen", typeof(RectTransform), typeof(ViewerDragAndDropScreenController),
                 typeof(ViewerModelLoader), typeof(FilePickerHelper));
+            // The new-case screen has two jaw pickers of one type (the wiring would give both fields the same one).
+            var newCase = router.addNewPatientScreen.GetComponent<AddNewPatientController>();
+            newCase.upperJawPicker = Child(router.addNewPatientScreen, "upperJawPicker", typeof(RectTransform), typeof(JawPickerController)).GetComponent<JawPickerController>();
+            newCase.upperJawPicker.jawType = JawType.upper;
+            newCase.lowerJawPicker = Child(router.addNewPatientScreen, "lowerJawPicker", typeof(RectTransform), typeof(JawPickerController)).GetComponent<JawPickerController>();
             Root("TransitionHelper", null, typeof(TransitionHelper));
+            // Both scenes show logged errors as panels on their canvas and report them (ErrorHandler).
+            Child(ui, "ErrorHandler", typeof(RectTransform), typeof(ErrorHandler));
             DataObjects();
             Wiring.WireScene();
+            KeepSyncManager();
 
             // What the wiring cannot know: only the splash screen starts shown; screens, alerts, loader and dialogs start hidden.
             foreach (var f in typeof(MainRouter).GetFields(BindingFlags.Instance | BindingFlags.Public))
@@ -92,14 +117,17 @@ namespace Example
             var template = Child(professions.gameObject, "Template", typeof(RectTransform));
             template.SetActive(false);
             professions.template = (RectTransform)template.transform;
-            // The item label of the list's template, with the text Unity gives a new dropdown's template.
+            // SignUpViewController sends the text of the list's template item label (which a choice in the list does not change),
+            // so the scene's template holds a profession: the first of the options, the one the dropdown shows at first.
             professions.itemText = Child(template, "Item Label", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
-            professions.itemText.text = "Option A";
             professions.options = (List<TMP_Dropdown.OptionData>)typeof(SignUpViewController).Assembly.GetType("ProffesionsMethods").GetMethod("getDropdownOption").Invoke(null, null);
+            professions.itemText.text = professions.options[0].text;
             var loader = router.viewerDragAndDropScreen.GetComponent<ViewerModelLoader>();
             loader.tooManyFilesDialog.SetActive(false);
             loader.unsupportedFileDialog.SetActive(false);
         }
+
+        static Action<LeanFinger> trimFingerDown, trimFingerSet, trimFingerUp, outlineFingerDown, outlineFingerSet, outlineFingerUp;
 
         static readonly Type[] stages =
         {
@@ -112,23 +140,125 @@ namespace Example
 
         public static void BuildWorkspace()
         {
-            Root("Main Camera", "MainCamera", typeof(Camera));
+            // The camera rig: an orthographic camera on a pivot that the user orbits (LeanRotate), zooms (scroll, pinch) and resets.
+            var pivot = Root("CameraCenter", null, typeof(CameraController), typeof(Lean.Touch.LeanRotate));
+            var camera = Child(pivot, "Main Camera", typeof(Camera), typeof(MouseZoomCamera), typeof(Lean.Touch.LeanPinchScaleOrtho));
+            camera.tag = "MainCamera";
+            camera.transform.localPosition = new Vector3(0, 0, -200);
+            camera.GetComponent<Camera>().orthographic = true;
+            camera.GetComponent<Camera>().orthographicSize = 50;
+            pivot.GetComponent<CameraController>().cameraObject = camera;
             Root("LeanTouch", null, typeof(LeanTouch));
-            Root("Canvas", null, typeof(RectTransform), typeof(Canvas));
-            // StateManager, WorkspaceLoader, JawModelInitializer and the exit/export helpers look each other up on one object.
+            var canvas = Root("Canvas", null, typeof(RectTransform), typeof(Canvas));
+            Child(canvas, "ErrorHandler", typeof(RectTransform), typeof(ErrorHandler));
+            // The case notes panel (opened from the case name, closed hidden).
+            var notesPanel = Child(canvas, "patientDescriptionPanel", typeof(RectTransform), typeof(PatientDescriptionPanelController));
+            // StateManager, WorkspaceLoader, JawModelInitializer and the exit/export helpers look each other up on one object;
+            // JawModelFileSelector receives a new case's jaw scans from TransitionHelper; the stages find ApplicationAction above them;
+            // KeyboardActionsManager turns the keyboard's undo/redo into StateManager's.
             var ws = Root("StateManager", null, typeof(StateManager), typeof(WorkspaceLoader), typeof(JawModelInitializer), typeof(JawMarginalPositionDisplayer),
-                typeof(KeyboardInputHandler), typeof(ExportModelHelper), typeof(ScreenshotCapturer), typeof(ApplicationExiter), typeof(JawModelHandler));
+                typeof(KeyboardInputHandler), typeof(ExportModelHelper), typeof(ScreenshotCapturer), typeof(ApplicationExiter), typeof(JawModelHandler),
+                typeof(JawModelFileSelector), typeof(ApplicationAction), typeof(KeyboardActionsManager));
             foreach (var t in stages) Child(ws, t.Name, t);
+            // The seed stage's "Expand" (detect all teeth) button is made by its initializer beside it.
+            ws.transform.Find(nameof(SeparationToothPointsSelectionStageController)).gameObject.AddComponent<AutoDetectButtonInitializer>();
             // Singletons that the code reaches through their static instance.
             Root("Definitions", null, typeof(GameObjectTemplates), typeof(JawBasesDefinitions), typeof(ModelMarkersDefinitions), typeof(ToothAttachementsDefinitions),
                 typeof(WingsManager), typeof(UIPanelController));
             Root("TimelineController", null, typeof(RectTransform), typeof(TimelineController));
-            Root("DataSources", null, typeof(PhotoGallerySyncManager));
+            ExportPanels.Build(ws, canvas);
+            AlignmentPanels.Prepare(ws);
             DataObjects();
             Wiring.WireScene();
+            KeepSyncManager();
+            ExportPanels.Finish(ws, canvas);
+            AlignmentPanels.Finish(ws);
             var loader = ws.GetComponent<WorkspaceLoader>();
             loader.loaderGO.SetActive(false);
             loader.unsupportedVisFileDialog.SetActive(false);
+            notesPanel.SetActive(false);
+            // The preset view buttons turn the camera pivot: front, back, left, right, top, bottom.
+            var views = Child(GameObject.Find("/Canvas"), "viewButtons", typeof(RectTransform));
+            foreach (var (name, angles) in new[] { ("front", Vector3.zero), ("back", new Vector3(0, 180, 0)), ("left", new Vector3(0, 90, 0)),
+                ("right", new Vector3(0, -90, 0)), ("top", new Vector3(90, 0, 0)), ("bottom", new Vector3(-90, 0, 0)) })
+            {
+                var view = Child(views, name, typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button), typeof(CameraPositionRotationSetter));
+                var setter = view.GetComponent<CameraPositionRotationSetter>();
+                setter.targetTransform = pivot.transform;
+                setter.targetRotation = angles;
+                setter.iconImage = Child(view, "icon", typeof(RectTransform), typeof(UnityEngine.UI.Image)).GetComponent<UnityEngine.UI.Image>();
+                view.GetComponent<UnityEngine.UI.Button>().onClick.AddListener(setter.setPosRot);
+            }
+            // The trim stages follow the finger (the scene's Lean finger events): down, slide, up.
+            LeanTouch.OnFingerDown -= trimFingerDown; LeanTouch.OnFingerSet -= trimFingerSet; LeanTouch.OnFingerUp -= trimFingerUp;
+            var trims = ws.GetComponentsInChildren<TrimGeneralStageController>(true);
+            trimFingerDown = f => { foreach (var t in trims) if (t != null) t.onFingerDown(f); };
+            trimFingerSet = f => { foreach (var t in trims) if (t != null) t.onFingerSlide(f); };
+            trimFingerUp = f => { foreach (var t in trims) if (t != null) t.onFingerUp(f); };
+            LeanTouch.OnFingerDown += trimFingerDown; LeanTouch.OnFingerSet += trimFingerSet; LeanTouch.OnFingerUp += trimFingerUp;
+            // So does the selected outline's draw tool: down, swipe, up.
+            LeanTouch.OnFingerDown -= outlineFingerDown; LeanTouch.OnFingerSet -= outlineFingerSet; LeanTouch.OnFingerUp -= outlineFingerUp;
+            var outlineEdit = ws.GetComponentInChildren<SeparationToothOutlineSelectedStageController>(true);
+            outlineFingerDown = outlineEdit.onFingerDown; outlineFingerSet = outlineEdit.onFingerSwipe; outlineFingerUp = outlineEdit.onFingerUp;
+            LeanTouch.OnFingerDown += outlineFingerDown; LeanTouch.OnFingerSet += outlineFingerSet; LeanTouch.OnFingerUp += outlineFingerUp;
+            // The colour button switches the scan's vertex colours on and off.
+            var jawModelHandler = ws.GetComponent<JawModelHandler>();
+            jawModelHandler.colorizingButton.GetComponent<Lean.Gui.LeanButton>().OnClick.AddListener(jawModelHandler.toggleColorPreference);
+            // The stages' loaders show only while they work.
+            foreach (var t in ws.GetComponentsInChildren<Transform>(true)) if (t.name == "loaderGO") t.gameObject.SetActive(false);
+            // The jaw loading progress shows only while scans load (a case file's load shows the workspace loader instead).
+            ws.GetComponent<JawModelInitializer>().progressBar.SetActive(false);
+            // The undo and redo buttons (StateManager shows them while there is something to undo or redo).
+            var stateManager = ws.GetComponent<StateManager>();
+            (stateManager.undoButtonGO.GetComponent<UnityEngine.UI.Button>() ?? stateManager.undoButtonGO.AddComponent<UnityEngine.UI.Button>()).onClick.AddListener(stateManager.doUndo);
+            (stateManager.redoButtonGO.GetComponent<UnityEngine.UI.Button>() ?? stateManager.redoButtonGO.AddComponent<UnityEngine.UI.Button>()).onClick.AddListener(stateManager.doRedo);
+            // The settings panel holds one speed row per tool (a typed number each); it starts closed.
+            var settings = loader.settingsPanelController;
+            foreach (TeethTool tool in Enum.GetValues(typeof(TeethTool)))
+            {
+                var row = Child(settings.gameObject, tool + "Speed", typeof(RectTransform), typeof(AlignerControlSpeedCellController)).GetComponent<AlignerControlSpeedCellController>();
+                row.toolType = tool;
+                row.speedInputField = Child(row.gameObject, "speedInputField", typeof(RectTransform), typeof(TMP_InputField)).GetComponent<TMP_InputField>();
+            }
+            settings.gameObject.SetActive(false);
+            // The seven jaw visibility buttons are separate buttons under their controller, each with the mode its field names.
+            var visibility = ws.GetComponent<StateManager>().jawVisibilityController;
+            foreach (var f in typeof(JawVisibilityController).GetFields())
+            {
+                if (f.FieldType != typeof(JawVisibilityHandler)) continue;
+                var button = visibility.transform.Find(f.Name)?.gameObject ?? Child(visibility.gameObject, f.Name, typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(Lean.Gui.LeanButton));
+                var handler = button.GetComponent<JawVisibilityHandler>() ?? button.AddComponent<JawVisibilityHandler>();
+                handler.blueParts = handler.blueParts ?? new List<UnityEngine.UI.Image>();
+                handler.grayParts = handler.grayParts ?? new List<UnityEngine.UI.Image>();
+                handler.targetMode = (VisibilityMode)Enum.Parse(typeof(VisibilityMode),
+                    System.Text.RegularExpressions.Regex.Replace(f.Name.Replace("Handler", ""), "([a-z])([A-Z])", "$1_$2").ToUpperInvariant());
+                f.SetValue(visibility, handler);
+            }
+            // A timeline cell's selection background and its two step boxes (upper and lower jaw) are styled images in the cell.
+            var cell = GameObject.Find("/TimelineController").GetComponent<TimelineController>().cellPrefab.GetComponent<TimelineCellController>();
+            cell.selectedBackground = cell.selectedBackground ?? Child(cell.gameObject, "selectedBackground", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(ImageColorStyle)).GetComponent<ImageColorStyle>();
+            cell.topBox = cell.topBox ?? Child(cell.gameObject, "topBox", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(ImageColorStyle)).GetComponent<ImageColorStyle>();
+            cell.bottomBox = cell.bottomBox ?? Child(cell.gameObject, "bottomBox", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(ImageColorStyle)).GetComponent<ImageColorStyle>();
+            // The seed point markers' prefabs carry a material, which the code colours on each instance.
+            var seeds = ws.GetComponentInChildren<SeparationToothPointsSelectionStageController>(true);
+            foreach (var marker in new[] { seeds.pointTemplateGO, seeds.expansionSpherePreviewTemplateGO, seeds.arrowTemplateGO })
+                marker.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            // Its range slider shows the size while dragged and asks for it when let go; its three-way switch asks for the threshold.
+            seeds.rangeSlider.gameObject.AddComponent<SizeOfOcclusionSliderEventHandler>().toothPointsSelectionStageController = seeds;
+            seeds.rangeSlider.onValueChanged.AddListener(seeds.setCoreSizeVisually);
+            seeds.thresholdSwitch.StateCount = 3;
+            seeds.thresholdSwitch.OnChangedState.AddListener(seeds.requestExpansionThresholdChange);
+            // The embossed name's letters (art assets the code loads as "Letters/letterObj" + character): a flat 3 x 4 x 1 block each.
+            foreach (char c in "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789")
+            {
+                var letter = Host.CreatePrefab("letterObj" + c, typeof(MeshFilter), typeof(MeshRenderer));
+                var block = new Mesh();
+                block.vertices = new[] { new Vector3(0, 0, 0), new Vector3(3, 0, 0), new Vector3(3, 4, 0), new Vector3(0, 4, 0),
+                    new Vector3(0, 0, 1), new Vector3(3, 0, 1), new Vector3(3, 4, 1), new Vector3(0, 4, 1) };
+                block.triangles = new[] { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7 };
+                letter.GetComponent<MeshFilter>().mesh = block;
+                Host.RegisterResource("Letters/letterObj" + c, letter);
+            }
         }
     }
 }

@@ -73,8 +73,9 @@ namespace Example
                     if (found != null || (prefab && IsApp(type)) || NotCreated.Contains(type)) return found;
                 }
                 var t = Concrete(type);
-                return t == null ? null : Add(Carrying(Child(owner, name), field), t);
+                return t == null ? null : WithOwnLookups(Add(Carrying(Child(owner, name), field), t));
             }
+            if (type == typeof(Material)) return new Material(Shader.Find("Standard")) { name = name }; // an assigned material asset
             if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
             if (type == typeof(string)) return "";
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
@@ -113,7 +114,17 @@ namespace Example
                     foreach (var m in type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                         Scan(m, type.Module);
             }
-            return lookups.TryGetValue(field, out var set) ? set.Select(Concrete).Where(t => t != null).ToArray() : new Type[0];
+            return field != null && lookups.TryGetValue(field, out var set) ? set.Select(Concrete).Where(t => t != null).ToArray() : new Type[0];
+        }
+
+        // The library components (Image, LeanButton...) that a new app component looks up on its own object (`GetComponent<T>()`).
+        static readonly Dictionary<Type, HashSet<Type>> ownLookups = new Dictionary<Type, HashSet<Type>>();
+        static Component WithOwnLookups(Component c)
+        {
+            LookedUp(null);
+            for (var t = c.GetType(); t != null && IsApp(t); t = t.BaseType)
+                if (ownLookups.TryGetValue(t, out var set)) foreach (var u in set.Select(Concrete).Where(u => u != null)) Add(c.gameObject, u);
+            return c;
         }
 
         static void Scan(MethodInfo m, Module module)
@@ -121,6 +132,19 @@ namespace Example
             byte[] il;
             try { il = m.GetMethodBody()?.GetILAsByteArray(); } catch (Exception) { return; }
             if (il == null) return;
+            for (int i = 0; i + 5 <= il.Length; i++)
+            {
+                if (il[i] != 0x02 || (il[i + 1] != 0x28 && il[i + 1] != 0x6F)) continue; // ldarg.0, then call/callvirt
+                try
+                {
+                    var call = module.ResolveMethod(BitConverter.ToInt32(il, i + 2)) as MethodInfo;
+                    var u = call?.IsGenericMethod == true && call.Name == "GetComponent" ? call.GetGenericArguments()[0] : null;
+                    if (u == null || !(u == typeof(CanvasGroup) || new[] { "UnityEngine.UI", "TMPro", "Lean.Gui" }.Contains(u.Namespace))) continue;
+                    if (!ownLookups.TryGetValue(m.DeclaringType, out var set)) ownLookups[m.DeclaringType] = set = new HashSet<Type>();
+                    set.Add(u);
+                }
+                catch (Exception) { }
+            }
             for (int i = 0; i + 10 <= il.Length; i++)
             {
                 if (il[i] != 0x7B || (il[i + 5] != 0x28 && il[i + 5] != 0x6F)) continue; // ldfld, then call/callvirt

@@ -733,7 +733,7 @@ public class AlignStageController : _StageController, TeethToolPanelControllerDe
         var tm = jawModelInitializer.jawComposites[jawIndex].teethModels[toothIndex];
         var attachDefinitionIndex = attachementsDefinitions.getIndexById(attachementId);
         var mesh = attachementsDefinitions.getDefinitionMeshByIndex(attachDefinitionIndex);
-        tm.attachements[attachementIndex] = new ToothAttachment();
+        tm.attachements[attachementIndex] = new ToothAttachment { height = thickness };
         tm.attachements[attachementIndex].createFromModel(attachementIndex, tm.boundModelGO, GameObjectTemplates.instance.attachementTemplateGO, g3UnityUtils.UnityMeshToDMesh(mesh), attachementId, tm);
         tm.attachements[attachementIndex].updateDynamicAttachment(this.getStateManager());
         if (jawIndex == firstToothJawIndex && toothIndex == firstToothToothIndex)

@@ -282,7 +282,7 @@ public class ExportJawsManager : MonoBehaviour
                 // name.stl" and "L3 - name_trimline.csv" for step index 3.
                 var lowerCsvName = "L" + exportIndex + " - " + patientName;
                 createStl(lowerMesh, lowerCsvName);
-                createMillingCsv(lowerMeshes.Item3.GetComponentInChildren<ModelPart.MillingOutline>(), lowerCsvName, lowerMeshes.Item3.transform);
+                createMillingCsv(lowerMeshes.Item3.GetComponentInChildren<ModelPart.MillingOutline>(true), lowerCsvName, lowerMeshes.Item3.transform);
 
                 stepCompletedIndex++;
                 // Dropping the references lets large meshes be collected before the next step is
@@ -417,7 +417,7 @@ public class ExportJawsManager : MonoBehaviour
                     }
 
                     var millingCsvName = "U" + exportIndex + " - " + patientName;
-                    createMillingCsv(lowerMeshes.Item3.GetComponentInChildren<ModelPart.MillingOutline>(), millingCsvName, lowerMeshes.Item3.transform);
+                    createMillingCsv(lowerMeshes.Item3.GetComponentInChildren<ModelPart.MillingOutline>(true), millingCsvName, lowerMeshes.Item3.transform);
                     createStl(upperMesh, millingCsvName);
 
                     stepCompletedIndex++;

@@ -45,7 +45,9 @@ public class JawComposite : MonoBehaviour, IWorkspaceLoadable
     public GameObject verticalPrintConesGroupGO;
     public GameObject modifyOcclusionGizmoGO;
 
-    public int jawIndex = -1;
+    // The jaw's slot in JawModelInitializer's lists: its ModelHandler's modelIndex unless set here (loading, refinement).
+    private int assignedJawIndex = -1;
+    public int jawIndex { get => assignedJawIndex >= 0 || mh == null ? assignedJawIndex : mh.modelIndex; set => assignedJawIndex = value; }
     public List<ToothModel> teethModels = new List<ToothModel>();
     public List<ToothOutline> toothOutlines = new List<ToothOutline>();
     public Dictionary<string, ToothSeparationPoint> toothSeparationPoints = new Dictionary<string, ToothSeparationPoint>();
@@ -603,12 +605,13 @@ public class JawComposite : MonoBehaviour, IWorkspaceLoadable
 
     /// <summary>
     /// Interactive dragging: with the cache on, the mesh is only re-uploaded per move; turning it
-    /// off finishes with a full deformation and fresh normals.
+    /// off finishes a batch that deformed something with a full deformation and fresh normals.
     /// </summary>
     public void deformCacheSet(bool enabled = true)
     {
+        bool pending = deformer.cachedDeformPending;
         deformer.setCacheEnabled(enabled);
-        if (!enabled)
+        if (!enabled && pending)
             deformByAllTeeth();
     }
 

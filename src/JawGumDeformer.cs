@@ -44,9 +44,13 @@ public class JawGumDeformer : MonoBehaviour
         vertexBonds = null;
     }
 
+    // A deformation made while the cache is on, not yet finished by a full deformation.
+    public bool cachedDeformPending { get; private set; }
+
     public void setCacheEnabled(bool enabled)
     {
         cacheEnabled = enabled;
+        if (!enabled) cachedDeformPending = false;
     }
 
     private bool ensureRest()
@@ -142,6 +146,7 @@ public class JawGumDeformer : MonoBehaviour
                     meshVectors[vid] = restVectors[vid];
         Mesh mesh = GetComponent<MeshFilter>().mesh;
         mesh.vertices = meshVectors;
+        if (cacheEnabled) cachedDeformPending = true;
         if (!cacheEnabled)
         {
             mesh.RecalculateNormals();

@@ -761,8 +761,10 @@ public class SeparationToothPointsSelectionStageController : _StageController
 
         mh = activeJawModel.GetComponent<ModelHandler>();
 
+        // The worker reads a copy of the seeds taken here, as the next seed may be placed while it runs.
+        var seeds = new Dictionary<string, ToothSeparationPoint>(jawComposite.toothSeparationPoints);
         recolorThread = new Thread(() => {
-            doRecolor(index, previewBoundaryStop);
+            doRecolor(index, previewBoundaryStop, seeds);
         });
         incrementBackgroundThreadCounter();
         recolorThread.Start();
@@ -770,18 +772,18 @@ public class SeparationToothPointsSelectionStageController : _StageController
         progressBarGO.SetActive(true);
 
     }
-    private void doRecolor(int index, bool previewBoundaryStop = false)
+    private void doRecolor(int index, bool previewBoundaryStop, Dictionary<string, ToothSeparationPoint> seeds)
     {
         if (index < 0)
         {
             for (int i = 0; i < nameArray.Length; i++)
             {
-                updateToothData(i, null, false);
+                updateToothData(i, seeds, null, false);
             }
         }
         else
         {
-            updateToothData(index, null, previewBoundaryStop);
+            updateToothData(index, seeds, null, previewBoundaryStop);
         }
 
         // This runs on the worker thread; the mesh is only changed later by finishRecoloring on
@@ -793,9 +795,9 @@ public class SeparationToothPointsSelectionStageController : _StageController
         decrementBackgroundThreadCounter();
     }
 
-    private void updateToothData(int index, HashSet<int> excludedVertexIds = null, bool previewBoundaryStop = false)
+    private void updateToothData(int index, Dictionary<string, ToothSeparationPoint> seeds, HashSet<int> excludedVertexIds = null, bool previewBoundaryStop = false)
     {
-        if (!jawComposite.toothSeparationPoints.ContainsKey(nameArray[index]))
+        if (!seeds.ContainsKey(nameArray[index]))
         {
             teethTrisIdsSeparated[index] = null;
             teethEdgeLoops[index] = null;
@@ -810,7 +812,7 @@ public class SeparationToothPointsSelectionStageController : _StageController
         // Collect all ball centers and core sizes for obstacle avoidance
         List<Vector3d> allBallCenters = new List<Vector3d>();
         List<float> allCoreSizes = new List<float>();
-        foreach (var pair in jawComposite.toothSeparationPoints)
+        foreach (var pair in seeds)
         {
             // The current tooth's own ball is left out so its core never blocks its own expansion.
             if (pair.Key == nameArray[index]) continue; // skip current tooth
@@ -820,7 +822,7 @@ public class SeparationToothPointsSelectionStageController : _StageController
             allCoreSizes.Add(otherTooth.expansionCoreSize / 2); // radius = coreSize/2
         }
 
-        List<Vrtx> outlineFlow = jawComposite.toothSeparationPoints[nameArray[index]].selectFlow(null, excludedVertexIds, allBallCenters, allCoreSizes, previewBoundaryStop);
+        List<Vrtx> outlineFlow = seeds[nameArray[index]].selectFlow(null, excludedVertexIds, allBallCenters, allCoreSizes, previewBoundaryStop);
         EdgeLoop edgeLoop;
         SortedSet<int> teethTrisIds = getTeethTrisIds(outlineFlow, out edgeLoop);
         if (previewBoundaryStop)

@@ -44,8 +44,31 @@ public class TransitionHelper : MonoBehaviour
         Debug.Log($"[TransitionHelper] Opening {patient?.name} (read-only: {readOnly})");
         this.patient = patient;
         this.isReadOnly = readOnly;
+        this.visFilePath = keptVisFilePath(patient);
         SceneManager.LoadScene(workspaceSceneName);
         StartCoroutine(handOverPatientWhenLoaded());
+    }
+
+    private string visFilePath;
+
+    /// <summary>
+    /// The workspace reads the case file by its whole path. A file in the temporary folder (a case
+    /// picked on the viewer screen) would be gone by then: the scene switch tears down the viewer
+    /// screen, which clears that folder, and the workspace's data source clears it again at its
+    /// start. Such a file is therefore copied aside first, before the switch.
+    /// </summary>
+    private static string keptVisFilePath(Patient patient)
+    {
+        // A new case's file does not exist yet: a path of the case list (relative to the data folder, e.g.
+        // "/patients/<id>/<name>.vis") is made whole; a path in an existing folder is whole already.
+        if (!patient.hasNonEmptyVisFile())
+            return string.IsNullOrEmpty(patient.visFileUrl) || System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(patient.visFileUrl))
+                ? patient.visFileUrl : FileLoaderDataSource.getAbsolutePath(patient.visFileUrl);
+        string path = FileLoaderDataSource.getAbsolutePath(patient.visFileUrl);
+        if (System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(path)) != PatientRepository.patientJawTmpFolder) return path;
+        string kept = System.IO.Path.Combine(Application.temporaryCachePath, System.IO.Path.GetFileName(path));
+        System.IO.File.Copy(path, kept, true);
+        return kept;
     }
 
     /// <summary>
@@ -60,17 +83,19 @@ public class TransitionHelper : MonoBehaviour
         WorkspaceLoader loader = FindAnyObjectByType<WorkspaceLoader>();
         loader.setReadOnly(isReadOnly);
         loader.setPatientName(patient.name ?? "");
-        loader.setPreviewUrl(patient.previewUrl);
+        loader.setPreviewUrl(FileLoaderDataSource.getAbsolutePath(patient.previewUrl));
         loader.setPatientSupabaseId(patient.supabaseId);
         // Loads the case when its .vis already holds data; a new case keeps the path as its save
         // target and starts from its jaw scans instead.
-        loader.setVisFileUrl(patient.visFileUrl);
+        loader.setVisFileUrl(visFilePath);
 
         if (!patient.hasNonEmptyVisFile() && patient.hasAtLeastOneJaw())
         {
             JawModelFileSelector selector = FindAnyObjectByType<JawModelFileSelector>();
             if (selector != null)
-                selector.setJawsUrl(patient.upperJawUrl ?? "", patient.lowerJawUrl ?? "");
+                // The case list keeps jaw paths relative to the data folder; the mesh reader needs them whole.
+                selector.setJawsUrl(string.IsNullOrEmpty(patient.upperJawUrl) ? "" : FileLoaderDataSource.getAbsolutePath(patient.upperJawUrl),
+                    string.IsNullOrEmpty(patient.lowerJawUrl) ? "" : FileLoaderDataSource.getAbsolutePath(patient.lowerJawUrl));
         }
     }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using g3;
-using Lean.Touch;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -21,68 +20,10 @@ public class GeometryJobsTests : IDisposable
 
     public void Dispose() => Directory.Delete(folder, true);
 
-    // A dome-shaped open sheet (a jaw scan seen from the side of its teeth): rings around the y axis, rim at y = 0.
-    static DMesh3 Dome(double radius, int rings, int sectors)
-    {
-        var mesh = new DMesh3();
-        int top = mesh.AppendVertex(new Vector3d(0, radius * 0.5, 0));
-        for (int r = 1; r <= rings; r++)
-            for (int s = 0; s < sectors; s++)
-            {
-                double rr = radius * r / rings, a = 2 * Math.PI * s / sectors;
-                mesh.AppendVertex(new Vector3d(rr * Math.Cos(a), 0.5 * (radius * radius - rr * rr) / radius, rr * Math.Sin(a)));
-            }
-        int V(int r, int s) => r == 0 ? top : 1 + (r - 1) * sectors + (s % sectors);
-        for (int s = 0; s < sectors; s++) mesh.AppendTriangle(top, V(1, s + 1), V(1, s));
-        for (int r = 1; r < rings; r++)
-            for (int s = 0; s < sectors; s++)
-            {
-                mesh.AppendTriangle(V(r, s), V(r, s + 1), V(r + 1, s + 1));
-                mesh.AppendTriangle(V(r, s), V(r + 1, s + 1), V(r + 1, s));
-            }
-        return mesh;
-    }
-
-    static void WriteBinaryStl(string path, IEnumerable<Vector3d[]> triangles)
-    {
-        var list = triangles.ToList();
-        using (var w = new BinaryWriter(File.Create(path)))
-        {
-            w.Write(new byte[80]);
-            w.Write(list.Count);
-            foreach (var t in list)
-            {
-                w.Write(0f); w.Write(0f); w.Write(0f);
-                foreach (var p in t) { w.Write((float)p.x); w.Write((float)p.y); w.Write((float)p.z); }
-                w.Write((ushort)0);
-            }
-        }
-    }
-
-    static IEnumerable<Vector3d[]> Triangles(DMesh3 mesh) =>
-        mesh.TriangleIndices().Select(t => { var i = mesh.GetTriangle(t); return new[] { mesh.GetVertex(i.a), mesh.GetVertex(i.b), mesh.GetVertex(i.c) }; });
-
-    // The jaw object as the app's model template carries it, with the objects its fields name.
-    static ModelHandler NewJaw()
-    {
-        var go = new GameObject("jaw", typeof(MeshFilter), typeof(MeshRenderer), typeof(ModelPreciseClickDetector));
-        go.SetActive(false);
-        go.AddComponent<JawComposite>();
-        var jawBase = go.AddComponent<JawBase>();
-        var mh = go.AddComponent<ModelHandler>();
-        mh.compareObjectGO = new GameObject("compare");
-        jawBase.baseModelHolderGO = new GameObject("base", typeof(MeshFilter), typeof(MeshRenderer), typeof(ModelPreciseClickDetector));
-        jawBase.jawHeightSetterGO = new GameObject("height", typeof(LeanSelectable), typeof(LeanDragTranslateAlongY));
-        jawBase.jawRotationSetterGO = new GameObject("rotation", typeof(LeanSelectable));
-        jawBase.lettersWithBase = new GameObject("letters");
-        go.SetActive(true);
-        return mh;
-    }
-
     [Fact]
     public void VisFileWritesAndReadsBackMeshes()
     {
-        DMesh3 small = Dome(10, 3, 8), large = Dome(10, 40, 64);
+        DMesh3 small = Fixtures.Dome(10, 3, 8), large = Fixtures.Dome(10, 40, 64);
         SMesh history = new SMesh(small);
         string path = Path.Combine(folder, "case.vis");
         var writer = new VisFileWriter(path, 3) { compressLiveMeshes = true, compressHistorySMesh = true };
@@ -113,13 +54,13 @@ public class GeometryJobsTests : IDisposable
     public void JawScanStlLoadsAsOnePieceWithSmallHolesFilledAndShows()
     {
         // The scan: a dome with one triangle missing (a small hole) and a loose triangle away from it.
-        DMesh3 scan = Dome(15, 6, 24);
-        var tris = Triangles(scan).Where((t, i) => i != 60).ToList();
+        DMesh3 scan = Fixtures.Dome(15, 6, 24);
+        var tris = Fixtures.Triangles(scan).Where((t, i) => i != 60).ToList();
         tris.Add(new[] { new Vector3d(40, 0, 0), new Vector3d(41, 0, 0), new Vector3d(40, 0, 1) });
         string stl = Path.Combine(folder, "lower.stl");
-        WriteBinaryStl(stl, tris);
+        Fixtures.WriteBinaryStl(stl, tris);
 
-        ModelHandler mh = NewJaw();
+        ModelHandler mh = Fixtures.NewJaw();
         bool loaded = false;
         mh.onLoadedDone += () => loaded = true;
         mh.path = stl;
@@ -137,9 +78,9 @@ public class GeometryJobsTests : IDisposable
     [Fact]
     public void JawBaseHollowBaseRingIsTheOutlineOffsetInwardAndTriangulated()
     {
-        ModelHandler mh = NewJaw();
+        ModelHandler mh = Fixtures.NewJaw();
         mh.jawType = ModelHandler.ModelJawType.LOWER;
-        mh.dMesh = Dome(15, 6, 24);
+        mh.dMesh = Fixtures.Dome(15, 6, 24);
         var composite = mh.GetComponent<JawComposite>();
         foreach (double x in new[] { -8.0, 8.0 })
             composite.teethModels.Add(new ToothModel { centroid = new Vector3d(x, 6, 5), outlinePositions = new List<Vector3d> { new Vector3d(0, -1, 0), new Vector3d(1, -1, 1) } });
@@ -183,7 +124,7 @@ public class GeometryJobsTests : IDisposable
     public void CasePreviewIsRenderedFromAJawStl()
     {
         string stl = Path.Combine(folder, "upper.stl");
-        WriteBinaryStl(stl, Triangles(Dome(15, 4, 16)));
+        Fixtures.WriteBinaryStl(stl, Fixtures.Triangles(Fixtures.Dome(15, 4, 16)));
         new GameObject("DataSource", typeof(FileLoaderDataSource));
 
         var task = FileLoaderDataSource.createPreview(stl);

@@ -30,7 +30,7 @@ namespace Undo{
             // Undo applies the inverse: the negated shift and the inverse rotation. The stage
             // becomes active only after the rebuild.
             sm.segmentOcclusalPlaneStageController.rebuildAsyncWithCallback(-shiftVector, Quaternion.Inverse(rotation),false, ()=>{
-                sm.setActiveStage(StateManager.ActiveStage.OCCLUSAL_PLANE_SET_ORIENT);
+                sm.setActiveStage(StateManager.ActiveStage.SEGMENT_OCCLUSAL_PLANE);
             });
         }
 

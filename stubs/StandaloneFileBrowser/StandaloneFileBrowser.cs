@@ -41,7 +41,7 @@ namespace SFB
             string path = Resolve(SimpleFileBrowser.FileDialogAnswers.Next(), directory);
             if (path == null) { cb(""); return; }
             if (Directory.Exists(path)) path = Path.Combine(path, defaultName);
-            if (!string.IsNullOrEmpty(extension) && Path.GetExtension(path).Length == 0) path += "." + extension;
+            if (!string.IsNullOrEmpty(extension) && !path.EndsWith("." + extension, StringComparison.OrdinalIgnoreCase)) path += "." + extension;
             cb(path);
         }
 

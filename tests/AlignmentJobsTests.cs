@@ -1,0 +1,486 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// Aligner planning (jobs G1-G17, H1-H3) on a segmented lower jaw in the start's Workspace scene, behind the licence gate:
+// each test begins with the edit grant a granted licence leaves cached (Fixtures.GrantEdit).
+public class AlignmentJobsTests : IDisposable
+{
+    readonly TestBackend backend = new TestBackend();
+    StateManager sm;
+    AlignStageController align;
+    TimelineController timeline;
+    JawComposite jc;
+
+    public void Dispose()
+    {
+        Input.SetMouseButton(0, false);
+        foreach (var k in new[] { KeyCode.LeftControl, KeyCode.LeftAlt, KeyCode.LeftArrow, KeyCode.RightArrow, KeyCode.UpArrow, KeyCode.DownArrow })
+            Input.SetKey(k, false);
+        backend.Dispose();
+    }
+
+    // A segmented lower jaw in the Workspace with the edit grant, entered into aligner planning as its button does (G1),
+    // seen from the top view button.
+    void EnterAlignment(Action beforeOpening = null)
+    {
+        Fixtures.Boot(backend.Url);
+        Fixtures.RunUntil(() => UnityEngine.Object.FindAnyObjectByType<TransitionHelper>() != null, 600);
+        beforeOpening?.Invoke();
+        ModelHandler mh = Fixtures.OpenJawScan(Fixtures.JawScanStl(Fixtures.TempFolder("scan")));
+        jc = Fixtures.SegmentJaw(mh);
+        Fixtures.GrantEdit();
+        sm = UnityEngine.Object.FindAnyObjectByType<StateManager>();
+        align = sm.alignStageController;
+        timeline = align.timelineController;
+        sm._beginAlign();
+        Frames(3);
+        Example.Player.Click(GameObject.Find("/Canvas/viewButtons/top"));
+        Frames(1);
+    }
+
+    static void Frames(int n) => Fixtures.RunUntil(() => false, n);
+    static Vector3 ScreenOf(Vector3 world) => Camera.main.WorldToScreenPoint(world);
+    static void Press(Vector3 screen) { Input.SetMousePosition(screen); Input.SetMouseButton(0, true); Frames(1); }
+    static void Release() { Input.SetMouseButton(0, false); Frames(2); }
+    static void Tap(Vector3 world) { Press(ScreenOf(world)); Release(); }
+
+    // A press on the handle's grab area, a drag by the world offset in five moves, a release.
+    static void Drag(GameObject handle, Vector3 worldOffset)
+    {
+        var box = handle.GetComponent<BoxCollider>();
+        Vector3 grab = handle.transform.TransformPoint(box != null ? box.center : handle.GetComponent<SphereCollider>().center);
+        Vector3 from = ScreenOf(grab), to = ScreenOf(grab + worldOffset);
+        Press(from);
+        for (int i = 1; i <= 5; i++) { Input.SetMousePosition(Vector3.Lerp(from, to, i / 5f)); Frames(1); }
+        Release();
+    }
+
+    static void Undo() { Input.SetKey(KeyCode.LeftControl, true); Input.SetKeyDown(KeyCode.Z); Frames(1); Input.SetKey(KeyCode.Z, false); Input.SetKey(KeyCode.LeftControl, false); Frames(1); }
+    static void Redo() { Input.SetKey(KeyCode.LeftControl, true); Input.SetKeyDown(KeyCode.Y); Frames(1); Input.SetKey(KeyCode.Y, false); Input.SetKey(KeyCode.LeftControl, false); Frames(1); }
+
+    Transform Tooth(int i) => jc.teethModels[i].boundModelGO.transform;
+    void TapTooth(int i) => Tap(Tooth(i).position + Vector3.up * 2f);
+    static ToothGizmoController Gizmo => UnityEngine.Object.FindAnyObjectByType<ToothGizmoController>();
+    ToothTimelineMovement LastMovement(int i) => jc.teethModels[i].movements.Last();
+
+    static void AssertNear(Vector3 expected, Vector3 actual, float tolerance = 1e-3f) =>
+        Assert.True(Vector3.Distance(expected, actual) <= tolerance, $"expected {expected}, got {actual}");
+
+    [Fact]
+    public void EnteringAlignerPlanningShowsTheTeethOnOneKeystepTimeline()
+    {
+        EnterAlignment();
+
+        Assert.Equal(StateManager.ActiveStage.ALIGN_MOVE, sm.activeStage);
+        Assert.True(timeline.gameObject.activeSelf);
+        Assert.Equal(4, jc.teethModels.Count);
+        Assert.All(jc.teethModels, t => Assert.True(t.boundModelGO.activeInHierarchy));
+        // Each tooth starts with one movement that stays where the scan put it.
+        Assert.All(jc.teethModels, t => { Assert.Single(t.movements); AssertNear(t.movements[0].fromPos, t.movements[0].toPos); });
+        Assert.True(timeline.isEndSelected());
+    }
+
+    [Fact]
+    public void TappingTeethSelectsOneAddsMoreRangeSelectsWithOptionAndEmptySpaceDeselects()
+    {
+        EnterAlignment();
+
+        TapTooth(0);
+        Assert.Equal(new[] { (0, 0) }, align.selectedTeeth);
+        Assert.NotNull(Gizmo);
+        TapTooth(1);
+        Assert.Equal(new[] { (0, 0), (0, 1) }, align.selectedTeeth);
+        Tap(new Vector3(0, 0, -30));
+        Assert.Empty(align.selectedTeeth);
+        Assert.Null(Gizmo);
+
+        TapTooth(0);
+        Input.SetKey(KeyCode.LeftAlt, true);
+        TapTooth(3);
+        Input.SetKey(KeyCode.LeftAlt, false);
+        Assert.Equal(new[] { (0, 0), (0, 1), (0, 2), (0, 3) }, align.selectedTeeth);
+    }
+
+    [Fact]
+    public void GizmoDragMovesTheToothAndRecordsItInItsKeystepWithUndoAndRedo()
+    {
+        EnterAlignment();
+        TapTooth(1);
+        Vector3 start = Tooth(1).localPosition;
+
+        Drag(Gizmo.YPlane, new Vector3(1.5f, 0, 0));
+
+        Vector3 moved = Tooth(1).localPosition;
+        Assert.InRange(moved.x - start.x, 1.2f, 1.8f);
+        AssertNear(moved, LastMovement(1).toPos);
+        AssertNear(start, LastMovement(1).fromPos);
+        Assert.True(timeline.getLowerKeysteps().Last() > 1);
+        Undo();
+        AssertNear(start, LastMovement(1).toPos);
+        AssertNear(start, Tooth(1).localPosition);
+        Redo();
+        AssertNear(moved, LastMovement(1).toPos);
+    }
+
+    [Fact]
+    public void GizmoRingTurnsTheToothAroundItsAxisAndRecordsTheRotation()
+    {
+        EnterAlignment();
+        TapTooth(2);
+        Quaternion start = Tooth(2).localRotation;
+
+        Vector3 ring = Gizmo.YRotate.transform.TransformPoint(Gizmo.YRotate.GetComponent<BoxCollider>().center);
+        Drag(Gizmo.YRotate, Vector3.Cross(Vector3.up, ring - Tooth(2).position).normalized * 4);
+
+        float turned = Quaternion.Angle(start, Tooth(2).localRotation);
+        Assert.InRange(turned, 5f, 60f);
+        Assert.Equal(0f, Quaternion.Angle(Tooth(2).localRotation, LastMovement(2).toRot), 2);
+    }
+
+    [Fact]
+    public void OptionArrowKeysRotateTheSelectedToothAsOneUndoStep()
+    {
+        EnterAlignment();
+        TapTooth(1);
+        Quaternion start = Tooth(1).localRotation;
+
+        Input.SetKey(KeyCode.LeftAlt, true);
+        Input.SetKey(KeyCode.RightArrow, true);
+        Frames(10);
+        Input.SetKey(KeyCode.RightArrow, false);
+        Frames(2);
+        Input.SetKey(KeyCode.LeftAlt, false);
+
+        Assert.True(Quaternion.Angle(start, Tooth(1).localRotation) > 0.5f);
+        Assert.Equal(0f, Quaternion.Angle(Tooth(1).localRotation, LastMovement(1).toRot), 2);
+        Undo();
+        Assert.Equal(0f, Quaternion.Angle(start, LastMovement(1).toRot), 2);
+    }
+
+    [Fact]
+    public void PastedPositionsPutTheToothBackWhereItWasCopied()
+    {
+        EnterAlignment();
+        TapTooth(1);
+        Vector3 copied = Tooth(1).localPosition;
+        align.toothToolController.onCopyPositionPressed();
+        Drag(Gizmo.YPlane, new Vector3(0, 0, 2));
+        Assert.True(Vector3.Distance(copied, LastMovement(1).toPos) > 1f);
+
+        align.toothToolController.onPastePositionPressed();
+
+        AssertNear(copied, LastMovement(1).toPos);
+        AssertNear(copied, Tooth(1).localPosition);
+    }
+
+    [Fact]
+    public void TimelineScrubAndPlayShowTheToothAlongItsPath()
+    {
+        EnterAlignment();
+        TapTooth(1);
+        Vector3 start = Tooth(1).localPosition;
+        Drag(Gizmo.YPlane, new Vector3(2, 0, 0));
+        Vector3 end = Tooth(1).localPosition;
+        int steps = timeline.getLowerKeysteps().Last();
+        Assert.True(steps >= 2, "steps " + steps);
+
+        timeline.setFirstTimelineStep();
+        Frames(1);
+        AssertNear(start, Tooth(1).localPosition);
+        timeline.setTimelineStep(steps / 2);
+        Frames(1);
+        float t = Vector3.Distance(start, Tooth(1).localPosition) / Vector3.Distance(start, end);
+        Assert.InRange(t, 0.2f, 0.8f);
+
+        timeline.setFirstTimelineStep();
+        timeline.togglePlaying();
+        Fixtures.RunUntil(() => timeline.currentPlayingStep == steps, 600);
+        Frames(5);
+        Assert.Equal(steps, timeline.currentPlayingStep);
+        AssertNear(end, Tooth(1).localPosition, 1e-2f);
+    }
+
+    [Fact]
+    public void KeystepsAreAddedMidwayDeletedAndExtendedWithUndo()
+    {
+        EnterAlignment();
+        TapTooth(1);
+        Drag(Gizmo.YPlane, new Vector3(3, 0, 0));
+        int steps = timeline.getLowerKeysteps().Last();
+        timeline.setTimelineStep(steps / 2);
+
+        timeline.addLowerGoalToCurrentPosition();
+        Frames(1);
+        Assert.Equal(2, jc.teethModels[1].movements.Count);
+        Assert.Equal(2, timeline.getLowerKeysteps().Count);
+        Assert.Equal(steps, timeline.getLowerKeysteps().Last());
+
+        timeline.deleteLowerGoalTapped(timeline.currentPlayingStep);
+        Frames(1);
+        Assert.Single(jc.teethModels[1].movements);
+        Assert.Single(timeline.getLowerKeysteps());
+        Undo();
+        Frames(1);
+        Assert.Equal(2, jc.teethModels[1].movements.Count);
+
+        // At the end a new goal extends the jaw by a step.
+        timeline.setLastTimelineStep();
+        timeline.addLowerGoalToCurrentPosition();
+        Frames(1);
+        Assert.Equal(3, jc.teethModels[1].movements.Count);
+        Assert.Equal(steps + 1, timeline.getLowerKeysteps().Last());
+    }
+
+    IEnumerable<CollisionPlace> Markers() => UnityEngine.Object.FindObjectsOfType<CollisionPlace>().Where(p => p.gameObject.activeInHierarchy);
+
+    [Fact]
+    public void TwoOverlappingTeethAreReportedAsACollisionAndHidingItMovesThemApart()
+    {
+        EnterAlignment();
+        // The "show collisions" switch.
+        align.collisionDetector.computeSameJawCollisions = true;
+        Fixtures.RunUntil(() => false, 30);
+        Assert.DoesNotContain(Markers(), p => p.toothIndex + p.toothIndexSecond == 3 && p.text.text.Contains("-"));
+
+        TapTooth(1);
+        Drag(Gizmo.YPlane, new Vector3(3.5f, 0, 0));
+        Fixtures.RunUntil(() => Markers().Any(p => new[] { p.toothIndex, p.toothIndexSecond }.OrderBy(i => i).SequenceEqual(new[] { 1, 2 })), 120);
+        // The marker of the pair shows the overlap (negative) in mm.
+        var marker = Markers().Single(p => new[] { p.toothIndex, p.toothIndexSecond }.OrderBy(i => i).SequenceEqual(new[] { 1, 2 }));
+        Assert.Equal(0, marker.jawIndex);
+        Assert.InRange(float.Parse(marker.text.text, System.Globalization.CultureInfo.InvariantCulture), -2.5f, -1f);
+
+        float before = Vector3.Distance(Tooth(1).position, Tooth(2).position);
+        align.collisionDetector.autoCancelCollision(0, 1, 2);
+        Fixtures.RunUntil(() => false, 60);
+        // Each tooth steps aside by about half the overlap, along the arch.
+        Assert.InRange(Vector3.Distance(Tooth(1).position, Tooth(2).position) - before, 1.5f, 2.5f);
+        Assert.DoesNotContain(Markers(), p => p.toothIndex == 1 && p.toothIndexSecond == 2 && p.text.text.StartsWith("-"));
+        Undo();
+        Assert.Equal(before, Vector3.Distance(Tooth(1).position, Tooth(2).position), 2);
+    }
+
+    [Fact]
+    public void AttachmentIsAddedChangedResizedMovedAndRemovedFromItsSlotMenuWithUndo()
+    {
+        EnterAlignment();
+        TapTooth(1);
+        var panel = align.toothToolController;
+        panel.setPanel(1);
+        Frames(1);
+        Example.Player.Click(panel.attachementSelectors[0].selectButton.gameObject);
+        Frames(1);
+        var menu = panel.attachmentsPanel.GetComponentInChildren<AttachementSelectorsController>(true).menuHandler;
+        Transform types = menu.typeButtonsHolder;
+
+        Example.Player.Click(types.Find("rect_horizontal").gameObject);
+        ToothAttachment added = jc.teethModels[1].attachements[0];
+        Assert.Equal("rect_horizontal", added.attachementId);
+        Assert.Equal(Tooth(1), added.boundGO.transform.parent);
+        // Seated on the tooth's buccal surface, off its centre.
+        Vector3 seated = added.boundGO.transform.localPosition;
+        Assert.InRange(seated.magnitude, 2f, 6f);
+        Assert.StartsWith("Rectangular horizontal", panel.attachementSelectors[0].nameText.text);
+
+        Example.Player.Click(menu.highButton.gameObject);
+        Assert.Equal(AttachementHeight.HIGH, jc.teethModels[1].attachements[0].height);
+        Example.Player.Click(types.Find("ellipsoid").gameObject);
+        Assert.Equal("ellipsoid", jc.teethModels[1].attachements[0].attachementId);
+
+        // Dragged sideways over the tooth with its grab sphere.
+        Frames(1);
+        Vector3 beforeMove = added.boundGO.transform.localPosition;
+        Drag(added.boundGO.GetComponentInChildren<DragMovableAttachment>().gameObject, Tooth(1).TransformDirection(Vector3.right) * 1.5f);
+        Vector3 moved = added.boundGO.transform.localPosition;
+        Assert.True(Vector3.Distance(beforeMove, moved) > 0.5f, $"moved {beforeMove} -> {moved}");
+
+        Example.Player.Click(menu.removeButton.gameObject);
+        Frames(1);
+        Assert.Null(jc.teethModels[1].attachements[0]);
+        Assert.True(added.boundGO == null);
+
+        Undo();
+        Assert.Equal("ellipsoid", jc.teethModels[1].attachements[0].attachementId);
+        Assert.Equal(AttachementHeight.HIGH, jc.teethModels[1].attachements[0].height);
+        AssertNear(moved, jc.teethModels[1].attachements[0].boundGO.transform.localPosition, 1e-2f);
+        Undo();
+        AssertNear(beforeMove, jc.teethModels[1].attachements[0].boundGO.transform.localPosition, 1e-2f);
+    }
+
+    [Fact]
+    public void RemovedToothIsHiddenFromStepOneAndUndoBringsItBack()
+    {
+        EnterAlignment();
+        TapTooth(2);
+
+        align.toothToolController.onRemoveToothTapped();
+        Frames(1);
+        Example.Player.Click(GameObject.Find("CreditConfirmOverlay").GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.name == "Btn_Remove").gameObject);
+        Frames(2);
+
+        Assert.Equal(1, jc.teethModels[2].removedAtStep);
+        Assert.False(Tooth(2).GetComponent<MeshRenderer>().enabled);
+        Assert.True(Tooth(1).GetComponent<MeshRenderer>().enabled);
+        Undo();
+        Frames(1);
+        Assert.Equal(-1, jc.teethModels[2].removedAtStep);
+        Assert.True(Tooth(2).GetComponent<MeshRenderer>().enabled);
+    }
+
+    [Fact]
+    public void ComparisonScanPickedInTheCompareDialogIsLoadedBesideTheJaw()
+    {
+        EnterAlignment();
+        string scan = Fixtures.JawScanStl(Fixtures.TempFolder("compare"), "compare.stl");
+
+        align.switchToCompareMode();
+        var dialog = align.compareModelImportController;
+        Assert.True(dialog.gameObject.activeInHierarchy);
+        Example.Player.Do("pick " + scan, Console.Out);
+        Example.Player.Click(dialog.lowerJawButton.gameObject);
+        Fixtures.RunUntil(() => dialog.lowerJawUrl != null, 120);
+        Example.Player.Click(dialog.confirmButton.gameObject);
+        Frames(1);
+
+        ModelHandler mh = jc.mh;
+        Assert.True(mh.compareObjectLoaded);
+        Mesh compare = mh.compareObjectGO.GetComponent<MeshFilter>().mesh;
+        Assert.Equal(Fixtures.JawScan().TriangleCount * 3, compare.triangles.Length);
+        // Centred on its own centroid, which sits where the scan lies: over the jaw.
+        Assert.True(Vector3.Distance(mh.compareObjectGO.transform.position, mh.transform.position) < 5f);
+    }
+
+    [Fact]
+    public void TwinBlockLateralWingsShowForTheLowerJawOnly()
+    {
+        // The installed wing models, as the app ships them in its streaming assets.
+        EnterAlignment(() =>
+        {
+            string wings = System.IO.Path.Combine(Application.streamingAssetsPath, "Wings");
+            System.IO.Directory.CreateDirectory(wings);
+            foreach (string name in new[] { "Wing UR", "Wing UL", "Wing LR", "Wing LL" })
+                Fixtures.WriteBinaryStl(System.IO.Path.Combine(wings, name + ".stl"), Fixtures.Triangles(Fixtures.Dome(3, 2, 8)));
+        });
+
+        WingsManager.instance.setSetEnabled(WingsManager.ModelSet.LateralBars, true);
+
+        Assert.True(WingsManager.instance.wingsEnabled);
+        var lower = WingsManager.instance.getLowerWingMeshFilters();
+        Assert.Equal(2, lower.Count);
+        Assert.All(lower, mf => { Assert.True(mf.gameObject.activeInHierarchy); Assert.Equal(Fixtures.Dome(3, 2, 8).TriangleCount * 3, mf.sharedMesh.triangles.Length); });
+        Assert.All(WingsManager.instance.getUpperWingMeshFilters(), mf => Assert.False(mf.gameObject.activeInHierarchy));
+        WingsManager.instance.setSetEnabled(WingsManager.ModelSet.LateralBars, false);
+        Assert.All(lower, mf => Assert.False(mf.gameObject.activeInHierarchy));
+    }
+
+    [Fact]
+    public void GapOpenedBetweenTwoTeethTakesAPonticWithUndo()
+    {
+        EnterAlignment();
+        TapTooth(2);
+        Drag(Gizmo.YPlane, new Vector3(4, 0, 0));
+
+        var gap = jc.ponticSet.detectGaps().Single(g => g.leftToothIndex == 1 && g.rightToothIndex == 2);
+        Assert.InRange(gap.widthMm, 4.5f, 7f);
+        sm._alignAddPontic(0, 1, 2, 0, gap.suggestedFdi.Length, gap.suggestedFdi[0], 0f);
+
+        var pontic = jc.ponticSet.instances.Single();
+        Assert.Equal(gap.suggestedFdi[0], pontic.fdi);
+        Assert.True(pontic.go.activeInHierarchy);
+        Assert.InRange(pontic.go.transform.position.x, Tooth(1).position.x + 2, Tooth(2).position.x - 2);
+        Undo();
+        Assert.Empty(jc.ponticSet.instances);
+    }
+
+    [Fact]
+    public void DraggingAnArchCurvePointMovesTheTeethAlongWithUndo()
+    {
+        EnterAlignment();
+        var before = jc.teethModels.Select(t => t.movements.Last().toPos).ToList();
+
+        align.toothToolController.onArchCurveToggle();
+        Frames(2);
+        Assert.Equal(AlignStageController.AlignStageMode.ARCH_CURVE_MODE, align.currentMode);
+        var point = UnityEngine.Object.FindObjectsOfType<ArchCurveControlPointDrag>().OrderBy(p => p.pointIndex).ElementAt(1);
+        Vector3 from = ScreenOf(point.transform.position), to = ScreenOf(point.transform.position + new Vector3(0, 0, 3));
+        Press(from);
+        for (int i = 1; i <= 5; i++) { Input.SetMousePosition(Vector3.Lerp(from, to, i / 5f)); Frames(1); }
+        Release();
+
+        var after = jc.teethModels.Select(t => t.movements.Last().toPos).ToList();
+        Assert.Contains(Enumerable.Range(0, 4), i => after[i].z - before[i].z > 0.5f);
+        Undo();
+        Assert.All(Enumerable.Range(0, 4), i => AssertNear(before[i], jc.teethModels[i].movements.Last().toPos));
+    }
+
+    [Fact]
+    public void EditingTheOcclusionTurnsTheWholeJawWithItsRingWithUndo()
+    {
+        EnterAlignment();
+        align.switchToEditOcclusion();
+        Frames(1);
+        GameObject ring = jc.modifyOcclusionGizmoGO.transform.Find("YRotate").gameObject;
+        Assert.True(ring.activeInHierarchy);
+        Quaternion start = jc.transform.rotation;
+
+        Vector3 grab = ring.transform.TransformPoint(ring.GetComponent<BoxCollider>().center);
+        Drag(ring, Vector3.Cross(Vector3.up, grab - jc.transform.position).normalized * 8);
+
+        float turned = Quaternion.Angle(start, jc.transform.rotation);
+        Assert.InRange(turned, 5f, 40f);
+        Assert.Equal(0f, Quaternion.Angle(jc.transform.rotation, jc.modifiedOcclusionHandler.modifiedOcclusionRotation), 2);
+        Undo();
+        Assert.Equal(0f, Quaternion.Angle(start, jc.transform.rotation), 2);
+    }
+
+    [Fact]
+    public void GizmoOfSeveralTeethMovesThemTogetherAndRecordsEach()
+    {
+        EnterAlignment();
+        TapTooth(0);
+        TapTooth(1);
+        Vector3 start0 = Tooth(0).localPosition, start1 = Tooth(1).localPosition;
+
+        Drag(Gizmo.YPlane, new Vector3(0, 0, 2));
+
+        Assert.InRange(Tooth(0).localPosition.z - start0.z, 1.6f, 2.4f);
+        Assert.InRange(Tooth(1).localPosition.z - start1.z, 1.6f, 2.4f);
+        AssertNear(Tooth(0).localPosition, LastMovement(0).toPos);
+        AssertNear(Tooth(1).localPosition, LastMovement(1).toPos);
+        Undo();
+        AssertNear(start0, LastMovement(0).toPos);
+        AssertNear(start1, LastMovement(1).toPos);
+    }
+
+    [Fact]
+    public void EmptyRefinementFreezesTheStepsUpToItSoTheirTeethTakeNoGizmo()
+    {
+        bool flag = TeldezoFeatureFlags.Refinement;
+        TeldezoFeatureFlags.Refinement = true; // the refinement feature, off by default
+        try
+        {
+            EnterAlignment();
+            TapTooth(1);
+            Drag(Gizmo.YPlane, new Vector3(3, 0, 0));
+            int step = timeline.getLowerKeysteps().Last() / 2;
+
+            timeline.addRefinementTapped(step);
+            var dialog = align.compareModelImportController;
+            Assert.True(dialog.gameObject.activeInHierarchy);
+            Example.Player.Click(dialog.confirmButton.gameObject);
+            Frames(1);
+
+            Assert.Equal(step, jc.refinementStartStep);
+            Assert.True(jc.refinementFrozenCounts.Count > 0);
+            timeline.setTimelineStep(step - 1);
+            Tap(new Vector3(0, 0, -30));
+            TapTooth(2);
+            Assert.Equal(new[] { (0, 2) }, align.selectedTeeth);
+            Assert.Null(Gizmo);
+        }
+        finally { TeldezoFeatureFlags.Refinement = flag; }
+    }
+}

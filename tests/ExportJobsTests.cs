@@ -1,0 +1,318 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using Example;
+using UnityEngine;
+using Xunit;
+
+// Export, print and milling jobs (I1-I8), run in the Workspace scene that the start builds, on segmented jaws of a new case
+// opened behind a granted licence (a writable case and the edit grant the app caches); save dialogs answered by `pick`.
+public class ExportJobsTests : IDisposable
+{
+    readonly TestBackend backend = new TestBackend();
+    readonly string output = Fixtures.TempFolder("export-out");
+    string scan;
+    ModelHandler mh;
+    JawComposite jc;
+    StateManager sm;
+
+    public void Dispose()
+    {
+        backend.Dispose();
+        Directory.Delete(output, true);
+    }
+
+    void Open(Action beforeOpen = null)
+    {
+        Fixtures.Boot(backend.Url);
+        beforeOpen?.Invoke();
+        scan = Fixtures.JawScanStl(Fixtures.TempFolder("scan"));
+        // The case file as the case list keeps it: relative to the data folder, in the case's own folder.
+        string vis = "patients/" + Guid.NewGuid().ToString("N") + "/Test patient.vis";
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Application.persistentDataPath, vis)));
+        mh = Fixtures.OpenJawScan(scan, vis);
+        Segment();
+    }
+
+    // Both jaws: the upper jaw (the same scan less its back row) is opened beside the lower one.
+    ModelHandler OpenBoth()
+    {
+        Fixtures.Boot(backend.Url);
+        string folder = Fixtures.TempFolder("scan");
+        scan = Fixtures.JawScanStl(folder);
+        string upperScan = Path.Combine(folder, "upper.stl");
+        Fixtures.WriteBinaryStl(upperScan, Fixtures.Triangles(Fixtures.JawScan()).Where(t => t.Min(p => p.z) > -11.9));
+        var (upper, lower) = Fixtures.OpenJawScans(upperScan, scan);
+        mh = upper;
+        Segment();
+        mh = lower;
+        Segment();
+        return upper;
+    }
+
+    void Segment()
+    {
+        Fixtures.GrantEdit();
+        sm = UnityEngine.Object.FindAnyObjectByType<StateManager>();
+        // The jaw's graph, as the segmentation's points stage builds it first.
+        if (mh.modelGraph == null) mh.rebuildFoundationObjectsFromDmesh(true);
+        jc = Fixtures.SegmentJaw(mh);
+    }
+
+    static void Do(params string[] actions)
+    {
+        foreach (var a in actions) Player.Do(a, Console.Out);
+    }
+
+    // The STL page of the export dialog: the export button opens the dialog, STL is chosen, Continue.
+    static void OpenStlPage() => Do("click Canvas/exportOpenButton", "click Canvas/exportPanel/exportButton");
+
+    // Answers the save dialog with the output folder, runs the export and returns the entries of the zip it saved there.
+    Dictionary<string, byte[]> Export(string button)
+    {
+        Do("pick " + output, "click Canvas/exportStlPanel/" + button);
+        Assert.True(Fixtures.RunUntil(() => Directory.GetFiles(output, "*.zip").Length > 0, 1200), "no zip saved");
+        using (var zip = ZipFile.OpenRead(Directory.GetFiles(output, "*.zip").Single()))
+            return zip.Entries.ToDictionary(e => e.FullName, e => { var m = new MemoryStream(); using (var s = e.Open()) s.CopyTo(m); return m.ToArray(); });
+    }
+
+    // A binary STL's triangle count, checked against its length.
+    static int StlTriangles(byte[] stl)
+    {
+        int n = BitConverter.ToInt32(stl, 80);
+        Assert.Equal(84 + 50 * n, stl.Length);
+        return n;
+    }
+
+    int ShownTriangles() => ShownTriangles(mh);
+
+    static int ShownTriangles(ModelHandler jaw) =>
+        jaw.GetComponent<MeshFilter>().mesh.triangles.Length / 3 + jaw.GetComponent<JawComposite>().teethModels.Sum(t => t.toothDMeshWithoutRoot.TriangleCount);
+
+    [Fact]
+    public void ExportFinalStepZipsOneStlPerJawWithTheCaseAndNotes()
+    {
+        ModelHandler upper = OpenBoth();
+        OpenStlPage();
+        Assert.Equal("Test patient " + DateTime.Now.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture),
+            GameObject.Find("/Canvas/exportStlPanel/nameInputField").GetComponent<TMPro.TMP_InputField>().text);
+
+        var zip = Export("exportFinalButton");
+
+        Assert.Equal(new[] { "L0 - Test patient.stl", "Test patient.txt", "Test patient.vis", "U0 - Test patient.stl" }, zip.Keys.OrderBy(k => k));
+        // Each jaw as shown, gum and crowns merged (the watertight weld drops a few slivers where crown and gum meet).
+        Assert.InRange(StlTriangles(zip["L0 - Test patient.stl"]), ShownTriangles(mh) * 0.99, ShownTriangles(mh));
+        Assert.InRange(StlTriangles(zip["U0 - Test patient.stl"]), ShownTriangles(upper) * 0.99, ShownTriangles(upper));
+        Assert.NotEqual(ShownTriangles(upper), ShownTriangles(mh));
+        Assert.Equal(Path.Combine(output, "Test patient " + DateTime.Now.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) + ".zip"),
+            Directory.GetFiles(output).Single());
+    }
+
+    [Fact]
+    public void ExportAllStepsWritesOneStlPerStepOfTheTimeline()
+    {
+        Open();
+        sm._beginAlign();
+        Fixtures.RunUntil(() => false, 5);
+        // A keystep: the first tooth moved 2.5 mm, which takes several steps.
+        var tooth = jc.teethModels[0];
+        Vector3 from = tooth.movements[0].toPos;
+        int jaw = UnityEngine.Object.FindAnyObjectByType<JawModelInitializer>().jawComposites.IndexOf(jc);
+        sm._setMoveAndRotationOfKeystep(jaw, 0, from, from + new Vector3(0, 0, 2.5f), tooth.movements[0].toRot, tooth.movements[0].toRot, 0);
+        var timeline = UnityEngine.Object.FindAnyObjectByType<TimelineController>();
+        int steps = timeline.actualLowerJawSteps;
+        Assert.True(steps > 1, "the move takes " + steps + " steps");
+        OpenStlPage();
+
+        var zip = Export("exportAllButton");
+
+        var stls = zip.Keys.Where(k => k.EndsWith(".stl")).OrderBy(k => k).ToList();
+        Assert.Equal(Enumerable.Range(0, steps).Select(i => "L" + i + " - Test patient.stl").OrderBy(k => k), stls);
+        Assert.All(stls, k => Assert.InRange(StlTriangles(zip[k]), ShownTriangles() * 0.99, ShownTriangles()));
+        Assert.NotEqual(zip[stls.First()], zip[stls.Last()]);
+        Assert.Contains("Test patient.vis", zip.Keys);
+    }
+
+    [Fact]
+    public void ExportVisSavesTheCaseFileWhichOpensAgain()
+    {
+        Open();
+        string saved = Path.Combine(output, "copy.vis");
+        Do("click Canvas/exportOpenButton", "click Canvas/exportPanel/typeSelector/visPanel/panelButton", "pick " + saved, "click Canvas/exportPanel/exportButton");
+
+        Assert.True(File.Exists(saved));
+        ModelHandler reopened = Fixtures.OpenJawScan(scan, saved);
+        Assert.True(Fixtures.RunUntil(() => reopened.isSeparated && reopened.GetComponent<JawComposite>().teethModels.Count == 4, 600));
+    }
+
+    [Fact]
+    public void ExportDialogOffersStlAndVisAndNoVisOnAReadOnlyCase()
+    {
+        Open();
+        var panel = UnityEngine.Object.FindAnyObjectByType<ExportPanelController>(FindObjectsInactive.Include);
+        // A read-only case (a viewer licence): the VIS panel is disabled, a tap on it leaves STL chosen.
+        sm.GetComponent<WorkspaceLoader>().setReadOnly(true);
+        Do("click Canvas/exportOpenButton", "click Canvas/exportPanel/typeSelector/visPanel/panelButton");
+        Assert.Equal("Basic (Trial)", panel.licenseTypeTitle.text);
+        Assert.Equal("Continue", panel.exportButtonText.text);
+        Do("click Canvas/exportPanel/closeButton");
+        Assert.False(panel.gameObject.activeSelf);
+
+        sm.GetComponent<WorkspaceLoader>().setReadOnly(false);
+        Do("click Canvas/exportOpenButton");
+        Assert.Equal("Pro", panel.licenseTypeTitle.text);
+        Do("click Canvas/exportPanel/typeSelector/visPanel/panelButton");
+        Assert.Equal("Export", panel.exportButtonText.text);
+        Do("click Canvas/exportPanel/typeSelector/stlPanel/panelButton");
+        Assert.Equal("Continue", panel.exportButtonText.text);
+        Do("click Canvas/exportPanel/exportButton");
+        Assert.False(panel.gameObject.activeSelf);
+        Assert.NotNull(GameObject.Find("/Canvas/exportStlPanel"));
+    }
+
+    [Fact]
+    public void PrintSettingsSwitchesSetTheBaseAndAreKeptInTheCaseFile()
+    {
+        Open();
+        // The jaw's base as the add-base stage leaves it: its plane 3 mm below the gum.
+        mh.jawBase.jawHeightSetterGO.transform.localPosition = new Vector3(0, -3, 0);
+        mh.rebuildBase();
+        OpenStlPage();
+        var repo = UnityEngine.Object.FindAnyObjectByType<PrintSettingsRepository>(FindObjectsInactive.Include);
+        Assert.True(repo.printSettings.verticalPrintEnabled);
+        Do("click Canvas/exportStlPanel/verticalPrintSwitch", "click Canvas/exportStlPanel/hollowBaseSwitch");
+        Assert.False(repo.printSettings.verticalPrintEnabled);
+        Assert.True(repo.printSettings.hollowBaseEnabled);
+        Assert.NotNull(mh.jawBase.hollowJawBaseMesh);
+        Assert.Same(mh.jawBase.hollowJawBaseMesh, mh.jawBase.usedJawBaseMesh);
+        Do("click Canvas/exportStlPanel/verticalPrintSwitch");
+        // The cone angle slider dragged to 30 degrees.
+        GameObject.Find("/Canvas/exportStlPanel/conesAngleSlider").GetComponent<UnityEngine.UI.Slider>().onValueChanged.Invoke(30);
+        Assert.Equal(30, mh.jawBase.verticalBaseAngle);
+        Assert.Same(mh.jawBase.hollowVerticalPrintJawBaseMesh, mh.jawBase.usedJawBaseMesh);
+
+        string saved = Path.Combine(output, "settings.vis");
+        sm.GetComponent<WorkspaceLoader>().saveWorkspace(saved);
+        Fixtures.OpenJawScan(scan, saved);
+        repo = UnityEngine.Object.FindAnyObjectByType<PrintSettingsRepository>(FindObjectsInactive.Include);
+        Assert.True(repo.printSettings.verticalPrintEnabled);
+        Assert.True(repo.printSettings.hollowBaseEnabled);
+        Assert.Equal(30, repo.printSettings.verticalPrintAngle);
+    }
+
+    [Fact]
+    public void TrimmingExportsTheTrimlineAsCsvInTheMillingBaseFrame()
+    {
+        // A milling base found on disk, as the trimming machine's bases are installed.
+        Open(() =>
+        {
+            string bases = Path.Combine(Application.streamingAssetsPath, "MillingBases");
+            Directory.CreateDirectory(bases);
+            Fixtures.WriteBinaryStl(Path.Combine(bases, "T120.stl"), Fixtures.Triangles(Fixtures.Dome(30, 3, 24)));
+        });
+        OpenStlPage();
+        Do("click Canvas/exportStlPanel/trimSwitch");
+        Assert.True(jc.millingBaseGO.activeInHierarchy);
+        var outline = jc.millingBaseGO.GetComponentInChildren<ModelPart.MillingOutline>();
+        Vector3[] points = outline.pointPositions;
+        Assert.True(points.Length > 8);
+        Transform milling = jc.millingBaseGO.transform;
+
+        var zip = Export("exportFinalButton");
+
+        var rows = System.Text.Encoding.UTF8.GetString(zip["L0 - Test patient_trimline.csv"]).Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Select(r => r.Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToList();
+        Assert.Equal(points.Length, rows.Count);
+        for (int i = 0; i < points.Length; i++)
+        {
+            Vector3 local = Quaternion.Inverse(milling.rotation) * (points[i] - milling.position);
+            Assert.Equal(new[] { local.z, -local.x, local.y }, rows[i], new FloatNear(1e-4f));
+        }
+    }
+
+    [Fact]
+    public void BaseHeightPreviewTrimsAndHollowsTheClosedGumLive()
+    {
+        Open();
+        // A case with the closed gum (as a case file saved with it carries it).
+        jc.useWideGumDeform = true;
+        Mesh gum = mh.GetComponent<MeshFilter>().mesh;
+        float bottom = gum.vertices.Min(v => v.y);
+        OpenStlPage();
+        GameObject handle = mh.jawBase.jawHeightSetterGO;
+        Assert.True(handle.activeInHierarchy);
+        Assert.Equal(bottom, handle.transform.localPosition.y, 3);
+
+        // The base handle dragged up: the gum below it is cut flat at the handle, and stays so.
+        handle.transform.localPosition = new Vector3(0, bottom + 0.3f, 0);
+        Do("wait 3");
+        Assert.Equal(bottom + 0.3f, gum.vertices.Min(v => v.y), 4);
+
+        // Hollow on: a hollow shell is shown instead of the solid gum; off again: the cut solid is back.
+        Do("click Canvas/exportStlPanel/hollowBaseSwitch", "wait 2");
+        Transform hollow = mh.transform.Find("ClosedGumHollowPreview");
+        Assert.True(hollow.gameObject.activeSelf);
+        Assert.True(hollow.GetComponent<MeshFilter>().sharedMesh.triangles.Length / 3 > gum.triangles.Length / 3);
+        Assert.True(mh.GetComponent<MeshRenderer>().forceRenderingOff);
+        Do("click Canvas/exportStlPanel/hollowBaseSwitch", "wait 2");
+        Assert.False(hollow.gameObject.activeSelf);
+        Assert.False(mh.GetComponent<MeshRenderer>().forceRenderingOff);
+        Assert.Equal(bottom + 0.3f, mh.GetComponent<MeshFilter>().mesh.vertices.Min(v => v.y), 4);
+    }
+
+    [Fact]
+    public void NameIsEmbossedOnTheBaseFollowsItAndIsExported()
+    {
+        Open();
+        // The base and the name as the case's base and occlusal plane steps leave them.
+        mh.jawBase.jawHeightSetterGO.transform.localPosition = new Vector3(0, -3, 0);
+        mh.rebuildBase();
+        sm.segmentOcclusalPlaneStageController.setTextEnabled();
+        Assert.False(mh.jawBase.lettersWithBase.activeInHierarchy);
+        OpenStlPage();
+
+        Do("click Canvas/exportStlPanel/nameSwitch");
+
+        Assert.True(mh.jawBase.lettersWithBase.activeInHierarchy);
+        var letters = mh.jawBase.lettersWithBase.GetComponent<NamePositionGizmoController>().getnameProjectedOnJaw().GetAllChilds();
+        Assert.Equal("Test patient".Replace(" ", "").Length, letters.Count);
+        Assert.All(letters, l => AssertOnSurface(l.transform.position));
+        // The base handle dragged 2 mm lower: the letters are projected again, onto the new surface.
+        var before = letters.Select(l => l.transform.position).ToList();
+        mh.jawBase.jawHeightSetterGO.transform.localPosition = new Vector3(0, -5, 0);
+        mh.rebuildBase();
+        mh.jawBase.refreshNameBlockPosition();
+        Assert.All(letters, l => AssertOnSurface(l.transform.position));
+        Assert.NotEqual(before, letters.Select(l => l.transform.position).ToList());
+
+        var zip = Export("exportFinalButton");
+        int letterTriangles = letters.Sum(l => l.GetComponentsInChildren<MeshFilter>().Sum(f => f.mesh.triangles.Length / 3));
+        int expected = ShownTriangles() + mh.jawBase.baseModelHolderGO.GetComponent<MeshFilter>().mesh.triangles.Length / 3 + letterTriangles;
+        Assert.InRange(StlTriangles(zip["L0 - Test patient.stl"]), expected * 0.99, expected);
+    }
+
+    // On the jaw or its base: on the plane of the nearest triangle of either.
+    void AssertOnSurface(Vector3 p)
+    {
+        var q = new g3.Vector3d(p.x, p.y, p.z);
+        double best = double.MaxValue;
+        foreach (var mesh in new[] { mh.dMesh, mh.jawBase.jawBaseMesh })
+        {
+            var tree = new g3.DMeshAABBTree3(mesh, true);
+            int t = tree.FindNearestTriangle(q);
+            best = Math.Min(best, Math.Abs((q - mesh.GetVertex(mesh.GetTriangle(t).a)).Dot(mesh.GetTriNormal(t))));
+        }
+        Assert.True(best < 1e-3, "letter " + p + " is " + best + " off the surface");
+    }
+
+    class FloatNear : IEqualityComparer<float>
+    {
+        readonly float tolerance;
+        public FloatNear(float tolerance) { this.tolerance = tolerance; }
+        public bool Equals(float a, float b) => Math.Abs(a - b) <= tolerance;
+        public int GetHashCode(float f) => 0;
+    }
+}

@@ -1,0 +1,255 @@
+// Shared test fixtures: the backend stand-in in process, booting the app through the start, a jaw scan made in code,
+// opening it in the workspace as a new case does, and a jaw segmented into teeth through the app's own calls.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Example;
+using g3;
+using Lean.Touch;
+using Microsoft.AspNetCore.Builder;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+// The backend stand-in on a free loopback port with its own temp data folder; stopped and removed at dispose.
+public sealed class TestBackend : IDisposable
+{
+    readonly WebApplication app;
+    public readonly string DataFolder = Fixtures.TempFolder("backend");
+    public readonly string Url;
+
+    public TestBackend()
+    {
+        app = Backend.Program.Build("http://127.0.0.1:0", DataFolder);
+        // Off the app's main-thread context (a booted app installs it on this thread), which nothing drains while we wait.
+        System.Threading.Tasks.Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
+        Url = Backend.Program.Address(app);
+    }
+
+    public void SetPaid(string email, bool paid) => Backend.Store.SetPaid(DataFolder, email, paid);
+
+    public void Dispose()
+    {
+        System.Threading.Tasks.Task.Run(() => app.StopAsync()).GetAwaiter().GetResult();
+        ((IDisposable)app).Dispose();
+        try { Directory.Delete(DataFolder, true); } catch (IOException) { }
+    }
+}
+
+public static class Fixtures
+{
+    public static string TempFolder(string prefix)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), prefix + "-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    // Boots the app as the start does (NativeScreens first) on a fresh data folder; returns that folder.
+    public static string Boot(string backendUrl)
+    {
+        string data = TempFolder("app-data");
+        Scenes.Boot(data, backendUrl);
+        return data;
+    }
+
+    // Runs frames (paced by Player.FrameMilliseconds, so network calls and threads get time) until the condition holds.
+    public static bool RunUntil(Func<bool> condition, int maxFrames)
+    {
+        for (int i = 0; i < maxFrames; i++)
+        {
+            if (condition()) return true;
+            if (Host.IsQuitting) return false;
+            Player.Frames(1);
+        }
+        return condition();
+    }
+
+    // A dome-shaped open sheet: rings around the y axis, rim at y = 0.
+    public static DMesh3 Dome(double radius, int rings, int sectors)
+    {
+        var mesh = new DMesh3();
+        int top = mesh.AppendVertex(new Vector3d(0, radius * 0.5, 0));
+        for (int r = 1; r <= rings; r++)
+            for (int s = 0; s < sectors; s++)
+            {
+                double rr = radius * r / rings, a = 2 * Math.PI * s / sectors;
+                mesh.AppendVertex(new Vector3d(rr * Math.Cos(a), 0.5 * (radius * radius - rr * rr) / radius, rr * Math.Sin(a)));
+            }
+        int V(int r, int s) => r == 0 ? top : 1 + (r - 1) * sectors + (s % sectors);
+        for (int s = 0; s < sectors; s++) mesh.AppendTriangle(top, V(1, s + 1), V(1, s));
+        for (int r = 1; r < rings; r++)
+            for (int s = 0; s < sectors; s++)
+            {
+                mesh.AppendTriangle(V(r, s), V(r, s + 1), V(r + 1, s + 1));
+                mesh.AppendTriangle(V(r, s), V(r + 1, s + 1), V(r + 1, s));
+            }
+        return mesh;
+    }
+
+    // The jaw scan's teeth: round bumps of this radius and height, in a row along x at z = 0, on a low open dome.
+    public static readonly double[] TeethX = { -15, -5, 5, 15 };
+    public const double ToothRadius = 4.0, ToothHeight = 6.0;
+
+    public static double JawHeight(double x, double z)
+    {
+        double h = 1 - (x * x / (26.0 * 26.0) + z * z / (14.0 * 14.0));
+        foreach (double tx in TeethX)
+        {
+            double d = Math.Sqrt((x - tx) * (x - tx) + z * z);
+            if (d < ToothRadius) h = Math.Max(h, ToothHeight * Math.Sqrt(1 - d * d / (ToothRadius * ToothRadius)));
+        }
+        return h;
+    }
+
+    // An open jaw scan sheet, 48 x 24 mm, teeth pointing up (+y).
+    public static DMesh3 JawScan()
+    {
+        var mesh = new DMesh3();
+        int nx = 121, nz = 61;
+        var ids = new int[nx, nz];
+        for (int i = 0; i < nx; i++)
+            for (int k = 0; k < nz; k++)
+            {
+                double x = -24 + i * 0.4, z = -12 + k * 0.4;
+                ids[i, k] = mesh.AppendVertex(new Vector3d(x, JawHeight(x, z), z));
+            }
+        for (int i = 0; i + 1 < nx; i++)
+            for (int k = 0; k + 1 < nz; k++)
+            {
+                mesh.AppendTriangle(ids[i, k], ids[i, k + 1], ids[i + 1, k + 1]);
+                mesh.AppendTriangle(ids[i, k], ids[i + 1, k + 1], ids[i + 1, k]);
+            }
+        return mesh;
+    }
+
+    public static IEnumerable<Vector3d[]> Triangles(DMesh3 mesh) =>
+        mesh.TriangleIndices().Select(t => { var i = mesh.GetTriangle(t); return new[] { mesh.GetVertex(i.a), mesh.GetVertex(i.b), mesh.GetVertex(i.c) }; });
+
+    public static void WriteBinaryStl(string path, IEnumerable<Vector3d[]> triangles)
+    {
+        var list = triangles.ToList();
+        using (var w = new BinaryWriter(File.Create(path)))
+        {
+            w.Write(new byte[80]);
+            w.Write(list.Count);
+            foreach (var t in list)
+            {
+                w.Write(0f); w.Write(0f); w.Write(0f);
+                foreach (var p in t) { w.Write((float)p.x); w.Write((float)p.y); w.Write((float)p.z); }
+                w.Write((ushort)0);
+            }
+        }
+    }
+
+    // The jaw scan written as binary STL into the folder; returns its path.
+    public static string JawScanStl(string folder, string name = "lower.stl")
+    {
+        string path = Path.Combine(folder, name);
+        WriteBinaryStl(path, Triangles(JawScan()));
+        return path;
+    }
+
+    // A jaw object as the app's model template carries it, with the objects its fields name (outside any workspace).
+    public static ModelHandler NewJaw()
+    {
+        var go = new GameObject("jaw", typeof(MeshFilter), typeof(MeshRenderer), typeof(ModelPreciseClickDetector));
+        go.SetActive(false);
+        go.AddComponent<JawComposite>();
+        var jawBase = go.AddComponent<JawBase>();
+        var mh = go.AddComponent<ModelHandler>();
+        mh.compareObjectGO = new GameObject("compare");
+        jawBase.baseModelHolderGO = new GameObject("base", typeof(MeshFilter), typeof(MeshRenderer), typeof(ModelPreciseClickDetector));
+        jawBase.jawHeightSetterGO = new GameObject("height", typeof(LeanSelectable), typeof(LeanDragTranslateAlongY));
+        jawBase.jawRotationSetterGO = new GameObject("rotation", typeof(LeanSelectable));
+        jawBase.lettersWithBase = new GameObject("letters");
+        go.SetActive(true);
+        return mh;
+    }
+
+    // The edit grant that a granted licence leaves cached in the app (EditorSeatGate's signed capabilities, valid for this device).
+    public static void GrantEdit()
+    {
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        typeof(EditorSeatGate).GetField("cached", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null,
+            new SignedCapPayload { uid = "u1", device_id = SystemInfo.deviceUniqueIdentifier, tier = "pro", can_edit = true, can_export = true, can_sync = true,
+                can_segment = true, iat = now, exp = now + 3600 });
+    }
+
+    // Opens a new case with this lower jaw scan in the Workspace scene as the case list does (TransitionHelper.showPatient,
+    // which hands the scan to JawModelFileSelector), from a booted app; returns the jaw once loaded and shown.
+    public static ModelHandler OpenJawScan(string lowerStl, string visPath = null)
+    {
+        var patient = new Patient(Guid.NewGuid().ToString("N"), "Test patient", null, lowerStl,
+            visPath ?? Path.ChangeExtension(lowerStl, ".vis"), null);
+        UnityEngine.Object.FindAnyObjectByType<TransitionHelper>().showPatient(patient, false);
+        JawModelInitializer init = null;
+        if (!RunUntil(() => (init = UnityEngine.Object.FindAnyObjectByType<JawModelInitializer>()) != null
+                && init.modelHandlers.Count > 0 && init.modelHandlers[0].dMesh != null && !init.progressBar.activeSelf
+                && init.modelHandlers[0].GetComponent<MeshFilter>().mesh.vertexCount > 0, 1200))
+            throw new InvalidOperationException("The jaw scan did not load in the workspace");
+        return init.modelHandlers[0];
+    }
+
+    // Segments the loaded jaw into the TeethX teeth as the segmentation stages do: a seed point per tooth
+    // (ToothSeparationPoint), its outline from a loop of jaw vertices around it, then TeethBuilder builds the teeth.
+    public static JawComposite SegmentJaw(ModelHandler mh)
+    {
+        JawComposite jc = mh.GetComponent<JawComposite>();
+        // The graph of the jaw's vertices, as the seed points stage computes it (calculateModelGraphWithCallback).
+        if (mh.modelGraph == null)
+        {
+            mh.fillHolesForSegmentation();
+            mh.dMesh = new DMesh3(mh.dMesh, true);
+            mh.rebuildFoundationObjectsFromDmesh(true);
+            mh.readyToUpdateMesh = true;
+        }
+        mh.modelGraph.markBoundaryVertices();
+        var stage = UnityEngine.Object.FindAnyObjectByType<SeparationToothPointsSelectionStageController>(FindObjectsInactive.Include);
+        string[] names = mh.jawType == ModelHandler.ModelJawType.UPPER ? SeparationToothPointsSelectionStageController.teethNamesUpper
+            : SeparationToothPointsSelectionStageController.teethNamesLower;
+        var centers = new List<Vector3d>();
+        var sizes = new List<float>();
+        for (int i = 0; i < TeethX.Length; i++)
+        {
+            var p = new ToothSeparationPoint(stage, mh, jc.toothControlPointsGroupGO, jc.jawIndex, i);
+            p.setCenterPoint(new Vector3((float)TeethX[i], (float)ToothHeight, 0), Vector3.up);
+            p.expansionCoreSize = (float)ToothRadius; // the stage stores half the core diameter
+            jc.toothSeparationPoints[names[6 + i]] = p;
+            jc.createOutlineBaseObjects(names[6 + i], p);
+            centers.Add(new Vector3d(TeethX[i], ToothHeight, 0));
+            sizes.Add(p.expansionCoreSize);
+        }
+        for (int i = 0; i < TeethX.Length; i++)
+        {
+            var flow = new List<Vrtx>();
+            for (int a = 0; a < 48; a++)
+            {
+                double t = a * Math.PI * 2 / 48;
+                var v = mh.modelGraph.getNearestToPoint(new Vector3d(TeethX[i] + (ToothRadius + 0.4) * Math.Cos(t), 0, (ToothRadius + 0.4) * Math.Sin(t)));
+                if (flow.Count == 0 || flow[flow.Count - 1].id != v.id) flow.Add(v);
+            }
+            jc.calcualteOutline(i, flow, centers, sizes);
+        }
+        var builder = new TeethBuilder();
+        builder.setup(mh.gameObject, new GameObject("progress"));
+        bool? built = null;
+        builder.buildAllTeeth(ok => built = ok);
+        if (!RunUntil(() => built != null, 1200) || built != true)
+            throw new InvalidOperationException("Building the teeth failed");
+        return jc;
+    }
+
+    // Opens a new case with an upper and a lower jaw scan in the Workspace scene, as OpenJawScan does for one; returns both jaws
+    // (upper, lower) once loaded and shown.
+    public static (ModelHandler upper, ModelHandler lower) OpenJawScans(string upperStl, string lowerStl)
+    {
+        var patient = new Patient(Guid.NewGuid().ToString("N"), "Test patient", upperStl, lowerStl, Path.ChangeExtension(lowerStl, ".vis"), null);
+        UnityEngine.Object.FindAnyObjectByType<TransitionHelper>().showPatient(patient, false);
+        JawModelInitializer init = null;
+        if (!RunUntil(() => (init = UnityEngine.Object.FindAnyObjectByType<JawModelInitializer>()) != null && init.modelHandlers.Count == 2
+                && init.modelHandlers.TrueForAll(m => m.dMesh != null && m.GetComponent<MeshFilter>().mesh.vertexCount > 0) && !init.progressBar.activeSelf, 1200))
+            throw new InvalidOperationException("The jaw scans did not load in the workspace");
+        return (init.getMHByJawType(ModelHandler.ModelJawType.UPPER), init.getMHByJawType(ModelHandler.ModelJawType.LOWER));
+    }
+}
