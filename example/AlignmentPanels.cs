@@ -6,6 +6,7 @@ using System;
 using System.Linq;
 using Lean.Touch;
 using UnityEngine;
+using UnityEngine.StandIn;
 
 namespace Example
 {
@@ -72,6 +73,7 @@ namespace Example
                 panel.attachementSelectors.Add(selector);
             }
             slots.menuHandler.gameObject.SetActive(false);
+            Dials(panel);
             // The attachment prefab's gizmo: a grab sphere on the attachment that slides it over the tooth, and a turn handle beside it.
             var attachment = UnityEngine.Object.FindAnyObjectByType<GameObjectTemplates>().attachementTemplateGO;
             var attachmentGizmo = Child(attachment, "gizmo", typeof(AttachementGizmoController)).GetComponent<AttachementGizmoController>();
@@ -100,6 +102,40 @@ namespace Example
             Handle<LeanDragTranslateAlongPlane>(gizmo.XPlane, (y + z) * 3, new Vector3(0.2f, 2, 2), h => h.targetAxis = Axis.AXIS_X);
             Handle<LeanDragTranslateAlongPlane>(gizmo.YPlane, (x + z) * 3, new Vector3(2, 0.2f, 2), h => h.targetAxis = Axis.AXIS_Y);
             Handle<LeanDragTranslateAlongPlane>(gizmo.ZPlane, (x + y) * 3, new Vector3(2, 2, 0.2f), h => h.targetAxis = Axis.AXIS_Z);
+        }
+
+        // The tool panel's six tool tiles (in its tool holder, each a button showing its value) and their scrolling step dials
+        // (hidden until a tile is tapped): a view port holding the scroll snap, whose content the dial's cells fill, one tick
+        // 10 units high each; steps of 0.05 mm and 0.5 degrees.
+        static void Dials(TeethToolPanelController panel)
+        {
+            var cell = Host.CreatePrefab("dialCell", typeof(RectTransform), typeof(UnityEngine.UI.Toggle), typeof(LineForMovingGizmoCell));
+            ((RectTransform)cell.transform).sizeDelta = new Vector2(10, 10);
+            var line = cell.GetComponent<LineForMovingGizmoCell>();
+            line.toggle = cell.GetComponent<UnityEngine.UI.Toggle>();
+            line.isStartCircle = UI(cell, "isStartCircle", typeof(UnityEngine.UI.Image));
+            line.lineTransform = (RectTransform)UI(cell, "line", typeof(UnityEngine.UI.Image)).transform;
+            foreach (TeethTool type in Enum.GetValues(typeof(TeethTool)))
+            {
+                var tile = UI(panel.toolHolder, "tool" + type, typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button), typeof(ToothToolController));
+                var tool = tile.GetComponent<ToothToolController>();
+                tool.type = type;
+                tool.imgTool = UI(tile, "imgTool", typeof(UnityEngine.UI.Image)).GetComponent<UnityEngine.UI.Image>();
+                foreach (var f in new[] { "textToolDescription", "textValue", "textSelected" })
+                    typeof(ToothToolController).GetField(f).SetValue(tool, UI(tile, f, typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>());
+                tool.textSelected.gameObject.SetActive(false);
+                tile.GetComponent<UnityEngine.UI.Button>().onClick.AddListener(tool.toothToolTapped);
+                var dial = UI(panel.gameObject, "dial" + type, typeof(MovingGizmoController)).GetComponent<MovingGizmoController>();
+                dial.teethToolType = type;
+                dial.stepSize = GizmoDragTools.IsAngleTool(type) ? 0.5f : 0.05f;
+                dial.cellPrefab = cell;
+                dial.viewPort = UI(dial.gameObject, "viewPort", typeof(SimpleScrollSnap));
+                dial.content = UI(dial.viewPort, "content");
+                dial.simpleScrollSnap = dial.viewPort.GetComponent<SimpleScrollSnap>();
+                dial.simpleScrollSnap.content = (RectTransform)dial.content.transform;
+                dial.viewPort.SetActive(false);
+                panel.movingGizmoControllers.Add(dial);
+            }
         }
 
         static GameObject UI(GameObject parent, string name, params Type[] components) => Child(parent, name, components.Prepend(typeof(RectTransform)).ToArray());

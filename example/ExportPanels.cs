@@ -5,18 +5,12 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
+using static Example.Scenes;
 
 namespace Example
 {
     public static class ExportPanels
     {
-        static GameObject Child(GameObject parent, string name, params Type[] components)
-        {
-            var g = new GameObject(name, components);
-            g.transform.SetParent(parent.transform, false);
-            return g;
-        }
-
         // An object that starts hidden: its components wake when it is shown.
         static GameObject Hidden(GameObject parent, string name, params Type[] components)
         {

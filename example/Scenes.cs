@@ -43,6 +43,8 @@ namespace Example
         public static void Boot(string dataFolder, string backendUrl)
         {
             Register(backendUrl);
+            // A launch is a new process: the licence state that the app keeps in static classes starts empty.
+            EditorSeatGate.Clear(); EditSession.Clear(); DeviceRole.Clear();
             Host.Boot(dataFolder, TransitionHelper.nativeScreensSceneName);
         }
 
@@ -53,7 +55,7 @@ namespace Example
             return g;
         }
 
-        static GameObject Child(GameObject parent, string name, params Type[] components)
+        internal static GameObject Child(GameObject parent, string name, params Type[] components)
         {
             var g = new GameObject(name, components);
             g.transform.SetParent(parent.transform, false);
@@ -99,6 +101,14 @@ namespace Example
             Root("TransitionHelper", null, typeof(TransitionHelper));
             // Both scenes show logged errors as panels on their canvas and report them (ErrorHandler).
             Child(ui, "ErrorHandler", typeof(RectTransform), typeof(ErrorHandler));
+            // The licence heartbeat while signed in (it checks on waking, then every 15 minutes).
+            Root("LicenseWatchdog", null, typeof(LicenseWatchdog));
+            // The subscription screen (opened from the case list) carries the promo-code panel.
+            router.subscriptionScreen = Child(ui, "subscriptionScreen", typeof(RectTransform));
+            Child(router.subscriptionScreen, "PromoPanel", typeof(RectTransform), typeof(PromoCodeRedeemer));
+            // The case list's cloud icon: a tap runs a full sync (CloudSyncIndicator wires its own Button).
+            var cloud = Child(router.mainScreen, "cloudSyncButton", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button), typeof(CloudSyncIndicator));
+            cloud.GetComponent<CloudSyncIndicator>().cloudImage = cloud.GetComponent<UnityEngine.UI.Image>();
             DataObjects();
             Wiring.WireScene();
             KeepSyncManager();
@@ -153,6 +163,13 @@ namespace Example
             Child(canvas, "ErrorHandler", typeof(RectTransform), typeof(ErrorHandler));
             // The case notes panel (opened from the case name, closed hidden).
             var notesPanel = Child(canvas, "patientDescriptionPanel", typeof(RectTransform), typeof(PatientDescriptionPanelController));
+            // The case name with the project lock switch, the gallery's capture and open buttons, and the cloud icon (a tap saves and uploads the case).
+            var nameLock = Child(canvas, "nameAndLockPanel", typeof(RectTransform), typeof(NameAndLockController)).GetComponent<NameAndLockController>();
+            nameLock.projectLockedSwitch = Child(nameLock.gameObject, "projectLockedSwitch", typeof(RectTransform), typeof(TeldezoSwitch)).GetComponent<TeldezoSwitch>();
+            Child(canvas, "galleryCaptureButton", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button), typeof(GalleryScreenshotCapture));
+            Child(canvas, "galleryButton", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button), typeof(PhotoGalleryUI));
+            var cloud = Child(canvas, "cloudSyncButton", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button), typeof(CloudSyncIndicator));
+            cloud.GetComponent<CloudSyncIndicator>().cloudImage = cloud.GetComponent<UnityEngine.UI.Image>();
             // StateManager, WorkspaceLoader, JawModelInitializer and the exit/export helpers look each other up on one object;
             // JawModelFileSelector receives a new case's jaw scans from TransitionHelper; the stages find ApplicationAction above them;
             // KeyboardActionsManager turns the keyboard's undo/redo into StateManager's.

@@ -36,7 +36,7 @@ public class ProjectStatusRepository : MonoBehaviour, ProjectStatusRepositoryInt
 
         try
         {
-            projectLocked = vfr.readBoolean(VisConfig.projectLockKey);
+            lockStatusLoadedFromVis(vfr.readBoolean(VisConfig.projectLockKey));
         }
         catch (KeyNotFoundException ex)
         {

@@ -143,8 +143,8 @@ public class CloudJobsTests
     static void CloseCase()
     {
         UnityEngine.Object.FindAnyObjectByType<ApplicationExiter>().exitApp();
-        // Back on the native screens the start-up licence check runs again and is refused: its alert, then the grant again.
-        Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/okAlert") != null, 1200));
+        // Back on the native screens the start-up licence check and the watchdog run again and are refused: their alerts, then the grant again.
+        Assert.True(Fixtures.LicenceChecksRefused());
         Do("click MainRouter/okAlert/okButton");
         Grant();
         Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/MainScreen") != null, 60));
@@ -176,7 +176,7 @@ public class CloudJobsTests
 
             Application.Quit();
             Scenes.Boot(data, b.Url);
-            Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/okAlert") != null, 600));
+            Assert.True(Fixtures.LicenceChecksRefused());
             Assert.Contains("editing, export and cloud sync are disabled", Text("MainRouter/okAlert/subtitleText"));
             Do("click MainRouter/okAlert/okButton");
             Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/MainScreen") != null, 60));
@@ -399,15 +399,15 @@ public class CloudJobsTests
         using (var b = new TestBackend())
         {
             GrantedCaseList(b);
-            var panel = new GameObject("PromoPanel", typeof(RectTransform), typeof(PromoCodeRedeemer));
-            panel.transform.SetParent(Router.transform, false);
-            Wiring.WireScene();
-            var redeemer = panel.GetComponent<PromoCodeRedeemer>();
-            Do("click MainRouter/PromoPanel/redeemButton");
+            // The subscription screen's promo panel, from the case list's settings menu.
+            Do("click MainRouter/MainScreen/subscriptionScreenButton");
+            Do("click MainRouter/SettingsDropdownMenu/Card/SubscriptionItem");
+            var redeemer = Router.subscriptionScreen.GetComponentInChildren<PromoCodeRedeemer>();
+            Do("click MainRouter/subscriptionScreen/PromoPanel/redeemButton");
             Assert.Equal("Enter a promo code.", redeemer.resultLabel.text);
 
-            Do("type MainRouter/PromoPanel/codeInputField SPRING50");
-            Do("click MainRouter/PromoPanel/redeemButton");
+            Do("type MainRouter/subscriptionScreen/PromoPanel/codeInputField SPRING50");
+            Do("click MainRouter/subscriptionScreen/PromoPanel/redeemButton");
             Assert.True(Fixtures.RunUntil(() => redeemer.resultLabel.text == "This promo code is not valid.", 300));
         }
     }
@@ -462,7 +462,7 @@ public class CloudJobsTests
 
             Application.Quit();
             Scenes.Boot(data, b.Url);
-            Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/okAlert") != null, 600));
+            Assert.True(Fixtures.LicenceChecksRefused());
             Do("click MainRouter/okAlert/okButton");
             var ids = Dep<PatientRepository>().getPatients().Select(x => x.id).ToList();
             Assert.Equal(2, ids.Count);
@@ -564,8 +564,7 @@ public class CloudJobsTests
         {
             GrantedCaseList(b);
             CreateCase("Eva Mala");
-            // The lock switch's call (NameAndLockController.statusChanged).
-            UnityEngine.Object.FindAnyObjectByType<ProjectStatusRepository>(FindObjectsInactive.Include).setProjectLocked();
+            Do("click Canvas/nameAndLockPanel/projectLockedSwitch/onButton");
             CloseCase();
             Patient p = Dep<PatientRepository>().getPatients().Single();
             new OtherDevice(b).Send(new HttpMethod("PATCH"), "rest/v1/patients?id=eq." + p.supabaseId, "{\"is_exported\":true}");
@@ -577,7 +576,7 @@ public class CloudJobsTests
             WaitForJaws();
             var status = UnityEngine.Object.FindAnyObjectByType<ProjectStatusRepository>(FindObjectsInactive.Include);
             Assert.True(status.isProjectLocked());
-            status.setProjectUnlocked();
+            Do("click Canvas/nameAndLockPanel/projectLockedSwitch/offButton");
             Assert.False(status.isProjectLocked());
             Assert.True(Fixtures.RunUntil(() => (bool)Row(b, "patients", p.supabaseId)["is_exported"] == false, 300));
         }
@@ -596,7 +595,7 @@ public class CloudJobsTests
 
             Application.Quit();
             Scenes.Boot(data, b.Url);
-            Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/okAlert") != null, 600));
+            Assert.True(Fixtures.LicenceChecksRefused());
             Do("click MainRouter/okAlert/okButton");
             OpenCard("Eva Mala");
             WaitForJaws();
@@ -605,7 +604,7 @@ public class CloudJobsTests
             Assert.False(loader.canSave);
             Assert.False(loader.trySaveWorkspace());
             UnityEngine.Object.FindAnyObjectByType<ApplicationExiter>().exitApp();
-            Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/okAlert") != null, 1200));
+            Assert.True(Fixtures.LicenceChecksRefused());
             Assert.Equal(versions, Rows(b, "vis_versions").Count);
             Assert.True(Fixtures.RunUntil(() => Row(b, "patients", p.supabaseId)["locked_by_device"] == null, 300));
         }
@@ -642,12 +641,12 @@ public class CloudJobsTests
     {
         using (var b = new TestBackend())
         {
-            GrantedCaseList(b);
+            string data = GrantedCaseList(b);
             Assert.False(Dep<SubscriptionRepository>().getLicense());
-            // The watchdog as a scene would carry it (no scene here does): it checks on waking, then every 15 minutes.
-            new GameObject("LicenseWatchdog", typeof(LicenseWatchdog));
-            Wiring.WireScene();
-            Assert.True(Fixtures.RunUntil(() => Text("MainRouter/okAlert/titleText") == "License expired" && Shown("MainRouter/okAlert") != null, 300));
+            // The native screens' watchdog checks on waking, then every 15 minutes: a relaunch signed in wakes it.
+            Application.Quit();
+            Scenes.Boot(data, b.Url);
+            Assert.True(Fixtures.RunUntil(() => Text("MainRouter/okAlert/subtitleText")?.Contains("editing and cloud sync are disabled until you renew") == true, 300));
             Assert.True(Dep<SubscriptionRepository>().getLicense());
         }
     }
@@ -667,10 +666,7 @@ public class CloudJobsTests
                 OpenCard("Eva Mala");
                 WaitForJaws();
 
-                // The capture button's component, as the workspace carries it.
-                var capture = new GameObject("GalleryCapture", typeof(RectTransform), typeof(UnityEngine.UI.Button), typeof(GalleryScreenshotCapture));
-                Player.Frames(1);
-                Player.Click(capture);
+                Do("click Canvas/galleryCaptureButton");
                 var gallery = UnityEngine.Object.FindAnyObjectByType<PhotoGallerySyncManager>();
                 Assert.True(Fixtures.RunUntil(() => gallery.GetLocalPhotoFiles(p.id).Count == 1, 300));
                 string photo = Path.GetFileName(gallery.GetLocalPhotoFiles(p.id)[0]);

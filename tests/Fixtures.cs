@@ -65,6 +65,18 @@ public static class Fixtures
         return condition();
     }
 
+    // Waits until the licence watchdog has been refused and the start-up licence alert is the one on screen.
+    public static bool LicenceChecksRefused()
+    {
+        var kicked = typeof(LicenseWatchdog).GetField("_wasKicked", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        return RunUntil(() =>
+        {
+            var watchdog = UnityEngine.Object.FindAnyObjectByType<LicenseWatchdog>();
+            return watchdog != null && (bool)kicked.GetValue(watchdog)
+                && (GameObject.Find("/MainRouter/okAlert/subtitleText")?.GetComponent<TMPro.TMP_Text>().text.Contains("export and cloud sync are disabled") ?? false);
+        }, 1200);
+    }
+
     // A dome-shaped open sheet: rings around the y axis, rim at y = 0.
     public static DMesh3 Dome(double radius, int rings, int sectors)
     {
@@ -90,6 +102,8 @@ public static class Fixtures
     // The jaw scan's teeth: round bumps of this radius and height, in a row along x at z = 0, on a low open dome.
     public static readonly double[] TeethX = { -15, -5, 5, 15 };
     public const double ToothRadius = 4.0, ToothHeight = 6.0;
+    // The upper scan's rim height: its tips reach about 0.2 mm into the lower tips.
+    public const double UpperRim = 11.8;
 
     public static double JawHeight(double x, double z)
     {
@@ -206,18 +220,21 @@ public static class Fixtures
         }
         mh.modelGraph.markBoundaryVertices();
         var stage = UnityEngine.Object.FindAnyObjectByType<SeparationToothPointsSelectionStageController>(FindObjectsInactive.Include);
-        string[] names = mh.jawType == ModelHandler.ModelJawType.UPPER ? SeparationToothPointsSelectionStageController.teethNamesUpper
+        bool upper = mh.jawType == ModelHandler.ModelJawType.UPPER;
+        string[] names = upper ? SeparationToothPointsSelectionStageController.teethNamesUpper
             : SeparationToothPointsSelectionStageController.teethNamesLower;
+        // An upper scan is the lower one turned over: its tips point down from its rim.
+        double tip = upper ? UpperRim - ToothHeight : ToothHeight, rim = upper ? UpperRim : 0;
         var centers = new List<Vector3d>();
         var sizes = new List<float>();
         for (int i = 0; i < TeethX.Length; i++)
         {
             var p = new ToothSeparationPoint(stage, mh, jc.toothControlPointsGroupGO, jc.jawIndex, i);
-            p.setCenterPoint(new Vector3((float)TeethX[i], (float)ToothHeight, 0), Vector3.up);
+            p.setCenterPoint(new Vector3((float)TeethX[i], (float)tip, 0), upper ? Vector3.down : Vector3.up);
             p.expansionCoreSize = (float)ToothRadius; // the stage stores half the core diameter
             jc.toothSeparationPoints[names[6 + i]] = p;
             jc.createOutlineBaseObjects(names[6 + i], p);
-            centers.Add(new Vector3d(TeethX[i], ToothHeight, 0));
+            centers.Add(new Vector3d(TeethX[i], tip, 0));
             sizes.Add(p.expansionCoreSize);
         }
         for (int i = 0; i < TeethX.Length; i++)
@@ -226,7 +243,7 @@ public static class Fixtures
             for (int a = 0; a < 48; a++)
             {
                 double t = a * Math.PI * 2 / 48;
-                var v = mh.modelGraph.getNearestToPoint(new Vector3d(TeethX[i] + (ToothRadius + 0.4) * Math.Cos(t), 0, (ToothRadius + 0.4) * Math.Sin(t)));
+                var v = mh.modelGraph.getNearestToPoint(new Vector3d(TeethX[i] + (ToothRadius + 0.4) * Math.Cos(t), rim, (ToothRadius + 0.4) * Math.Sin(t)));
                 if (flow.Count == 0 || flow[flow.Count - 1].id != v.id) flow.Add(v);
             }
             jc.calcualteOutline(i, flow, centers, sizes);
@@ -238,6 +255,14 @@ public static class Fixtures
         if (!RunUntil(() => built != null, 1200) || built != true)
             throw new InvalidOperationException("Building the teeth failed");
         return jc;
+    }
+
+    // The upper jaw scan: the lower one turned over (winding kept outward) with its rim at UpperRim.
+    public static string UpperJawScanStl(string folder, string name = "upper.stl")
+    {
+        string path = Path.Combine(folder, name);
+        WriteBinaryStl(path, Triangles(JawScan()).Select(t => new[] { t[0], t[2], t[1] }.Select(p => new Vector3d(p.x, UpperRim - p.y, p.z)).ToArray()));
+        return path;
     }
 
     // Opens a new case with an upper and a lower jaw scan in the Workspace scene, as OpenJawScan does for one; returns both jaws

@@ -68,7 +68,7 @@ public class NativeScreenJobsTests
         SignUp(b);
         string data = SignIn(b);
         Scenes.Boot(data, b.Url);
-        Assert.True(Until(() => Shown("MainRouter/okAlert") != null));
+        Assert.True(Fixtures.LicenceChecksRefused());
         Do("click MainRouter/okAlert/okButton");
         Assert.True(Until(() => Shown("MainRouter/MainScreen") != null));
         return data;
@@ -277,7 +277,7 @@ public class NativeScreenJobsTests
             Assert.Null(Shown("MainRouter/tacAlert"));
 
             Scenes.Boot(data, b.Url);
-            Assert.True(Until(() => Shown("MainRouter/okAlert") != null));
+            Assert.True(Fixtures.LicenceChecksRefused());
             Do("click MainRouter/okAlert/okButton");
             Assert.True(Until(() => Shown("MainRouter/MainScreen") != null));
             Player.Frames(60);

@@ -1,5 +1,6 @@
-// Stand-in for the SimpleScrollSnap UI component: panels stacked top to bottom in its content, one panel height
-// apart; going to a panel moves the content so that panel's centre sits at the content's origin.
+// Stand-in for the SimpleScrollSnap UI component: panels stacked bottom to top in its content, one panel height
+// apart, the first one's lower edge on the content's origin; going to a panel moves the content so that panel's centre sits
+// at the view's origin, and the content stays snapped to the current panel as panels are added.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -7,6 +8,7 @@ public class SimpleScrollSnap : MonoBehaviour
 {
     public RectTransform content;
     public GameObject[] Panels { get; private set; } = new GameObject[0];
+    int current;
 
     Transform Content => content != null ? content : transform;
 
@@ -23,16 +25,18 @@ public class SimpleScrollSnap : MonoBehaviour
         {
             Panels[i].transform.SetSiblingIndex(i);
             float h = Panels[i].transform is RectTransform rt ? rt.rect.height : 0f;
-            Panels[i].transform.localPosition = new Vector3(0, y - h / 2, 0);
-            y -= h;
+            Panels[i].transform.localPosition = new Vector3(0, y + h / 2, 0);
+            y += h;
         }
+        GoToPanel(current);
         return added;
     }
 
     public void GoToPanel(int panelNumber)
     {
         if (Panels.Length == 0) return;
-        Vector3 p = Panels[Mathf.Clamp(panelNumber, 0, Panels.Length - 1)].transform.localPosition;
+        current = Mathf.Clamp(panelNumber, 0, Panels.Length - 1);
+        Vector3 p = Panels[current].transform.localPosition;
         Content.localPosition = new Vector3(Content.localPosition.x, -p.y, Content.localPosition.z);
     }
 }
