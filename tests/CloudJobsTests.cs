@@ -9,25 +9,11 @@ using Example;
 using TMPro;
 using UnityEngine;
 using Xunit;
+using static Fixtures;
 
 public class CloudJobsTests
 {
     const string Email = "doc@clinic.test", Password = "secret123";
-
-    static void Do(string action) => Player.Do(action, Console.Out);
-    static GameObject Shown(string path) => GameObject.Find("/" + path);
-    static string Text(string path) => Shown(path)?.GetComponent<TMP_Text>()?.text;
-    static T Dep<T>() where T : Component => GameObject.FindGameObjectWithTag("Dependencies").GetComponent<T>();
-    static MainRouter Router => UnityEngine.Object.FindAnyObjectByType<MainRouter>();
-
-    static JsonArray Rows(TestBackend b, string table)
-    {
-        string path = Path.Combine(b.DataFolder, "tables", table + ".json");
-        return File.Exists(path) ? JsonNode.Parse(File.ReadAllText(path)).AsArray() : new JsonArray();
-    }
-
-    static JsonObject Row(TestBackend b, string table, string id) =>
-        Rows(b, table).OfType<JsonObject>().FirstOrDefault(r => (string)r["id"] == id);
 
     static void SignUp(TestBackend b) =>
         System.Threading.Tasks.Task.Run(() => new HttpClient().PostAsync(b.Url + "auth/v1/signup", new StringContent("{\"email\":\"" + Email + "\",\"password\":\"" + Password + "\"}", Encoding.UTF8, "application/json")))

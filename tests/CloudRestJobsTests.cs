@@ -9,14 +9,11 @@ using System.Text.Json.Nodes;
 using Example;
 using UnityEngine;
 using Xunit;
+using static Fixtures;
 
 public class CloudRestJobsTests
 {
     const string Email = "rest@clinic.test", Password = "secret123";
-
-    static void Do(string action) => Player.Do(action, Console.Out);
-    static GameObject Shown(string path) => GameObject.Find("/" + path);
-    static T Dep<T>() where T : Component => GameObject.FindGameObjectWithTag("Dependencies").GetComponent<T>();
 
     static JsonNode Send(TestBackend b, string path, string json, string token = null)
     {
@@ -54,8 +51,6 @@ public class CloudRestJobsTests
         Player.Frames(120);
     }
 
-    static JsonObject Row(TestBackend b, string table, string id) =>
-        JsonNode.Parse(File.ReadAllText(Path.Combine(b.DataFolder, "tables", table + ".json"))).AsArray().OfType<JsonObject>().FirstOrDefault(r => (string)r["id"] == id);
     static string StoredPhoto(TestBackend b, string caseId, string file) =>
         Path.Combine(b.DataFolder, "storage", "cases-backup", (string)JsonNode.Parse(File.ReadAllText(Path.Combine(b.DataFolder, "tables", "users.json")))[0]["id"], caseId, "photos", file);
 

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using Example;
 using g3;
 using Lean.Touch;
@@ -52,6 +53,23 @@ public static class Fixtures
         Scenes.Boot(data, backendUrl);
         return data;
     }
+
+    // Shorthands for the tests that drive the screens: an action of the start's input, an object by its path from a scene
+    // root, its text, a repository on "Dependencies", the router, and the backend's stored rows.
+    public static void Do(string action) => Player.Do(action, Console.Out);
+    public static GameObject Shown(string path) => GameObject.Find("/" + path);
+    public static string Text(string path) => Shown(path)?.GetComponent<TMPro.TMP_Text>()?.text;
+    public static T Dep<T>() where T : Component => GameObject.FindGameObjectWithTag("Dependencies").GetComponent<T>();
+    public static MainRouter Router => UnityEngine.Object.FindAnyObjectByType<MainRouter>();
+
+    public static JsonArray Rows(TestBackend b, string table)
+    {
+        string path = Path.Combine(b.DataFolder, "tables", table + ".json");
+        return File.Exists(path) ? JsonNode.Parse(File.ReadAllText(path)).AsArray() : new JsonArray();
+    }
+
+    public static JsonObject Row(TestBackend b, string table, string id) =>
+        Rows(b, table).OfType<JsonObject>().FirstOrDefault(r => (string)r["id"] == id);
 
     // Runs frames (paced by Player.FrameMilliseconds, so network calls and threads get time) until the condition holds.
     public static bool RunUntil(Func<bool> condition, int maxFrames)

@@ -12,23 +12,13 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using static Fixtures;
 
 public class NativeScreenJobsTests
 {
     const string Email = "ana@clinic.test", Password = "secret123";
 
-    static void Do(string action) => Player.Do(action, Console.Out);
-    static GameObject Shown(string path) => GameObject.Find("/" + path);
-    static string Text(string path) => Shown(path)?.GetComponent<TMP_Text>()?.text;
-    static T Dep<T>() where T : Component => GameObject.FindGameObjectWithTag("Dependencies").GetComponent<T>();
-    static MainRouter Router => UnityEngine.Object.FindAnyObjectByType<MainRouter>();
     static bool Until(Func<bool> condition) => Fixtures.RunUntil(condition, 600);
-
-    static JsonArray Rows(TestBackend b, string table)
-    {
-        string path = Path.Combine(b.DataFolder, "tables", table + ".json");
-        return File.Exists(path) ? JsonNode.Parse(File.ReadAllText(path)).AsArray() : new JsonArray();
-    }
 
     static void WriteTable(TestBackend b, string table, string json) => File.WriteAllText(Path.Combine(b.DataFolder, "tables", table + ".json"), json);
 
