@@ -115,7 +115,7 @@ public class LegalGateOverlay : MonoBehaviour
         canvasGO.AddComponent<GraphicRaycaster>();
 
         var overlay = MakeImage(canvasGO.transform, "Overlay", new Color(0f, 0f, 0f, 0.8f));
-        Anchor(overlay, 0f, 0f, 1f, 1f, Vector2.zero, Vector2.zero);
+        UpdateGateOverlay.Anchor(overlay, 0f, 0f, 1f, 1f, Vector2.zero, Vector2.zero);
         var card = MakeImage(overlay.transform, "Card", TeldezoUiStyle.PanelColor);
         var cardImg = card.GetComponent<Image>();
         cardImg.sprite = FontLoader.GetRoundedSprite();
@@ -124,9 +124,9 @@ public class LegalGateOverlay : MonoBehaviour
         cardRt.pivot = cardRt.anchorMin = cardRt.anchorMax = new Vector2(0.5f, 0.5f);
         cardRt.sizeDelta = new Vector2(620, 420);
 
-        var title = MakeText(card.transform, "Title", "Updated legal documents", 24, TextAlignmentOptions.Center, Color.white);
+        var title = UpdateGateOverlay.MakeText(card.transform, "Title", "Updated legal documents", 24, FontStyles.Normal, TextAlignmentOptions.Center, Color.white);
         FontLoader.ApplyBold(title.GetComponent<TextMeshProUGUI>());
-        Anchor(title, 0f, 1f, 1f, 1f, new Vector2(24, -64), new Vector2(-24, -20));
+        UpdateGateOverlay.Anchor(title, 0f, 1f, 1f, 1f, new Vector2(24, -64), new Vector2(-24, -20));
 
         var body = new System.Text.StringBuilder();
         body.Append("To continue using TeldeZo, please review and accept:");
@@ -136,8 +136,8 @@ public class LegalGateOverlay : MonoBehaviour
             if (!d.requires_acceptance) body.Append(" — notice");
             if (!string.IsNullOrEmpty(d.summary_of_changes)) body.Append("\n").Append(d.summary_of_changes);
         }
-        var bodyGO = MakeText(card.transform, "Body", body.ToString(), 14, TextAlignmentOptions.TopLeft, new Color(0.85f, 0.85f, 0.85f));
-        Anchor(bodyGO, 0f, 0f, 1f, 1f, new Vector2(24, 130), new Vector2(-24, -76));
+        var bodyGO = UpdateGateOverlay.MakeText(card.transform, "Body", body.ToString(), 14, FontStyles.Normal, TextAlignmentOptions.TopLeft, new Color(0.85f, 0.85f, 0.85f));
+        UpdateGateOverlay.Anchor(bodyGO, 0f, 0f, 1f, 1f, new Vector2(24, 130), new Vector2(-24, -76));
 
         // One link per document that has a URL, in a row above the buttons.
         float x = 24;
@@ -146,16 +146,16 @@ public class LegalGateOverlay : MonoBehaviour
             if (string.IsNullOrEmpty(d.url)) continue;
             string url = d.url;
             var link = MakeButton(card.transform, "Open " + d.doc_type, LegalGate.DisplayName(d.doc_type), new Color(1f, 1f, 1f, 0.08f));
-            Anchor(link.gameObject, 0f, 0f, 0f, 0f, new Vector2(x, 76), new Vector2(x + 180, 110));
+            UpdateGateOverlay.Anchor(link.gameObject, 0f, 0f, 0f, 0f, new Vector2(x, 76), new Vector2(x + 180, 110));
             link.onClick.AddListener(() => Application.OpenURL(url));
             x += 190;
         }
 
         acceptButton = MakeButton(card.transform, "AcceptBtn", "Accept", TeldezoUiStyle.AccentBlue);
-        Anchor(acceptButton.gameObject, 1f, 0f, 1f, 0f, new Vector2(-224, 16), new Vector2(-24, 58));
+        UpdateGateOverlay.Anchor(acceptButton.gameObject, 1f, 0f, 1f, 0f, new Vector2(-224, 16), new Vector2(-24, 58));
         acceptButton.onClick.AddListener(AcceptTapped);
         declineButton = MakeButton(card.transform, "DeclineBtn", "Decline", new Color(0.28f, 0.32f, 0.38f));
-        Anchor(declineButton.gameObject, 0f, 0f, 0f, 0f, new Vector2(24, 16), new Vector2(184, 58));
+        UpdateGateOverlay.Anchor(declineButton.gameObject, 0f, 0f, 0f, 0f, new Vector2(24, 16), new Vector2(184, 58));
         declineButton.onClick.AddListener(DeclineTapped);
     }
 
@@ -167,21 +167,6 @@ public class LegalGateOverlay : MonoBehaviour
         return go;
     }
 
-    static GameObject MakeText(Transform parent, string name, string content, float size, TextAlignmentOptions align, Color color)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent, false);
-        var tmp = go.AddComponent<TextMeshProUGUI>();
-        tmp.text = content;
-        tmp.fontSize = size;
-        tmp.alignment = align;
-        tmp.color = color;
-        tmp.enableWordWrapping = true;
-        tmp.richText = true;
-        FontLoader.Apply(tmp);
-        return go;
-    }
-
     static Button MakeButton(Transform parent, string name, string label, Color bg)
     {
         var go = MakeImage(parent, name, bg);
@@ -189,18 +174,9 @@ public class LegalGateOverlay : MonoBehaviour
         img.sprite = FontLoader.GetRoundedSprite();
         img.type = Image.Type.Sliced;
         var btn = go.AddComponent<Button>();
-        var labelGO = MakeText(go.transform, "Label", label, 14, TextAlignmentOptions.Center, Color.white);
+        var labelGO = UpdateGateOverlay.MakeText(go.transform, "Label", label, 14, FontStyles.Normal, TextAlignmentOptions.Center, Color.white);
         FontLoader.ApplyBold(labelGO.GetComponent<TextMeshProUGUI>());
-        Anchor(labelGO, 0f, 0f, 1f, 1f, Vector2.zero, Vector2.zero);
+        UpdateGateOverlay.Anchor(labelGO, 0f, 0f, 1f, 1f, Vector2.zero, Vector2.zero);
         return btn;
-    }
-
-    static void Anchor(GameObject go, float minX, float minY, float maxX, float maxY, Vector2 offsetMin, Vector2 offsetMax)
-    {
-        var rt = go.GetComponent<RectTransform>();
-        rt.anchorMin = new Vector2(minX, minY);
-        rt.anchorMax = new Vector2(maxX, maxY);
-        rt.offsetMin = offsetMin;
-        rt.offsetMax = offsetMax;
     }
 }

@@ -291,7 +291,7 @@ public class UpdateGateOverlay : MonoBehaviour
         return go;
     }
 
-    static GameObject MakeText(Transform parent, string name, string content, float size, FontStyles style, TextAlignmentOptions align, Color color)
+    internal static GameObject MakeText(Transform parent, string name, string content, float size, FontStyles style, TextAlignmentOptions align, Color color)
     {
         var go = new GameObject(name);
         go.transform.SetParent(parent, false);
@@ -366,7 +366,7 @@ public class UpdateGateOverlay : MonoBehaviour
     /// offsets (-244,16) and (-24,58) give a 220x42 button that sits 24 from the right and 16 from
     /// the bottom.
     /// </summary>
-    static void Anchor(GameObject go, float minX, float minY, float maxX, float maxY, Vector2 offsetMin, Vector2 offsetMax)
+    internal static void Anchor(GameObject go, float minX, float minY, float maxX, float maxY, Vector2 offsetMin, Vector2 offsetMax)
     {
         var rt = go.GetComponent<RectTransform>();
         rt.anchorMin = new Vector2(minX, minY);

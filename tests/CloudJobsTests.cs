@@ -75,18 +75,6 @@ public class CloudJobsTests
         return data;
     }
 
-    // What a granted licence fetch leaves: the expiry kept on disk, the plan, this device as editor, listeners told "not read-only".
-    static void Grant()
-    {
-        var subscriptions = Dep<SubscriptionRepository>();
-        subscriptions.database.saveSubscriptionInfo(new SubscriptionInfoModel(DateTime.Now.AddYears(1)));
-        subscriptions.planName = SubscriptionRepository.lastKnownPlan = "pro";
-        SubscriptionRepository.LicenseExpired = false;
-        DeviceRole.SetIsEditor(true);
-        foreach (var listener in subscriptions.subscriptionListeners) listener?.subscriptionLevelHasChanged(false);
-        subscriptions.isReadOnly = false;
-    }
-
     // Behind the gate: the signed-in app with the state a granted licence leaves (the plan and its expiry kept on disk,
     // this device as editor, not read-only), on the case list with the terms accepted.
     static string GrantedCaseList(TestBackend b)
@@ -117,14 +105,6 @@ public class CloudJobsTests
         WaitForJaws();
     }
 
-    static void WaitForJaws()
-    {
-        JawModelInitializer jaws = null;
-        Assert.True(Fixtures.RunUntil(() => (jaws = UnityEngine.Object.FindAnyObjectByType<JawModelInitializer>()) != null
-            && jaws.modelHandlers.Count == 2 && jaws.modelHandlers.All(m => m.dMesh != null) && !jaws.progressBar.activeSelf
-            && !UnityEngine.Object.FindAnyObjectByType<WorkspaceLoader>().visFileBusy, 1200));
-    }
-
     // Closes the open case as the close button does and waits for the case list.
     static void CloseCase()
     {
@@ -137,9 +117,6 @@ public class CloudJobsTests
         Player.Frames(120); // the sync the case list starts on return
 
     }
-
-    static PatientCellScript Card(string name) =>
-        UnityEngine.Object.FindObjectsOfType<PatientCellScript>().FirstOrDefault(c => c.gameObject.activeInHierarchy && c.nameText.text == name);
 
     // Taps the case's card, then its open button.
     static void OpenCard(string name)

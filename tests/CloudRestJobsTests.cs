@@ -82,34 +82,12 @@ public class CloudRestJobsTests
         return Dep<PatientRepository>().getPatients().Single(p => p.name == name);
     }
 
-    static void WaitForJaws()
-    {
-        JawModelInitializer jaws = null;
-        Assert.True(Fixtures.RunUntil(() => (jaws = UnityEngine.Object.FindAnyObjectByType<JawModelInitializer>()) != null
-            && jaws.modelHandlers.Count == 2 && jaws.modelHandlers.All(m => m.dMesh != null) && !jaws.progressBar.activeSelf
-            && !UnityEngine.Object.FindAnyObjectByType<WorkspaceLoader>().visFileBusy, 1200));
-    }
-
     static void ClickNamed(string name)
     {
         Transform t = null;
         Assert.True(Fixtures.RunUntil(() => (t = UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(x => x.name == name && x.gameObject.activeInHierarchy)) != null, 300));
         Player.Click(t.gameObject);
     }
-
-    static void Grant()
-    {
-        var subscriptions = Dep<SubscriptionRepository>();
-        subscriptions.database.saveSubscriptionInfo(new SubscriptionInfoModel(DateTime.Now.AddYears(1)));
-        subscriptions.planName = SubscriptionRepository.lastKnownPlan = "pro";
-        SubscriptionRepository.LicenseExpired = false;
-        DeviceRole.SetIsEditor(true);
-        foreach (var listener in subscriptions.subscriptionListeners) listener?.subscriptionLevelHasChanged(false);
-        subscriptions.isReadOnly = false;
-    }
-
-    static PatientCellScript Card(string name) =>
-        UnityEngine.Object.FindObjectsOfType<PatientCellScript>().FirstOrDefault(c => c.gameObject.activeInHierarchy && c.nameText.text == name);
 
     [Fact]
     public void TappingTheCloudIconOnTheCaseListSyncsAndListsACaseMadeElsewhere()

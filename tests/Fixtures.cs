@@ -71,6 +71,31 @@ public static class Fixtures
     public static JsonObject Row(TestBackend b, string table, string id) =>
         Rows(b, table).OfType<JsonObject>().FirstOrDefault(r => (string)r["id"] == id);
 
+    // What a granted licence fetch leaves: the expiry kept on disk, the plan, this device as editor, listeners told "not read-only".
+    public static void Grant()
+    {
+        var subscriptions = Dep<SubscriptionRepository>();
+        subscriptions.database.saveSubscriptionInfo(new SubscriptionInfoModel(DateTime.Now.AddYears(1)));
+        subscriptions.planName = SubscriptionRepository.lastKnownPlan = "pro";
+        SubscriptionRepository.LicenseExpired = false;
+        DeviceRole.SetIsEditor(true);
+        foreach (var listener in subscriptions.subscriptionListeners) listener?.subscriptionLevelHasChanged(false);
+        subscriptions.isReadOnly = false;
+    }
+
+    // Waits until an opened two-jaw case is loaded in the workspace and its file is free.
+    public static void WaitForJaws()
+    {
+        JawModelInitializer jaws = null;
+        Xunit.Assert.True(RunUntil(() => (jaws = UnityEngine.Object.FindAnyObjectByType<JawModelInitializer>()) != null
+            && jaws.modelHandlers.Count == 2 && jaws.modelHandlers.All(m => m.dMesh != null) && !jaws.progressBar.activeSelf
+            && !UnityEngine.Object.FindAnyObjectByType<WorkspaceLoader>().visFileBusy, 1200));
+    }
+
+    // The case list's card of that case.
+    public static PatientCellScript Card(string name) =>
+        UnityEngine.Object.FindObjectsOfType<PatientCellScript>().FirstOrDefault(c => c.gameObject.activeInHierarchy && c.nameText.text == name);
+
     // Runs frames (paced by Player.FrameMilliseconds, so network calls and threads get time) until the condition holds.
     public static bool RunUntil(Func<bool> condition, int maxFrames)
     {
