@@ -58,52 +58,8 @@ public class CloudJobsTests
 
     static string StoredFile(TestBackend b, string path) => Path.Combine(b.DataFolder, "storage", "cases-backup", path.Replace('/', Path.DirectorySeparatorChar));
 
-    // Boots the app from the start with an account on the backend and signs in from the viewer screen as the user does;
-    // the backend refuses the licence, so the sign-in ends on its "License expired" alert. Returns the app's data folder.
-    static string SignIn(TestBackend b)
-    {
-        SignUp(b);
-        // The app an earlier test left running quits first (its handlers on static events go with it), as before a new launch.
-        Application.Quit();
-        string data = Fixtures.Boot(b.Url);
-        Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/viewerDragAndDropScreen") != null, 600));
-        Do("click MainRouter/viewerDragAndDropScreen/loginButton");
-        Do("type MainRouter/signInScreen/emailField " + Email);
-        Do("type MainRouter/signInScreen/passwordField " + Password);
-        Do("click MainRouter/signInScreen/loginButton");
-        Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/okAlert") != null, 600));
-        return data;
-    }
-
-    // Behind the gate: the signed-in app with the state a granted licence leaves (the plan and its expiry kept on disk,
-    // this device as editor, not read-only), on the case list with the terms accepted.
-    static string GrantedCaseList(TestBackend b)
-    {
-        string data = SignIn(b);
-        Do("click MainRouter/okAlert/okButton");
-        Router.showMainScreen();
-        Grant();
-        Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/tacAlert") != null, 60));
-        Do("click MainRouter/tacAlert/acceptButton");
-        Player.Frames(120);
-        return data;
-    }
-
-    // The new-case job from the case list: a name, an upper and a lower scan, save; waits for both jaws in the workspace.
-    static void CreateCase(string name)
-    {
-        string scans = Fixtures.TempFolder("scans");
-        Do("click MainRouter/MainScreen/createPatientButton");
-        Do("type MainRouter/addNewPatientScreen/patientNameField " + name);
-        Do("pick " + Fixtures.JawScanStl(scans, "upper.stl"));
-        Do("click MainRouter/addNewPatientScreen/selectUpperJawButton");
-        Do("pick " + Fixtures.JawScanStl(scans, "lower.stl"));
-        Do("click MainRouter/addNewPatientScreen/selectLowerJawButton");
-        var pickers = Router.addNewPatientScreen.GetComponentsInChildren<JawPickerController>();
-        Assert.True(Fixtures.RunUntil(() => pickers.All(j => j.previewImage.sprite != null), 300));
-        Do("click MainRouter/addNewPatientScreen/saveChangesButton");
-        WaitForJaws();
-    }
+    static string SignIn(TestBackend b) => Fixtures.SignIn(b, Email, Password);
+    static string GrantedCaseList(TestBackend b) => Fixtures.GrantedCaseList(b, Email, Password);
 
     // Closes the open case as the close button does and waits for the case list.
     static void CloseCase()

@@ -30,26 +30,7 @@ public class CloudRestJobsTests
         Send(b, "rest/v1/rpc/create_case_free", "{\"p_case_label\":\"" + name + "\",\"p_device_id\":\"other-device\"}", token);
     }
 
-    // Signed in from the viewer screen (the licence is refused: its alert), then on the case list with the state a granted
-    // licence leaves (plan and expiry on disk, this device as editor, not read-only) and the terms accepted.
-    static void GrantedCaseList(TestBackend b)
-    {
-        Send(b, "auth/v1/signup", "{\"email\":\"" + Email + "\",\"password\":\"" + Password + "\"}");
-        Application.Quit();
-        Fixtures.Boot(b.Url);
-        Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/viewerDragAndDropScreen") != null, 600));
-        Do("click MainRouter/viewerDragAndDropScreen/loginButton");
-        Do("type MainRouter/signInScreen/emailField " + Email);
-        Do("type MainRouter/signInScreen/passwordField " + Password);
-        Do("click MainRouter/signInScreen/loginButton");
-        Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/okAlert") != null, 600));
-        Do("click MainRouter/okAlert/okButton");
-        UnityEngine.Object.FindAnyObjectByType<MainRouter>().showMainScreen();
-        Grant();
-        Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/tacAlert") != null, 60));
-        Do("click MainRouter/tacAlert/acceptButton");
-        Player.Frames(120);
-    }
+    static void GrantedCaseList(TestBackend b) => Fixtures.GrantedCaseList(b, Email, Password);
 
     static string StoredPhoto(TestBackend b, string caseId, string file) =>
         Path.Combine(b.DataFolder, "storage", "cases-backup", (string)JsonNode.Parse(File.ReadAllText(Path.Combine(b.DataFolder, "tables", "users.json")))[0]["id"], caseId, "photos", file);
@@ -58,17 +39,7 @@ public class CloudRestJobsTests
     // checks there, then the grant again) and opened again from its card, as a user opens a cloud case.
     static Patient CreatedCaseOpenedFromTheList(string name)
     {
-        string scans = Fixtures.TempFolder("scans");
-        Do("click MainRouter/MainScreen/createPatientButton");
-        Do("type MainRouter/addNewPatientScreen/patientNameField " + name);
-        Do("pick " + Fixtures.JawScanStl(scans, "upper.stl"));
-        Do("click MainRouter/addNewPatientScreen/selectUpperJawButton");
-        Do("pick " + Fixtures.JawScanStl(scans, "lower.stl"));
-        Do("click MainRouter/addNewPatientScreen/selectLowerJawButton");
-        var pickers = UnityEngine.Object.FindAnyObjectByType<MainRouter>().addNewPatientScreen.GetComponentsInChildren<JawPickerController>();
-        Assert.True(Fixtures.RunUntil(() => pickers.All(j => j.previewImage.sprite != null), 300));
-        Do("click MainRouter/addNewPatientScreen/saveChangesButton");
-        WaitForJaws();
+        CreateCase(name);
         UnityEngine.Object.FindAnyObjectByType<ApplicationExiter>().exitApp();
         Assert.True(Fixtures.LicenceChecksRefused());
         Do("click MainRouter/okAlert/okButton");

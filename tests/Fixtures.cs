@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
 using System.Text.Json.Nodes;
 using Example;
 using g3;
@@ -95,6 +97,54 @@ public static class Fixtures
     // The case list's card of that case.
     public static PatientCellScript Card(string name) =>
         UnityEngine.Object.FindObjectsOfType<PatientCellScript>().FirstOrDefault(c => c.gameObject.activeInHierarchy && c.nameText.text == name);
+
+    // Boots the app from the start with this account on the backend and signs in from the viewer screen as the user does;
+    // the backend refuses the licence, so the sign-in ends on its "License expired" alert. Returns the app's data folder.
+    public static string SignIn(TestBackend b, string email, string password)
+    {
+        System.Threading.Tasks.Task.Run(() => new HttpClient().PostAsync(b.Url + "auth/v1/signup",
+            new StringContent("{\"email\":\"" + email + "\",\"password\":\"" + password + "\"}", Encoding.UTF8, "application/json"))).Wait();
+        // The app an earlier test left running quits first (its handlers on static events go with it), as before a new launch.
+        Application.Quit();
+        string data = Boot(b.Url);
+        Xunit.Assert.True(RunUntil(() => Shown("MainRouter/viewerDragAndDropScreen") != null, 600));
+        Do("click MainRouter/viewerDragAndDropScreen/loginButton");
+        Do("type MainRouter/signInScreen/emailField " + email);
+        Do("type MainRouter/signInScreen/passwordField " + password);
+        Do("click MainRouter/signInScreen/loginButton");
+        Xunit.Assert.True(RunUntil(() => Shown("MainRouter/okAlert") != null, 600));
+        return data;
+    }
+
+    // Behind the gate: the signed-in app with the state a granted licence leaves (the plan and its expiry kept on disk,
+    // this device as editor, not read-only), on the case list with the terms accepted. Returns the app's data folder.
+    public static string GrantedCaseList(TestBackend b, string email, string password)
+    {
+        string data = SignIn(b, email, password);
+        Do("click MainRouter/okAlert/okButton");
+        Router.showMainScreen();
+        Grant();
+        Xunit.Assert.True(RunUntil(() => Shown("MainRouter/tacAlert") != null, 60));
+        Do("click MainRouter/tacAlert/acceptButton");
+        Player.Frames(120);
+        return data;
+    }
+
+    // The new-case job from the case list: a name, an upper and a lower scan, save; waits for both jaws in the workspace.
+    public static void CreateCase(string name)
+    {
+        string scans = TempFolder("scans");
+        Do("click MainRouter/MainScreen/createPatientButton");
+        Do("type MainRouter/addNewPatientScreen/patientNameField " + name);
+        Do("pick " + JawScanStl(scans, "upper.stl"));
+        Do("click MainRouter/addNewPatientScreen/selectUpperJawButton");
+        Do("pick " + JawScanStl(scans, "lower.stl"));
+        Do("click MainRouter/addNewPatientScreen/selectLowerJawButton");
+        var pickers = Router.addNewPatientScreen.GetComponentsInChildren<JawPickerController>();
+        Xunit.Assert.True(RunUntil(() => pickers.All(j => j.previewImage.sprite != null), 300));
+        Do("click MainRouter/addNewPatientScreen/saveChangesButton");
+        WaitForJaws();
+    }
 
     // Runs frames (paced by Player.FrameMilliseconds, so network calls and threads get time) until the condition holds.
     public static bool RunUntil(Func<bool> condition, int maxFrames)
