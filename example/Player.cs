@@ -1,6 +1,8 @@
-// The start's input reader: the user's actions as lines (click, type, key, drop, pick, wait, show, quit), with frames run in between.
+// The start's input reader: the user's actions as lines (click, type, key, press, release, tap, drag, scroll, drop, pick, wait, show,
+// quit), with frames run in between.
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -37,23 +39,32 @@ namespace Example
             }
         }
 
-        // One action; every action but `show` and `wait` is followed by one frame. `key LeftControl+Z` presses the keys together.
+        // One action; every action but `show`, `wait`, `tap` and `drag` is followed by one frame. `key LeftControl+Z` presses the
+        // keys together for one frame; `press`/`release` hold them down across lines. A point is `X Y` in screen pixels or `x y z`
+        // in the scene (where the main camera shows it); `drag` takes points separated by commas; `right` ends a right-button click or tap.
         public static void Do(string line, TextWriter output)
         {
             var parts = line.Trim().Split(new[] { ' ' }, 2);
             string verb = parts[0], arg = parts.Length > 1 ? parts[1].Trim() : "";
+            bool right = (verb == "click" || verb == "tap") && arg.EndsWith(" right");
+            if (right) arg = arg.Substring(0, arg.Length - 6).Trim();
             switch (verb)
             {
                 case "": case "#": return;
                 case "wait": Frames(arg == "" ? 1 : int.Parse(arg)); return;
                 case "show": Show(output); return;
                 case "quit": Application.Quit(); return;
-                case "click": Click(Find(arg, output)); break;
+                case "click": Click(Find(arg, output), right); break;
                 case "type":
                     var sp = arg.IndexOf(' ');
                     Type(Find(sp < 0 ? arg : arg.Substring(0, sp), output), sp < 0 ? "" : arg.Substring(sp + 1), output);
                     break;
-                case "key": foreach (var k in arg.Split('+')) Input.SetKeyDown((KeyCode)Enum.Parse(typeof(KeyCode), k, true)); break;
+                case "key": foreach (var k in Keys(arg)) Input.SetKeyDown(k); break;
+                case "press": foreach (var k in Keys(arg)) Input.SetKey(k, true); break;
+                case "release": foreach (var k in Keys(arg)) Input.SetKey(k, false); break;
+                case "scroll": Input.SetMouseScroll(new Vector2(0, float.Parse(arg, CultureInfo.InvariantCulture))); break;
+                case "tap": Drag(new[] { Point(arg) }, right ? 1 : 0); return;
+                case "drag": Drag(arg.Split(',').Select(Point).ToArray(), 0); return;
                 case "drop": UniversalDragDrop.DragDrop.Drop(Path.GetFullPath(arg)); break;
                 case "pick": SimpleFileBrowser.FileDialogAnswers.Enqueue(arg == "" ? null : Path.GetFullPath(arg)); break;
                 default: output.WriteLine("? unknown action: " + line); return;
@@ -69,19 +80,49 @@ namespace Example
             return g;
         }
 
+        static KeyCode[] Keys(string arg) => arg.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray();
+
+        // A screen point: `X Y` in pixels, or `x y z`, the scene point where the main camera shows it.
+        static Vector3 Point(string text)
+        {
+            var n = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+            return n.Length == 3 ? Camera.main.WorldToScreenPoint(new Vector3(n[0], n[1], n[2])) : new Vector3(n[0], n[1], 0);
+        }
+
+        // The mouse button pressed at the first point, a frame, moved through the others in four frames each, released at the
+        // last, two frames (one point: a tap).
+        static void Drag(Vector3[] points, int button)
+        {
+            Input.SetMousePosition(points[0]);
+            Input.SetMouseButton(button, true);
+            Frames(1);
+            for (int i = 1; i < points.Length; i++)
+                for (int k = 1; k <= 4; k++) { Input.SetMousePosition(Vector3.Lerp(points[i - 1], points[i], k / 4f)); Frames(1); }
+            Input.SetMouseButton(button, false);
+            Frames(2);
+        }
+
         // A pointer press and release on the object, as the event system sends them to the nearest handler up the hierarchy.
-        public static void Click(GameObject g)
+        public static void Click(GameObject g, bool right = false)
         {
             if (g == null) return;
-            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            var data = new PointerEventData(EventSystem.current) { button = right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left };
             ExecuteEvents.ExecuteHierarchy(g, data, ExecuteEvents.pointerDownHandler);
             ExecuteEvents.ExecuteHierarchy(g, data, ExecuteEvents.pointerUpHandler);
             ExecuteEvents.ExecuteHierarchy(g, data, ExecuteEvents.pointerClickHandler);
         }
 
-        // Sets the field's text as the user's typing would and ends the edit.
+        // Sets the field's text as the user's typing would and ends the edit; a slider's value as dragging its handle there
+        // would: its value changes, then the pointer is released on it.
         public static void Type(GameObject g, string text, TextWriter output)
         {
+            var slider = g?.GetComponent<Slider>();
+            if (slider != null)
+            {
+                slider.value = float.Parse(text, CultureInfo.InvariantCulture);
+                ExecuteEvents.ExecuteHierarchy(g, new PointerEventData(EventSystem.current), ExecuteEvents.pointerUpHandler);
+                return;
+            }
             var field = g?.GetComponent<TMP_InputField>();
             if (field == null) { if (g != null) output.WriteLine("? no input field at " + g.name); return; }
             field.Select();

@@ -35,14 +35,7 @@ public class AlignmentDialsHeatmapTests : IDisposable
         Frames(1);
     }
 
-    static void Tap(Vector3 world)
-    {
-        Input.SetMousePosition(Camera.main.WorldToScreenPoint(world));
-        Input.SetMouseButton(0, true);
-        Frames(1);
-        Input.SetMouseButton(0, false);
-        Frames(2);
-    }
+    static void Tap(Vector3 world) => Fixtures.Do("tap " + Fixtures.ScenePoint(world));
 
     [Fact]
     public void ScrollingTheUpDownDialExtrudesTheToothByItsStepsAndRecordsItInTheKeystep()
@@ -77,8 +70,7 @@ public class AlignmentDialsHeatmapTests : IDisposable
         Assert.Equal(shown + 0.5f, tile.value, 2);
         Assert.Equal(tile.value.ToString("F2"), tile.textSelected.text);
         // One undo step takes the dial's move back.
-        Input.SetKey(KeyCode.LeftControl, true); Input.SetKeyDown(KeyCode.Z); Frames(1);
-        Input.SetKey(KeyCode.Z, false); Input.SetKey(KeyCode.LeftControl, false); Frames(1);
+        Fixtures.Do("key LeftControl+Z");
         Assert.True(Vector3.Distance(opened, jc.teethModels[1].movements.Last().toPos) < 1e-3f);
     }
 

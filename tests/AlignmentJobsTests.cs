@@ -42,24 +42,19 @@ public class AlignmentJobsTests : IDisposable
     }
 
     static void Frames(int n) => Fixtures.RunUntil(() => false, n);
-    static Vector3 ScreenOf(Vector3 world) => Camera.main.WorldToScreenPoint(world);
-    static void Press(Vector3 screen) { Input.SetMousePosition(screen); Input.SetMouseButton(0, true); Frames(1); }
-    static void Release() { Input.SetMouseButton(0, false); Frames(2); }
-    static void Tap(Vector3 world) { Press(ScreenOf(world)); Release(); }
+    static void Tap(Vector3 world) => Fixtures.Do("tap " + Fixtures.ScenePoint(world));
+    static void Drag(Vector3 from, Vector3 to) => Fixtures.Do("drag " + Fixtures.ScenePoint(from) + ", " + Fixtures.ScenePoint(to));
 
-    // A press on the handle's grab area, a drag by the world offset in five moves, a release.
+    // A press on the handle's grab area, a drag by the world offset, a release.
     static void Drag(GameObject handle, Vector3 worldOffset)
     {
         var box = handle.GetComponent<BoxCollider>();
         Vector3 grab = handle.transform.TransformPoint(box != null ? box.center : handle.GetComponent<SphereCollider>().center);
-        Vector3 from = ScreenOf(grab), to = ScreenOf(grab + worldOffset);
-        Press(from);
-        for (int i = 1; i <= 5; i++) { Input.SetMousePosition(Vector3.Lerp(from, to, i / 5f)); Frames(1); }
-        Release();
+        Drag(grab, grab + worldOffset);
     }
 
-    static void Undo() { Input.SetKey(KeyCode.LeftControl, true); Input.SetKeyDown(KeyCode.Z); Frames(1); Input.SetKey(KeyCode.Z, false); Input.SetKey(KeyCode.LeftControl, false); Frames(1); }
-    static void Redo() { Input.SetKey(KeyCode.LeftControl, true); Input.SetKeyDown(KeyCode.Y); Frames(1); Input.SetKey(KeyCode.Y, false); Input.SetKey(KeyCode.LeftControl, false); Frames(1); }
+    static void Undo() => Fixtures.Do("key LeftControl+Z");
+    static void Redo() => Fixtures.Do("key LeftControl+Y");
 
     Transform Tooth(int i) => jc.teethModels[i].boundModelGO.transform;
     void TapTooth(int i) => Tap(Tooth(i).position + Vector3.up * 2f);
@@ -98,9 +93,9 @@ public class AlignmentJobsTests : IDisposable
         Assert.Null(Gizmo);
 
         TapTooth(0);
-        Input.SetKey(KeyCode.LeftAlt, true);
+        Fixtures.Do("press LeftAlt");
         TapTooth(3);
-        Input.SetKey(KeyCode.LeftAlt, false);
+        Fixtures.Do("release LeftAlt");
         Assert.Equal(new[] { (0, 0), (0, 1), (0, 2), (0, 3) }, align.selectedTeeth);
     }
 
@@ -147,12 +142,10 @@ public class AlignmentJobsTests : IDisposable
         TapTooth(1);
         Quaternion start = Tooth(1).localRotation;
 
-        Input.SetKey(KeyCode.LeftAlt, true);
-        Input.SetKey(KeyCode.RightArrow, true);
-        Frames(10);
-        Input.SetKey(KeyCode.RightArrow, false);
-        Frames(2);
-        Input.SetKey(KeyCode.LeftAlt, false);
+        Fixtures.Do("press LeftAlt+RightArrow");
+        Frames(9);
+        Fixtures.Do("release RightArrow");
+        Fixtures.Do("release LeftAlt");
 
         Assert.True(Quaternion.Angle(start, Tooth(1).localRotation) > 0.5f);
         Assert.Equal(0f, Quaternion.Angle(Tooth(1).localRotation, LastMovement(1).toRot), 2);
@@ -405,10 +398,7 @@ public class AlignmentJobsTests : IDisposable
         Frames(2);
         Assert.Equal(AlignStageController.AlignStageMode.ARCH_CURVE_MODE, align.currentMode);
         var point = UnityEngine.Object.FindObjectsOfType<ArchCurveControlPointDrag>().OrderBy(p => p.pointIndex).ElementAt(1);
-        Vector3 from = ScreenOf(point.transform.position), to = ScreenOf(point.transform.position + new Vector3(0, 0, 3));
-        Press(from);
-        for (int i = 1; i <= 5; i++) { Input.SetMousePosition(Vector3.Lerp(from, to, i / 5f)); Frames(1); }
-        Release();
+        Drag(point.transform.position, point.transform.position + new Vector3(0, 0, 3));
 
         var after = jc.teethModels.Select(t => t.movements.Last().toPos).ToList();
         Assert.Contains(Enumerable.Range(0, 4), i => after[i].z - before[i].z > 0.5f);

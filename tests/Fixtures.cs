@@ -64,6 +64,10 @@ public static class Fixtures
     public static T Dep<T>() where T : Component => GameObject.FindGameObjectWithTag("Dependencies").GetComponent<T>();
     public static MainRouter Router => UnityEngine.Object.FindAnyObjectByType<MainRouter>();
 
+    // A point of the start's input lines (tap, drag): `X Y` on the screen, or `x y z` in the scene.
+    public static string ScreenPoint(Vector3 p) => FormattableString.Invariant($"{p.x} {p.y}");
+    public static string ScenePoint(Vector3 p) => FormattableString.Invariant($"{p.x} {p.y} {p.z}");
+
     public static JsonArray Rows(TestBackend b, string table)
     {
         string path = Path.Combine(b.DataFolder, "tables", table + ".json");

@@ -365,12 +365,12 @@ public class NativeScreenJobsTests
             keys.undoTapped += () => undo++;
             keys.redoTapped += () => redo++;
             Do("key Z");
-            Input.SetKey(KeyCode.LeftControl, true);
+            Do("press LeftControl");
             Do("key Z");
             Do("key Y");
             Do("key K");
             Do("key L");
-            Input.SetKey(KeyCode.LeftControl, false);
+            Do("release LeftControl");
             Assert.Equal((1, 1), (undo, redo));
         }
     }

@@ -69,14 +69,7 @@ public class SegmentationJobsTests : IDisposable
     Vector3 At(int v) => (Vector3)mh.dMesh.GetVertex(v);
 
     // A click (mouse press and release in place) where this point of the jaw shows, seen from the top.
-    static void Tap(Vector3 p)
-    {
-        Input.SetMousePosition(Camera.main.WorldToScreenPoint(p));
-        Input.SetMouseButton(0, true);
-        Example.Player.Frames(1);
-        Input.SetMouseButton(0, false);
-        Example.Player.Frames(2);
-    }
+    static void Tap(Vector3 p) => Fixtures.Do("tap " + Fixtures.ScenePoint(p));
 
     // The case opened again from its card: the workspace loads its .vis; returns once loaded and the condition holds.
     void Reopen(Func<bool> loaded)
@@ -239,8 +232,7 @@ public class SegmentationJobsTests : IDisposable
         sm._segmentControlPointsRequestPreviousTooth();
         var tooth = jc.toothSeparationPoints["35"];
         // The slider dragged to 4 mm and let go; the threshold switch clicked from medium to high.
-        Points.rangeSlider.value = Mathf.InverseLerp(0.1f, 20, 4);
-        Click("StateManager/SeparationToothPointsSelectionStageController/rangeSlider");
+        Fixtures.Do("type StateManager/SeparationToothPointsSelectionStageController/rangeSlider " + FormattableString.Invariant($"{Mathf.InverseLerp(0.1f, 20, 4)}"));
         Assert.Equal(2f, tooth.expansionCoreSize, 2);
         Assert.Equal("4.00 mm", Points.rangeLabel.text);
         Click("StateManager/SeparationToothPointsSelectionStageController/thresholdSwitch");
@@ -540,15 +532,6 @@ public class SegmentationJobsTests : IDisposable
         Example.Player.Frames(1);
     }
 
-    // A mouse path through these screen points, a frame per step: press at the first, release at the last.
-    static void Drag(params Vector3[] points)
-    {
-        Input.SetMousePosition(points[0]);
-        Input.SetMouseButton(0, true);
-        Example.Player.Frames(1);
-        for (int i = 1; i < points.Length; i++)
-            for (int k = 1; k <= 4; k++) { Input.SetMousePosition(Vector3.Lerp(points[i - 1], points[i], k / 4f)); Example.Player.Frames(1); }
-        Input.SetMouseButton(0, false);
-        Example.Player.Frames(2);
-    }
+    // A mouse path through these screen points (the start's drag line): press at the first, release at the last.
+    static void Drag(params Vector3[] points) => Fixtures.Do("drag " + string.Join(", ", points.Select(Fixtures.ScreenPoint)));
 }

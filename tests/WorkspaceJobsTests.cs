@@ -58,20 +58,11 @@ public class WorkspaceJobsTests : IDisposable
         Assert.True(said.ToString() == "", said.ToString());
     }
 
-    // A mouse path through these screen points, a frame per step: press at the first, release at the last, then a frame untouched.
-    static void Drag(params Vector3[] points)
-    {
-        Input.SetMousePosition(points[0]);
-        Input.SetMouseButton(0, true);
-        Player.Frames(1);
-        for (int i = 1; i < points.Length; i++)
-            for (int k = 1; k <= 4; k++) { Input.SetMousePosition(Vector3.Lerp(points[i - 1], points[i], k / 4f)); Player.Frames(1); }
-        Input.SetMouseButton(0, false);
-        Player.Frames(2);
-    }
+    // A mouse path through these screen points (the start's drag line): press at the first, release at the last.
+    static void Drag(params Vector3[] points) => Do("drag " + string.Join(", ", points.Select(Fixtures.ScreenPoint)));
 
-    // A click (press and release in place) on the screen point where this world point shows.
-    static void ClickAt(Vector3 world) => Drag(Cam.WorldToScreenPoint(world));
+    // A click (press and release in place) where this world point shows.
+    static void ClickAt(Vector3 world) => Do("tap " + Fixtures.ScenePoint(world));
 
     // The "Add base" button's call (StateManager._clickOnAddBaseEditButton is internal).
     static void AddBaseButton() => typeof(StateManager).GetMethod("_clickOnAddBaseEditButton", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Sm, null);
@@ -218,8 +209,7 @@ public class WorkspaceJobsTests : IDisposable
         Transform pivot = GameObject.Find("/CameraCenter").transform;
         float size = Cam.orthographicSize;
 
-        Input.SetMouseScroll(new Vector2(0, 6));
-        Player.Frames(1);
+        Do("scroll 6");
         Assert.Equal(size * 1.1f, Cam.orthographicSize, 3);
 
         Drag(new Vector3(900, 500), new Vector3(1000, 500));
