@@ -1,8 +1,9 @@
-// The start's input reader: the user's actions as lines (click, type, key, drop, pick, wait, show, quit), with frames run in between.
+// The start's input reader: the user's actions as lines (click, type, key, drop, pick, link, focus, wait, show, quit), with frames run in between.
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using TMPro;
 using UnityEngine;
@@ -56,15 +57,27 @@ namespace Example
                 case "key": foreach (var k in arg.Split('+')) Input.SetKeyDown((KeyCode)Enum.Parse(typeof(KeyCode), k, true)); break;
                 case "drop": UniversalDragDrop.DragDrop.Drop(Path.GetFullPath(arg)); break;
                 case "pick": SimpleFileBrowser.FileDialogAnswers.Enqueue(arg == "" ? null : Path.GetFullPath(arg)); break;
+                case "link": Host.OpenDeepLink(arg); break;
+                case "focus": Host.SetFocus(arg == "on"); break;
                 default: output.WriteLine("? unknown action: " + line); return;
             }
             Frames(1);
         }
 
-        // An active object by its path from a scene root, e.g. MainRouter/signInScreen/loginButton.
+        // An active object by its path from a scene root, e.g. MainRouter/signInScreen/loginButton. A segment NAME[n] is the n-th
+        // active object of that name under its parent (counted from 1, in the order `show` lists them); NAME alone is the first.
         public static GameObject Find(string path, TextWriter output)
         {
-            var g = GameObject.Find("/" + path.Trim('/'));
+            GameObject g = null;
+            var level = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null);
+            foreach (var part in path.Trim('/').Split('/'))
+            {
+                var m = Regex.Match(part, @"^(.+)\[(\d+)\]$");
+                string name = m.Success ? m.Groups[1].Value : part;
+                g = level.Where(t => t.name == name && t.gameObject.activeInHierarchy).Skip(m.Success ? int.Parse(m.Groups[2].Value) - 1 : 0).FirstOrDefault()?.gameObject;
+                if (g == null) break;
+                level = g.transform.Cast<Transform>();
+            }
             if (g == null) output.WriteLine("? no active object at " + path);
             return g;
         }

@@ -135,6 +135,26 @@ namespace Example
             var loader = router.viewerDragAndDropScreen.GetComponent<ViewerModelLoader>();
             loader.tooManyFilesDialog.SetActive(false);
             loader.unsupportedFileDialog.SetActive(false);
+            // The router's buttons that no code wires: the sign-in screen opens the sign-up screen and the About card,
+            // the subscription screen goes back to the case list.
+            Calls(router.signInScreen, router.showSignUpScreen);
+            Calls(router.signInScreen, router.showAbout);
+            Calls(router.subscriptionScreen, router.showMainScreen);
+            ClosableErrorPanels(ui);
+        }
+
+        // A button child named after the method that its click calls.
+        static void Calls(GameObject screen, UnityEngine.Events.UnityAction method) =>
+            Child(screen, method.Method.Name, typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button)).GetComponent<UnityEngine.UI.Button>().onClick.AddListener(method);
+
+        // An error panel's close button (Shift closes every panel, which the prefab's tag marks); each copy calls its own panel.
+        static void ClosableErrorPanels(GameObject canvas)
+        {
+            var prefab = canvas.GetComponentInChildren<ErrorHandler>(true).errorMessagePrefab;
+            prefab.tag = "ErrorMessage";
+            var close = Child(prefab, nameof(ErrorMessageHandler.DestroyThis), typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button)).AddComponent<PrefabCall>();
+            close.target = prefab.GetComponent<ErrorMessageHandler>();
+            close.method = nameof(ErrorMessageHandler.DestroyThis);
         }
 
         static Action<LeanFinger> trimFingerDown, trimFingerSet, trimFingerUp, outlineFingerDown, outlineFingerSet, outlineFingerUp;
@@ -190,6 +210,7 @@ namespace Example
             KeepSyncManager();
             ExportPanels.Finish(ws, canvas);
             AlignmentPanels.Finish(ws);
+            ClosableErrorPanels(canvas);
             var loader = ws.GetComponent<WorkspaceLoader>();
             loader.loaderGO.SetActive(false);
             loader.unsupportedVisFileDialog.SetActive(false);
@@ -277,5 +298,15 @@ namespace Example
                 Host.RegisterResource("Letters/letterObj" + c, letter);
             }
         }
+    }
+
+    // A prefab's button as Unity's scene data wires it: a method of a component in the prefab, so that each copy
+    // (Instantiate maps the target to the copy's own) calls its own.
+    public class PrefabCall : MonoBehaviour
+    {
+        public MonoBehaviour target;
+        public string method;
+
+        void Awake() => GetComponent<UnityEngine.UI.Button>().onClick.AddListener(() => target.GetType().GetMethod(method).Invoke(target, null));
     }
 }

@@ -145,6 +145,25 @@ public class CloudJobsTests
     }
 
     [Fact]
+    public void TheSecondCardOfARowOpensItsCase()
+    {
+        using (var b = new TestBackend())
+        {
+            GrantedCaseList(b);
+            CreateCase("Eva Mala");
+            CloseCase();
+            CreateCase("Jan Novak");
+            CloseCase();
+            // The row lists the latest case first.
+            const string Second = "click MainRouter/MainScreen/patientCellParent/categoryRowPrefab(Clone)/contentParent/patientCellPrefab(Clone)[2]";
+            Do(Second);
+            Do(Second + "/openButton");
+            WaitForJaws();
+            Assert.Equal("Eva Mala", UnityEngine.Object.FindAnyObjectByType<WorkspaceLoader>().getIosAppInfo().patientName);
+        }
+    }
+
+    [Fact]
     public void StartupSyncListsCloudCasesByCategoryAndSearchFiltersThem()
     {
         using (var b = new TestBackend())
@@ -449,12 +468,12 @@ public class CloudJobsTests
             CloseCase();
             Patient p = Dep<PatientRepository>().getPatients().Single();
 
-            UnityEngine.StandIn.Host.OpenDeepLink("teldezo://case/" + p.supabaseId);
+            Do("link teldezo://case/" + p.supabaseId);
             WaitForJaws();
             Assert.Equal(SystemInfo.deviceUniqueIdentifier, (string)Row(b, "patients", p.supabaseId)["locked_by_device"]);
             CloseCase();
 
-            UnityEngine.StandIn.Host.OpenDeepLink("teldezo://case/" + Guid.NewGuid());
+            Do("link teldezo://case/" + Guid.NewGuid());
             Assert.True(Fixtures.RunUntil(() => Named("ChoiceDialogOverlay") != null, 60 * 30));
             Assert.Contains(Named("ChoiceDialogOverlay").GetComponentsInChildren<UnityEngine.UI.Text>(), t => t.text == "Case not found");
             Assert.Null(UnityEngine.Object.FindAnyObjectByType<WorkspaceLoader>());
@@ -470,8 +489,8 @@ public class CloudJobsTests
             new OtherDevice(b).CreateCase("Adam Bily", null);
             Player.Frames(60);
             Assert.Null(Card("Adam Bily"));
-            UnityEngine.StandIn.Host.SetFocus(false);
-            UnityEngine.StandIn.Host.SetFocus(true);
+            Do("focus off");
+            Do("focus on");
             Assert.True(Fixtures.RunUntil(() => Card("Adam Bily") != null, 600));
         }
     }
@@ -487,8 +506,8 @@ public class CloudJobsTests
             CloseCase();
             Patient p = Dep<PatientRepository>().getPatients().Single();
             new OtherDevice(b).Send(new HttpMethod("PATCH"), "rest/v1/patients?id=eq." + p.supabaseId, "{\"is_exported\":true}");
-            UnityEngine.StandIn.Host.SetFocus(false);
-            UnityEngine.StandIn.Host.SetFocus(true); // the background sync pulls the cloud's export mark
+            Do("focus off");
+            Do("focus on"); // the background sync pulls the cloud's export mark
             Assert.True(Fixtures.RunUntil(() => Dep<PatientRepository>().getPatients().Single().isExported, 600));
 
             OpenCard("Eva Mala");
@@ -543,13 +562,13 @@ public class CloudJobsTests
             Assert.Equal(5, panels.Length);
             Assert.Contains("Case list failure 1", panels[0].text.text);
 
-            panels[0].DestroyThis();
+            Do("click MainRouter/ErrorHandler/errorMessagePrefab(Clone)/DestroyThis");
             Player.Frames(5);
             panels = handler.GetComponentsInChildren<ErrorMessageHandler>();
             Assert.Equal(5, panels.Length);
             Assert.Contains(panels, x => x.text.text.Contains("Case list failure 6"));
             // The repeated error is not shown again: closing one more leaves four.
-            panels[1].DestroyThis();
+            Do("click MainRouter/ErrorHandler/errorMessagePrefab(Clone)[2]/DestroyThis");
             Player.Frames(5);
             Assert.Equal(4, handler.GetComponentsInChildren<ErrorMessageHandler>().Length);
         }

@@ -1,4 +1,4 @@
-// The native-screen jobs (launch routing, version gate, sign-up, sign-in, password reset, sign-out, terms and legal
+// The native-screen jobs (launch routing, version gate, sign-up, sign-in, password reset, sign-out, the subscription screen, terms and legal
 // acceptance, the web pages, the viewer drop screen, shortcuts, the error report), run from the start against the
 // backend stand-in (which refuses every licence).
 using System;
@@ -131,7 +131,7 @@ public class NativeScreenJobsTests
         {
             BootToViewer(b);
             Do("click MainRouter/viewerDragAndDropScreen/loginButton");
-            Router.showSignUpScreen(); // the sign-up screen's button is in no screen of the code
+            Do("click MainRouter/signInScreen/showSignUpScreen");
             Do("type MainRouter/signUpScreen/emailField " + Email);
             Do("type MainRouter/signUpScreen/passwordField " + Password);
             Do("type MainRouter/signUpScreen/passwordConfirmField " + Password);
@@ -193,7 +193,7 @@ public class NativeScreenJobsTests
             Assert.Equal("Sign-in failed: Incorrect email or password.", SignInAlert("", ""));
             Assert.Null(Dep<AuthorizationRepository>().database.getUserAuthInfo());
 
-            Router.showSignUpScreen();
+            Do("click MainRouter/signInScreen/showSignUpScreen");
             string SignUpAlert(string email, string password, string confirm)
             {
                 Do("type MainRouter/signUpScreen/emailField " + email);
@@ -255,6 +255,23 @@ public class NativeScreenJobsTests
     }
 
     [Fact]
+    public void SubscriptionScreenFromTheSettingsMenuLeadsBackToTheCaseList()
+    {
+        using (var b = new TestBackend())
+        {
+            CaseList(b);
+            Do("click MainRouter/tacAlert/acceptButton");
+            Do("click MainRouter/MainScreen/subscriptionInfoButton");
+            Do("click MainRouter/SettingsDropdownMenu/Card/SubscriptionItem");
+            Assert.NotNull(Shown("MainRouter/subscriptionScreen"));
+            Assert.Null(Shown("MainRouter/MainScreen"));
+            Do("click MainRouter/subscriptionScreen/showMainScreen");
+            Assert.NotNull(Shown("MainRouter/MainScreen"));
+            Assert.Null(Shown("MainRouter/subscriptionScreen"));
+        }
+    }
+
+    [Fact]
     public void TermsAcceptanceIsKeptAcrossARestart()
     {
         using (var b = new TestBackend())
@@ -310,18 +327,21 @@ public class NativeScreenJobsTests
             Do("click MainRouter/viewerDragAndDropScreen/loginButton");
             Do("click MainRouter/signInScreen/signUpButton");
             Assert.Equal(LicenseLinks.RegisterUrl, Host.OpenedUrls.Last());
-            Router.showSignUpScreen();
+            Do("click MainRouter/signInScreen/showSignUpScreen");
             Do("click MainRouter/signUpScreen/termsOfUseButton");
             Do("click MainRouter/signUpScreen/privacyPolicyButton");
             Assert.Equal(new[] { "https://www.teldezo.example/terms/", "https://www.teldezo.example/privacy/" }, Host.OpenedUrls.Skip(1));
 
-            Router.showAbout(); // the About button is in no screen of the code
-            Assert.True(GameObject.Find("AboutScreen").activeInHierarchy);
-            Assert.Contains(GameObject.Find("AboutScreen").GetComponentsInChildren<TMP_Text>(), t => t.text == "Version " + Application.version);
-            Player.Click(GameObject.Find("TermsBtn"));
-            Player.Click(GameObject.Find("PrivacyBtn"));
+            Do("click MainRouter/signUpScreen/logInButton");
+            Do("click MainRouter/signInScreen/showAbout");
+            Assert.Equal("Version " + Application.version, Text("AboutScreen/Overlay/Card/Version"));
+            Do("click AboutScreen/Overlay/Card/TermsBtn");
+            Do("click AboutScreen/Overlay/Card/PrivacyBtn");
             Assert.Equal(5, Host.OpenedUrls.Count);
             Assert.Equal(Host.OpenedUrls.Skip(1).Take(2), Host.OpenedUrls.Skip(3));
+            Do("click AboutScreen/Overlay/Card/CloseBtn");
+            Assert.Null(Shown("AboutScreen"));
+            Assert.NotNull(Shown("MainRouter/signInScreen"));
         }
     }
 
