@@ -1004,6 +1004,8 @@ public class JawComposite : MonoBehaviour, IWorkspaceLoadable
         foreach (ToothModel tm in teethModels)
         {
             tm.prepareSync();
+            // Loaded teeth were made before the jaw's type was read; named now that it is known.
+            tm.boundModelGO.name = (mh.jawType == ModelHandler.ModelJawType.UPPER ? "UPPER TOOTH #" : "LOWER TOOTH #") + tm.toothIndex;
             if (tm.axisVisualGO == null)
             {
                 tm.axisVisualGO = newAxisGO(tm);

@@ -576,6 +576,11 @@ public class ModelHandler : MonoBehaviour, IWorkspaceLoadable
         // dropped; after means the limit is spent only on the kept component.
         bool decimateAfterClean = TeldezoFeatureFlags.ImportPerfV2DecimateAfterClean;
         if (!decimateAfterClean) { decimate(); System.GC.Collect(); logMem("04 after decimate"); }
+        // The scan's own geometry tells its jaw and whether it lies upside down, read before the
+        // coordinate flip below; a jaw picked the wrong way round is corrected when it is loaded.
+        detectedJawType = JawTypeDetector.detectJawType(dMesh);
+        if (JawTypeDetector.isFlippedScan(dMesh, detectedJawType)) JawTypeDetector.flipMeshVertically(dMesh);
+        jawTypeMismatchDetected = detectedJawType != ModelJawType.UNDEFINED && detectedJawType != jawType;
         // Flipping handedness and turning 180 degrees about Y bring the file's coordinates into
         // the scene's frame; both run before the tree is built.
         MeshTransforms.FlipLeftRightCoordSystems(dMesh);

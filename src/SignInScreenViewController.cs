@@ -102,7 +102,9 @@ public class SignInScreenViewController : MonoBehaviour
             router.hideLoading();
             showLoginErrorInputIncorrect();
         }catch (LicenseExpiredException ex){
-            // License has expired: show the expired alert (its choice opens the billing area).
+            // License has expired: read-only, as the splash and the licence watchdog leave it; show
+            // the expired alert (its choice opens the billing area).
+            subscriptionRepository.isReadOnly = true;
             router.hideLoading();
             showLicenseExpiredError(ex);
         }catch (DeviceLimitException ex){

@@ -82,12 +82,18 @@ public class TransitionHelper : MonoBehaviour
 
         WorkspaceLoader loader = FindAnyObjectByType<WorkspaceLoader>();
         loader.setReadOnly(isReadOnly);
+        // The licence-dependent parts take the read-only look, or the editable one.
+        foreach (ILicenseDependent dependent in FindObjectsByType<ILicenseDependent>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            if (isReadOnly) dependent.doOnLicenseNotMet(); else dependent.doOnLicenseMet();
         loader.setPatientName(patient.name ?? "");
         loader.setPreviewUrl(FileLoaderDataSource.getAbsolutePath(patient.previewUrl));
         loader.setPatientSupabaseId(patient.supabaseId);
         // Loads the case when its .vis already holds data; a new case keeps the path as its save
         // target and starts from its jaw scans instead.
         loader.setVisFileUrl(visFilePath);
+        // The name panel read the name as the scene came up, before the case's name was set here.
+        NameAndLockController namePanel = FindAnyObjectByType<NameAndLockController>();
+        if (namePanel != null) namePanel.nameAndLock.setName(loader.getIosAppInfo().patientName);
 
         if (!patient.hasNonEmptyVisFile() && patient.hasAtLeastOneJaw())
         {

@@ -104,6 +104,32 @@ public class CloudJobsTests
     }
 
     [Fact]
+    public void RefusedSignInThenACaseImportedInTheViewerOpensReadOnly()
+    {
+        using (var b = new TestBackend())
+        {
+            string vis = Path.Combine(Fixtures.TempFolder("import"), "case.vis");
+            Fixtures.Boot(b.Url);
+            Fixtures.OpenJawScan(JawScanStl(Path.GetDirectoryName(vis)), vis);
+            UnityEngine.Object.FindAnyObjectByType<WorkspaceLoader>().saveWorkspace();
+            SignIn(b);
+            Do("click MainRouter/okAlert/okButton");
+            Do("click MainRouter/signInScreen/viewerButton");
+            Do("drop " + vis);
+            Assert.True(Fixtures.RunUntil(() => Named("Btn_Import to case list") != null, 300));
+            Player.Click(Named("Btn_Import to case list"));
+            WorkspaceLoader loader = null;
+            Assert.True(Fixtures.RunUntil(() => (loader = UnityEngine.Object.FindAnyObjectByType<WorkspaceLoader>()) != null
+                && loader.jawModelInitializer.modelHandlers.Count == 1 && !loader.visFileBusy && !loader.loaderGO.activeSelf, 1200));
+            Assert.True(loader.getIosAppInfo().isReadOnly);
+            Assert.False(loader.trySaveWorkspace());
+            Do("click Canvas/exportOpenButton");
+            Do("click Canvas/exportPanel/typeSelector/visPanel/panelButton");
+            Assert.Equal("Continue", UnityEngine.Object.FindAnyObjectByType<ExportPanelController>().exportButtonText.text);
+        }
+    }
+
+    [Fact]
     public void CreateCaseFromUpperAndLowerScansRegistersItAndOpensTheWorkspace()
     {
         using (var b = new TestBackend())
@@ -113,6 +139,7 @@ public class CloudJobsTests
 
             Patient p = Dep<PatientRepository>().getPatients().Single();
             Assert.Equal("Jan Novak", p.name);
+            Assert.Equal("Jan Novak", Text("Canvas/nameAndLockPanel/nameAndLock/nameText"));
             JsonObject row = Row(b, "patients", p.supabaseId);
             Assert.NotNull(row);
             Assert.True(File.Exists(FileLoaderDataSource.getAbsolutePath(p.upperJawUrl)));

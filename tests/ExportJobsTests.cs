@@ -37,14 +37,14 @@ public class ExportJobsTests : IDisposable
         Segment();
     }
 
-    // Both jaws: the upper jaw (the same scan less its back row) is opened beside the lower one.
+    // Both jaws: the upper jaw (the same scan less its back row, turned over) is opened beside the lower one.
     ModelHandler OpenBoth()
     {
         Fixtures.Boot(backend.Url);
         string folder = Fixtures.TempFolder("scan");
         scan = Fixtures.JawScanStl(folder);
         string upperScan = Path.Combine(folder, "upper.stl");
-        Fixtures.WriteBinaryStl(upperScan, Fixtures.Triangles(Fixtures.JawScan()).Where(t => t.Min(p => p.z) > -11.9));
+        Fixtures.WriteBinaryStl(upperScan, Fixtures.TurnedOver(Fixtures.Triangles(Fixtures.JawScan()).Where(t => t.Min(p => p.z) > -11.9)));
         var (upper, lower) = Fixtures.OpenJawScans(upperScan, scan);
         mh = upper;
         Segment();
@@ -109,6 +109,19 @@ public class ExportJobsTests : IDisposable
         Assert.NotEqual(ShownTriangles(upper), ShownTriangles(mh));
         Assert.Equal(Path.Combine(output, "Test patient " + DateTime.Now.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) + ".zip"),
             Directory.GetFiles(output).Single());
+    }
+
+    [Fact]
+    public void SavedTwoJawCaseReopensWithItsUpperTeethNamedUpper()
+    {
+        OpenBoth();
+        string saved = Path.Combine(output, "both.vis");
+        sm.GetComponent<WorkspaceLoader>().saveWorkspace(saved);
+        Fixtures.OpenJawScan(scan, saved);
+        var jaws = UnityEngine.Object.FindAnyObjectByType<JawModelInitializer>();
+        Assert.True(Fixtures.RunUntil(() => !jaws.GetComponent<WorkspaceLoader>().loaderGO.activeSelf && jaws.jawComposites.All(j => j.teethModels.Count == 4), 600));
+        foreach (var jaw in new[] { ModelHandler.ModelJawType.UPPER, ModelHandler.ModelJawType.LOWER })
+            Assert.All(jaws.getMHByJawType(jaw).GetComponent<JawComposite>().teethModels, t => Assert.StartsWith(jaw + " TOOTH #", t.boundModelGO.name));
     }
 
     [Fact]

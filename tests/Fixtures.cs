@@ -136,7 +136,7 @@ public static class Fixtures
         string scans = TempFolder("scans");
         Do("click MainRouter/MainScreen/createPatientButton");
         Do("type MainRouter/addNewPatientScreen/patientNameField " + name);
-        Do("pick " + JawScanStl(scans, "upper.stl"));
+        Do("pick " + UpperJawScanStl(scans));
         Do("click MainRouter/addNewPatientScreen/selectUpperJawButton");
         Do("pick " + JawScanStl(scans, "lower.stl"));
         Do("click MainRouter/addNewPatientScreen/selectLowerJawButton");
@@ -192,7 +192,8 @@ public static class Fixtures
         return mesh;
     }
 
-    // The jaw scan's teeth: round bumps of this radius and height, in a row along x at z = 0, on a low open dome.
+    // The jaw scan's teeth: round bumps of this radius and height, in a row along x at z = 0, on a low open dome (low enough
+    // that the scan's centroid stays under 1 mm, where the app's jaw type detector tells a lower jaw by its normals).
     public static readonly double[] TeethX = { -15, -5, 5, 15 };
     public const double ToothRadius = 4.0, ToothHeight = 6.0;
     // The upper scan's rim height: its tips reach about 0.2 mm into the lower tips.
@@ -200,7 +201,7 @@ public static class Fixtures
 
     public static double JawHeight(double x, double z)
     {
-        double h = 1 - (x * x / (26.0 * 26.0) + z * z / (14.0 * 14.0));
+        double h = 0.8 - (x * x / (26.0 * 26.0) + z * z / (14.0 * 14.0));
         foreach (double tx in TeethX)
         {
             double d = Math.Sqrt((x - tx) * (x - tx) + z * z);
@@ -354,9 +355,12 @@ public static class Fixtures
     public static string UpperJawScanStl(string folder, string name = "upper.stl")
     {
         string path = Path.Combine(folder, name);
-        WriteBinaryStl(path, Triangles(JawScan()).Select(t => new[] { t[0], t[2], t[1] }.Select(p => new Vector3d(p.x, UpperRim - p.y, p.z)).ToArray()));
+        WriteBinaryStl(path, TurnedOver(Triangles(JawScan())));
         return path;
     }
+
+    public static IEnumerable<Vector3d[]> TurnedOver(IEnumerable<Vector3d[]> lower) =>
+        lower.Select(t => new[] { t[0], t[2], t[1] }.Select(p => new Vector3d(p.x, UpperRim - p.y, p.z)).ToArray());
 
     // Opens a new case with an upper and a lower jaw scan in the Workspace scene, as OpenJawScan does for one; returns both jaws
     // (upper, lower) once loaded and shown.

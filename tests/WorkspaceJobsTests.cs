@@ -101,7 +101,7 @@ public class WorkspaceJobsTests : IDisposable
     [Fact]
     public void UpperAndLowerScansLoadIntoANewCase()
     {
-        string upper = Fixtures.JawScanStl(folder, "upper.stl"), lower = Fixtures.JawScanStl(folder, "lower.stl");
+        string upper = Fixtures.UpperJawScanStl(folder), lower = Fixtures.JawScanStl(folder, "lower.stl");
         var patient = new Patient("case-1", "Jane Doe", upper, lower, Path.Combine(folder, "case.vis"), null);
         UnityEngine.Object.FindAnyObjectByType<TransitionHelper>().showPatient(patient, false);
 
@@ -128,12 +128,23 @@ public class WorkspaceJobsTests : IDisposable
     public void DroppedCaseOpensReadOnlyInTheViewer()
     {
         string vis = SavedCase();
+        // The read-only look: a badge of the workspace scene, shown only while the licence is not met.
+        GameObject badge = null;
+        Action<UnityEngine.SceneManagement.Scene, UnityEngine.SceneManagement.LoadSceneMode> addBadge = (scene, mode) =>
+        {
+            badge = new GameObject("readOnlyBadge", typeof(VisibilityBasedOnLicense));
+            badge.GetComponent<VisibilityBasedOnLicense>().visibilityTarget = VisibilityBasedOnLicense.VisibilityTarget.HIDDEN;
+            badge.SetActive(false);
+        };
+        UnityEngine.SceneManagement.SceneManager.sceneLoaded += addBadge;
 
         Do("drop " + vis);
         Assert.True(Fixtures.RunUntil(() => Sm != null && Sm.activeStage == StateManager.ActiveStage.UNIVERSAL_VIEWER && Jaws.modelHandlers.Count == 1
             && Sm.universalViewerStageController.isStageActive, 1200));
+        UnityEngine.SceneManagement.SceneManager.sceneLoaded -= addBadge;
         Assert.True(Loader.getIosAppInfo().isReadOnly);
         Assert.False(Loader.canSave);
+        Assert.True(badge.activeSelf);
         Assert.Equal("Test patient", Sm.universalViewerStageController.nameAndLock.nameText.text);
         Assert.False(Jaws.modelHandlers[0].jawBase.baseModelHolderGO.activeSelf);
         // Nothing of the saved history can be undone in the viewer.
@@ -169,9 +180,64 @@ public class WorkspaceJobsTests : IDisposable
     }
 
     [Fact]
+    public void ScansPickedTheWrongWayRoundAreCorrectedWithTheAppsWarning()
+    {
+        var warnings = new System.Collections.Generic.List<string>();
+        Application.LogCallback log = (message, trace, type) => { if (type == LogType.Warning) warnings.Add(message); };
+        Application.logMessageReceived += log;
+        var (upper, lower) = Fixtures.OpenJawScans(Fixtures.JawScanStl(folder), Fixtures.UpperJawScanStl(folder));
+        Application.logMessageReceived -= log;
+
+        Assert.Equal("upper.stl", Path.GetFileName(upper.path));
+        Assert.Equal("lower.stl", Path.GetFileName(lower.path));
+        Assert.Contains("Auto-correcting jaw type from LOWER to UPPER", warnings);
+    }
+
+    [Fact]
+    public void TwoJawCaseTakesTheOcclusalPlaneAndAModeSwitchIsUndone()
+    {
+        var (upper, lower) = Fixtures.OpenJawScans(Fixtures.UpperJawScanStl(folder), Fixtures.JawScanStl(folder));
+        Fixtures.GrantEdit();
+        AddBaseButton();
+        foreach (double x in new[] { -15.0, 15.0, 5.0 }) Sm._addOcclusalPlanePoint(new Vector3((float)x, (float)Fixtures.ToothHeight, 0));
+        Sm._addBaseApplyOcclusalPlaneBeginTrim();
+        Settle();
+        Assert.Equal(StateManager.ActiveStage.ADD_BASE_TRIM, Sm.activeStage);
+        Assert.True(upper.isAlignedByOcclusalBase && lower.isAlignedByOcclusalBase);
+
+        Sm._switchToAlignerMode();
+        Sm._switchToModelMode();
+        Sm.doUndo();
+        Assert.Equal(StateManager.ActiveStage.SEPARATION_IDLE, Sm.activeStage);
+        Assert.True(Sm.separationIdleStageController.isStageActive);
+    }
+
+    [Fact]
+    public void PlyScansLoadAsciiAndBinary()
+    {
+        var scan = Fixtures.JawScan();
+        foreach (string format in new[] { "ascii", "binary_little_endian" })
+        {
+            string ply = Path.Combine(folder, format + ".ply");
+            using (var w = new BinaryWriter(File.Create(ply)))
+            {
+                w.Write(System.Text.Encoding.ASCII.GetBytes($"ply\nformat {format} 1.0\nelement vertex {scan.VertexCount}\nproperty float x\nproperty float y\nproperty float z\n"
+                    + $"element face {scan.TriangleCount}\nproperty list uchar int vertex_indices\nend_header\n"));
+                foreach (var p in scan.Vertices())
+                    if (format == "ascii") w.Write(System.Text.Encoding.ASCII.GetBytes(FormattableString.Invariant($"{p.x} {p.y} {p.z}\n")));
+                    else { w.Write((float)p.x); w.Write((float)p.y); w.Write((float)p.z); }
+                foreach (var t in scan.Triangles())
+                    if (format == "ascii") w.Write(System.Text.Encoding.ASCII.GetBytes($"3 {t.a} {t.b} {t.c}\n"));
+                    else { w.Write((byte)3); w.Write(t.a); w.Write(t.b); w.Write(t.c); }
+            }
+            Assert.Equal(scan.TriangleCount, Fixtures.OpenJawScan(ply).dMesh.TriangleCount);
+        }
+    }
+
+    [Fact]
     public void VisibilityButtonsHideAndShowTheJaws()
     {
-        var patient = new Patient("case-1", "Jane Doe", Fixtures.JawScanStl(folder, "upper.stl"), Fixtures.JawScanStl(folder, "lower.stl"), Path.Combine(folder, "case.vis"), null);
+        var patient = new Patient("case-1", "Jane Doe", Fixtures.UpperJawScanStl(folder), Fixtures.JawScanStl(folder, "lower.stl"), Path.Combine(folder, "case.vis"), null);
         UnityEngine.Object.FindAnyObjectByType<TransitionHelper>().showPatient(patient, false);
         Assert.True(Fixtures.RunUntil(() => Jaws != null && Jaws.modelHandlers.Count == 2 && Sm.separationIdleStageController.isStageActive, 1200));
         Player.Frames(1);

@@ -464,7 +464,10 @@ namespace Undo
         public override void undoAction(StateManager sm)
         {
             sm.idleModelStageController.endStage();
-            sm.beginIdleStage(previousStage);
+            // A switch made from a stage inside aligner mode returns to aligner mode, which picks
+            // its stage again from the jaws' state.
+            bool idle = previousStage == StateManager.ActiveStage.MODEL_IDLE || previousStage == StateManager.ActiveStage.ALIGN_MOVE;
+            sm.beginIdleStage(idle ? previousStage : StateManager.ActiveStage.ALIGNER_IDLE);
         }
 
         public override void doAction(StateManager sm)

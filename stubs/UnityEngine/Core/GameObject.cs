@@ -91,8 +91,9 @@ namespace UnityEngine
         public T[] GetComponents<T>() => comps.OfType<T>().ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(comps.OfType<T>()); }
 
+        // As in Unity, the object it is called on is searched even when inactive; inactive children only with includeInactive.
         IEnumerable<Component> InChildren(Type type, bool includeInactive) =>
-            Engine.Subtree(this).Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.comps.ToArray()).Where(type.IsInstanceOfType);
+            Engine.Subtree(this).Where(g => includeInactive || g == this || g.activeInHierarchy).SelectMany(g => g.comps.ToArray()).Where(type.IsInstanceOfType);
         IEnumerable<Component> InParent(Type type, bool includeInactive)
         {
             for (var t = tr; t != null; t = t.parentT)

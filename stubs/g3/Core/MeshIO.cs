@@ -1,4 +1,4 @@
-// Stand-in for the geometry library's mesh file reading and writing, STL and OBJ (library not available here).
+// Stand-in for the geometry library's mesh file reading and writing, STL and OBJ (and PLY reading) (library not available here).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -60,14 +60,14 @@ namespace g3
         public static (DMesh3, IOReadResult) ReadMesh(string sFilename)
         {
             string ext = Path.GetExtension(sFilename ?? "").ToLowerInvariant();
-            if (ext != ".stl" && ext != ".obj")
+            if (ext != ".stl" && ext != ".obj" && ext != ".ply")
                 return (null, new IOReadResult(IOCode.UnknownFormatError, "format " + ext + " is not supported"));
             byte[] data;
             try { data = File.ReadAllBytes(sFilename); }
             catch (Exception e) { return (null, new IOReadResult(IOCode.FileAccessError, "cannot open file " + sFilename + " : " + e.Message)); }
             try
             {
-                DMesh3 m = ext == ".stl" ? STLReader.Read(data) : OBJReader.Read(Encoding.UTF8.GetString(data));
+                DMesh3 m = ext == ".stl" ? STLReader.Read(data) : ext == ".ply" ? PLYReader.Read(data) : OBJReader.Read(Encoding.UTF8.GetString(data));
                 return (m, IOReadResult.Ok);
             }
             catch (Exception e) { return (null, new IOReadResult(IOCode.FileParsingError, e.Message)); }
@@ -204,6 +204,74 @@ namespace g3
             return m;
         }
         static double P(string s) { return double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture); }
+    }
+
+    // PLY, ASCII or binary little-endian: the vertices' x, y, z and the faces (fans of their index lists); other elements and
+    // properties are read past.
+    public static class PLYReader
+    {
+        public static DMesh3 Read(byte[] data)
+        {
+            int pos = 0;
+            string format = null;
+            var elements = new List<(string name, int count, List<string[]> props)>();
+            while (true)
+            {
+                int end = Array.IndexOf(data, (byte)'\n', pos);
+                if (end < 0) throw new FormatException("PLY header has no end_header");
+                string[] t = Encoding.ASCII.GetString(data, pos, end - pos).Split(new char[] { ' ', '\t', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                pos = end + 1;
+                if (t.Length == 0) continue;
+                if (t[0] == "end_header") break;
+                if (t[0] == "format") format = t[1];
+                else if (t[0] == "element") elements.Add((t[1], int.Parse(t[2], CultureInfo.InvariantCulture), new List<string[]>()));
+                else if (t[0] == "property" && elements.Count > 0) elements[elements.Count - 1].props.Add(t);
+            }
+            bool ascii = format == "ascii";
+            if (!ascii && format != "binary_little_endian") throw new FormatException("PLY format " + format + " is not supported");
+            string[] tok = ascii ? Encoding.ASCII.GetString(data, pos, data.Length - pos).Split(new char[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries) : null;
+            int ti = 0;
+            double Next(string type)
+            {
+                if (ascii) return double.Parse(tok[ti++], NumberStyles.Float, CultureInfo.InvariantCulture);
+                int at = pos;
+                switch (type)
+                {
+                    case "char": case "int8": pos += 1; return (sbyte)data[at];
+                    case "uchar": case "uint8": pos += 1; return data[at];
+                    case "short": case "int16": pos += 2; return BitConverter.ToInt16(data, at);
+                    case "ushort": case "uint16": pos += 2; return BitConverter.ToUInt16(data, at);
+                    case "int": case "int32": pos += 4; return BitConverter.ToInt32(data, at);
+                    case "uint": case "uint32": pos += 4; return BitConverter.ToUInt32(data, at);
+                    case "float": case "float32": pos += 4; return BitConverter.ToSingle(data, at);
+                    case "double": case "float64": pos += 8; return BitConverter.ToDouble(data, at);
+                    default: throw new FormatException("PLY type " + type + " is not supported");
+                }
+            }
+            DMesh3 m = new DMesh3(false, false, false, false);
+            foreach (var (name, count, props) in elements)
+            {
+                double[] vals = new double[props.Count];
+                for (int i = 0; i < count; i++)
+                {
+                    List<int> face = null;
+                    for (int k = 0; k < props.Count; k++)
+                    {
+                        string[] p = props[k];
+                        if (p[1] != "list") { vals[k] = Next(p[1]); continue; }
+                        int n = (int)Next(p[2]);
+                        var list = new List<int>(n);
+                        for (int j = 0; j < n; j++) list.Add((int)Next(p[3]));
+                        if (p[4] == "vertex_indices" || p[4] == "vertex_index") face = list;
+                    }
+                    if (name == "vertex")
+                        m.AppendVertex(new Vector3d(vals[props.FindIndex(p => p[2] == "x")], vals[props.FindIndex(p => p[2] == "y")], vals[props.FindIndex(p => p[2] == "z")]));
+                    else if (name == "face" && face != null)
+                        for (int k = 1; k + 1 < face.Count; k++) DMesh3Builder.AppendTriangle(m, face[0], face[k], face[k + 1], -1, true);
+                }
+            }
+            return m;
+        }
     }
 
     public static class StandardMeshWriter
