@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using static Example.Scenes;
+using static Example.WorkspaceControls;
 
 namespace Example
 {
@@ -20,9 +21,6 @@ namespace Example
             foreach (var t in components) g.AddComponent(t);
             return g;
         }
-
-        static void Tap(GameObject parent, string name, UnityAction action) =>
-            Child(parent, name, typeof(RectTransform), typeof(Button)).GetComponent<Button>().onClick.AddListener(action);
 
         // Before the wiring: the panels with the objects the wiring cannot name (Canvas/exportPanel, Canvas/exportStlPanel).
         public static void Build(GameObject workspace, GameObject canvas)

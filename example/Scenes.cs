@@ -19,6 +19,7 @@ namespace Example
         {
             BackendUrl = string.IsNullOrEmpty(backendUrl) ? DefaultBackendUrl : backendUrl.EndsWith("/") ? backendUrl : backendUrl + "/";
             Wiring.NotCreated.Add(typeof(MainRouter));
+            Wiring.OwnObject.Add(typeof(ButtonRecolorer));
             Wiring.PrefabComponents["patientCellPrefab"] = new[] { typeof(RectTransform), typeof(PatientCellScript) };
             Wiring.PrefabComponents["categoryRowPrefab"] = new[] { typeof(RectTransform), typeof(CategoryRowScript) };
             // The jaw model: its mesh, click detector, base, letters and colouring sit on the model's own object.
@@ -204,6 +205,7 @@ namespace Example
                 typeof(WingsManager), typeof(UIPanelController));
             Root("TimelineController", null, typeof(RectTransform), typeof(TimelineController));
             ExportPanels.Build(ws, canvas);
+            WorkspaceControls.Build(canvas);
             AlignmentPanels.Prepare(ws);
             DataObjects();
             Wiring.WireScene();
@@ -297,6 +299,7 @@ namespace Example
                 letter.GetComponent<MeshFilter>().mesh = block;
                 Host.RegisterResource("Letters/letterObj" + c, letter);
             }
+            WorkspaceControls.Finish(ws, canvas);
         }
     }
 

@@ -28,6 +28,8 @@ namespace Example
         public static readonly Dictionary<string, Type[]> PrefabComponents = new Dictionary<string, Type[]>();
         // App components that a scene holds as its own roots: a field of such a type in another scene stays empty.
         public static readonly HashSet<Type> NotCreated = new HashSet<Type>();
+        // App widgets (a button's look, a mode button) that each field has on its own object, not the scene's one.
+        public static readonly HashSet<Type> OwnObject = new HashSet<Type>();
 
         public static bool IsApp(Type t) => t.Namespace == null || !libraries.Any(n => t.Namespace == n || t.Namespace.StartsWith(n + "."));
         static bool IsPrefabName(string name) => name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -66,7 +68,7 @@ namespace Example
             {
                 if (typeof(Transform).IsAssignableFrom(type)) return Add(Carrying(Child(owner, name), field), type);
                 if (IsPrefabName(name)) return Prefab(name, LookedUp(field).Append(type).ToArray()).GetComponent(type);
-                if (IsApp(type) || shared.Contains(type))
+                if ((IsApp(type) && !OwnObject.Contains(type)) || shared.Contains(type))
                 {
                     var found = owner.GetComponent(type) ?? roots().SelectMany(r => r.GetComponentsInChildren(type, true)).FirstOrDefault()
                         ?? (prefab ? null : UnityEngine.Object.FindObjectOfType(type, true) as Component);
@@ -84,12 +86,16 @@ namespace Example
             return null;
         }
 
+        // A stage's own controls sit in its UI object, which the stage shows only while it runs.
         static GameObject Child(Component owner, string name)
         {
-            var t = owner.transform.Find(name);
+            var parent = owner.transform;
+            if (owner is _StageController stage && name != nameof(stage.uiStageGameObject) && name != nameof(stage.uiAppModeStageButtonsGameObject))
+                parent = (stage.uiStageGameObject ?? (stage.uiStageGameObject = Child(owner, nameof(stage.uiStageGameObject)))).transform;
+            var t = parent.Find(name);
             if (t != null) return t.gameObject;
             var g = new GameObject(name);
-            g.transform.SetParent(owner.transform, false);
+            g.transform.SetParent(parent, false);
             return g;
         }
 

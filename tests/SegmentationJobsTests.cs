@@ -120,7 +120,7 @@ public class SegmentationJobsTests : IDisposable
     void Outlines()
     {
         Seeds();
-        Click("StateManager/SeparationToothPointsSelectionStageController/AutoDetectButton");
+        Click("StateManager/SeparationToothPointsSelectionStageController/uiStageGameObject/AutoDetectButton");
         Assert.True(Fixtures.RunUntil(Idle, 300));
         sm._beginOutlining();
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_OUTLINE);
@@ -232,10 +232,10 @@ public class SegmentationJobsTests : IDisposable
         sm._segmentControlPointsRequestPreviousTooth();
         var tooth = jc.toothSeparationPoints["35"];
         // The slider dragged to 4 mm and let go; the threshold switch clicked from medium to high.
-        Fixtures.Do("type StateManager/SeparationToothPointsSelectionStageController/rangeSlider " + FormattableString.Invariant($"{Mathf.InverseLerp(0.1f, 20, 4)}"));
+        Fixtures.Do("type StateManager/SeparationToothPointsSelectionStageController/uiStageGameObject/rangeSlider " + FormattableString.Invariant($"{Mathf.InverseLerp(0.1f, 20, 4)}"));
         Assert.Equal(2f, tooth.expansionCoreSize, 2);
         Assert.Equal("4.00 mm", Points.rangeLabel.text);
-        Click("StateManager/SeparationToothPointsSelectionStageController/thresholdSwitch");
+        Click("StateManager/SeparationToothPointsSelectionStageController/uiStageGameObject/thresholdSwitch");
         Assert.True(Fixtures.RunUntil(Idle, 300));
         Assert.Equal(0.0023f, tooth.expansionThreshold, 5);
         sm.doUndo();
@@ -435,7 +435,7 @@ public class SegmentationJobsTests : IDisposable
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_POINTS);
         for (int seeds = 1; seeds <= 4; seeds++) { sm.doRedo(); Assert.True(Fixtures.RunUntil(Idle, 300)); }
         Assert.Equal(4, jc.toothSeparationPoints.Count);
-        Click("StateManager/SeparationToothPointsSelectionStageController/AutoDetectButton");
+        Click("StateManager/SeparationToothPointsSelectionStageController/uiStageGameObject/AutoDetectButton");
         Assert.True(Fixtures.RunUntil(Idle, 300));
         sm.doRedo();
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_OUTLINE);
