@@ -204,6 +204,8 @@ namespace Example
             Root("Definitions", null, typeof(GameObjectTemplates), typeof(JawBasesDefinitions), typeof(ModelMarkersDefinitions), typeof(ToothAttachementsDefinitions),
                 typeof(WingsManager), typeof(UIPanelController));
             Root("TimelineController", null, typeof(RectTransform), typeof(TimelineController));
+            // The jaws' tap dispatcher serves every stage (the align stage and the timeline name it).
+            Root("ModelPreciseClickDetectorManager", null, typeof(ModelPreciseClickDetectorManager));
             ExportPanels.Build(ws, canvas);
             WorkspaceControls.Build(canvas);
             AlignmentPanels.Prepare(ws);

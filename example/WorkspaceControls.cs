@@ -38,17 +38,19 @@ namespace Example
             foreach (var format in new UnityAction[] { notes.insertBold, notes.insertItalic, notes.insertBullet, notes.clearFormatting })
                 Tap(notes.gameObject, format.Method.Name, format);
 
-            var idle = sm.idleModelStageController.uiStageGameObject;
+            // (StateManager finds its stages when it starts; the scene knows them now.)
+            T Stage<T>() where T : _StageController => ws.GetComponentInChildren<T>(true);
+            var idle = Stage<IdleModelStageController>().uiStageGameObject;
             Tap(idle, "__measureDistance", sm.__measureDistance);
             Tap(idle, "_modelIdleBeginTrim", sm._modelIdleBeginTrim);
             Tap(idle, "_clickOnAddBaseEditButton", Call(sm, "_clickOnAddBaseEditButton"));
-            Tap(sm.distanceMeasurementStageController.uiStageGameObject, "__endMeasureDistance", sm.__endMeasureDistance);
-            Listen(sm.occlusalPlaneOrientStageController.applyButton.gameObject, sm._addBaseApplyOcclusalPlaneBeginTrim);
-            Listen(sm.segmentOcclusalPlaneStageController.applyButton.gameObject, sm._segmentApplyOcclusalPlaneBeginTrim);
-            Tap(sm.occlusalPlaneAddBaseStageController.uiStageGameObject, "_applyAddBaseInOcclusalPlane", sm._applyAddBaseInOcclusalPlane);
+            Tap(Stage<DistanceMeasurementStageController>().uiStageGameObject, "__endMeasureDistance", sm.__endMeasureDistance);
+            Listen(Stage<OcclusalPlaneStageController>().applyButton.gameObject, sm._addBaseApplyOcclusalPlaneBeginTrim);
+            Listen(Stage<SegmentOcclusalPlaneStageController>().applyButton.gameObject, sm._segmentApplyOcclusalPlaneBeginTrim);
+            Tap(Stage<OcclusalPlaneAddBaseStageController>().uiStageGameObject, "_applyAddBaseInOcclusalPlane", sm._applyAddBaseInOcclusalPlane);
             // The three trim stages: the tool buttons, each cut in its tool's panel, the done button; the camera tool keeps the tool it leaves.
-            foreach (var (trim, prefix) in new (TrimGeneralStageController, string)[] { (sm.trimStageController, "_trim"),
-                (sm.addBaseTrimStageController, "_addBaseTrim"), (sm.segmentationTrimStageController, "_segmentationTrim") })
+            foreach (var (trim, prefix) in new (TrimGeneralStageController, string)[] { (Stage<TrimStageController>(), "_trim"),
+                (Stage<AddBaseTrimStageController>(), "_addBaseTrim"), (Stage<SegmentTrimStageController>(), "_segmentationTrim") })
             {
                 Tap(trim.uiStageGameObject, prefix + "SetModePlaneCut", Call(sm, prefix + "SetModePlaneCut"));
                 Tap(trim.uiStageGameObject, prefix + "SetModeFreeHandCut", Call(sm, prefix + "SetModeFreeHandCut"));
@@ -59,13 +61,14 @@ namespace Example
                 Listen(trim.doneButton.gameObject, Call(sm, prefix + "End"));
             }
             // The read-only viewer's way out.
-            var viewer = sm.universalViewerStageController.uiStageGameObject;
+            var viewer = Stage<UniversalViewerStageController>().uiStageGameObject;
             Tap(viewer, "goToViewerHomepageOrExit", exiter.goToViewerHomepageOrExit);
             Tap(viewer, "exitTemporaryViewer", Child(viewer, "viewerPanel", typeof(RectTransform), typeof(ViewerPanelHandler)).GetComponent<ViewerPanelHandler>().exitTemporaryViewer);
 
-            // The jaw's base height handle is grabbed by its collider.
+            // The jaw's base height handle is grabbed by its collider; it shows while a base is added (ModelHandler.showGizmos).
             var heightSetter = ws.GetComponent<JawModelInitializer>().templateObject.GetComponent<JawBase>().jawHeightSetterGO;
             heightSetter.AddComponent<BoxCollider>().size = new Vector3(4, 4, 4);
+            heightSetter.SetActive(false);
             foreach (var stage in ws.GetComponentsInChildren<_StageController>(true))
             {
                 stage.uiStageGameObject.SetActive(false);

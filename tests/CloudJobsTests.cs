@@ -56,6 +56,13 @@ public class CloudJobsTests
         }
     }
 
+    static string Notes(string visPath)
+    {
+        var vis = new VisFileReader(visPath);
+        vis.openFile();
+        try { return vis.readString(VisConfig.patientDescription); } finally { vis.close(); }
+    }
+
     static string StoredFile(TestBackend b, string path) => Path.Combine(b.DataFolder, "storage", "cases-backup", path.Replace('/', Path.DirectorySeparatorChar));
 
     static string SignIn(TestBackend b) => Fixtures.SignIn(b, Email, Password);
@@ -64,7 +71,7 @@ public class CloudJobsTests
     // Closes the open case as the close button does and waits for the case list.
     static void CloseCase()
     {
-        UnityEngine.Object.FindAnyObjectByType<ApplicationExiter>().exitApp();
+        Do("click Canvas/topPanel/exitApp");
         // Back on the native screens the start-up licence check and the watchdog run again and are refused: their alerts, then the grant again.
         Assert.True(Fixtures.LicenceChecksRefused());
         Do("click MainRouter/okAlert/okButton");
@@ -472,16 +479,15 @@ public class CloudJobsTests
             OpenCard("Eva Mala");
             WaitForJaws();
 
-            var notes = UnityEngine.Object.FindAnyObjectByType<PatientDescriptionPanelController>(FindObjectsInactive.Include);
-            notes.showPanel();
-            notes.inputField.text = "Crowding in the lower front.";
-            notes.closeTapped();
+            Do("click Canvas/nameAndLockPanel/showPanel");
+            Do("type Canvas/patientDescriptionPanel/inputField Crowding in the lower front.");
+            // A tap in the field selects its text, which the bold button wraps.
+            Do("click Canvas/patientDescriptionPanel/inputField");
+            Do("click Canvas/patientDescriptionPanel/insertBold");
+            Do("click Canvas/patientDescriptionPanel/closeButton");
             // (The cloud row's notes are not checked: the upload this save starts carries the notes read before the push and may land after it.)
             Assert.True(Fixtures.RunUntil(() => (long)Row(b, "patients", p.supabaseId)["vis_content_version"] > version, 1800));
-            var stored = new VisFileReader(StoredFile(b, (string)Row(b, "patients", p.supabaseId)["vis_path"]));
-            stored.openFile();
-            Assert.Contains("Crowding in the lower front.", stored.readString(VisConfig.patientDescription));
-            stored.close();
+            Assert.Equal("<b>Crowding in the lower front.</b>", Notes(StoredFile(b, (string)Row(b, "patients", p.supabaseId)["vis_path"])));
         }
     }
 
@@ -548,6 +554,20 @@ public class CloudJobsTests
     }
 
     [Fact]
+    public void TheOpenCasesCategoryIsChangedFromTheWorkspace()
+    {
+        using (var b = new TestBackend())
+        {
+            GrantedCaseList(b);
+            CreateCase("Eva Mala");
+            Do("click Canvas/nameAndLockPanel/viewerStatusChanger");
+            Do("click Canvas/ViewerCategoryPicker/Card/Active CasesBtn");
+            Assert.Equal("Active Cases", Dep<PatientRepository>().getPatients().Single().category);
+            Assert.Null(GameObject.Find("/Canvas/ViewerCategoryPicker"));
+        }
+    }
+
+    [Fact]
     public void WithTheLicenceRefusedACaseOpensReadOnlyAndClosingUploadsNothing()
     {
         using (var b = new TestBackend())
@@ -568,7 +588,7 @@ public class CloudJobsTests
             Assert.True(loader.getIosAppInfo().isReadOnly);
             Assert.False(loader.canSave);
             Assert.False(loader.trySaveWorkspace());
-            UnityEngine.Object.FindAnyObjectByType<ApplicationExiter>().exitApp();
+            Do("click Canvas/topPanel/exitApp");
             Assert.True(Fixtures.LicenceChecksRefused());
             Assert.Equal(versions, Rows(b, "vis_versions").Count);
             Assert.True(Fixtures.RunUntil(() => Row(b, "patients", p.supabaseId)["locked_by_device"] == null, 300));

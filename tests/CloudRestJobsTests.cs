@@ -40,7 +40,7 @@ public class CloudRestJobsTests
     static Patient CreatedCaseOpenedFromTheList(string name)
     {
         CreateCase(name);
-        UnityEngine.Object.FindAnyObjectByType<ApplicationExiter>().exitApp();
+        Do("click Canvas/topPanel/exitApp");
         Assert.True(Fixtures.LicenceChecksRefused());
         Do("click MainRouter/okAlert/okButton");
         Grant();

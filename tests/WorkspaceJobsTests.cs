@@ -42,6 +42,14 @@ public class WorkspaceJobsTests : IDisposable
         return mh;
     }
 
+    // The same, then model mode by its button (a new case starts at the jaw selection of aligner mode), where its tools show.
+    ModelHandler OpenInModelMode()
+    {
+        ModelHandler mh = OpenForEditing();
+        Do("click " + Top + "modelModeButton");
+        return mh;
+    }
+
     // Frames until the workspace's background jobs are done: no loader shown, no jaw waiting for its new mesh.
     static void Settle()
     {
@@ -64,8 +72,10 @@ public class WorkspaceJobsTests : IDisposable
     // A click (press and release in place) where this world point shows.
     static void ClickAt(Vector3 world) => Do("tap " + Fixtures.ScenePoint(world));
 
-    // The "Add base" button's call (StateManager._clickOnAddBaseEditButton is internal).
-    static void AddBaseButton() => typeof(StateManager).GetMethod("_clickOnAddBaseEditButton", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Sm, null);
+    // The buttons of the model-mode stages (each in the panel its stage shows) and of the top bar.
+    const string Idle = "StateManager/IdleModelStageController/uiStageGameObject/", Trim = "StateManager/TrimStageController/uiStageGameObject/",
+        BaseTrim = "StateManager/AddBaseTrimStageController/uiStageGameObject/", Top = "Canvas/topPanel/";
+    static void AddBaseButton() => Do("click " + Idle + "_clickOnAddBaseEditButton");
 
     static Vector3 Screen(float x, float y, float z) => Cam.WorldToScreenPoint(new Vector3(x, y, z));
 
@@ -142,6 +152,9 @@ public class WorkspaceJobsTests : IDisposable
         Do("key LeftControl+Z");
         Assert.Equal(1, Sm.historyPointer);
         Assert.Equal(StateManager.ActiveStage.UNIVERSAL_VIEWER, Sm.activeStage);
+        // The viewer is left back to its drop screen.
+        Do("click StateManager/UniversalViewerStageController/uiStageGameObject/goToViewerHomepageOrExit");
+        Assert.True(Fixtures.RunUntil(() => GameObject.Find("/MainRouter/viewerDragAndDropScreen") != null, 600));
     }
 
     [Fact]
@@ -160,11 +173,11 @@ public class WorkspaceJobsTests : IDisposable
     public void SwitchingToAlignerModeStartsFromTheOcclusalPlaneAndBack()
     {
         OpenForEditing();
-        Sm._switchToAlignerMode();
+        Do("click " + Top + "alignerModeButton");
         Assert.Equal(StateManager.ActiveStage.SEGMENT_OCCLUSAL_PLANE, Sm.activeStage);
         Assert.True(Sm.segmentOcclusalPlaneStageController.isStageActive);
 
-        Sm._switchToModelMode();
+        Do("click " + Top + "modelModeButton");
         Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, Sm.activeStage);
         Assert.False(Sm.segmentOcclusalPlaneStageController.isStageActive);
         Assert.True(Sm.idleModelStageController.isStageActive);
@@ -189,6 +202,7 @@ public class WorkspaceJobsTests : IDisposable
     {
         var (upper, lower) = Fixtures.OpenJawScans(Fixtures.UpperJawScanStl(folder), Fixtures.JawScanStl(folder));
         Fixtures.GrantEdit();
+        Do("click " + Top + "modelModeButton");
         AddBaseButton();
         foreach (double x in new[] { -15.0, 15.0, 5.0 }) Sm._addOcclusalPlanePoint(new Vector3((float)x, (float)Fixtures.ToothHeight, 0));
         Sm._addBaseApplyOcclusalPlaneBeginTrim();
@@ -196,9 +210,9 @@ public class WorkspaceJobsTests : IDisposable
         Assert.Equal(StateManager.ActiveStage.ADD_BASE_TRIM, Sm.activeStage);
         Assert.True(upper.isAlignedByOcclusalBase && lower.isAlignedByOcclusalBase);
 
-        Sm._switchToAlignerMode();
-        Sm._switchToModelMode();
-        Sm.doUndo();
+        Do("click " + Top + "alignerModeButton");
+        Do("click " + Top + "modelModeButton");
+        Do("key LeftControl+Z");
         Assert.Equal(StateManager.ActiveStage.SEPARATION_IDLE, Sm.activeStage);
         Assert.True(Sm.separationIdleStageController.isStageActive);
     }
@@ -286,7 +300,7 @@ public class WorkspaceJobsTests : IDisposable
         Assert.Equal(50, Cam.orthographicSize);
         Assert.True(Vector3.Distance(new Vector3(0, 200, 0), Cam.transform.position) < 0.01f);
 
-        pivot.GetComponent<CameraController>().resetView();
+        Do("click Canvas/viewButtons/resetView");
         Assert.True(Quaternion.Angle(Quaternion.identity, pivot.rotation) < 0.01f);
         Assert.Equal(size, Cam.orthographicSize);
     }
@@ -294,16 +308,16 @@ public class WorkspaceJobsTests : IDisposable
     [Fact]
     public void MeasuringTheDistanceBetweenTwoTapsOnTheJaw()
     {
-        OpenForEditing();
+        OpenInModelMode();
         Do("click Canvas/viewButtons/top");
-        Sm.__measureDistance();
+        Do("click " + Idle + "__measureDistance");
         Assert.Equal(StateManager.ActiveStage.DISTANCE_MEASUREMENT, Sm.activeStage);
 
         ClickAt(new Vector3(-15, 0, 0));
         ClickAt(new Vector3(15, 0, 0));
         Assert.Equal("30.00 mm", Sm.distanceMeasurementStageController.distanceText.text);
 
-        Sm.__endMeasureDistance();
+        Do("click StateManager/DistanceMeasurementStageController/uiStageGameObject/__endMeasureDistance");
         Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, Sm.activeStage);
         Assert.Equal("", Sm.distanceMeasurementStageController.distanceText.text);
     }
@@ -311,44 +325,55 @@ public class WorkspaceJobsTests : IDisposable
     [Fact]
     public void PlaneTrimCutsTheJawAndUndoRedoRestoreIt()
     {
-        ModelHandler mh = OpenForEditing();
+        ModelHandler mh = OpenInModelMode();
         int before = mh.dMesh.TriangleCount;
-        Sm._modelIdleBeginTrim();
-        Sm._trimSetModePlaneCut();
+        Do("click " + Idle + "_modelIdleBeginTrim");
+        Do("click " + Trim + "_trimSetModePlaneCut");
         // The user swipes a line across the front view at the height of y = 3 mm.
         Drag(Screen(-40, 3, 0), Screen(40, 3, 0));
-        Sm._trimDoPlaneCut();
+        Do("click " + Trim + "panelPlaneCut/_trimDoPlaneCut");
         Settle();
         int cut = mh.dMesh.TriangleCount;
         Assert.True(cut < before);
         Assert.True(mh.dMesh.Vertices().All(v => v.y < 3.01));
 
-        Sm.doUndo();
+        Do("click StateManager/undoButtonGO");
         Settle();
         Assert.Equal(before, mh.dMesh.TriangleCount);
-        Sm.doRedo();
+        Do("key LeftControl+Y");
         Settle();
         Assert.Equal(cut, mh.dMesh.TriangleCount);
+        Do("click " + Trim + "doneButton");
+        Settle();
+        Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, Sm.activeStage);
     }
 
     [Fact]
     public void FreeHandTrimRemovesWhatTheLoopEncloses()
     {
-        ModelHandler mh = OpenForEditing();
+        ModelHandler mh = OpenInModelMode();
         int before = mh.dMesh.TriangleCount;
-        Sm._modelIdleBeginTrim();
-        Sm._trimSetModeFreeHandCut();
+        Do("click " + Idle + "_modelIdleBeginTrim");
+        Do("click " + Trim + "_trimSetModeFreeHandCut");
         Drag(Screen(-10, -5, 0), Screen(10, -5, 0), Screen(10, 10, 0), Screen(-10, 10, 0), Screen(-10, -5, 0));
         Settle();
-        Sm._trimDoFreeHandCut();
+        Do("click " + Trim + "panelDrawCut/_trimDoFreeHandCut");
         Settle();
 
         Assert.True(mh.dMesh.TriangleCount < before);
         Assert.True(mh.dMesh.Vertices().All(v => Math.Abs(v.x) > 9.5));
         Assert.Contains(mh.dMesh.Vertices(), v => Math.Abs(v.x) > 20);
-        Sm.doUndo();
+        Do("key LeftControl+Z");
         Settle();
         Assert.Equal(before, mh.dMesh.TriangleCount);
+        Do("click StateManager/redoButtonGO");
+        Settle();
+        Assert.True(mh.dMesh.TriangleCount < before);
+        // The camera tool keeps the cut tool it leaves, which its undo takes up again.
+        Do("click " + Trim + "_trimSetModeCameraMove");
+        Assert.Equal(TrimGeneralStageController.TrimMode.CAMERA, Sm.trimStageController.mode);
+        Do("key LeftControl+Z");
+        Assert.Equal(TrimGeneralStageController.TrimMode.DRAW_CUT, Sm.trimStageController.mode);
     }
 
     // The occlusal plane stage from the "Add base" button: three taps on the jaw seen from the top, then apply.
@@ -361,7 +386,7 @@ public class WorkspaceJobsTests : IDisposable
         var taps = new[] { new Vector3(-15, 0, 0), new Vector3(15, 0, 0), new Vector3(0, 0, -8) };
         foreach (var t in taps) ClickAt(t);
         int[] near = taps.Select(t => mh.dMesh.VertexIndices().OrderBy(v => Math.Pow(mh.dMesh.GetVertex(v).x - t.x, 2) + Math.Pow(mh.dMesh.GetVertex(v).z - t.z, 2)).First()).ToArray();
-        Sm._addBaseApplyOcclusalPlaneBeginTrim();
+        Do("click StateManager/OcclusalPlaneStageController/uiStageGameObject/applyButton");
         Settle();
         return near;
     }
@@ -369,7 +394,7 @@ public class WorkspaceJobsTests : IDisposable
     [Fact]
     public void OcclusalPlaneFromThreeTapsLevelsAndCentresTheJaw()
     {
-        ModelHandler mh = OpenForEditing();
+        ModelHandler mh = OpenInModelMode();
         int[] tapped = LevelByThreeTaps(mh);
 
         Assert.Equal(StateManager.ActiveStage.ADD_BASE_TRIM, Sm.activeStage);
@@ -382,13 +407,13 @@ public class WorkspaceJobsTests : IDisposable
     [Fact]
     public void TrimBeforeTheBaseCutsTheLevelledJaw()
     {
-        ModelHandler mh = OpenForEditing();
+        ModelHandler mh = OpenInModelMode();
         LevelByThreeTaps(mh);
         int before = mh.dMesh.TriangleCount;
         Do("click Canvas/viewButtons/front");
-        Sm._addBaseTrimSetModePlaneCut();
+        Do("click " + BaseTrim + "_addBaseTrimSetModePlaneCut");
         Drag(Screen(-60, -3, 0), Screen(60, -3, 0));
-        Sm._addBaseTrimDoPlaneCut();
+        Do("click " + BaseTrim + "panelPlaneCut/_addBaseTrimDoPlaneCut");
         Settle();
         Assert.True(mh.dMesh.TriangleCount < before);
         Assert.True(mh.dMesh.Vertices().All(v => v.y > -3.01));
@@ -404,18 +429,25 @@ public class WorkspaceJobsTests : IDisposable
     [Fact]
     public void BaseIsAddedWithTheEmbossedNameAndCanBeEditedAgain()
     {
-        ModelHandler mh = OpenForEditing();
+        ModelHandler mh = OpenInModelMode();
         mh.rebuildFoundationObjectsFromDmesh(true);
         Fixtures.SegmentJaw(mh);
-        // The occlusal plane through three tooth tips, as the stage records the taps on the jaw.
+        // The occlusal plane through three points of the gum (away from the teeth, which take their own taps), tapped from the top.
         AddBaseButton();
-        foreach (double x in new[] { -15.0, 15.0, 5.0 }) Sm._addOcclusalPlanePoint(new Vector3((float)x, (float)Fixtures.ToothHeight, 0));
-        Sm._addBaseApplyOcclusalPlaneBeginTrim();
+        Do("click Canvas/viewButtons/top");
+        foreach (var p in new[] { new Vector3(-20, 0, -5), new Vector3(20, 0, -5), new Vector3(0, 0, -9) }) ClickAt(p);
+        Do("click StateManager/OcclusalPlaneStageController/uiStageGameObject/applyButton");
         Settle();
-        Sm._addBaseTrimEnd();
+        Assert.Equal(StateManager.ActiveStage.ADD_BASE_TRIM, Sm.activeStage);
+        Do("click " + BaseTrim + "doneButton");
         Settle();
         Assert.Equal(StateManager.ActiveStage.OCCLUSAL_PLANE_ADD_BASE, Sm.activeStage);
-        Sm._applyAddBaseInOcclusalPlane();
+        // The base's height handle dragged 2 mm down, seen from the front.
+        Do("click Canvas/viewButtons/front");
+        Vector3 handle = mh.jawBase.jawHeightSetterGO.transform.position;
+        Do("drag " + Fixtures.ScenePoint(handle) + ", " + Fixtures.ScenePoint(handle + Vector3.down * 2));
+        Assert.InRange(handle.y - mh.jawBase.jawHeightSetterGO.transform.position.y, 1.8f, 2.2f);
+        Do("click StateManager/OcclusalPlaneAddBaseStageController/uiStageGameObject/_applyAddBaseInOcclusalPlane");
         Settle();
 
         Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, Sm.activeStage);
@@ -530,10 +562,9 @@ public class WorkspaceJobsTests : IDisposable
         var move = new ToothTimelineMovement(Vector3.zero, new Vector3(1, 0, 0), Quaternion.identity, Quaternion.identity);
         Assert.Equal(4, timeline.getTimelineStepsRequired(move));
 
-        SettingsPanelController panel = Loader.settingsPanelController;
-        panel.showPanel();
-        Player.Type(panel.transform.Find("IN_OUTSpeed/speedInputField").gameObject, "0,5", TextWriter.Null);
-        panel.saveForProjectTapped();
+        Do("click " + Top + "showPanel");
+        Do("type StateManager/settingsPanelController/IN_OUTSpeed/speedInputField 0,5");
+        Do("click StateManager/settingsPanelController/saveForProjectButton");
         Assert.Equal(2, timeline.getTimelineStepsRequired(move));
         string vis = Loader.getIosAppInfo().visFileUrl;
         BootToViewer();
