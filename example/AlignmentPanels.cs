@@ -148,7 +148,7 @@ namespace Example
             return g;
         }
 
-        static void Handle<T>(GameObject handle, Vector3 grab, Vector3 size, Action<T> setAxis) where T : Component
+        internal static void Handle<T>(GameObject handle, Vector3 grab, Vector3 size, Action<T> setAxis) where T : Component
         {
             if (handle.GetComponent<LeanSelectable>() == null) handle.AddComponent<LeanSelectable>();
             var box = handle.GetComponent<BoxCollider>() ?? handle.AddComponent<BoxCollider>();

@@ -78,6 +78,15 @@ namespace Example
             milling.millingBaseSelector.onValueChanged.AddListener(milling.setMillingBase);
             milling.distanceSlider.onValueChanged.AddListener(milling.setMillingDistance);
             milling.contourSlider.onValueChanged.AddListener(milling.setMillingContours);
+            // The sliders' ranges: the print cones' angle in whole degrees, the trimline's distance and contour offset in mm.
+            print.conesAngleSlider.maxValue = 45;
+            print.conesAngleSlider.wholeNumbers = true;
+            milling.distanceSlider.maxValue = 5;
+            milling.contourSlider.maxValue = 2;
+            // The milling base's move handles (its gizmos, shown while trimming): arrows along x and z.
+            var gizmos = millingBase.GetComponent<MillingBaseController>().gizmosGO;
+            AlignmentPanels.Handle<Lean.Touch.LeanDragTranslateAlongAxis>(Child(gizmos, "XArrow"), Vector3.right * 6, new Vector3(8, 1, 1), h => h.targetAxis = Axis.AXIS_X);
+            AlignmentPanels.Handle<Lean.Touch.LeanDragTranslateAlongAxis>(Child(gizmos, "ZArrow"), Vector3.forward * 6, new Vector3(1, 1, 8), h => h.targetAxis = Axis.AXIS_Z);
             canvas.transform.Find("exportDialog").gameObject.SetActive(false);
         }
     }

@@ -203,7 +203,7 @@ public class ExportJobsTests : IDisposable
         Assert.Same(mh.jawBase.hollowJawBaseMesh, mh.jawBase.usedJawBaseMesh);
         Do("click Canvas/exportStlPanel/verticalPrintSwitch");
         // The cone angle slider dragged to 30 degrees.
-        GameObject.Find("/Canvas/exportStlPanel/conesAngleSlider").GetComponent<UnityEngine.UI.Slider>().onValueChanged.Invoke(30);
+        Do("type Canvas/exportStlPanel/conesAngleSlider 30");
         Assert.Equal(30, mh.jawBase.verticalBaseAngle);
         Assert.Same(mh.jawBase.hollowVerticalPrintJawBaseMesh, mh.jawBase.usedJawBaseMesh);
 
@@ -219,20 +219,40 @@ public class ExportJobsTests : IDisposable
     [Fact]
     public void TrimmingExportsTheTrimlineAsCsvInTheMillingBaseFrame()
     {
-        // A milling base found on disk, as the trimming machine's bases are installed.
+        // Two milling bases found on disk, as the trimming machine's bases are installed.
         Open(() =>
         {
             string bases = Path.Combine(Application.streamingAssetsPath, "MillingBases");
             Directory.CreateDirectory(bases);
             Fixtures.WriteBinaryStl(Path.Combine(bases, "T120.stl"), Fixtures.Triangles(Fixtures.Dome(30, 3, 24)));
+            Fixtures.WriteBinaryStl(Path.Combine(bases, "W90.stl"), Fixtures.Triangles(Fixtures.Dome(25, 3, 24)));
         });
         OpenStlPage();
         Do("click Canvas/exportStlPanel/trimSwitch");
         Assert.True(jc.millingBaseGO.activeInHierarchy);
-        var outline = jc.millingBaseGO.GetComponentInChildren<ModelPart.MillingOutline>();
-        Vector3[] points = outline.pointPositions;
-        Assert.True(points.Length > 8);
+        // The other base chosen from the list, the distance slider dragged to 1 mm.
+        Do("click Canvas/exportStlPanel/millingBaseSelector");
+        Do("click Canvas/exportStlPanel/millingBaseSelector/Dropdown List/" + GameObject.Find("/Canvas/exportStlPanel/millingBaseSelector/Dropdown List")
+            .transform.Cast<Transform>().Single(i => i.name.EndsWith(": W90")).name);
+        var repo = UnityEngine.Object.FindAnyObjectByType<PrintSettingsRepository>(FindObjectsInactive.Include);
+        Assert.Equal("w90", repo.printSettings.millingOutlineBaseId);
+        Do("type Canvas/exportStlPanel/distanceSlider 1");
+        Assert.Equal(1f, jc.millingDistance);
+        // The base moved 3 mm along x by its arrow, and a waypoint of the trimline dragged 2 mm, both seen from the top.
+        Do("click Canvas/viewButtons/top");
         Transform milling = jc.millingBaseGO.transform;
+        Vector3 at = milling.position, arrow = milling.Find("gizmosGO/XArrow").TransformPoint(milling.Find("gizmosGO/XArrow").GetComponent<BoxCollider>().center);
+        Do("drag " + Fixtures.ScenePoint(arrow) + ", " + Fixtures.ScenePoint(arrow + Vector3.right * 3));
+        Assert.InRange(milling.position.x - at.x, 2.5f, 3.5f);
+        var outline = jc.millingBaseGO.GetComponentInChildren<ModelPart.MillingOutline>();
+        Vector3[] before = outline.pointPositions;
+        var waypoint = UnityEngine.Object.FindObjectsOfType<ModelPart.MillingWaypointHandle>().First(w => w.waypointIndex == 0);
+        Vector3 wp = waypoint.transform.position;
+        Do("drag " + Fixtures.ScenePoint(wp) + ", " + Fixtures.ScenePoint(wp + Vector3.forward * 2));
+        Assert.True(waypoint == null || waypoint.isLocked);
+        Vector3[] points = outline.pointPositions;
+        Assert.NotEqual(before, points);
+        Assert.True(points.Length > 8);
 
         var zip = Export("exportFinalButton");
 
@@ -259,21 +279,24 @@ public class ExportJobsTests : IDisposable
         Assert.True(handle.activeInHierarchy);
         Assert.Equal(bottom, handle.transform.localPosition.y, 3);
 
-        // The base handle dragged up: the gum below it is cut flat at the handle, and stays so.
-        handle.transform.localPosition = new Vector3(0, bottom + 0.3f, 0);
+        // The base handle set 0.3 mm up (the test scan's gum ends above the lowest base its drag allows, 5 mm below the
+        // teeth): the gum below it is cut flat at the handle, and stays so.
+        float cut = bottom + 0.3f;
+        handle.transform.localPosition = new Vector3(0, cut, 0);
         Do("wait 3");
-        Assert.Equal(bottom + 0.3f, gum.vertices.Min(v => v.y), 4);
+        Assert.Equal(cut, gum.vertices.Min(v => v.y), 4);
 
-        // Hollow on: a hollow shell is shown instead of the solid gum; off again: the cut solid is back.
+        // Hollow on: a hollow shell is shown instead of the solid gum, and exported; off again: the cut solid is back.
         Do("click Canvas/exportStlPanel/hollowBaseSwitch", "wait 2");
         Transform hollow = mh.transform.Find("ClosedGumHollowPreview");
         Assert.True(hollow.gameObject.activeSelf);
         Assert.True(hollow.GetComponent<MeshFilter>().sharedMesh.triangles.Length / 3 > gum.triangles.Length / 3);
         Assert.True(mh.GetComponent<MeshRenderer>().forceRenderingOff);
+        Assert.True(StlTriangles(Export("exportFinalButton")["L0 - Test patient.stl"]) > ShownTriangles());
         Do("click Canvas/exportStlPanel/hollowBaseSwitch", "wait 2");
         Assert.False(hollow.gameObject.activeSelf);
         Assert.False(mh.GetComponent<MeshRenderer>().forceRenderingOff);
-        Assert.Equal(bottom + 0.3f, mh.GetComponent<MeshFilter>().mesh.vertices.Min(v => v.y), 4);
+        Assert.Equal(cut, mh.GetComponent<MeshFilter>().mesh.vertices.Min(v => v.y), 4);
     }
 
     [Fact]
@@ -294,11 +317,12 @@ public class ExportJobsTests : IDisposable
         var letters = mh.jawBase.lettersWithBase.GetComponent<NamePositionGizmoController>().getnameProjectedOnJaw().GetAllChilds();
         Assert.Equal("Test patient".Replace(" ", "").Length, letters.Count);
         Assert.All(letters, l => AssertOnSurface(l.transform.position));
-        // The base handle dragged 2 mm lower: the letters are projected again, onto the new surface.
+        // The base handle dragged 2 mm lower: the letters follow it and are projected again, onto the surface.
         var before = letters.Select(l => l.transform.position).ToList();
-        mh.jawBase.jawHeightSetterGO.transform.localPosition = new Vector3(0, -5, 0);
+        Vector3 grab = mh.jawBase.jawHeightSetterGO.transform.position;
+        Do("drag " + Fixtures.ScenePoint(grab) + ", " + Fixtures.ScenePoint(grab + Vector3.down * 2));
+        Assert.True(mh.jawBase.jawHeightSetterGO.transform.localPosition.y < -3);
         mh.rebuildBase();
-        mh.jawBase.refreshNameBlockPosition();
         Assert.All(letters, l => AssertOnSurface(l.transform.position));
         Assert.NotEqual(before, letters.Select(l => l.transform.position).ToList());
 
