@@ -18,12 +18,17 @@ namespace Example
             top.modelModeButton = Child(top.gameObject, "modelModeButton", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(Lean.Gui.LeanButton), typeof(UIAppModeButton)).GetComponent<UIAppModeButton>();
             top.alignerModeButton = Child(top.gameObject, "alignerModeButton", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(Lean.Gui.LeanButton), typeof(UIAppModeButton)).GetComponent<UIAppModeButton>();
             Child(canvas.transform.Find("nameAndLockPanel").gameObject, "viewerStatusChanger", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button), typeof(ViewerStatusChanger));
+            // The jaws' tap detector serves every stage: a scene object of its own, not in a stage's panel.
+            new GameObject(nameof(ModelPreciseClickDetectorManager), typeof(ModelPreciseClickDetectorManager));
         }
 
         // After the wiring: the listeners; every stage's UI object starts hidden (a stage shows it while it runs).
         public static void Finish(GameObject ws, GameObject canvas)
         {
             var sm = ws.GetComponent<StateManager>();
+            // StateManager finds its stages among its children when it starts, after this: the listeners take the same ones now.
+            foreach (var f in typeof(StateManager).GetFields())
+                if (typeof(_StageController).IsAssignableFrom(f.FieldType)) f.SetValue(sm, ws.GetComponentInChildren(f.FieldType, true));
             var top = canvas.GetComponentInChildren<TopPanelHandler>();
             Listen(top.modelModeButton.gameObject, sm._switchToModelMode);
             Listen(top.alignerModeButton.gameObject, sm._switchToAlignerMode);
@@ -63,14 +68,46 @@ namespace Example
             Tap(viewer, "goToViewerHomepageOrExit", exiter.goToViewerHomepageOrExit);
             Tap(viewer, "exitTemporaryViewer", Child(viewer, "viewerPanel", typeof(RectTransform), typeof(ViewerPanelHandler)).GetComponent<ViewerPanelHandler>().exitTemporaryViewer);
 
-            // The jaw's base height handle is grabbed by its collider.
+            Segmentation(sm);
+
+            // The jaw's base height handle is grabbed by its collider; it starts hidden (the base stages show it).
             var heightSetter = ws.GetComponent<JawModelInitializer>().templateObject.GetComponent<JawBase>().jawHeightSetterGO;
             heightSetter.AddComponent<BoxCollider>().size = new Vector3(4, 4, 4);
+            heightSetter.SetActive(false);
             foreach (var stage in ws.GetComponentsInChildren<_StageController>(true))
             {
                 stage.uiStageGameObject.SetActive(false);
                 stage.uiAppModeStageButtonsGameObject.SetActive(false);
             }
+        }
+
+        // The segmentation stages' controls: aligner idle's seed placement, jaw selection's begin button, the seed stage's remove
+        // (its reset button), tooth steps, auto-detect and done (outlining), the outlines' finish, the selected outline's tools, steps
+        // and apply, the axes' steps and finish button, the base's apply. An outline's control point is grabbed by its collider; the
+        // failed-tooth dialog starts hidden and closes by its button.
+        static void Segmentation(StateManager sm)
+        {
+            Tap(sm.idleAlignerStageController.uiStageGameObject, "_segmentBeginControlPoints", sm._segmentBeginControlPoints);
+            Listen(sm.separationIdleStageController.separationBeginButtonGO, Call(sm, "_processSelectedModel"));
+            var seeds = sm.separationToothPointsSelectionStageController;
+            Listen(seeds.resetButton, sm._segmentControlPointsRemoveTooth);
+            Listen(seeds.doneButtonGO, sm._beginOutlining);
+            foreach (var action in new UnityAction[] { sm._segmentControlPointsRequestNextTooth, sm._segmentControlPointsRequestPreviousTooth, seeds.autoDetectTeeth })
+                Tap(seeds.uiStageGameObject, action.Method.Name, action);
+            Tap(sm.separationToothOutlineStageController.uiStageGameObject, "_segmentOutlineFinish", sm._segmentOutlineFinish);
+            var outline = sm.separationToothOutlineSelectedStageController;
+            foreach (var action in new UnityAction[] { outline.switchToDragTool, outline.switchToDrawTool, outline.centerCameraToActiveOutlinePack,
+                sm._segmentSelectedOutlineRequestNextTooth, sm._segmentSelectedOutlineRequestPreviousTooth, sm._applyOutlineEdit })
+                Tap(outline.uiStageGameObject, action.Method.Name, action);
+            outline.outlineControlPointTemplateGO.AddComponent<SphereCollider>().radius = 0.3f;
+            var axes = sm.separationAxisTuneStageController;
+            Tap(axes.uiStageGameObject, "_segmentAxisSetupNextTooth", sm._segmentAxisSetupNextTooth);
+            Tap(axes.uiStageGameObject, "_segmentAxisSetupPreviousTooth", sm._segmentAxisSetupPreviousTooth);
+            Listen(axes.finishSetupButtonGO, Call(sm, "segmentFinishJaw"));
+            var failed = axes.segmentationFailedOnToothDialogHandler.gameObject;
+            Tap(failed, "close", axes.segmentationFailedOnToothDialogHandler.close);
+            failed.SetActive(false);
+            Tap(sm.segmentAddBaseStageController.uiStageGameObject, "_segmentApplyAddBase", sm._segmentApplyAddBase);
         }
 
         // A button in the panel, by its name (made if missing), whose click calls the action.

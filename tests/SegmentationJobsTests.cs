@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using g3;
-using Lean.Touch;
 using UnityEngine;
 using Xunit;
 
@@ -35,7 +34,7 @@ public class SegmentationJobsTests : IDisposable
         Attach(Fixtures.OpenJawScan(stl));
         tops = Fixtures.TeethX.Select(x => Nearest(new Vector3((float)x, 0, 0), true)).ToArray();
         Fixtures.GrantEdit();
-        sm._switchToAlignerMode();
+        Click("Canvas/topPanel/alignerModeButton");
         Click("Canvas/viewButtons/top");
     }
 
@@ -93,15 +92,19 @@ public class SegmentationJobsTests : IDisposable
         Assert.Equal("", said.ToString());
     }
 
-    // The buttons' calls that StateManager keeps internal.
-    static void Call(object o, string method) => o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, null);
+    // A control in the stage's panel (its UI object, shown while the stage runs).
+    static string Stage<T>(string control) => "StateManager/" + typeof(T).Name + "/uiStageGameObject/" + control;
+
+    // The keyboard's undo and redo.
+    static void Undo() => Fixtures.Do("key LeftControl+Z");
+    static void Redo() => Fixtures.Do("key LeftControl+Y");
 
     // F2 on three points at one height, the middle one in front: the plane is level already, so the jaw is only shifted.
     void Level()
     {
         float y = (float)Fixtures.JawHeight(5, 2);
         Tap(new Vector3(5, y, 2)); Tap(new Vector3(-5, y, -2)); Tap(new Vector3(15, y, -2));
-        sm._segmentApplyOcclusalPlaneBeginTrim();
+        Click(Stage<SegmentOcclusalPlaneStageController>("applyButton"));
         WaitFor(StateManager.ActiveStage.SEPARATION_IDLE);
     }
 
@@ -110,7 +113,7 @@ public class SegmentationJobsTests : IDisposable
     {
         Level();
         Tap(At(tops[0]));
-        Call(sm, "_processSelectedModel");
+        Click(Stage<SeparationIdleStageController>("separationBeginButtonGO"));
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_POINTS);
         foreach (int v in tops) Tap(At(v));
         Assert.True(Fixtures.RunUntil(Idle, 300));
@@ -120,9 +123,9 @@ public class SegmentationJobsTests : IDisposable
     void Outlines()
     {
         Seeds();
-        Click("StateManager/SeparationToothPointsSelectionStageController/uiStageGameObject/AutoDetectButton");
+        Click(Stage<SeparationToothPointsSelectionStageController>("AutoDetectButton"));
         Assert.True(Fixtures.RunUntil(Idle, 300));
-        sm._beginOutlining();
+        Click(Stage<SeparationToothPointsSelectionStageController>("doneButtonGO"));
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_OUTLINE);
     }
 
@@ -130,7 +133,7 @@ public class SegmentationJobsTests : IDisposable
     void Teeth()
     {
         Outlines();
-        sm._segmentOutlineFinish();
+        Click(Stage<SeparationToothOutlineStageController>("_segmentOutlineFinish"));
         WaitFor(StateManager.ActiveStage.SEPARATION_AXIS_TUNE, 1800);
     }
 
@@ -143,9 +146,9 @@ public class SegmentationJobsTests : IDisposable
         Assert.Equal(StateManager.ActiveStage.SEGMENT_OCCLUSAL_PLANE, sm.activeStage);
         Assert.True(jc.occlusalPlaneGroupGO.activeSelf);
         Level();
-        sm._switchToModelMode();
+        Click("Canvas/topPanel/modelModeButton");
         Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, sm.activeStage);
-        sm._switchToAlignerMode();
+        Click("Canvas/topPanel/alignerModeButton");
         Assert.Equal(StateManager.ActiveStage.SEPARATION_IDLE, sm.activeStage);
         Assert.True(sm.separationIdleStageController.isStageActive);
     }
@@ -158,7 +161,7 @@ public class SegmentationJobsTests : IDisposable
         foreach (int v in clicked) Tap(At(v));
         Tap(At(tops[1]));
         Assert.Equal(3, jc.getOcclusalPlaneControlObject().GetComponent<OcclusalPlane>().points.Count);
-        sm._segmentApplyOcclusalPlaneBeginTrim();
+        Click(Stage<SegmentOcclusalPlaneStageController>("applyButton"));
         WaitFor(StateManager.ActiveStage.SEPARATION_IDLE);
         Assert.True(mh.isAlignedByOcclusalBase);
         foreach (int v in clicked) Assert.InRange(At(v).y, -0.3f, 0.3f);
@@ -173,7 +176,7 @@ public class SegmentationJobsTests : IDisposable
         Tap(At(tops[0]));
         Assert.Equal(0, sm.separationIdleStageController.selectedJawModelIndex);
         Assert.Equal("SEGMENT", sm.separationIdleStageController.separationBeginButtonGO.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
-        Call(sm, "_processSelectedModel");
+        Click(Stage<SeparationIdleStageController>("separationBeginButtonGO"));
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_POINTS);
         Assert.NotNull(mh.modelGraph);
         Assert.True(Points.isStageActive);
@@ -186,8 +189,8 @@ public class SegmentationJobsTests : IDisposable
         Seeds();
         Assert.Equal(new[] { "38", "37", "36", "35" }, jc.toothSeparationPoints.Keys.ToArray());
         for (int i = 0; i < tops.Length; i++) Assert.True(Vector3.Distance(jc.toothSeparationPoints["3" + (8 - i)].centerPointPos, At(tops[i])) < 0.5f);
-        sm._segmentControlPointsRequestPreviousTooth();
-        sm._segmentControlPointsRemoveTooth();
+        Click(Stage<SeparationToothPointsSelectionStageController>("_segmentControlPointsRequestPreviousTooth"));
+        Click(Stage<SeparationToothPointsSelectionStageController>("resetButton"));
         Assert.False(jc.toothSeparationPoints.ContainsKey("35"));
         Tap(At(tops[3]));
         Assert.True(jc.toothSeparationPoints.ContainsKey("35"));
@@ -212,9 +215,9 @@ public class SegmentationJobsTests : IDisposable
         Open(FissuredJawScan());
         Level();
         Tap(At(tops[0]));
-        Call(sm, "_processSelectedModel");
+        Click(Stage<SeparationIdleStageController>("separationBeginButtonGO"));
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_POINTS);
-        Points.autoDetectTeeth();
+        Click(Stage<SeparationToothPointsSelectionStageController>("autoDetectTeeth"));
         Assert.True(Fixtures.RunUntil(() => Idle() && TeethTriangles() > 0, 600));
         Assert.Equal(jc.toothSeparationPoints.Count, jc.toothOutlines.Count);
         // The fissures of the two end teeth give their seeds; on this jaw the valleys beside the middle teeth give the others.
@@ -229,17 +232,17 @@ public class SegmentationJobsTests : IDisposable
     {
         Open();
         Seeds();
-        sm._segmentControlPointsRequestPreviousTooth();
+        Click(Stage<SeparationToothPointsSelectionStageController>("_segmentControlPointsRequestPreviousTooth"));
         var tooth = jc.toothSeparationPoints["35"];
         // The slider dragged to 4 mm and let go; the threshold switch clicked from medium to high.
-        Fixtures.Do("type StateManager/SeparationToothPointsSelectionStageController/uiStageGameObject/rangeSlider " + FormattableString.Invariant($"{Mathf.InverseLerp(0.1f, 20, 4)}"));
+        Fixtures.Do("type " + Stage<SeparationToothPointsSelectionStageController>("rangeSlider") + " " + FormattableString.Invariant($"{Mathf.InverseLerp(0.1f, 20, 4)}"));
         Assert.Equal(2f, tooth.expansionCoreSize, 2);
         Assert.Equal("4.00 mm", Points.rangeLabel.text);
-        Click("StateManager/SeparationToothPointsSelectionStageController/uiStageGameObject/thresholdSwitch");
+        Click(Stage<SeparationToothPointsSelectionStageController>("thresholdSwitch"));
         Assert.True(Fixtures.RunUntil(Idle, 300));
         Assert.Equal(0.0023f, tooth.expansionThreshold, 5);
-        sm.doUndo();
-        sm.doUndo();
+        Undo();
+        Undo();
         Assert.Equal(4f, tooth.expansionCoreSize, 2);
     }
 
@@ -280,18 +283,14 @@ public class SegmentationJobsTests : IDisposable
         dir = new Vector3(dir.x, 0, dir.z).normalized;
         double Reach() => outline.outline.Max(v => Vector3.Dot((Vector3)v.position - centre, dir));
         double before = Reach();
-        point.nearestVertexID = Nearest(At(point.nearestVertexID) + dir * 1.5f, true);
-        var handle = point.GetComponent<LeanSelectable>();
-        handle.Select(null);
-        handle.Deselect();
+        Fixtures.Do("drag " + Fixtures.ScenePoint(point.transform.position) + ", " + Fixtures.ScenePoint(At(Nearest(At(point.nearestVertexID) + dir * 1.5f, true))));
         Assert.True(Fixtures.RunUntil(() => outline.outlineReady, 300));
         Assert.Contains(point.nearestVertexID, outline.controlPoints.Select(c => c.id));
         Assert.InRange(Reach() - before, 0.15, 1.5);
 
         // Redrawn at the back (-z): a stroke from one control point along an arc 2.5 mm further out to the control point eight
         // further on replaces the arc between them.
-        var edit = sm.separationToothOutlineSelectedStageController;
-        edit.switchToDrawTool();
+        Click(Stage<SeparationToothOutlineSelectedStageController>("switchToDrawTool"));
         int n = outline.controlPoints.Count, back = Enumerable.Range(0, n).OrderBy(i => outline.controlPoints[i].position.z).First();
         Vector3 a = (Vector3)outline.controlPoints[(back + n - 4) % n].position, b = (Vector3)outline.controlPoints[(back + 4) % n].position;
         float ra = new Vector2(a.x - centre.x, a.z - centre.z).magnitude + 2.5f;
@@ -306,7 +305,7 @@ public class SegmentationJobsTests : IDisposable
         // The stroke's samples became the outline's control points there, and the (smoothed) outline moved out.
         Assert.InRange(outline.controlPoints.Max(c => Vector3.Dot((Vector3)c.position - centre, dir)) - before, 1.5, 3.0);
         Assert.InRange(Reach() - before, 0.2, 3.0);
-        sm._applyOutlineEdit();
+        Click(Stage<SeparationToothOutlineSelectedStageController>("_applyOutlineEdit"));
         Assert.Equal(StateManager.ActiveStage.SEPARATION_TOOTH_OUTLINE, sm.activeStage);
     }
 
@@ -338,11 +337,16 @@ public class SegmentationJobsTests : IDisposable
         Tap(jc.toothSeparationPoints["36"].centerPointPos);
         Assert.Equal(2, sm.separationAxisTuneStageController.selectedToothIndex);
         Vector3 axis = tooth.longAxis;
-        Quaternion before = tooth.axisVisualGO.transform.rotation;
-        Quaternion tilted = Quaternion.AngleAxis(20, Vector3.right) * before;
-        sm._segmentAxisSetupRotate(2, before, tilted);
-        Assert.Equal(20f, Vector3.Angle(axis, tooth.longAxis), 1);
-        sm.doUndo();
+        // Seen from the front, the gizmo's ring facing the camera (around the front-to-back axis) dragged a quarter of its
+        // radius round: the axis tilts.
+        Click("Canvas/viewButtons/front");
+        var ring = tooth.axisVisualGO.GetComponentInChildren<ToothGizmoController>().GetComponentsInChildren<DragRotateToothAroundAxis>()
+            .OrderByDescending(h => Mathf.Abs(Vector3.Dot(h.transform.rotation * AxisVector.getAxisVector(h.targetAxis), Vector3.forward))).First();
+        Vector3 grab = ring.transform.TransformPoint(ring.GetComponent<BoxCollider>().center);
+        Vector3 round = Vector3.Cross(Vector3.forward, grab - tooth.axisVisualGO.transform.position) * 0.25f;
+        Fixtures.Do("drag " + Fixtures.ScenePoint(grab) + ", " + Fixtures.ScenePoint(grab + round));
+        Assert.InRange(Vector3.Angle(axis, tooth.longAxis), 5f, 30f);
+        Undo();
         Assert.True(Vector3.Angle(axis, tooth.longAxis) < 0.5f);
     }
 
@@ -350,7 +354,7 @@ public class SegmentationJobsTests : IDisposable
     void FinishJaw()
     {
         Teeth();
-        Call(sm, "segmentFinishJaw");
+        Click(Stage<SeparationAxisTuneStageController>("finishSetupButtonGO"));
         WaitFor(StateManager.ActiveStage.SEGMENT_ADD_BASE);
         Example.Player.Frames(2);
     }
@@ -363,22 +367,22 @@ public class SegmentationJobsTests : IDisposable
         Assert.True(sm.segmentAddBaseStageController.isStageActive);
         Assert.True(mh.jawBase.jawBaseMesh.TriangleCount > 0);
         Assert.True(mh.jawBase.jawHeightSetterGO.transform.position.y < mh.dMesh.CachedBounds.Min.y);
-        sm.doUndo();
+        Undo();
         Assert.Equal(StateManager.ActiveStage.SEGMENT_ADD_BASE, sm.activeStage);
         Click("UndoConfirmOverlay/Dim/DialogBox/Btn_Continue");
         WaitFor(StateManager.ActiveStage.SEPARATION_AXIS_TUNE);
         Assert.Equal(4, jc.teethModels.Count);
         // A new edit would drop the finished jaw from the redo steps: the dialog asks first. Back in Aligner mode, the
         // segmented jaw without a base is offered its base from jaw selection.
-        sm._switchToModelMode();
+        Click("Canvas/topPanel/modelModeButton");
         Assert.Equal(StateManager.ActiveStage.SEPARATION_AXIS_TUNE, sm.activeStage);
         Click("UndoConfirmOverlay/Dim/DialogBox/Btn_Continue");
         Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, sm.activeStage);
-        sm._switchToAlignerMode();
+        Click("Canvas/topPanel/alignerModeButton");
         Assert.Equal(StateManager.ActiveStage.SEPARATION_IDLE, sm.activeStage);
         Tap(jc.toothSeparationPoints["37"].centerPointPos);
         Assert.Equal("ADD BASE", sm.separationIdleStageController.separationBeginButtonGO.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
-        Call(sm, "_processSelectedModel");
+        Click(Stage<SeparationIdleStageController>("separationBeginButtonGO"));
         WaitFor(StateManager.ActiveStage.SEGMENT_ADD_BASE);
         Assert.Equal(4, jc.teethModels.Count);
     }
@@ -389,10 +393,15 @@ public class SegmentationJobsTests : IDisposable
         Open();
         FinishJaw();
         int gum = mh.dMesh.TriangleCount;
-        sm._segmentApplyAddBase();
+        // The height handle dragged 2 mm lower, seen from the front: the base reaches down to it.
+        Click("Canvas/viewButtons/front");
+        Vector3 handle = mh.jawBase.jawHeightSetterGO.transform.position;
+        Fixtures.Do("drag " + Fixtures.ScenePoint(handle) + ", " + Fixtures.ScenePoint(handle + Vector3.down * 2));
+        Click(Stage<SegmentAddBaseStageController>("_segmentApplyAddBase"));
         WaitFor(StateManager.ActiveStage.ALIGN_MOVE, 1800);
         Assert.True(sm.alignStageController.isStageActive);
         Assert.True(mh.jawBase.jawBaseMesh.TriangleCount > 0);
+        Assert.Equal(handle.y - 2, mh.jawBase.jawBaseMesh.CachedBounds.Min.y, 1);
         Assert.True(mh.jawBase.jawBaseMesh.CachedBounds.Min.y < mh.dMesh.CachedBounds.Min.y);
         Assert.True(mh.dMesh.TriangleCount <= gum);
         Assert.Equal(4, jc.teethModels.Count);
@@ -404,42 +413,42 @@ public class SegmentationJobsTests : IDisposable
         Open();
         Teeth();
         // Undoing the built teeth is a milestone: the dialog asks first.
-        sm.doUndo();
+        Undo();
         Assert.Equal(StateManager.ActiveStage.SEPARATION_AXIS_TUNE, sm.activeStage);
         Click("UndoConfirmOverlay/Dim/DialogBox/Btn_Continue");
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_OUTLINE);
         Assert.Empty(jc.teethModels);
         Assert.False(mh.isSeparated);
         int unseparated = mh.dMesh.TriangleCount;
-        sm.doUndo();
+        Undo();
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_POINTS);
-        for (int seeds = 3; seeds >= 0; seeds--) { sm.doUndo(); Assert.Equal(seeds, jc.toothSeparationPoints.Count); }
-        sm.doUndo();
+        for (int seeds = 3; seeds >= 0; seeds--) { Undo(); Assert.Equal(seeds, jc.toothSeparationPoints.Count); }
+        Undo();
         WaitFor(StateManager.ActiveStage.SEPARATION_IDLE);
         Vector3 levelled = At(tops[0]);
-        sm.doUndo();
+        Undo();
         WaitFor(StateManager.ActiveStage.SEGMENT_OCCLUSAL_PLANE);
         Assert.False(mh.isAlignedByOcclusalBase);
         Assert.True(Vector3.Distance(levelled, At(tops[0])) > 4f);
         Assert.True(sm.segmentOcclusalPlaneStageController.isStageActive);
         var plane = jc.getOcclusalPlaneControlObject().GetComponent<OcclusalPlane>();
-        sm.doUndo();
+        Undo();
         Assert.Equal(2, plane.points.Count);
-        sm.doRedo();
+        Redo();
         Assert.Equal(3, plane.points.Count);
         // Redo all of it: levelled again, seeds back, outlines and the same four teeth.
-        sm.doRedo();
+        Redo();
         WaitFor(StateManager.ActiveStage.SEPARATION_IDLE);
         Assert.True(Vector3.Distance(levelled, At(tops[0])) < 0.01f);
-        sm.doRedo();
+        Redo();
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_POINTS);
-        for (int seeds = 1; seeds <= 4; seeds++) { sm.doRedo(); Assert.True(Fixtures.RunUntil(Idle, 300)); }
+        for (int seeds = 1; seeds <= 4; seeds++) { Redo(); Assert.True(Fixtures.RunUntil(Idle, 300)); }
         Assert.Equal(4, jc.toothSeparationPoints.Count);
-        Click("StateManager/SeparationToothPointsSelectionStageController/uiStageGameObject/AutoDetectButton");
+        Click(Stage<SeparationToothPointsSelectionStageController>("AutoDetectButton"));
         Assert.True(Fixtures.RunUntil(Idle, 300));
-        sm.doRedo();
+        Redo();
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_OUTLINE);
-        sm.doRedo();
+        Redo();
         WaitFor(StateManager.ActiveStage.SEPARATION_AXIS_TUNE, 1800);
         Assert.Equal(4, jc.teethModels.Count);
         Assert.True(mh.dMesh.TriangleCount < unseparated);
@@ -489,7 +498,7 @@ public class SegmentationJobsTests : IDisposable
         Assert.Equal(steps, jc.teethModels[2].movements.Count);
         Assert.True(Vector3.Distance(moved, jc.teethModels[2].movements.Last().toPos) < 1e-4f);
         // The saved history still undoes the separation, back to the saved seeds and outlines.
-        sm.doUndo();
+        Undo();
         Click("UndoConfirmOverlay/Dim/DialogBox/Btn_Continue");
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_OUTLINE);
         Assert.Empty(jc.teethModels);
@@ -507,19 +516,19 @@ public class SegmentationJobsTests : IDisposable
         Reopen(() => sm.segmentationTrimStageController.isStageActive);
         int before = mh.dMesh.TriangleCount;
         Click("Canvas/viewButtons/front");
-        sm._segmentationTrimSetModePlaneCut();
+        Click(Stage<SegmentTrimStageController>("_segmentationTrimSetModePlaneCut"));
         Drag(Camera.main.WorldToScreenPoint(new Vector3(-60, -1, 0)), Camera.main.WorldToScreenPoint(new Vector3(60, -1, 0)));
-        sm._segmentationTrimDoPlaneCut();
+        Click(Stage<SegmentTrimStageController>("panelPlaneCut/_segmentationTrimDoPlaneCut"));
         Settle();
         int cut = mh.dMesh.TriangleCount;
         Assert.True(cut < before);
         Assert.True(mh.dMesh.Vertices().All(v => v.y > -1.01) || mh.dMesh.Vertices().All(v => v.y < -0.99));
-        sm._segmentationTrimEnd();
+        Click(Stage<SegmentTrimStageController>("doneButton"));
         Assert.Equal(StateManager.ActiveStage.SEPARATION_IDLE, sm.activeStage);
         Assert.Equal(cut, mh.dMesh.TriangleCount);
-        sm.doUndo();
+        Undo();
         Assert.Equal(StateManager.ActiveStage.SEGMENATION_TRIM, sm.activeStage);
-        sm.doUndo();
+        Undo();
         Settle();
         Assert.Equal(before, mh.dMesh.TriangleCount);
     }
