@@ -24,6 +24,9 @@ namespace Example
         public static void Finish(GameObject ws, GameObject canvas)
         {
             var sm = ws.GetComponent<StateManager>();
+            // StateManager finds its stages among its children when it starts, after this: the listeners take the same ones now.
+            foreach (var f in typeof(StateManager).GetFields())
+                if (typeof(_StageController).IsAssignableFrom(f.FieldType)) f.SetValue(sm, ws.GetComponentInChildren(f.FieldType, true));
             var top = canvas.GetComponentInChildren<TopPanelHandler>();
             Listen(top.modelModeButton.gameObject, sm._switchToModelMode);
             Listen(top.alignerModeButton.gameObject, sm._switchToAlignerMode);
@@ -38,19 +41,17 @@ namespace Example
             foreach (var format in new UnityAction[] { notes.insertBold, notes.insertItalic, notes.insertBullet, notes.clearFormatting })
                 Tap(notes.gameObject, format.Method.Name, format);
 
-            // (StateManager finds its stages when it starts; the scene knows them now.)
-            T Stage<T>() where T : _StageController => ws.GetComponentInChildren<T>(true);
-            var idle = Stage<IdleModelStageController>().uiStageGameObject;
+            var idle = sm.idleModelStageController.uiStageGameObject;
             Tap(idle, "__measureDistance", sm.__measureDistance);
             Tap(idle, "_modelIdleBeginTrim", sm._modelIdleBeginTrim);
             Tap(idle, "_clickOnAddBaseEditButton", Call(sm, "_clickOnAddBaseEditButton"));
-            Tap(Stage<DistanceMeasurementStageController>().uiStageGameObject, "__endMeasureDistance", sm.__endMeasureDistance);
-            Listen(Stage<OcclusalPlaneStageController>().applyButton.gameObject, sm._addBaseApplyOcclusalPlaneBeginTrim);
-            Listen(Stage<SegmentOcclusalPlaneStageController>().applyButton.gameObject, sm._segmentApplyOcclusalPlaneBeginTrim);
-            Tap(Stage<OcclusalPlaneAddBaseStageController>().uiStageGameObject, "_applyAddBaseInOcclusalPlane", sm._applyAddBaseInOcclusalPlane);
+            Tap(sm.distanceMeasurementStageController.uiStageGameObject, "__endMeasureDistance", sm.__endMeasureDistance);
+            Listen(sm.occlusalPlaneOrientStageController.applyButton.gameObject, sm._addBaseApplyOcclusalPlaneBeginTrim);
+            Listen(sm.segmentOcclusalPlaneStageController.applyButton.gameObject, sm._segmentApplyOcclusalPlaneBeginTrim);
+            Tap(sm.occlusalPlaneAddBaseStageController.uiStageGameObject, "_applyAddBaseInOcclusalPlane", sm._applyAddBaseInOcclusalPlane);
             // The three trim stages: the tool buttons, each cut in its tool's panel, the done button; the camera tool keeps the tool it leaves.
-            foreach (var (trim, prefix) in new (TrimGeneralStageController, string)[] { (Stage<TrimStageController>(), "_trim"),
-                (Stage<AddBaseTrimStageController>(), "_addBaseTrim"), (Stage<SegmentTrimStageController>(), "_segmentationTrim") })
+            foreach (var (trim, prefix) in new (TrimGeneralStageController, string)[] { (sm.trimStageController, "_trim"),
+                (sm.addBaseTrimStageController, "_addBaseTrim"), (sm.segmentationTrimStageController, "_segmentationTrim") })
             {
                 Tap(trim.uiStageGameObject, prefix + "SetModePlaneCut", Call(sm, prefix + "SetModePlaneCut"));
                 Tap(trim.uiStageGameObject, prefix + "SetModeFreeHandCut", Call(sm, prefix + "SetModeFreeHandCut"));
@@ -61,9 +62,11 @@ namespace Example
                 Listen(trim.doneButton.gameObject, Call(sm, prefix + "End"));
             }
             // The read-only viewer's way out.
-            var viewer = Stage<UniversalViewerStageController>().uiStageGameObject;
+            var viewer = sm.universalViewerStageController.uiStageGameObject;
             Tap(viewer, "goToViewerHomepageOrExit", exiter.goToViewerHomepageOrExit);
             Tap(viewer, "exitTemporaryViewer", Child(viewer, "viewerPanel", typeof(RectTransform), typeof(ViewerPanelHandler)).GetComponent<ViewerPanelHandler>().exitTemporaryViewer);
+
+            Segmentation(sm);
 
             // The jaw's base height handle is grabbed by its collider; it shows while a base is added (ModelHandler.showGizmos).
             var heightSetter = ws.GetComponent<JawModelInitializer>().templateObject.GetComponent<JawBase>().jawHeightSetterGO;
@@ -74,6 +77,35 @@ namespace Example
                 stage.uiStageGameObject.SetActive(false);
                 stage.uiAppModeStageButtonsGameObject.SetActive(false);
             }
+        }
+
+        // The segmentation stages' controls: aligner idle's seed placement, jaw selection's begin button, the seed stage's remove
+        // (its reset button), tooth steps, auto-detect and done (outlining), the outlines' finish, the selected outline's tools, steps
+        // and apply, the axes' steps and finish button, the base's apply. An outline's control point is grabbed by its collider; the
+        // failed-tooth dialog starts hidden and closes by its button.
+        static void Segmentation(StateManager sm)
+        {
+            Tap(sm.idleAlignerStageController.uiStageGameObject, "_segmentBeginControlPoints", sm._segmentBeginControlPoints);
+            Listen(sm.separationIdleStageController.separationBeginButtonGO, Call(sm, "_processSelectedModel"));
+            var seeds = sm.separationToothPointsSelectionStageController;
+            Listen(seeds.resetButton, sm._segmentControlPointsRemoveTooth);
+            Listen(seeds.doneButtonGO, sm._beginOutlining);
+            foreach (var action in new UnityAction[] { sm._segmentControlPointsRequestNextTooth, sm._segmentControlPointsRequestPreviousTooth, seeds.autoDetectTeeth })
+                Tap(seeds.uiStageGameObject, action.Method.Name, action);
+            Tap(sm.separationToothOutlineStageController.uiStageGameObject, "_segmentOutlineFinish", sm._segmentOutlineFinish);
+            var outline = sm.separationToothOutlineSelectedStageController;
+            foreach (var action in new UnityAction[] { outline.switchToDragTool, outline.switchToDrawTool, outline.centerCameraToActiveOutlinePack,
+                sm._segmentSelectedOutlineRequestNextTooth, sm._segmentSelectedOutlineRequestPreviousTooth, sm._applyOutlineEdit })
+                Tap(outline.uiStageGameObject, action.Method.Name, action);
+            outline.outlineControlPointTemplateGO.AddComponent<SphereCollider>().radius = 0.3f;
+            var axes = sm.separationAxisTuneStageController;
+            Tap(axes.uiStageGameObject, "_segmentAxisSetupNextTooth", sm._segmentAxisSetupNextTooth);
+            Tap(axes.uiStageGameObject, "_segmentAxisSetupPreviousTooth", sm._segmentAxisSetupPreviousTooth);
+            Listen(axes.finishSetupButtonGO, Call(sm, "segmentFinishJaw"));
+            var failed = axes.segmentationFailedOnToothDialogHandler.gameObject;
+            Tap(failed, "close", axes.segmentationFailedOnToothDialogHandler.close);
+            failed.SetActive(false);
+            Tap(sm.segmentAddBaseStageController.uiStageGameObject, "_segmentApplyAddBase", sm._segmentApplyAddBase);
         }
 
         // A button in the panel, by its name (made if missing), whose click calls the action.
