@@ -3,10 +3,13 @@
 // the drag along or around its axis), the attachment slots and menu, the collision markers, the occlusion gizmo, and the
 // planning dialogs, which start hidden.
 using System;
+using System.IO;
 using System.Linq;
 using Lean.Touch;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.StandIn;
+using static Example.WorkspaceControls;
 
 namespace Example
 {
@@ -21,27 +24,47 @@ namespace Example
             Wiring.PrefabComponents["templateObject"] = Wiring.PrefabComponents["templateObject"].Append(typeof(ModifiedOcclusionHandler)).ToArray();
             Wiring.PrefabComponents["attachementTemplateGO"] = new[] { typeof(MeshFilter), typeof(MeshRenderer) };
             Wiring.PrefabComponents["collisionVisibilityOverrideTemplateGO"] = new[] { typeof(RectTransform), typeof(CollisionVisibilityOverrideController) };
+            // A timeline cell answers taps and right clicks as a whole (its TextButton); the context menu's actions are the menu's.
+            Wiring.PrefabComponents["cellPrefab"] = Wiring.PrefabComponents["cellPrefab"].Append(typeof(TextButton)).ToArray();
+            Wiring.NoTaps.Add(typeof(TimelineCellController));
+            Wiring.NoTaps.Add(typeof(TimelineCellContextPanel));
         }
 
         // Before the wiring: the collision detector of the align stage with its visualizer beside it (it looks it up on its own object).
         public static void Prepare(GameObject ws)
         {
+            // The taps on the jaw serve every stage (the align stage and the timeline name their detector): a scene object of its own.
+            new GameObject("ModelPreciseClickDetectorManager", typeof(ModelPreciseClickDetectorManager));
             var stage = ws.GetComponentInChildren<AlignStageController>(true).gameObject;
             var detector = new GameObject("collisionDetector", typeof(CollisionDetector), typeof(CollisionVisualizer));
             detector.transform.SetParent(stage.transform, false);
+            // The timeline's start and end cells (TimelineController finds them in its two cell objects), each with its styled
+            // selection background; the wiring adds the end cell's step counts.
+            var timeline = GameObject.Find("/TimelineController");
+            var start = UI(timeline, "startCellSelectable", typeof(TimelineCellStart)).GetComponent<TimelineCellStart>();
+            start.selectedBackground = UI(start.gameObject, "selectedBackground", typeof(UnityEngine.UI.Image), typeof(ImageColorStyle)).GetComponent<ImageColorStyle>();
+            var end = UI(timeline, "endCellSelectable", typeof(TimelineCellEnd)).GetComponent<TimelineCellEnd>();
+            end.selectedBackground = UI(end.gameObject, "selectedBackground", typeof(UnityEngine.UI.Image), typeof(ImageColorStyle)).GetComponent<ImageColorStyle>();
         }
 
         // Arrows reach from 2 to 10 mm along their axis, rings are grabbed at 7 mm off the centre in their plane,
         // plane squares sit 3 mm off the centre between the other two axes.
         public static void Finish(GameObject ws)
         {
+            // StateManager finds its stages at Start, after the scene is built; the hook-ups here and in WorkspaceControls need them now.
+            var sm = ws.GetComponent<StateManager>();
+            foreach (var f in typeof(StateManager).GetFields())
+                if (typeof(_StageController).IsAssignableFrom(f.FieldType)) f.SetValue(sm, ws.GetComponentInChildren(f.FieldType, true));
             var align = ws.GetComponentInChildren<AlignStageController>(true);
             align.teethNotInKeystepDialogHandler.gameObject.SetActive(false);
             align.compareModelImportController.gameObject.SetActive(false);
             align.compareModelUIGO.SetActive(false);
             align.editOcclusionGO.SetActive(false);
-            // The timeline's cell context menu sits in its own overlay, which the menu shows and hides (hidden at start).
+            // The timeline's cell context menu (a UI panel placed on its cell) sits in its own overlay, which the menu shows and
+            // hides (hidden at start).
             var menu = align.timelineController.contextPanel;
+            menu.gameObject.AddComponent<RectTransform>();
+            UnityEngine.Object.Destroy(menu.cellController.gameObject); // the cell it opened on is runtime state
             var overlay = UI(align.timelineController.gameObject, "contextMenuOverlay");
             menu.transform.SetParent(overlay.transform, false);
             overlay.SetActive(false);
@@ -91,6 +114,8 @@ namespace Example
             Handle<LeanDragTranslateAlongPlane>(Child(occlusion, "YPlane"), new Vector3(0, 0, -20), new Vector3(3, 0.2f, 3), h => h.targetAxis = Axis.AXIS_Y);
             jaw.modifyOcclusionGizmoGO = occlusion;
             occlusion.SetActive(false);
+            // Its base height handle shows only while a base is added (the base stages show and hide it).
+            jaw.GetComponent<JawBase>().jawHeightSetterGO.SetActive(false);
             var gizmo = ws.GetComponent<JawModelInitializer>().toothGizmoPrefab.GetComponent<ToothGizmoController>();
             Vector3 x = Vector3.right, y = Vector3.up, z = Vector3.forward;
             Handle<LeanDragTranslateAlongAxis>(gizmo.XArrow, x * 6, new Vector3(8, 1, 1), h => h.targetAxis = Axis.AXIS_X);
@@ -102,7 +127,95 @@ namespace Example
             Handle<LeanDragTranslateAlongPlane>(gizmo.XPlane, (y + z) * 3, new Vector3(0.2f, 2, 2), h => h.targetAxis = Axis.AXIS_X);
             Handle<LeanDragTranslateAlongPlane>(gizmo.YPlane, (x + z) * 3, new Vector3(2, 0.2f, 2), h => h.targetAxis = Axis.AXIS_Y);
             Handle<LeanDragTranslateAlongPlane>(gizmo.ZPlane, (x + y) * 3, new Vector3(2, 2, 0.2f), h => h.targetAxis = Axis.AXIS_Z);
+            Controls(sm, align);
         }
+
+        // The planning controls that Unity's scene wires to methods no code calls; where the code names no object, one named
+        // after the method (a toggle for a switch), in the panel that shows it.
+        static void Controls(StateManager sm, AlignStageController align)
+        {
+            Tap(sm.idleAlignerStageController.uiStageGameObject, "_beginAlign", sm._beginAlign);
+            // The tool panel: the tools' reset, copy and paste (the paste button sits in the copy/paste panel), the arch curve
+            // switch; the markers' model page (wing sets, pontics).
+            var panel = align.toothToolController;
+            Tap(panel.toolHolder, "resetToolValues", panel.resetToolValues);
+            panel.pasteButton.transform.SetParent(panel.copyPastePanel.transform, false);
+            Tap(panel.copyPastePanel, "onCopyPositionPressed", panel.onCopyPositionPressed);
+            Listen(panel.pasteButton, panel.onPastePositionPressed);
+            Tap(panel.toothMovePanel, "onArchCurveToggle", panel.onArchCurveToggle);
+            panel.wingsPanel.AddComponent<WingsAttachmentUI>().wingsManager = UnityEngine.Object.FindAnyObjectByType<WingsManager>();
+            // The aligner functions: the tool panel's tools and markers tabs (which show the panel), collision switches, the
+            // contact heatmap, the occlusion edit and the comparison scan.
+            var functions = align.visibilityController.gameObject;
+            Tap(functions, "setPanel(0)", () => panel.setPanel(0));
+            Tap(functions, "setPanel(1)", () => panel.setPanel(1));
+            Switch(functions, "computeSameJawCollisions", on => align.collisionDetector.computeSameJawCollisions = on);
+            Switch(functions, "computeDifferentJawCollisions", on => align.collisionDetector.computeDifferentJawCollisions = on);
+            Switch(functions, "setHeatmapActive", on => align.collisionDetector.occlusalHeatmap.setHeatmapActive(on));
+            Tap(functions, "switchToEditOcclusion", align.switchToEditOcclusion);
+            Tap(functions, "switchToCompareMode", align.switchToCompareMode);
+            Tap(align.compareModelUIGO, "resetCompareModels", align.resetCompareModels);
+            // The edited occlusion is the lower jaw's (its gizmo is the one shown).
+            ModifiedOcclusionHandler Occlusion() => align.jawModelInitializer.getJCByJawType(ModelHandler.ModelJawType.LOWER)?.modifiedOcclusionHandler;
+            Tap(align.editOcclusionGO, "resetModifiedOcclusion", () => Occlusion()?.resetModifiedOcclusion());
+            Tap(align.editOcclusionGO, "setInitialOcclusion", () => Occlusion()?.setInitialOcclusion());
+            var dialog = align.teethNotInKeystepDialogHandler;
+            Tap(dialog.gameObject, "doYesAction", dialog.doYesAction);
+            Tap(dialog.gameObject, "doNoAction", dialog.doNoAction);
+            // A collision marker's add and hide buttons call their own marker.
+            var marker = align.collisionDetector.GetComponent<CollisionVisualizer>().collisionVisibilityOverrideTemplateGO.GetComponent<CollisionVisibilityOverrideController>();
+            PrefabButton(marker.addButton, marker, nameof(marker.odAddClick), null);
+            PrefabButton(marker.hideButton, marker, nameof(marker.onHideClick), null);
+            // The timeline: play, first step, the start and end cells, the add-goal buttons; each cell's tap, long tap and right
+            // click; the context menu's buttons.
+            var timeline = align.timelineController;
+            Listen(timeline.playButton.gameObject, timeline.togglePlaying);
+            Tap(timeline.gameObject, "setFirstTimelineStep", timeline.setFirstTimelineStep);
+            Listen(timeline.startCellSelectable, timeline.startPointSelected);
+            Listen(timeline.endCellSelectable, timeline.endPointSelected);
+            Listen(timeline.timelineAddUpperGoalButton, timeline.addUpperGoalToCurrentPosition);
+            Listen(timeline.timelineAddLowerGoalButton, timeline.addLowerGoalToCurrentPosition);
+            var cell = timeline.cellPrefab.GetComponent<TimelineCellController>();
+            PrefabButton(cell.gameObject, cell, nameof(cell.cellTapped), nameof(TextButton.onClick));
+            PrefabButton(cell.gameObject, cell, nameof(cell.cellLongTappedd), nameof(TextButton.onLongClick));
+            PrefabButton(cell.gameObject, cell, nameof(cell.cellRightClickTapped), nameof(TextButton.onRightClick));
+            var menu = timeline.contextPanel;
+            foreach (var (button, action) in new (GameObject, UnityAction)[] { (menu.setUpper, menu.setUpperGoalTapped), (menu.setLower, menu.setLowerGoalTapped),
+                (menu.deleteUpper, menu.deleteUpperGoalTapped), (menu.deleteLower, menu.deleteLowerGoalTapped),
+                (menu.extendUpperRight, menu.extendUpperGoalRightTapped), (menu.extendLowerRight, menu.extendLowerGoalRightTapped) })
+            {
+                var text = button.AddComponent<TextButton>();
+                text.onClick = new UnityEvent(); text.onLongClick = new UnityEvent(); text.onRightClick = new UnityEvent();
+                text.onClick.AddListener(action);
+            }
+            // The wing and bite block models are art that the app ships in its streaming assets: a blank 3 x 4 x 1 block where one is missing.
+            var block = new g3.DMesh3();
+            foreach (var (vx, vy, vz) in new[] { (0, 0, 0), (3, 0, 0), (3, 4, 0), (0, 4, 0), (0, 0, 1), (3, 0, 1), (3, 4, 1), (0, 4, 1) }) block.AppendVertex(new g3.Vector3d(vx, vy, vz));
+            int[] t = { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7 };
+            for (int i = 0; i < t.Length; i += 3) block.AppendTriangle(t[i], t[i + 1], t[i + 2]);
+            foreach (var (folder, prefix) in new[] { ("Wings", "Wing "), ("OcclusalBars", "TB ") })
+                foreach (var side in new[] { "UR", "UL", "LR", "LL" })
+                {
+                    string path = Path.Combine(Application.streamingAssetsPath, folder, prefix + side + ".stl");
+                    if (File.Exists(path)) continue;
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    g3.StandardMeshWriter.WriteMesh(path, block, new g3.WriteOptions { bWriteBinary = true });
+                }
+        }
+
+        // A copy of the prefab calls the method of its own component when the button (a TextButton's event, if named) is clicked.
+        static void PrefabButton(GameObject button, MonoBehaviour target, string method, string textButtonEvent)
+        {
+            if (textButtonEvent == null && button.GetComponent<UnityEngine.UI.Button>() == null) button.AddComponent<UnityEngine.UI.Button>();
+            var call = button.AddComponent<PrefabCall>();
+            call.target = target;
+            call.method = method;
+            call.textButtonEvent = textButtonEvent;
+        }
+
+        // A toggle in the panel, by the name of the switch it sets.
+        static void Switch(GameObject panel, string name, UnityAction<bool> set) =>
+            UI(panel, name, typeof(UnityEngine.UI.Toggle)).GetComponent<UnityEngine.UI.Toggle>().onValueChanged.AddListener(set);
 
         // The tool panel's six tool tiles (in its tool holder, each a button showing its value) and their scrolling step dials
         // (hidden until a tile is tapped): a view port holding the scroll snap, whose content the dial's cells fill, one tick

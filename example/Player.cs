@@ -126,7 +126,8 @@ namespace Example
         }
 
         // Sets the field's text as the user's typing would and ends the edit; a slider's value as dragging its handle there
-        // would: its value changes, then the pointer is released on it.
+        // would: its value changes, then the pointer is released on it; a scroll view (a step dial) is dragged by the value in
+        // pixels, up positive: pressed on it, its content moved, released a frame later.
         public static void Type(GameObject g, string text, TextWriter output)
         {
             var slider = g?.GetComponent<Slider>();
@@ -134,6 +135,16 @@ namespace Example
             {
                 slider.value = float.Parse(text, CultureInfo.InvariantCulture);
                 ExecuteEvents.ExecuteHierarchy(g, new PointerEventData(EventSystem.current), ExecuteEvents.pointerUpHandler);
+                return;
+            }
+            var scroll = g?.GetComponentInChildren<SimpleScrollSnap>();
+            if (scroll != null)
+            {
+                var pointer = new PointerEventData(EventSystem.current);
+                ExecuteEvents.ExecuteHierarchy(g, pointer, ExecuteEvents.pointerDownHandler);
+                scroll.content.localPosition += new Vector3(0, float.Parse(text, CultureInfo.InvariantCulture), 0);
+                Frames(1);
+                ExecuteEvents.ExecuteHierarchy(g, pointer, ExecuteEvents.pointerUpHandler);
                 return;
             }
             var field = g?.GetComponent<TMP_InputField>();

@@ -304,12 +304,19 @@ namespace Example
     }
 
     // A prefab's button as Unity's scene data wires it: a method of a component in the prefab, so that each copy
-    // (Instantiate maps the target to the copy's own) calls its own.
+    // (Instantiate maps the target to the copy's own) calls its own. On a TextButton, the event named (onClick, onLongClick,
+    // onRightClick) calls it; else the Button's click.
     public class PrefabCall : MonoBehaviour
     {
         public MonoBehaviour target;
         public string method;
+        public string textButtonEvent;
 
-        void Awake() => GetComponent<UnityEngine.UI.Button>().onClick.AddListener(() => target.GetType().GetMethod(method).Invoke(target, null));
+        void Awake()
+        {
+            UnityEngine.Events.UnityAction call = () => target.GetType().GetMethod(method).Invoke(target, null);
+            if (string.IsNullOrEmpty(textButtonEvent)) GetComponent<UnityEngine.UI.Button>().onClick.AddListener(call);
+            else ((UnityEngine.Events.UnityEvent)typeof(TextButton).GetField(textButtonEvent).GetValue(GetComponent<TextButton>())).AddListener(call);
+        }
     }
 }

@@ -30,6 +30,8 @@ namespace Example
         public static readonly HashSet<Type> NotCreated = new HashSet<Type>();
         // App widgets (a button's look, a mode button) that each field has on its own object, not the scene's one.
         public static readonly HashSet<Type> OwnObject = new HashSet<Type>();
+        // App components whose "...Tapped()" methods the scene builders wire themselves (a prefab's, a menu's): no buttons made for them.
+        public static readonly HashSet<Type> NoTaps = new HashSet<Type>();
 
         public static bool IsApp(Type t) => t.Namespace == null || !libraries.Any(n => t.Namespace == n || t.Namespace.StartsWith(n + "."));
         static bool IsPrefabName(string name) => name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -179,6 +181,7 @@ namespace Example
         // matching "...Button" field, else a child of that name. A field typed Button is left to the code that wires it.
         static void WireTaps(MonoBehaviour c)
         {
+            if (NoTaps.Contains(c.GetType())) return;
             foreach (var m in c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public))
             {
                 if (!m.Name.EndsWith("Tapped") || m.Name.Length == 6 || m.ReturnType != typeof(void) || m.GetParameters().Length != 0 || !IsApp(m.DeclaringType)) continue;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 
 // Aligner planning jobs G4 (numeric dials), G12 (occlusal contact heatmap) and G16 (refinement with a new scan) in the start's
@@ -23,16 +22,13 @@ public class AlignmentDialsHeatmapTests : IDisposable
         Fixtures.RunUntil(() => UnityEngine.Object.FindAnyObjectByType<TransitionHelper>() != null, 600);
     }
 
-    // Enters aligner planning with the edit grant as its button does, seen from the top view button.
+    // Enters aligner planning with the edit grant by its button, seen from the top view button.
     void BeginAlign()
     {
         Fixtures.GrantEdit();
         sm = UnityEngine.Object.FindAnyObjectByType<StateManager>();
         align = sm.alignStageController;
-        sm._beginAlign();
-        Frames(3);
-        Example.Player.Click(GameObject.Find("/Canvas/viewButtons/top"));
-        Frames(1);
+        AlignmentJobsTests.BeginPlanning(sm);
     }
 
     static void Tap(Vector3 world) => Fixtures.Do("tap " + Fixtures.ScenePoint(world));
@@ -49,18 +45,13 @@ public class AlignmentDialsHeatmapTests : IDisposable
         var tile = panel.toolHolder.GetComponentsInChildren<ToothToolController>().Single(t => t.type == TeethTool.UP_DOWN);
         var dial = panel.movingGizmoControllers.Single(d => d.teethToolType == TeethTool.UP_DOWN);
 
-        Example.Player.Click(tile.gameObject);
+        Fixtures.Do("click " + AlignmentJobsTests.Tools + "toolHolder/toolUP_DOWN");
         Fixtures.RunUntil(() => false, 45); // the dial settles on the tooth's value
         Assert.True(dial.viewPort.activeInHierarchy);
         Vector3 opened = tooth.localPosition;
         float shown = tile.value;
-        // Pressed, scrolled by ten ticks, released.
-        var data = new PointerEventData(EventSystem.current);
-        ExecuteEvents.Execute(dial.gameObject, data, ExecuteEvents.pointerDownHandler);
-        dial.content.transform.localPosition += new Vector3(0, -10 * dial.cellSize, 0);
-        Frames(1);
-        ExecuteEvents.Execute(dial.gameObject, data, ExecuteEvents.pointerUpHandler);
-        Frames(1);
+        // Dragged down by ten ticks.
+        Fixtures.Do("type " + AlignmentJobsTests.Tools + "dialUP_DOWN " + (-10 * dial.cellSize));
 
         Vector3 moved = tooth.localPosition - opened;
         Assert.InRange(Vector3.Dot(moved, jc.teethModels[1].boundModelGO.transform.parent.InverseTransformDirection(Vector3.up)), 0.45f, 0.55f);
@@ -87,21 +78,26 @@ public class AlignmentDialsHeatmapTests : IDisposable
             BeginAlign();
             var timeline = align.timelineController;
             Transform tooth = jc.teethModels[1].boundModelGO.transform;
-            Vector3 start = tooth.localPosition;
-            align.recordMoveAndRotateTooth(0, 1, start, start + new Vector3(3, 0, 0), tooth.localRotation, tooth.localRotation);
-            int step = timeline.getLowerKeysteps().Last() / 2;
+            Tap(tooth.position + Vector3.up * 2f);
+            var gizmo = UnityEngine.Object.FindAnyObjectByType<ToothGizmoController>().YPlane;
+            Vector3 grab = gizmo.transform.TransformPoint(gizmo.GetComponent<BoxCollider>().center);
+            Fixtures.Do("drag " + Fixtures.ScenePoint(grab) + ", " + Fixtures.ScenePoint(grab + new Vector3(3, 0, 0)));
+            Tap(new Vector3(0, 0, -30)); // empty space: no tooth stays selected
+            int steps = timeline.getLowerKeysteps().Last(), step = steps / 2;
             // The new mid-treatment scan: the jaw shifted 1 mm sideways.
             string scan = Path.Combine(Fixtures.TempFolder("new"), "mid.stl");
             Fixtures.WriteBinaryStl(scan, Fixtures.Triangles(Fixtures.JawScan()).Select(t => t.Select(p => p + new g3.Vector3d(1, 0, 0)).ToArray()));
 
-            timeline.addRefinementTapped(step);
+            // The step's cell, selected, opens its context menu by a right click.
+            Fixtures.Do("click " + AlignmentJobsTests.Cell + step);
+            Fixtures.Do("click " + AlignmentJobsTests.Cell + step + " right");
+            Fixtures.Do("click " + AlignmentJobsTests.Menu + "AddRefinement");
             var dialog = align.compareModelImportController;
-            Example.Player.Do("pick " + scan, Console.Out);
-            Example.Player.Click(dialog.lowerJawButton.gameObject);
+            Fixtures.Do("pick " + scan);
+            Fixtures.Do("click " + AlignmentJobsTests.Stage + "compareModelImportController/lowerJawButton");
             Fixtures.RunUntil(() => dialog.lowerJawUrl != null, 120);
-            Example.Player.Click(dialog.confirmButton.gameObject);
-            Frames(1);
-            Example.Player.Click(GameObject.Find("CreditConfirmOverlay").GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.name == "Btn_Continue").gameObject);
+            Fixtures.Do("click " + AlignmentJobsTests.Stage + "compareModelImportController/confirmButton");
+            Fixtures.Do("click Canvas/CreditConfirmOverlay/Card/Btn_Continue");
             var jmi = UnityEngine.Object.FindAnyObjectByType<JawModelInitializer>();
             Assert.True(Fixtures.RunUntil(() => old == null && jmi.modelHandlers.Count == 1 && jmi.modelHandlers[0].dMesh != null, 1200), "the jaw was not swapped");
 
@@ -123,8 +119,8 @@ public class AlignmentDialsHeatmapTests : IDisposable
             BeginAlign();
             Assert.Equal(step, fresh.refinementStartStep);
             Assert.False(RefinementManager.HasPending(vis));
-            Assert.Equal(new[] { step, 2 * step }, timeline.getLowerKeysteps());
-            // The half of the 3 mm move still ahead after the step.
+            Assert.Equal(new[] { step, steps }, timeline.getLowerKeysteps());
+            // About half of the 3 mm move is still ahead after the step.
             var left = fresh.teethModels.Select(t => t.movements.Last().toPos - t.movements.Last().fromPos).ToList();
             Assert.InRange(left[1].x, 1.3f, 1.7f);
             Assert.All(new[] { 0, 2, 3 }, i => Assert.True(left[i].magnitude < 0.1f));
@@ -141,7 +137,7 @@ public class AlignmentDialsHeatmapTests : IDisposable
         JawComposite upper = Fixtures.SegmentJaw(upperMH), lower = Fixtures.SegmentJaw(lowerMH);
         BeginAlign();
 
-        align.collisionDetector.occlusalHeatmap.setHeatmapActive(true); // the heatmap switch
+        Fixtures.Do("click " + AlignmentJobsTests.Functions + "setHeatmapActive");
 
         foreach (var tooth in upper.teethModels.Concat(lower.teethModels))
         {
@@ -160,8 +156,7 @@ public class AlignmentDialsHeatmapTests : IDisposable
             // Flanks 2 mm off the other jaw's tips are clear.
             Assert.All(Enumerable.Range(0, vs.Length).Where(i => Math.Abs(t.TransformPoint(vs[i]).y - 5.9f) > 2f), i => Assert.Equal(0, colours[i].a));
         }
-        align.collisionDetector.occlusalHeatmap.setHeatmapActive(false);
-        Frames(1);
+        Fixtures.Do("click " + AlignmentJobsTests.Functions + "setHeatmapActive");
         Assert.DoesNotContain(lower.teethModels[0].boundModelGO.transform.Cast<Transform>(), c => c.name.StartsWith("HeatmapOverlay_"));
     }
 }

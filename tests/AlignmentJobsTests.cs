@@ -22,7 +22,7 @@ public class AlignmentJobsTests : IDisposable
         backend.Dispose();
     }
 
-    // A segmented lower jaw in the Workspace with the edit grant, entered into aligner planning as its button does (G1),
+    // A segmented lower jaw in the Workspace with the edit grant, entered into aligner planning by its button (G1),
     // seen from the top view button.
     void EnterAlignment(Action beforeOpening = null)
     {
@@ -35,13 +35,26 @@ public class AlignmentJobsTests : IDisposable
         sm = UnityEngine.Object.FindAnyObjectByType<StateManager>();
         align = sm.alignStageController;
         timeline = align.timelineController;
-        sm._beginAlign();
-        Frames(3);
-        Example.Player.Click(GameObject.Find("/Canvas/viewButtons/top"));
-        Frames(1);
+        BeginPlanning(sm);
     }
 
-    static void Frames(int n) => Fixtures.RunUntil(() => false, n);
+    // Planning begins from aligner idle, where the segmentation's last step leaves a case whose bases are in place (the
+    // fixture's segmentation skips those stages, so the app is put there as that step puts it): its button, then the top view.
+    internal static void BeginPlanning(StateManager sm)
+    {
+        sm.getStage(sm.activeStage).endStage();
+        sm.idleAlignerStageController.beginStage();
+        sm.setActiveStage(StateManager.ActiveStage.ALIGNER_IDLE);
+        Fixtures.Do("click StateManager/IdleAlignerStageController/uiStageGameObject/_beginAlign");
+        Frames(2);
+        Fixtures.Do("click Canvas/viewButtons/top");
+    }
+
+    // The align stage's panels, and the timeline's cells.
+    internal const string Stage = "StateManager/AlignStageController/uiStageGameObject/", Tools = Stage + "toothToolController/",
+        Functions = Stage + "visibilityController/", Cell = "TimelineController/timelineCellsHolder/TimeLineCell", Menu = "TimelineController/contextMenuOverlay/contextPanel/";
+
+    internal static void Frames(int n) => Fixtures.RunUntil(() => false, n);
     static void Tap(Vector3 world) => Fixtures.Do("tap " + Fixtures.ScenePoint(world));
     static void Drag(Vector3 from, Vector3 to) => Fixtures.Do("drag " + Fixtures.ScenePoint(from) + ", " + Fixtures.ScenePoint(to));
 
@@ -159,11 +172,11 @@ public class AlignmentJobsTests : IDisposable
         EnterAlignment();
         TapTooth(1);
         Vector3 copied = Tooth(1).localPosition;
-        align.toothToolController.onCopyPositionPressed();
+        Fixtures.Do("click " + Tools + "copyPastePanel/onCopyPositionPressed");
         Drag(Gizmo.YPlane, new Vector3(0, 0, 2));
         Assert.True(Vector3.Distance(copied, LastMovement(1).toPos) > 1f);
 
-        align.toothToolController.onPastePositionPressed();
+        Fixtures.Do("click " + Tools + "copyPastePanel/pasteButton");
 
         AssertNear(copied, LastMovement(1).toPos);
         AssertNear(copied, Tooth(1).localPosition);
@@ -180,16 +193,14 @@ public class AlignmentJobsTests : IDisposable
         int steps = timeline.getLowerKeysteps().Last();
         Assert.True(steps >= 2, "steps " + steps);
 
-        timeline.setFirstTimelineStep();
-        Frames(1);
+        Fixtures.Do("click TimelineController/setFirstTimelineStep");
         AssertNear(start, Tooth(1).localPosition);
-        timeline.setTimelineStep(steps / 2);
-        Frames(1);
+        Fixtures.Do("click " + Cell + steps / 2);
         float t = Vector3.Distance(start, Tooth(1).localPosition) / Vector3.Distance(start, end);
         Assert.InRange(t, 0.2f, 0.8f);
 
-        timeline.setFirstTimelineStep();
-        timeline.togglePlaying();
+        Fixtures.Do("click TimelineController/startCellSelectable");
+        Fixtures.Do("click TimelineController/playButton");
         Fixtures.RunUntil(() => timeline.currentPlayingStep == steps, 600);
         Frames(5);
         Assert.Equal(steps, timeline.currentPlayingStep);
@@ -203,16 +214,16 @@ public class AlignmentJobsTests : IDisposable
         TapTooth(1);
         Drag(Gizmo.YPlane, new Vector3(3, 0, 0));
         int steps = timeline.getLowerKeysteps().Last();
-        timeline.setTimelineStep(steps / 2);
+        Fixtures.Do("click " + Cell + steps / 2);
 
-        timeline.addLowerGoalToCurrentPosition();
-        Frames(1);
+        Fixtures.Do("click TimelineController/timelineAddLowerGoalButton");
         Assert.Equal(2, jc.teethModels[1].movements.Count);
         Assert.Equal(2, timeline.getLowerKeysteps().Count);
         Assert.Equal(steps, timeline.getLowerKeysteps().Last());
 
-        timeline.deleteLowerGoalTapped(timeline.currentPlayingStep);
-        Frames(1);
+        // The goal's cell: its context menu (a right click) deletes it.
+        Fixtures.Do("click " + Cell + steps / 2 + " right");
+        Fixtures.Do("click " + Menu + "deleteLower");
         Assert.Single(jc.teethModels[1].movements);
         Assert.Single(timeline.getLowerKeysteps());
         Undo();
@@ -220,11 +231,29 @@ public class AlignmentJobsTests : IDisposable
         Assert.Equal(2, jc.teethModels[1].movements.Count);
 
         // At the end a new goal extends the jaw by a step.
-        timeline.setLastTimelineStep();
-        timeline.addLowerGoalToCurrentPosition();
-        Frames(1);
+        Fixtures.Do("click TimelineController/endCellSelectable");
+        Fixtures.Do("click TimelineController/timelineAddLowerGoalButton");
         Assert.Equal(3, jc.teethModels[1].movements.Count);
         Assert.Equal(steps + 1, timeline.getLowerKeysteps().Last());
+    }
+
+    [Fact]
+    public void MovingAToothOnAStepBetweenKeystepsAsksFirstAndYesMakesTheStepAKeystep()
+    {
+        EnterAlignment();
+        TapTooth(1);
+        Drag(Gizmo.YPlane, new Vector3(3, 0, 0));
+        int steps = timeline.getLowerKeysteps().Last();
+        Fixtures.Do("click " + Cell + steps / 2);
+
+        Drag(Gizmo.YPlane, new Vector3(0, 0, 1));
+        Assert.True(align.teethNotInKeystepDialogHandler.gameObject.activeInHierarchy);
+        Assert.Single(jc.teethModels[1].movements);
+        Fixtures.Do("click " + Stage + "teethNotInKeystepDialogHandler/doYesAction");
+
+        Assert.Equal(2, jc.teethModels[1].movements.Count);
+        Assert.Equal(steps / 2, timeline.getLowerKeysteps()[0]);
+        AssertNear(Tooth(1).localPosition, jc.teethModels[1].movements[0].toPos);
     }
 
     IEnumerable<CollisionPlace> Markers() => UnityEngine.Object.FindObjectsOfType<CollisionPlace>().Where(p => p.gameObject.activeInHierarchy);
@@ -233,8 +262,7 @@ public class AlignmentJobsTests : IDisposable
     public void TwoOverlappingTeethAreReportedAsACollisionAndHidingItMovesThemApart()
     {
         EnterAlignment();
-        // The "show collisions" switch.
-        align.collisionDetector.computeSameJawCollisions = true;
+        Fixtures.Do("click " + Functions + "computeSameJawCollisions");
         Fixtures.RunUntil(() => false, 30);
         Assert.DoesNotContain(Markers(), p => p.toothIndex + p.toothIndexSecond == 3 && p.text.text.Contains("-"));
 
@@ -247,7 +275,9 @@ public class AlignmentJobsTests : IDisposable
         Assert.InRange(float.Parse(marker.text.text, System.Globalization.CultureInfo.InvariantCulture), -2.5f, -1f);
 
         float before = Vector3.Distance(Tooth(1).position, Tooth(2).position);
-        align.collisionDetector.autoCancelCollision(0, 1, 2);
+        // The pair's marker (one per neighbour pair on the jaw) hides it.
+        var markers = jc.GetComponentsInChildren<CollisionVisibilityOverrideController>().ToList();
+        Fixtures.Do($"click StateManager/templateObject(Clone)/collisionVisibilityOverrideTemplateGO(Clone)[{markers.FindIndex(m => (m.toothIndex, m.toothIndex2) is (1, 2) or (2, 1)) + 1}]/hideButton");
         Fixtures.RunUntil(() => false, 60);
         // Each tooth steps aside by about half the overlap, along the arch.
         Assert.InRange(Vector3.Distance(Tooth(1).position, Tooth(2).position) - before, 1.5f, 2.5f);
@@ -262,14 +292,11 @@ public class AlignmentJobsTests : IDisposable
         EnterAlignment();
         TapTooth(1);
         var panel = align.toothToolController;
-        panel.setPanel(1);
-        Frames(1);
-        Example.Player.Click(panel.attachementSelectors[0].selectButton.gameObject);
-        Frames(1);
-        var menu = panel.attachmentsPanel.GetComponentInChildren<AttachementSelectorsController>(true).menuHandler;
-        Transform types = menu.typeButtonsHolder;
+        Fixtures.Do("click " + Functions + "setPanel(1)");
+        Fixtures.Do("click " + Tools + "attachmentsPanel/attachementSelectors/slot0/selectButton");
+        string menu = Tools + "attachmentsPanel/menuHandler/";
 
-        Example.Player.Click(types.Find("rect_horizontal").gameObject);
+        Fixtures.Do("click " + menu + "typeButtonsHolder/rect_horizontal");
         ToothAttachment added = jc.teethModels[1].attachements[0];
         Assert.Equal("rect_horizontal", added.attachementId);
         Assert.Equal(Tooth(1), added.boundGO.transform.parent);
@@ -278,9 +305,9 @@ public class AlignmentJobsTests : IDisposable
         Assert.InRange(seated.magnitude, 2f, 6f);
         Assert.StartsWith("Rectangular horizontal", panel.attachementSelectors[0].nameText.text);
 
-        Example.Player.Click(menu.highButton.gameObject);
+        Fixtures.Do("click " + menu + "highButton");
         Assert.Equal(AttachementHeight.HIGH, jc.teethModels[1].attachements[0].height);
-        Example.Player.Click(types.Find("ellipsoid").gameObject);
+        Fixtures.Do("click " + menu + "typeButtonsHolder/ellipsoid");
         Assert.Equal("ellipsoid", jc.teethModels[1].attachements[0].attachementId);
 
         // Dragged sideways over the tooth with its grab sphere.
@@ -290,8 +317,7 @@ public class AlignmentJobsTests : IDisposable
         Vector3 moved = added.boundGO.transform.localPosition;
         Assert.True(Vector3.Distance(beforeMove, moved) > 0.5f, $"moved {beforeMove} -> {moved}");
 
-        Example.Player.Click(menu.removeButton.gameObject);
-        Frames(1);
+        Fixtures.Do("click " + menu + "removeButton");
         Assert.Null(jc.teethModels[1].attachements[0]);
         Assert.True(added.boundGO == null);
 
@@ -309,10 +335,9 @@ public class AlignmentJobsTests : IDisposable
         EnterAlignment();
         TapTooth(2);
 
-        align.toothToolController.onRemoveToothTapped();
+        Fixtures.Do("click " + Tools + "onRemoveToothButton");
+        Fixtures.Do("click Canvas/CreditConfirmOverlay/Card/Btn_Remove");
         Frames(1);
-        Example.Player.Click(GameObject.Find("CreditConfirmOverlay").GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.name == "Btn_Remove").gameObject);
-        Frames(2);
 
         Assert.Equal(1, jc.teethModels[2].removedAtStep);
         Assert.False(Tooth(2).GetComponent<MeshRenderer>().enabled);
@@ -329,14 +354,13 @@ public class AlignmentJobsTests : IDisposable
         EnterAlignment();
         string scan = Fixtures.JawScanStl(Fixtures.TempFolder("compare"), "compare.stl");
 
-        align.switchToCompareMode();
+        Fixtures.Do("click " + Functions + "switchToCompareMode");
         var dialog = align.compareModelImportController;
         Assert.True(dialog.gameObject.activeInHierarchy);
-        Example.Player.Do("pick " + scan, Console.Out);
-        Example.Player.Click(dialog.lowerJawButton.gameObject);
+        Fixtures.Do("pick " + scan);
+        Fixtures.Do("click " + Stage + "compareModelImportController/lowerJawButton");
         Fixtures.RunUntil(() => dialog.lowerJawUrl != null, 120);
-        Example.Player.Click(dialog.confirmButton.gameObject);
-        Frames(1);
+        Fixtures.Do("click " + Stage + "compareModelImportController/confirmButton");
 
         ModelHandler mh = jc.mh;
         Assert.True(mh.compareObjectLoaded);
@@ -358,14 +382,17 @@ public class AlignmentJobsTests : IDisposable
                 Fixtures.WriteBinaryStl(System.IO.Path.Combine(wings, name + ".stl"), Fixtures.Triangles(Fixtures.Dome(3, 2, 8)));
         });
 
-        WingsManager.instance.setSetEnabled(WingsManager.ModelSet.LateralBars, true);
+        // The markers tab's model page: its first row switches the twin block lateral wings.
+        Fixtures.Do("click " + Functions + "setPanel(1)");
+        Fixtures.Do("click " + Tools + "attachmentsPanel/PanelTabBar/Pill/Tab1");
+        Fixtures.Do("click " + Tools + "attachmentsPanel/wingsPanel/Row_0");
 
         Assert.True(WingsManager.instance.wingsEnabled);
         var lower = WingsManager.instance.getLowerWingMeshFilters();
         Assert.Equal(2, lower.Count);
         Assert.All(lower, mf => { Assert.True(mf.gameObject.activeInHierarchy); Assert.Equal(Fixtures.Dome(3, 2, 8).TriangleCount * 3, mf.sharedMesh.triangles.Length); });
         Assert.All(WingsManager.instance.getUpperWingMeshFilters(), mf => Assert.False(mf.gameObject.activeInHierarchy));
-        WingsManager.instance.setSetEnabled(WingsManager.ModelSet.LateralBars, false);
+        Fixtures.Do("click " + Tools + "attachmentsPanel/wingsPanel/Row_0");
         Assert.All(lower, mf => Assert.False(mf.gameObject.activeInHierarchy));
     }
 
@@ -378,7 +405,12 @@ public class AlignmentJobsTests : IDisposable
 
         var gap = jc.ponticSet.detectGaps().Single(g => g.leftToothIndex == 1 && g.rightToothIndex == 2);
         Assert.InRange(gap.widthMm, 4.5f, 7f);
-        sm._alignAddPontic(0, 1, 2, 0, gap.suggestedFdi.Length, gap.suggestedFdi[0], 0f);
+        // The markers tab's model page lists the gaps' free slots; the row of this gap's first slot (id 264: jaw 0, teeth 1 and
+        // 2, slot 0) takes a pontic by its "+".
+        Fixtures.Do("click " + Functions + "setPanel(1)");
+        Fixtures.Do("click " + Tools + "attachmentsPanel/PanelTabBar/Pill/Tab1");
+        Fixtures.Do("click " + Tools + "attachmentsPanel/wingsPanel/PonticSection/AddPonticButton");
+        Fixtures.Do("click " + Tools + "attachmentsPanel/wingsPanel/PonticSection/PonticRows/Pontic_264/Remove");
 
         var pontic = jc.ponticSet.instances.Single();
         Assert.Equal(gap.suggestedFdi[0], pontic.fdi);
@@ -394,8 +426,8 @@ public class AlignmentJobsTests : IDisposable
         EnterAlignment();
         var before = jc.teethModels.Select(t => t.movements.Last().toPos).ToList();
 
-        align.toothToolController.onArchCurveToggle();
-        Frames(2);
+        Fixtures.Do("click " + Tools + "toothMovePanel/onArchCurveToggle");
+        Frames(1);
         Assert.Equal(AlignStageController.AlignStageMode.ARCH_CURVE_MODE, align.currentMode);
         var point = UnityEngine.Object.FindObjectsOfType<ArchCurveControlPointDrag>().OrderBy(p => p.pointIndex).ElementAt(1);
         Drag(point.transform.position, point.transform.position + new Vector3(0, 0, 3));
@@ -410,8 +442,7 @@ public class AlignmentJobsTests : IDisposable
     public void EditingTheOcclusionTurnsTheWholeJawWithItsRingWithUndo()
     {
         EnterAlignment();
-        align.switchToEditOcclusion();
-        Frames(1);
+        Fixtures.Do("click " + Functions + "switchToEditOcclusion");
         GameObject ring = jc.modifyOcclusionGizmoGO.transform.Find("YRotate").gameObject;
         Assert.True(ring.activeInHierarchy);
         Quaternion start = jc.transform.rotation;
@@ -457,15 +488,17 @@ public class AlignmentJobsTests : IDisposable
             Drag(Gizmo.YPlane, new Vector3(3, 0, 0));
             int step = timeline.getLowerKeysteps().Last() / 2;
 
-            timeline.addRefinementTapped(step);
+            // The step's cell, selected, opens its context menu by a right click.
+            Fixtures.Do("click " + Cell + step);
+            Fixtures.Do("click " + Cell + step + " right");
+            Fixtures.Do("click " + Menu + "AddRefinement");
             var dialog = align.compareModelImportController;
             Assert.True(dialog.gameObject.activeInHierarchy);
-            Example.Player.Click(dialog.confirmButton.gameObject);
-            Frames(1);
+            Fixtures.Do("click " + Stage + "compareModelImportController/confirmButton");
 
             Assert.Equal(step, jc.refinementStartStep);
             Assert.True(jc.refinementFrozenCounts.Count > 0);
-            timeline.setTimelineStep(step - 1);
+            Fixtures.Do("click " + Cell + (step - 1));
             Tap(new Vector3(0, 0, -30));
             TapTooth(2);
             Assert.Equal(new[] { (0, 2) }, align.selectedTeeth);

@@ -280,7 +280,8 @@ public class ExportJobsTests : IDisposable
     public void NameIsEmbossedOnTheBaseFollowsItAndIsExported()
     {
         Open();
-        // The base and the name as the case's base and occlusal plane steps leave them.
+        // The base and the name as the case's base and occlusal plane steps leave them, the base handle shown as while the base is set.
+        mh.showGizmos();
         mh.jawBase.jawHeightSetterGO.transform.localPosition = new Vector3(0, -3, 0);
         mh.rebuildBase();
         sm.segmentOcclusalPlaneStageController.setTextEnabled();

@@ -323,6 +323,9 @@ namespace UnityEngine
             if (quitting) return;
             EnsureContext();
             inFrame = true;
+            // What was destroyed between frames (the start's input, which stands for the event system's update) is gone before
+            // this frame starts, as an object destroyed during a frame is gone by the next.
+            DestroyDue();
             double now = clock.Elapsed.TotalSeconds;
             float dt = frameSeconds > 0f ? frameSeconds : (float)Math.Min(now - lastFrameClock, Time.maximumDeltaTime);
             lastFrameClock = now;
@@ -359,15 +362,20 @@ namespace UnityEngine
                 if (!mb.destroyed && mb.started && mb.enabledCalled) Send(mb, "LateUpdate");
             }
             RunCoroutines(true);
-            var due = pendingDestroy.Where(p => p.Value <= Time.time).ToList();
-            pendingDestroy.RemoveAll(p => p.Value <= Time.time);
-            foreach (var p in due) DestroyNow(p.Key);
+            DestroyDue();
             if (pendingLoad != null) { var s = pendingLoad; pendingLoad = null; LoadNow(s, pendingMode); }
             behaviours.RemoveAll(b => b.destroyed);
             objects.RemoveAll(g => g.destroyed);
             Input.EndFrame();
             inFrame = false;
             if (quitRequested) Quit();
+        }
+
+        static void DestroyDue()
+        {
+            var due = pendingDestroy.Where(p => p.Value <= Time.time).ToList();
+            pendingDestroy.RemoveAll(p => p.Value <= Time.time);
+            foreach (var p in due) DestroyNow(p.Key);
         }
 
         static GameObject mouseTarget;
