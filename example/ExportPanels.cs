@@ -83,10 +83,11 @@ namespace Example
             print.conesAngleSlider.wholeNumbers = true;
             milling.distanceSlider.maxValue = 5;
             milling.contourSlider.maxValue = 2;
-            // The milling base's move handles (its gizmos, shown while trimming): arrows along x and z.
+            // The milling base's move handles: arrows along x and z, hidden until trimming shows them (MillingBaseController.showGizmoControls).
             var gizmos = millingBase.GetComponent<MillingBaseController>().gizmosGO;
             AlignmentPanels.Handle<Lean.Touch.LeanDragTranslateAlongAxis>(Child(gizmos, "XArrow"), Vector3.right * 6, new Vector3(8, 1, 1), h => h.targetAxis = Axis.AXIS_X);
             AlignmentPanels.Handle<Lean.Touch.LeanDragTranslateAlongAxis>(Child(gizmos, "ZArrow"), Vector3.forward * 6, new Vector3(1, 1, 8), h => h.targetAxis = Axis.AXIS_Z);
+            gizmos.SetActive(false);
             canvas.transform.Find("exportDialog").gameObject.SetActive(false);
         }
     }

@@ -212,6 +212,10 @@ namespace Example
             DataObjects();
             Wiring.WireScene();
             KeepSyncManager();
+            // StateManager finds its stages among its children when it starts, after this: the hook-ups take the same ones now.
+            var stateManager = ws.GetComponent<StateManager>();
+            foreach (var f in typeof(StateManager).GetFields())
+                if (typeof(_StageController).IsAssignableFrom(f.FieldType)) f.SetValue(stateManager, ws.GetComponentInChildren(f.FieldType, true));
             ExportPanels.Finish(ws, canvas);
             AlignmentPanels.Finish(ws);
             ClosableErrorPanels(canvas);
@@ -251,7 +255,6 @@ namespace Example
             // The jaw loading progress shows only while scans load (a case file's load shows the workspace loader instead).
             ws.GetComponent<JawModelInitializer>().progressBar.SetActive(false);
             // The undo and redo buttons (StateManager shows them while there is something to undo or redo).
-            var stateManager = ws.GetComponent<StateManager>();
             (stateManager.undoButtonGO.GetComponent<UnityEngine.UI.Button>() ?? stateManager.undoButtonGO.AddComponent<UnityEngine.UI.Button>()).onClick.AddListener(stateManager.doUndo);
             (stateManager.redoButtonGO.GetComponent<UnityEngine.UI.Button>() ?? stateManager.redoButtonGO.AddComponent<UnityEngine.UI.Button>()).onClick.AddListener(stateManager.doRedo);
             // The settings panel holds one speed row per tool (a typed number each); it starts closed.
@@ -306,12 +309,19 @@ namespace Example
     }
 
     // A prefab's button as Unity's scene data wires it: a method of a component in the prefab, so that each copy
-    // (Instantiate maps the target to the copy's own) calls its own.
+    // (Instantiate maps the target to the copy's own) calls its own. On a TextButton, the event named (onClick, onLongClick,
+    // onRightClick) calls it; else the Button's click.
     public class PrefabCall : MonoBehaviour
     {
         public MonoBehaviour target;
         public string method;
+        public string textButtonEvent;
 
-        void Awake() => GetComponent<UnityEngine.UI.Button>().onClick.AddListener(() => target.GetType().GetMethod(method).Invoke(target, null));
+        void Awake()
+        {
+            UnityEngine.Events.UnityAction call = () => target.GetType().GetMethod(method).Invoke(target, null);
+            if (string.IsNullOrEmpty(textButtonEvent)) GetComponent<UnityEngine.UI.Button>().onClick.AddListener(call);
+            else ((UnityEngine.Events.UnityEvent)typeof(TextButton).GetField(textButtonEvent).GetValue(GetComponent<TextButton>())).AddListener(call);
+        }
     }
 }

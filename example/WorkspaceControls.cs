@@ -24,9 +24,6 @@ namespace Example
         public static void Finish(GameObject ws, GameObject canvas)
         {
             var sm = ws.GetComponent<StateManager>();
-            // StateManager finds its stages among its children when it starts, after this: the listeners take the same ones now.
-            foreach (var f in typeof(StateManager).GetFields())
-                if (typeof(_StageController).IsAssignableFrom(f.FieldType)) f.SetValue(sm, ws.GetComponentInChildren(f.FieldType, true));
             var top = canvas.GetComponentInChildren<TopPanelHandler>();
             Listen(top.modelModeButton.gameObject, sm._switchToModelMode);
             Listen(top.alignerModeButton.gameObject, sm._switchToAlignerMode);

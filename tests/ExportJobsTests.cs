@@ -128,8 +128,7 @@ public class ExportJobsTests : IDisposable
     public void ExportAllStepsWritesOneStlPerStepOfTheTimeline()
     {
         Open();
-        sm._beginAlign();
-        Fixtures.RunUntil(() => false, 5);
+        AlignmentJobsTests.BeginPlanning(sm);
         // A keystep: the first tooth moved 2.5 mm, which takes several steps.
         var tooth = jc.teethModels[0];
         Vector3 from = tooth.movements[0].toPos;
