@@ -121,9 +121,10 @@ public class AlignmentDialsHeatmapTests : IDisposable
             Assert.Equal(step, fresh.refinementStartStep);
             Assert.False(RefinementManager.HasPending(vis));
             Assert.Equal(new[] { step, steps }, timeline.getLowerKeysteps());
-            // About half of the 3 mm move is still ahead after the step.
+            // The part of the 3 mm move after the step is still ahead (about half: the drag's steps may be odd).
             var left = fresh.teethModels.Select(t => t.movements.Last().toPos - t.movements.Last().fromPos).ToList();
-            Assert.InRange(left[1].x, 1.3f, 1.7f);
+            float ahead = 3f * (steps - step) / steps;
+            Assert.InRange(left[1].x, ahead - 0.2f, ahead + 0.2f);
             Assert.All(new[] { 0, 2, 3 }, i => Assert.True(left[i].magnitude < 0.1f));
         }
         finally { TeldezoFeatureFlags.Refinement = flag; }
