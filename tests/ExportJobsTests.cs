@@ -25,11 +25,12 @@ public class ExportJobsTests : IDisposable
         Directory.Delete(output, true);
     }
 
-    void Open(Action beforeOpen = null)
+    void Open(Action beforeOpen = null, Func<g3.Vector3d, g3.Vector3d> shape = null)
     {
         Fixtures.Boot(backend.Url);
         beforeOpen?.Invoke();
-        scan = Fixtures.JawScanStl(Fixtures.TempFolder("scan"));
+        scan = Path.Combine(Fixtures.TempFolder("scan"), "lower.stl");
+        Fixtures.WriteBinaryStl(scan, Fixtures.Triangles(Fixtures.JawScan()).Select(t => t.Select(shape ?? (p => p)).ToArray()));
         // The case file as the case list keeps it: relative to the data folder, in the case's own folder.
         string vis = "patients/" + Guid.NewGuid().ToString("N") + "/Test patient.vis";
         Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Application.persistentDataPath, vis)));
@@ -268,7 +269,8 @@ public class ExportJobsTests : IDisposable
     [Fact]
     public void BaseHeightPreviewTrimsAndHollowsTheClosedGumLive()
     {
-        Open();
+        // A scan whose gum falls 12 mm away from the tooth row, below the highest base the handle allows (5 mm under the teeth).
+        Open(shape: p => new g3.Vector3d(p.x, p.y - 12 * Math.Clamp((Math.Abs(p.z) - 5) / 3, 0, 1), p.z));
         // A case with the closed gum (as a case file saved with it carries it).
         jc.useWideGumDeform = true;
         Mesh gum = mh.GetComponent<MeshFilter>().mesh;
@@ -276,13 +278,14 @@ public class ExportJobsTests : IDisposable
         OpenStlPage();
         GameObject handle = mh.jawBase.jawHeightSetterGO;
         Assert.True(handle.activeInHierarchy);
-        Assert.Equal(bottom, handle.transform.localPosition.y, 3);
+        float start = handle.transform.localPosition.y;
+        Assert.True(start > bottom);
 
-        // The base handle set 0.3 mm up (the test scan's gum ends above the lowest base its drag allows, 5 mm below the
-        // teeth): the gum below it is cut flat at the handle, and stays so.
-        float cut = bottom + 0.3f;
-        handle.transform.localPosition = new Vector3(0, cut, 0);
-        Do("wait 3");
+        // The base handle dragged down about 1 mm: the gum below it is cut flat at the handle, and stays so.
+        Vector3 grab = handle.transform.position;
+        Do("drag " + Fixtures.ScenePoint(grab) + ", " + Fixtures.ScenePoint(grab + Vector3.down), "wait 3");
+        float cut = handle.transform.localPosition.y;
+        Assert.InRange(start - cut, 0.8f, 1.2f);
         Assert.Equal(cut, gum.vertices.Min(v => v.y), 4);
 
         // Hollow on: a hollow shell is shown instead of the solid gum, and exported; off again: the cut solid is back.
