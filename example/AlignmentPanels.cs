@@ -157,8 +157,8 @@ namespace Example
             Tap(dialog.gameObject, "doNoAction", dialog.doNoAction);
             // A collision marker's add and hide buttons call their own marker.
             var marker = align.collisionDetector.GetComponent<CollisionVisualizer>().collisionVisibilityOverrideTemplateGO.GetComponent<CollisionVisibilityOverrideController>();
-            PrefabButton(marker.addButton, marker, nameof(marker.odAddClick), null);
-            PrefabButton(marker.hideButton, marker, nameof(marker.onHideClick), null);
+            Scenes.PrefabButton(marker.addButton, marker, nameof(marker.odAddClick), null);
+            Scenes.PrefabButton(marker.hideButton, marker, nameof(marker.onHideClick), null);
             // The timeline: play, first step, the start and end cells, the add-goal buttons; each cell's tap, long tap and right
             // click; the context menu's buttons.
             var timeline = align.timelineController;
@@ -169,9 +169,9 @@ namespace Example
             Listen(timeline.timelineAddUpperGoalButton, timeline.addUpperGoalToCurrentPosition);
             Listen(timeline.timelineAddLowerGoalButton, timeline.addLowerGoalToCurrentPosition);
             var cell = timeline.cellPrefab.GetComponent<TimelineCellController>();
-            PrefabButton(cell.gameObject, cell, nameof(cell.cellTapped), nameof(TextButton.onClick));
-            PrefabButton(cell.gameObject, cell, nameof(cell.cellLongTappedd), nameof(TextButton.onLongClick));
-            PrefabButton(cell.gameObject, cell, nameof(cell.cellRightClickTapped), nameof(TextButton.onRightClick));
+            Scenes.PrefabButton(cell.gameObject, cell, nameof(cell.cellTapped), nameof(TextButton.onClick));
+            Scenes.PrefabButton(cell.gameObject, cell, nameof(cell.cellLongTappedd), nameof(TextButton.onLongClick));
+            Scenes.PrefabButton(cell.gameObject, cell, nameof(cell.cellRightClickTapped), nameof(TextButton.onRightClick));
             var menu = timeline.contextPanel;
             foreach (var (button, action) in new (GameObject, UnityAction)[] { (menu.setUpper, menu.setUpperGoalTapped), (menu.setLower, menu.setLowerGoalTapped),
                 (menu.deleteUpper, menu.deleteUpperGoalTapped), (menu.deleteLower, menu.deleteLowerGoalTapped),
@@ -181,11 +181,8 @@ namespace Example
                 text.onClick = new UnityEvent(); text.onLongClick = new UnityEvent(); text.onRightClick = new UnityEvent();
                 text.onClick.AddListener(action);
             }
-            // The wing and bite block models are art that the app ships in its streaming assets: a blank 3 x 4 x 1 block where one is missing.
-            var block = new g3.DMesh3();
-            foreach (var (vx, vy, vz) in new[] { (0, 0, 0), (3, 0, 0), (3, 4, 0), (0, 4, 0), (0, 0, 1), (3, 0, 1), (3, 4, 1), (0, 4, 1) }) block.AppendVertex(new g3.Vector3d(vx, vy, vz));
-            int[] t = { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7 };
-            for (int i = 0; i < t.Length; i += 3) block.AppendTriangle(t[i], t[i + 1], t[i + 2]);
+            // The wing and bite block models are art that the app ships in its streaming assets: a blank block where one is missing.
+            var block = g3UnityUtils.UnityMeshToDMesh(Scenes.Block());
             foreach (var (folder, prefix) in new[] { ("Wings", "Wing "), ("OcclusalBars", "TB ") })
                 foreach (var side in new[] { "UR", "UL", "LR", "LL" })
                 {
@@ -194,16 +191,6 @@ namespace Example
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     g3.StandardMeshWriter.WriteMesh(path, block, new g3.WriteOptions { bWriteBinary = true });
                 }
-        }
-
-        // A copy of the prefab calls the method of its own component when the button (a TextButton's event, if named) is clicked.
-        static void PrefabButton(GameObject button, MonoBehaviour target, string method, string textButtonEvent)
-        {
-            if (textButtonEvent == null && button.GetComponent<UnityEngine.UI.Button>() == null) button.AddComponent<UnityEngine.UI.Button>();
-            var call = button.AddComponent<PrefabCall>();
-            call.target = target;
-            call.method = method;
-            call.textButtonEvent = textButtonEvent;
         }
 
         // A toggle in the panel, by the name of the switch it sets.

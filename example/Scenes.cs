@@ -138,24 +138,39 @@ namespace Example
             loader.unsupportedFileDialog.SetActive(false);
             // The router's buttons that no code wires: the sign-in screen opens the sign-up screen and the About card,
             // the subscription screen goes back to the case list.
-            Calls(router.signInScreen, router.showSignUpScreen);
-            Calls(router.signInScreen, router.showAbout);
-            Calls(router.subscriptionScreen, router.showMainScreen);
+            WorkspaceControls.Tap(router.signInScreen, nameof(router.showSignUpScreen), router.showSignUpScreen);
+            WorkspaceControls.Tap(router.signInScreen, nameof(router.showAbout), router.showAbout);
+            WorkspaceControls.Tap(router.subscriptionScreen, nameof(router.showMainScreen), router.showMainScreen);
             ClosableErrorPanels(ui);
         }
-
-        // A button child named after the method that its click calls.
-        static void Calls(GameObject screen, UnityEngine.Events.UnityAction method) =>
-            Child(screen, method.Method.Name, typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button)).GetComponent<UnityEngine.UI.Button>().onClick.AddListener(method);
 
         // An error panel's close button (Shift closes every panel, which the prefab's tag marks); each copy calls its own panel.
         static void ClosableErrorPanels(GameObject canvas)
         {
             var prefab = canvas.GetComponentInChildren<ErrorHandler>(true).errorMessagePrefab;
             prefab.tag = "ErrorMessage";
-            var close = Child(prefab, nameof(ErrorMessageHandler.DestroyThis), typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button)).AddComponent<PrefabCall>();
-            close.target = prefab.GetComponent<ErrorMessageHandler>();
-            close.method = nameof(ErrorMessageHandler.DestroyThis);
+            PrefabButton(Child(prefab, nameof(ErrorMessageHandler.DestroyThis), typeof(RectTransform), typeof(UnityEngine.UI.Image)),
+                prefab.GetComponent<ErrorMessageHandler>(), nameof(ErrorMessageHandler.DestroyThis), null);
+        }
+
+        // A copy of the prefab calls the method of its own component when the button (a TextButton's event, if named) is clicked.
+        internal static void PrefabButton(GameObject button, MonoBehaviour target, string method, string textButtonEvent)
+        {
+            if (textButtonEvent == null && button.GetComponent<UnityEngine.UI.Button>() == null) button.AddComponent<UnityEngine.UI.Button>();
+            var call = button.AddComponent<PrefabCall>();
+            call.target = target;
+            call.method = method;
+            call.textButtonEvent = textButtonEvent;
+        }
+
+        // A flat 3 x 4 x 1 block: the blank placeholder of missing model art.
+        internal static Mesh Block()
+        {
+            var block = new Mesh();
+            block.vertices = new[] { new Vector3(0, 0, 0), new Vector3(3, 0, 0), new Vector3(3, 4, 0), new Vector3(0, 4, 0),
+                new Vector3(0, 0, 1), new Vector3(3, 0, 1), new Vector3(3, 4, 1), new Vector3(0, 4, 1) };
+            block.triangles = new[] { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7 };
+            return block;
         }
 
         static Action<LeanFinger> trimFingerDown, trimFingerSet, trimFingerUp, outlineFingerDown, outlineFingerSet, outlineFingerUp;
@@ -293,15 +308,11 @@ namespace Example
             seeds.rangeSlider.onValueChanged.AddListener(seeds.setCoreSizeVisually);
             seeds.thresholdSwitch.StateCount = 3;
             seeds.thresholdSwitch.OnChangedState.AddListener(seeds.requestExpansionThresholdChange);
-            // The embossed name's letters (art assets the code loads as "Letters/letterObj" + character): a flat 3 x 4 x 1 block each.
+            // The embossed name's letters (art assets the code loads as "Letters/letterObj" + character): a blank block each.
             foreach (char c in "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789")
             {
                 var letter = Host.CreatePrefab("letterObj" + c, typeof(MeshFilter), typeof(MeshRenderer));
-                var block = new Mesh();
-                block.vertices = new[] { new Vector3(0, 0, 0), new Vector3(3, 0, 0), new Vector3(3, 4, 0), new Vector3(0, 4, 0),
-                    new Vector3(0, 0, 1), new Vector3(3, 0, 1), new Vector3(3, 4, 1), new Vector3(0, 4, 1) };
-                block.triangles = new[] { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7 };
-                letter.GetComponent<MeshFilter>().mesh = block;
+                letter.GetComponent<MeshFilter>().mesh = Block();
                 Host.RegisterResource("Letters/letterObj" + c, letter);
             }
             WorkspaceControls.Finish(ws, canvas);

@@ -31,7 +31,6 @@ public class AlignmentDialsHeatmapTests : IDisposable
         AlignmentJobsTests.BeginPlanning(sm);
     }
 
-    static void Tap(Vector3 world) => Fixtures.Do("tap " + Fixtures.ScenePoint(world));
 
     [Fact]
     public void ScrollingTheUpDownDialExtrudesTheToothByItsStepsAndRecordsItInTheKeystep()
@@ -40,7 +39,7 @@ public class AlignmentDialsHeatmapTests : IDisposable
         JawComposite jc = Fixtures.SegmentJaw(Fixtures.OpenJawScan(Fixtures.JawScanStl(Fixtures.TempFolder("scan"))));
         BeginAlign();
         Transform tooth = jc.teethModels[1].boundModelGO.transform;
-        Tap(tooth.position + Vector3.up * 2f);
+        Fixtures.Tap(tooth.position + Vector3.up * 2f);
         var panel = align.toothToolController;
         var tile = panel.toolHolder.GetComponentsInChildren<ToothToolController>().Single(t => t.type == TeethTool.UP_DOWN);
         var dial = panel.movingGizmoControllers.Single(d => d.teethToolType == TeethTool.UP_DOWN);
@@ -78,11 +77,11 @@ public class AlignmentDialsHeatmapTests : IDisposable
             BeginAlign();
             var timeline = align.timelineController;
             Transform tooth = jc.teethModels[1].boundModelGO.transform;
-            Tap(tooth.position + Vector3.up * 2f);
+            Fixtures.Tap(tooth.position + Vector3.up * 2f);
             var gizmo = UnityEngine.Object.FindAnyObjectByType<ToothGizmoController>().YPlane;
             Vector3 grab = gizmo.transform.TransformPoint(gizmo.GetComponent<BoxCollider>().center);
-            Fixtures.Do("drag " + Fixtures.ScenePoint(grab) + ", " + Fixtures.ScenePoint(grab + new Vector3(3, 0, 0)));
-            Tap(new Vector3(0, 0, -30)); // empty space: no tooth stays selected
+            Fixtures.Drag(grab, grab + new Vector3(3, 0, 0));
+            Fixtures.Tap(new Vector3(0, 0, -30)); // empty space: no tooth stays selected
             int steps = timeline.getLowerKeysteps().Last(), step = steps / 2;
             // The new mid-treatment scan: the jaw shifted 1 mm sideways.
             string scan = Path.Combine(Fixtures.TempFolder("new"), "mid.stl");

@@ -55,22 +55,20 @@ public class AlignmentJobsTests : IDisposable
         Functions = Stage + "visibilityController/", Cell = "TimelineController/timelineCellsHolder/TimeLineCell", Menu = "TimelineController/contextMenuOverlay/contextPanel/";
 
     internal static void Frames(int n) => Fixtures.RunUntil(() => false, n);
-    static void Tap(Vector3 world) => Fixtures.Do("tap " + Fixtures.ScenePoint(world));
-    static void Drag(Vector3 from, Vector3 to) => Fixtures.Do("drag " + Fixtures.ScenePoint(from) + ", " + Fixtures.ScenePoint(to));
 
     // A press on the handle's grab area, a drag by the world offset, a release.
     static void Drag(GameObject handle, Vector3 worldOffset)
     {
         var box = handle.GetComponent<BoxCollider>();
         Vector3 grab = handle.transform.TransformPoint(box != null ? box.center : handle.GetComponent<SphereCollider>().center);
-        Drag(grab, grab + worldOffset);
+        Fixtures.Drag(grab, grab + worldOffset);
     }
 
     static void Undo() => Fixtures.Do("key LeftControl+Z");
     static void Redo() => Fixtures.Do("key LeftControl+Y");
 
     Transform Tooth(int i) => jc.teethModels[i].boundModelGO.transform;
-    void TapTooth(int i) => Tap(Tooth(i).position + Vector3.up * 2f);
+    void TapTooth(int i) => Fixtures.Tap(Tooth(i).position + Vector3.up * 2f);
     static ToothGizmoController Gizmo => UnityEngine.Object.FindAnyObjectByType<ToothGizmoController>();
     ToothTimelineMovement LastMovement(int i) => jc.teethModels[i].movements.Last();
 
@@ -101,7 +99,7 @@ public class AlignmentJobsTests : IDisposable
         Assert.NotNull(Gizmo);
         TapTooth(1);
         Assert.Equal(new[] { (0, 0), (0, 1) }, align.selectedTeeth);
-        Tap(new Vector3(0, 0, -30));
+        Fixtures.Tap(new Vector3(0, 0, -30));
         Assert.Empty(align.selectedTeeth);
         Assert.Null(Gizmo);
 
@@ -430,7 +428,7 @@ public class AlignmentJobsTests : IDisposable
         Frames(1);
         Assert.Equal(AlignStageController.AlignStageMode.ARCH_CURVE_MODE, align.currentMode);
         var point = UnityEngine.Object.FindObjectsOfType<ArchCurveControlPointDrag>().OrderBy(p => p.pointIndex).ElementAt(1);
-        Drag(point.transform.position, point.transform.position + new Vector3(0, 0, 3));
+        Fixtures.Drag(point.transform.position, point.transform.position + new Vector3(0, 0, 3));
 
         var after = jc.teethModels.Select(t => t.movements.Last().toPos).ToList();
         Assert.Contains(Enumerable.Range(0, 4), i => after[i].z - before[i].z > 0.5f);
@@ -499,7 +497,7 @@ public class AlignmentJobsTests : IDisposable
             Assert.Equal(step, jc.refinementStartStep);
             Assert.True(jc.refinementFrozenCounts.Count > 0);
             Fixtures.Do("click " + Cell + (step - 1));
-            Tap(new Vector3(0, 0, -30));
+            Fixtures.Tap(new Vector3(0, 0, -30));
             TapTooth(2);
             Assert.Equal(new[] { (0, 2) }, align.selectedTeeth);
             Assert.Null(Gizmo);

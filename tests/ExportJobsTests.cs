@@ -242,13 +242,13 @@ public class ExportJobsTests : IDisposable
         Do("click Canvas/viewButtons/top");
         Transform milling = jc.millingBaseGO.transform;
         Vector3 at = milling.position, arrow = milling.Find("gizmosGO/XArrow").TransformPoint(milling.Find("gizmosGO/XArrow").GetComponent<BoxCollider>().center);
-        Do("drag " + Fixtures.ScenePoint(arrow) + ", " + Fixtures.ScenePoint(arrow + Vector3.right * 3));
+        Fixtures.Drag(arrow, arrow + Vector3.right * 3);
         Assert.InRange(milling.position.x - at.x, 2.5f, 3.5f);
         var outline = jc.millingBaseGO.GetComponentInChildren<ModelPart.MillingOutline>();
         Vector3[] before = outline.pointPositions;
         var waypoint = UnityEngine.Object.FindObjectsOfType<ModelPart.MillingWaypointHandle>().First(w => w.waypointIndex == 0);
         Vector3 wp = waypoint.transform.position;
-        Do("drag " + Fixtures.ScenePoint(wp) + ", " + Fixtures.ScenePoint(wp + Vector3.forward * 2));
+        Fixtures.Drag(wp, wp + Vector3.forward * 2);
         Assert.True(waypoint == null || waypoint.isLocked);
         Vector3[] points = outline.pointPositions;
         Assert.NotEqual(before, points);
@@ -283,7 +283,8 @@ public class ExportJobsTests : IDisposable
 
         // The base handle dragged down about 1 mm: the gum below it is cut flat at the handle, and stays so.
         Vector3 grab = handle.transform.position;
-        Do("drag " + Fixtures.ScenePoint(grab) + ", " + Fixtures.ScenePoint(grab + Vector3.down), "wait 3");
+        Fixtures.Drag(grab, grab + Vector3.down);
+        Do("wait 3");
         float cut = handle.transform.localPosition.y;
         Assert.InRange(start - cut, 0.8f, 1.2f);
         Assert.Equal(cut, gum.vertices.Min(v => v.y), 4);
@@ -322,7 +323,7 @@ public class ExportJobsTests : IDisposable
         // The base handle dragged 2 mm lower: the letters follow it and are projected again, onto the surface.
         var before = letters.Select(l => l.transform.position).ToList();
         Vector3 grab = mh.jawBase.jawHeightSetterGO.transform.position;
-        Do("drag " + Fixtures.ScenePoint(grab) + ", " + Fixtures.ScenePoint(grab + Vector3.down * 2));
+        Fixtures.Drag(grab, grab + Vector3.down * 2);
         Assert.True(mh.jawBase.jawHeightSetterGO.transform.localPosition.y < -3);
         mh.rebuildBase();
         Assert.All(letters, l => AssertOnSurface(l.transform.position));

@@ -67,6 +67,9 @@ public static class Fixtures
     // A point of the start's input lines (tap, drag): `X Y` on the screen, or `x y z` in the scene.
     public static string ScreenPoint(Vector3 p) => FormattableString.Invariant($"{p.x} {p.y}");
     public static string ScenePoint(Vector3 p) => FormattableString.Invariant($"{p.x} {p.y} {p.z}");
+    // A user's tap, or drag from one point to another, where these scene points show.
+    public static void Tap(Vector3 world) => Do("tap " + ScenePoint(world));
+    public static void Drag(Vector3 from, Vector3 to) => Do("drag " + ScenePoint(from) + ", " + ScenePoint(to));
 
     public static JsonArray Rows(TestBackend b, string table)
     {

@@ -68,7 +68,6 @@ public class SegmentationJobsTests : IDisposable
     Vector3 At(int v) => (Vector3)mh.dMesh.GetVertex(v);
 
     // A click (mouse press and release in place) where this point of the jaw shows, seen from the top.
-    static void Tap(Vector3 p) => Fixtures.Do("tap " + Fixtures.ScenePoint(p));
 
     // The case opened again from its card: the workspace loads its .vis; returns once loaded and the condition holds.
     void Reopen(Func<bool> loaded)
@@ -103,7 +102,7 @@ public class SegmentationJobsTests : IDisposable
     void Level()
     {
         float y = (float)Fixtures.JawHeight(5, 2);
-        Tap(new Vector3(5, y, 2)); Tap(new Vector3(-5, y, -2)); Tap(new Vector3(15, y, -2));
+        Fixtures.Tap(new Vector3(5, y, 2)); Fixtures.Tap(new Vector3(-5, y, -2)); Fixtures.Tap(new Vector3(15, y, -2));
         Click(Stage<SegmentOcclusalPlaneStageController>("applyButton"));
         WaitFor(StateManager.ActiveStage.SEPARATION_IDLE);
     }
@@ -112,10 +111,10 @@ public class SegmentationJobsTests : IDisposable
     void Seeds()
     {
         Level();
-        Tap(At(tops[0]));
+        Fixtures.Tap(At(tops[0]));
         Click(Stage<SeparationIdleStageController>("separationBeginButtonGO"));
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_POINTS);
-        foreach (int v in tops) Tap(At(v));
+        foreach (int v in tops) Fixtures.Tap(At(v));
         Assert.True(Fixtures.RunUntil(Idle, 300));
     }
 
@@ -158,8 +157,8 @@ public class SegmentationJobsTests : IDisposable
     {
         Open();
         var clicked = new[] { Nearest(new Vector3(0, 1, 8)), tops[0], tops[3] };
-        foreach (int v in clicked) Tap(At(v));
-        Tap(At(tops[1]));
+        foreach (int v in clicked) Fixtures.Tap(At(v));
+        Fixtures.Tap(At(tops[1]));
         Assert.Equal(3, jc.getOcclusalPlaneControlObject().GetComponent<OcclusalPlane>().points.Count);
         Click(Stage<SegmentOcclusalPlaneStageController>("applyButton"));
         WaitFor(StateManager.ActiveStage.SEPARATION_IDLE);
@@ -173,7 +172,7 @@ public class SegmentationJobsTests : IDisposable
     {
         Open();
         Level();
-        Tap(At(tops[0]));
+        Fixtures.Tap(At(tops[0]));
         Assert.Equal(0, sm.separationIdleStageController.selectedJawModelIndex);
         Assert.Equal("SEGMENT", sm.separationIdleStageController.separationBeginButtonGO.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
         Click(Stage<SeparationIdleStageController>("separationBeginButtonGO"));
@@ -192,7 +191,7 @@ public class SegmentationJobsTests : IDisposable
         Click(Stage<SeparationToothPointsSelectionStageController>("_segmentControlPointsRequestPreviousTooth"));
         Click(Stage<SeparationToothPointsSelectionStageController>("resetButton"));
         Assert.False(jc.toothSeparationPoints.ContainsKey("35"));
-        Tap(At(tops[3]));
+        Fixtures.Tap(At(tops[3]));
         Assert.True(jc.toothSeparationPoints.ContainsKey("35"));
     }
 
@@ -214,7 +213,7 @@ public class SegmentationJobsTests : IDisposable
     {
         Open(FissuredJawScan());
         Level();
-        Tap(At(tops[0]));
+        Fixtures.Tap(At(tops[0]));
         Click(Stage<SeparationIdleStageController>("separationBeginButtonGO"));
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_POINTS);
         Click(Stage<SeparationToothPointsSelectionStageController>("autoDetectTeeth"));
@@ -270,7 +269,7 @@ public class SegmentationJobsTests : IDisposable
     {
         Open();
         Outlines();
-        Tap(At(tops[1]));
+        Fixtures.Tap(At(tops[1]));
         Assert.Equal(StateManager.ActiveStage.SEPARATION_TOOTH_OUTLINE_SELECTED, sm.activeStage);
         Assert.Equal(1, sm.separationToothOutlineSelectedStageController.selectedToothIndex);
         var outline = jc.toothOutlines[1];
@@ -283,7 +282,7 @@ public class SegmentationJobsTests : IDisposable
         dir = new Vector3(dir.x, 0, dir.z).normalized;
         double Reach() => outline.outline.Max(v => Vector3.Dot((Vector3)v.position - centre, dir));
         double before = Reach();
-        Fixtures.Do("drag " + Fixtures.ScenePoint(point.transform.position) + ", " + Fixtures.ScenePoint(At(Nearest(At(point.nearestVertexID) + dir * 1.5f, true))));
+        Fixtures.Drag(point.transform.position, At(Nearest(At(point.nearestVertexID) + dir * 1.5f, true)));
         Assert.True(Fixtures.RunUntil(() => outline.outlineReady, 300));
         Assert.Contains(point.nearestVertexID, outline.controlPoints.Select(c => c.id));
         Assert.InRange(Reach() - before, 0.15, 1.5);
@@ -334,7 +333,7 @@ public class SegmentationJobsTests : IDisposable
         Open();
         Teeth();
         var tooth = jc.teethModels[2];
-        Tap(jc.toothSeparationPoints["36"].centerPointPos);
+        Fixtures.Tap(jc.toothSeparationPoints["36"].centerPointPos);
         Assert.Equal(2, sm.separationAxisTuneStageController.selectedToothIndex);
         Vector3 axis = tooth.longAxis;
         // Seen from the front, the gizmo's ring facing the camera (around the front-to-back axis) dragged a quarter of its
@@ -344,7 +343,7 @@ public class SegmentationJobsTests : IDisposable
             .OrderByDescending(h => Mathf.Abs(Vector3.Dot(h.transform.rotation * AxisVector.getAxisVector(h.targetAxis), Vector3.forward))).First();
         Vector3 grab = ring.transform.TransformPoint(ring.GetComponent<BoxCollider>().center);
         Vector3 round = Vector3.Cross(Vector3.forward, grab - tooth.axisVisualGO.transform.position) * 0.25f;
-        Fixtures.Do("drag " + Fixtures.ScenePoint(grab) + ", " + Fixtures.ScenePoint(grab + round));
+        Fixtures.Drag(grab, grab + round);
         Assert.InRange(Vector3.Angle(axis, tooth.longAxis), 5f, 30f);
         Undo();
         Assert.True(Vector3.Angle(axis, tooth.longAxis) < 0.5f);
@@ -380,7 +379,7 @@ public class SegmentationJobsTests : IDisposable
         Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, sm.activeStage);
         Click("Canvas/topPanel/alignerModeButton");
         Assert.Equal(StateManager.ActiveStage.SEPARATION_IDLE, sm.activeStage);
-        Tap(jc.toothSeparationPoints["37"].centerPointPos);
+        Fixtures.Tap(jc.toothSeparationPoints["37"].centerPointPos);
         Assert.Equal("ADD BASE", sm.separationIdleStageController.separationBeginButtonGO.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
         Click(Stage<SeparationIdleStageController>("separationBeginButtonGO"));
         WaitFor(StateManager.ActiveStage.SEGMENT_ADD_BASE);
@@ -396,7 +395,7 @@ public class SegmentationJobsTests : IDisposable
         // The height handle dragged 2 mm lower, seen from the front: the base reaches down to it.
         Click("Canvas/viewButtons/front");
         Vector3 handle = mh.jawBase.jawHeightSetterGO.transform.position;
-        Fixtures.Do("drag " + Fixtures.ScenePoint(handle) + ", " + Fixtures.ScenePoint(handle + Vector3.down * 2));
+        Fixtures.Drag(handle, handle + Vector3.down * 2);
         Click(Stage<SegmentAddBaseStageController>("_segmentApplyAddBase"));
         WaitFor(StateManager.ActiveStage.ALIGN_MOVE, 1800);
         Assert.True(sm.alignStageController.isStageActive);
