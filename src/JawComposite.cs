@@ -513,6 +513,12 @@ public class JawComposite : MonoBehaviour, IWorkspaceLoadable
         OnBuildingDoneCallBack?.Invoke(-1);
     }
 
+    // A tooth object is named by its jaw and index, e.g. "UPPER TOOTH #2".
+    private string toothName(int index)
+    {
+        return (mh.jawType == ModelHandler.ModelJawType.UPPER ? "UPPER TOOTH #" : "LOWER TOOTH #") + index;
+    }
+
     private ToothModel newToothModel(int index)
     {
         var tm = new ToothModel();
@@ -524,7 +530,7 @@ public class JawComposite : MonoBehaviour, IWorkspaceLoadable
         ensure<MeshRenderer>(go);
         ensure<ModelPreciseClickDetector>(go);
         ensure<ToothRotateHelper>(go);
-        go.name = (mh.jawType == ModelHandler.ModelJawType.UPPER ? "UPPER TOOTH #" : "LOWER TOOTH #") + index;
+        go.name = toothName(index);
         go.SetActive(true);
         tm.boundModelGO = go;
         tm.jawIndex = jawIndex;
@@ -1005,7 +1011,7 @@ public class JawComposite : MonoBehaviour, IWorkspaceLoadable
         {
             tm.prepareSync();
             // Loaded teeth were made before the jaw's type was read; named now that it is known.
-            tm.boundModelGO.name = (mh.jawType == ModelHandler.ModelJawType.UPPER ? "UPPER TOOTH #" : "LOWER TOOTH #") + tm.toothIndex;
+            tm.boundModelGO.name = toothName(tm.toothIndex);
             if (tm.axisVisualGO == null)
             {
                 tm.axisVisualGO = newAxisGO(tm);
