@@ -128,11 +128,8 @@ namespace Example
             var template = Child(professions.gameObject, "Template", typeof(RectTransform));
             template.SetActive(false);
             professions.template = (RectTransform)template.transform;
-            // SignUpViewController sends the text of the list's template item label (which a choice in the list does not change),
-            // so the scene's template holds a profession: the first of the options, the one the dropdown shows at first.
             professions.itemText = Child(template, "Item Label", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
             professions.options = (List<TMP_Dropdown.OptionData>)typeof(SignUpViewController).Assembly.GetType("ProffesionsMethods").GetMethod("getDropdownOption").Invoke(null, null);
-            professions.itemText.text = professions.options[0].text;
             var loader = router.viewerDragAndDropScreen.GetComponent<ViewerModelLoader>();
             loader.tooManyFilesDialog.SetActive(false);
             loader.unsupportedFileDialog.SetActive(false);

@@ -74,8 +74,7 @@ public class SignUpViewController : MonoBehaviour
             return;
         }
 
-        // Sends the dropdown's item template text, not the value chosen in it.
-        signUp(emailField.text, passwordField.text, proffessionField.itemText.text);
+        signUp(emailField.text, passwordField.text, proffessionField.options[proffessionField.value].text);
     }
 
     public void forgotPasswordTapped(){

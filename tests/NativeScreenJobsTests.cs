@@ -136,13 +136,15 @@ public class NativeScreenJobsTests
             Do("type MainRouter/signUpScreen/passwordField " + Password);
             Do("type MainRouter/signUpScreen/passwordConfirmField " + Password);
             Do("click MainRouter/signUpScreen/toggle");
+            Do("click MainRouter/signUpScreen/proffessionField");
+            Do("click MainRouter/signUpScreen/proffessionField/Dropdown List/Item 1: Student");
             Do("click MainRouter/signUpScreen/signUpButton");
             Assert.True(Until(() => Shown("MainRouter/okAlert") != null));
             Assert.Equal("Your account was succesfully created", Text("MainRouter/okAlert/subtitleText"));
             Do("click MainRouter/okAlert/okButton");
             var profile = Rows(b, "profiles").OfType<JsonObject>().Single();
             Assert.Equal(Email, (string)profile["email"]);
-            Assert.Equal("Doctor", (string)profile["profession"]);
+            Assert.Equal("Student", (string)profile["profession"]);
 
             TypeSignIn(Email, Password);
             Do("click MainRouter/signInScreen/loginButton");
