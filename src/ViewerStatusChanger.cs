@@ -261,6 +261,12 @@ public class ViewerStatusChanger : MonoBehaviour
                     Debug.Log("[ViewerStatusChanger] Category persisted via PatientRepository");
                 }
             }
+            var csm = FindObjectOfType<CaseSyncManager>();
+            if (csm != null && !string.IsNullOrEmpty(_patient.supabaseId))
+            {
+                csm.MarkCategoryDirty(_patient.supabaseId);
+                csm.EnqueueCategoryChange(_patient.supabaseId, newCategory);
+            }
         }
 
         // Runs also when no patient is held, so the picker always closes.

@@ -564,6 +564,11 @@ public class CloudJobsTests
             Do("click Canvas/ViewerCategoryPicker/Card/Active CasesBtn");
             Assert.Equal("Active Cases", Dep<PatientRepository>().getPatients().Single().category);
             Assert.Null(GameObject.Find("/Canvas/ViewerCategoryPicker"));
+            // The next sync (on the way back to the case list) puts the change on the backend row and keeps it.
+            CloseCase();
+            Patient p = Dep<PatientRepository>().getPatients().Single();
+            Assert.True(Fixtures.RunUntil(() => (string)Row(b, "patients", p.supabaseId)["category"] == "Active Cases", 600));
+            Assert.Equal("Active Cases", p.category);
         }
     }
 
