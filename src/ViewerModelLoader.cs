@@ -66,7 +66,7 @@ public class ViewerModelLoader : MonoBehaviour, FilePickerDelegate
         // The picked file is copied into the temp folder first and only the copy is checked and
         // opened.
         var copyPath = patientRepository.saveToTmpFolder (path);
-        checkFileAndOpen (new string[] { copyPath });
+        checkFileAndOpen (new string[] { FileLoaderDataSource.getAbsolutePath (copyPath) });
     }
 
     public void filePickCanceled()

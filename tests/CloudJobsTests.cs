@@ -122,12 +122,14 @@ public class CloudJobsTests
             SignIn(b);
             Do("click MainRouter/okAlert/okButton");
             Do("click MainRouter/signInScreen/viewerButton");
-            Do("drop " + vis);
+            Do("pick " + vis);
+            Do("click MainRouter/viewerDragAndDropScreen/dragAndDropButton");
             Assert.True(Fixtures.RunUntil(() => Named("Btn_Import to case list") != null, 300));
             Player.Click(Named("Btn_Import to case list"));
             WorkspaceLoader loader = null;
             Assert.True(Fixtures.RunUntil(() => (loader = UnityEngine.Object.FindAnyObjectByType<WorkspaceLoader>()) != null
                 && loader.jawModelInitializer.modelHandlers.Count == 1 && !loader.visFileBusy && !loader.loaderGO.activeSelf, 1200));
+            Assert.Equal("Test patient", Dep<PatientRepository>().getPatients().Single().name);
             Assert.True(loader.getIosAppInfo().isReadOnly);
             Assert.False(loader.trySaveWorkspace());
             Do("click Canvas/exportOpenButton");
