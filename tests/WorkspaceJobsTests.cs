@@ -184,6 +184,20 @@ public class WorkspaceJobsTests : IDisposable
     }
 
     [Fact]
+    public void ASwitchToAlignerModeMadeWhileTrimmingIsUndoneAndRedone()
+    {
+        OpenInModelMode();
+        Do("click " + Idle + "_modelIdleBeginTrim");
+        Do("click " + Top + "alignerModeButton");
+        Do("key LeftControl+Z");
+        Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, Sm.activeStage);
+        Assert.True(Sm.idleModelStageController.isStageActive);
+        Do("key LeftControl+Y");
+        Assert.Equal(StateManager.ActiveStage.SEGMENT_OCCLUSAL_PLANE, Sm.activeStage);
+        Assert.False(Sm.idleModelStageController.isStageActive);
+    }
+
+    [Fact]
     public void ScansPickedTheWrongWayRoundAreCorrectedWithTheAppsWarning()
     {
         var warnings = new System.Collections.Generic.List<string>();

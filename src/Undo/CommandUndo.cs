@@ -510,12 +510,14 @@ namespace Undo
             // The stage is ended through sm.activeStage rather than a fixed controller, because
             // doAction can land in different stages depending on the stored flags.
             sm.getStage(sm.activeStage).endStage();
-            sm.beginIdleStage(previousStage);
+            // A switch made from a model stage that is not idle (occlusal plane, base, trims, measuring) returns to model mode's idle stage.
+            bool modelStage = previousStage >= StateManager.ActiveStage.OCCLUSAL_PLANE_SET_ORIENT && previousStage <= StateManager.ActiveStage.TRIM;
+            sm.beginIdleStage(modelStage ? StateManager.ActiveStage.MODEL_IDLE : previousStage);
         }
 
         public override void doAction(StateManager sm)
         {
-            sm.getStage(previousStage).endStage();
+            sm.getStage(sm.activeStage).endStage();
             // The flags are passed in the order aligned, base added, separated. This differs from
             // their field and save order.
             sm.handleAlignerQuickSeparationStage(isAligned, isBaseAdded, isSeparated);
