@@ -64,8 +64,12 @@ namespace Example
                 case "press": foreach (var k in Keys(arg)) Input.SetKey(k, true); break;
                 case "release": foreach (var k in Keys(arg)) Input.SetKey(k, false); break;
                 case "scroll": Input.SetMouseScroll(new Vector2(0, float.Parse(arg, CultureInfo.InvariantCulture))); break;
-                case "tap": Drag(new[] { Point(arg) }, right ? 1 : 0); return;
-                case "drag": Drag(arg.Split(',').Select(Point).ToArray(), 0); return;
+                case "tap": case "drag":
+                    // A scene point needs the main camera that shows it (the workspace's).
+                    if (Camera.main == null && arg.Split(',').Any(p => p.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Length == 3))
+                        output.WriteLine("? no camera shows the point: " + line);
+                    else Drag(arg.Split(',').Select(Point).ToArray(), right ? 1 : 0);
+                    return;
                 case "drop": UniversalDragDrop.DragDrop.Drop(Path.GetFullPath(arg)); break;
                 case "pick": SimpleFileBrowser.FileDialogAnswers.Enqueue(arg == "" ? null : Path.GetFullPath(arg)); break;
                 case "link": Host.OpenDeepLink(arg); break;

@@ -216,8 +216,10 @@ namespace Example
             // The seed stage's "Expand" (detect all teeth) button is made by its initializer beside it.
             ws.transform.Find(nameof(SeparationToothPointsSelectionStageController)).gameObject.AddComponent<AutoDetectButtonInitializer>();
             // Singletons that the code reaches through their static instance.
-            Root("Definitions", null, typeof(GameObjectTemplates), typeof(JawBasesDefinitions), typeof(ModelMarkersDefinitions), typeof(ToothAttachementsDefinitions),
+            var definitions = Root("Definitions", null, typeof(GameObjectTemplates), typeof(JawBasesDefinitions), typeof(ModelMarkersDefinitions), typeof(ToothAttachementsDefinitions),
                 typeof(WingsManager), typeof(UIPanelController));
+            // The scene's standard milling base (its art is missing: a blank block); the STL files in StreamingAssets/MillingBases follow it.
+            definitions.GetComponent<JawBasesDefinitions>().standardJawBaseDefinitions = new[] { new JawBaseDefinition("T120", "t120", Block()) };
             Root("TimelineController", null, typeof(RectTransform), typeof(TimelineController));
             // The jaws' tap dispatcher serves every stage (the align stage and the timeline name it).
             Root("ModelPreciseClickDetectorManager", null, typeof(ModelPreciseClickDetectorManager));

@@ -78,8 +78,8 @@ namespace Example
 
         // The segmentation stages' controls: aligner idle's seed placement, jaw selection's begin button, the seed stage's remove
         // (its reset button), tooth steps, auto-detect and done (outlining), the outlines' finish, the selected outline's tools, steps
-        // and apply, the axes' steps and finish button, the base's apply. An outline's control point is grabbed by its collider; the
-        // failed-tooth dialog starts hidden and closes by its button.
+        // and apply, the axes' steps, the selected tooth's deselect (index -1) and the finish button, the base's apply. An outline's
+        // control point is grabbed by its collider; the failed-tooth dialog starts hidden and closes by its button.
         static void Segmentation(StateManager sm)
         {
             Tap(sm.idleAlignerStageController.uiStageGameObject, "_segmentBeginControlPoints", sm._segmentBeginControlPoints);
@@ -98,11 +98,15 @@ namespace Example
             var axes = sm.separationAxisTuneStageController;
             Tap(axes.uiStageGameObject, "_segmentAxisSetupNextTooth", sm._segmentAxisSetupNextTooth);
             Tap(axes.uiStageGameObject, "_segmentAxisSetupPreviousTooth", sm._segmentAxisSetupPreviousTooth);
+            Tap(axes.selectedToothInfoPanelGO, "_segmentAxisSetupSelectTooth(-1)", () => sm._segmentAxisSetupSelectTooth(-1));
             Listen(axes.finishSetupButtonGO, Call(sm, "segmentFinishJaw"));
             var failed = axes.segmentationFailedOnToothDialogHandler.gameObject;
             Tap(failed, "close", axes.segmentationFailedOnToothDialogHandler.close);
             failed.SetActive(false);
             Tap(sm.segmentAddBaseStageController.uiStageGameObject, "_segmentApplyAddBase", sm._segmentApplyAddBase);
+            // The jaw template's seeds, outlines and axes start hidden, as JawComposite makes them: their stages show them.
+            var jaw = sm.GetComponent<JawModelInitializer>().templateObject.GetComponent<JawComposite>();
+            foreach (var group in new[] { jaw.toothControlPointsGroupGO, jaw.toothOutlinesGroupGO, jaw.axisGroupGO }) group.SetActive(false);
         }
 
         // A button in the panel, by its name (made if missing), whose click calls the action.

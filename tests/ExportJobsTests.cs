@@ -219,23 +219,15 @@ public class ExportJobsTests : IDisposable
     [Fact]
     public void TrimmingExportsTheTrimlineAsCsvInTheMillingBaseFrame()
     {
-        // Two milling bases found on disk, as the trimming machine's bases are installed.
-        Open(() =>
-        {
-            string bases = Path.Combine(Application.streamingAssetsPath, "MillingBases");
-            Directory.CreateDirectory(bases);
-            Fixtures.WriteBinaryStl(Path.Combine(bases, "T120.stl"), Fixtures.Triangles(Fixtures.Dome(30, 3, 24)));
-            Fixtures.WriteBinaryStl(Path.Combine(bases, "W90.stl"), Fixtures.Triangles(Fixtures.Dome(25, 3, 24)));
-        });
+        Open();
         OpenStlPage();
         Do("click Canvas/exportStlPanel/trimSwitch");
         Assert.True(jc.millingBaseGO.activeInHierarchy);
-        // The other base chosen from the list, the distance slider dragged to 1 mm.
+        // The scene's standard base chosen from the list, the distance slider dragged to 1 mm.
         Do("click Canvas/exportStlPanel/millingBaseSelector");
-        Do("click Canvas/exportStlPanel/millingBaseSelector/Dropdown List/" + GameObject.Find("/Canvas/exportStlPanel/millingBaseSelector/Dropdown List")
-            .transform.Cast<Transform>().Single(i => i.name.EndsWith(": W90")).name);
+        Do("click Canvas/exportStlPanel/millingBaseSelector/Dropdown List/Item 0: T120");
         var repo = UnityEngine.Object.FindAnyObjectByType<PrintSettingsRepository>(FindObjectsInactive.Include);
-        Assert.Equal("w90", repo.printSettings.millingOutlineBaseId);
+        Assert.Equal("t120", repo.printSettings.millingOutlineBaseId);
         Do("type Canvas/exportStlPanel/distanceSlider 1");
         Assert.Equal(1f, jc.millingDistance);
         // The base moved 3 mm along x by its arrow, and a waypoint of the trimline dragged 2 mm, both seen from the top.

@@ -327,17 +327,13 @@ public class SegmentationJobsTests : IDisposable
         Assert.Equal(5, new MeshBoundaryLoops(mh.dMesh).Count);
     }
 
-    [Fact]
-    public void ATappedToothsAxisIsRotatedAndTheRotationUndone()
+    // The tooth 36 tapped, then, seen from the front, the gizmo's ring facing the camera (around the front-to-back axis) dragged
+    // a quarter of its radius round: the axis tilts. Returns the axis before.
+    Vector3 TuneAxis(ToothModel tooth)
     {
-        Open();
-        Teeth();
-        var tooth = jc.teethModels[2];
         Fixtures.Tap(jc.toothSeparationPoints["36"].centerPointPos);
         Assert.Equal(2, sm.separationAxisTuneStageController.selectedToothIndex);
         Vector3 axis = tooth.longAxis;
-        // Seen from the front, the gizmo's ring facing the camera (around the front-to-back axis) dragged a quarter of its
-        // radius round: the axis tilts.
         Click("Canvas/viewButtons/front");
         var ring = tooth.axisVisualGO.GetComponentInChildren<ToothGizmoController>().GetComponentsInChildren<DragRotateToothAroundAxis>()
             .OrderByDescending(h => Mathf.Abs(Vector3.Dot(h.transform.rotation * AxisVector.getAxisVector(h.targetAxis), Vector3.forward))).First();
@@ -345,8 +341,33 @@ public class SegmentationJobsTests : IDisposable
         Vector3 round = Vector3.Cross(Vector3.forward, grab - tooth.axisVisualGO.transform.position) * 0.25f;
         Fixtures.Drag(grab, grab + round);
         Assert.InRange(Vector3.Angle(axis, tooth.longAxis), 5f, 30f);
+        return axis;
+    }
+
+    [Fact]
+    public void ATappedToothsAxisIsRotatedAndTheRotationUndone()
+    {
+        Open();
+        Teeth();
+        var tooth = jc.teethModels[2];
+        Vector3 axis = TuneAxis(tooth);
         Undo();
         Assert.True(Vector3.Angle(axis, tooth.longAxis) < 0.5f);
+    }
+
+    [Fact]
+    public void ATunedToothIsDeselectedAndTheJawFinishedWithItsAxisKept()
+    {
+        Open();
+        Teeth();
+        TuneAxis(jc.teethModels[2]);
+        Vector3 tuned = jc.teethModels[2].longAxis;
+        // The tooth's panel lets it go: the finish button is back.
+        Click(Stage<SeparationAxisTuneStageController>("selectedToothInfoPanelGO/_segmentAxisSetupSelectTooth(-1)"));
+        Assert.Equal(-1, sm.separationAxisTuneStageController.selectedToothIndex);
+        Click(Stage<SeparationAxisTuneStageController>("finishSetupButtonGO"));
+        WaitFor(StateManager.ActiveStage.SEGMENT_ADD_BASE);
+        Assert.True(Vector3.Angle(tuned, jc.teethModels[2].longAxis) < 0.5f);
     }
 
     // The only jaw is segmented and has no base yet: finishing it goes to adding the base, previewed under the gum.
@@ -404,6 +425,18 @@ public class SegmentationJobsTests : IDisposable
         Assert.True(mh.jawBase.jawBaseMesh.CachedBounds.Min.y < mh.dMesh.CachedBounds.Min.y);
         Assert.True(mh.dMesh.TriangleCount <= gum);
         Assert.Equal(4, jc.teethModels.Count);
+    }
+
+    [Fact]
+    public void AReopenedSegmentedCaseShowsNoSeedsOutlinesOrAxesInPlanning()
+    {
+        Open();
+        FinishJaw();
+        Click(Stage<SegmentAddBaseStageController>("_segmentApplyAddBase"));
+        WaitFor(StateManager.ActiveStage.ALIGN_MOVE, 1800);
+        sm.GetComponent<WorkspaceLoader>().saveWorkspace();
+        Reopen(() => jc.teethModels.Count == 4 && sm.activeStage == StateManager.ActiveStage.ALIGN_MOVE);
+        Assert.All(new[] { jc.toothControlPointsGroupGO, jc.toothOutlinesGroupGO, jc.axisGroupGO }, g => Assert.False(g.activeInHierarchy, g.name));
     }
 
     [Fact]

@@ -100,6 +100,16 @@ public class WorkspaceJobsTests : IDisposable
     }
 
     [Fact]
+    public void ASceneTapBeforeTheWorkspaceIsAnswered()
+    {
+        var said = new StringWriter();
+        Player.Do("tap 1 2 3", said);
+        Assert.StartsWith("? no camera shows the point", said.ToString());
+        Do("click MainRouter/viewerDragAndDropScreen/loginButton");
+        Assert.NotNull(Fixtures.Shown("MainRouter/signInScreen"));
+    }
+
+    [Fact]
     public void UpperAndLowerScansLoadIntoANewCase()
     {
         string upper = Fixtures.UpperJawScanStl(folder), lower = Fixtures.JawScanStl(folder, "lower.stl");
