@@ -25,10 +25,9 @@ public class ExportJobsTests : IDisposable
         Directory.Delete(output, true);
     }
 
-    void Open(Action beforeOpen = null, Func<g3.Vector3d, g3.Vector3d> shape = null)
+    void Open(Func<g3.Vector3d, g3.Vector3d> shape = null)
     {
         Fixtures.Boot(backend.Url);
-        beforeOpen?.Invoke();
         scan = Path.Combine(Fixtures.TempFolder("scan"), "lower.stl");
         Fixtures.WriteBinaryStl(scan, Fixtures.Triangles(Fixtures.JawScan()).Select(t => t.Select(shape ?? (p => p)).ToArray()));
         // The case file as the case list keeps it: relative to the data folder, in the case's own folder.
