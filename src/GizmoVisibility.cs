@@ -1,4 +1,4 @@
 /// <summary>
 /// Enum describing which gizmo axes are visible
 /// </summary>
-public enum GizmoVisibility { ALL, RED_GREEN, BLUE_RED, BLUE_GREEN, RED, BLUE, GREEN }
+public enum GizmoVisibility { ALL, RED_GREEN, BLUE_RED, BLUE_GREEN }

@@ -789,19 +789,19 @@ public class JawBase : MonoBehaviour
 
         // Get the teeth with the lowest Z coordinates on both sides
 
-        ToothModel tooth1 = teethRight.Last();
-        // The lowest-Z tooth on each side. An empty side makes Last throw.
-        ToothModel tooth2 = teethLeft.Last();
+        ToothModel tooth1 = teethRight.LastOrDefault();
+        // The lowest-Z tooth on each side; a side with no teeth gets no vertical print base.
+        ToothModel tooth2 = teethLeft.LastOrDefault();
 
         // Calculate the offset position for the vertical print base
-        Vector3d floorToothPos1 = tooth1.centroid + (Vector3d)(tooth1.longAxis * -5);
+        Vector3d floorToothPos1 = tooth1 == null ? Vector3d.Zero : tooth1.centroid + (Vector3d)(tooth1.longAxis * -5);
         // Offset 5 units back along the tooth long axis. Only the resulting Z is used, as the
         // cutoff for which loop points get flattened.
-        Vector3d floorToothPos2 = tooth2.centroid + (Vector3d)(tooth2.longAxis * -5);
+        Vector3d floorToothPos2 = tooth2 == null ? Vector3d.Zero : tooth2.centroid + (Vector3d)(tooth2.longAxis * -5);
 
         // Find the longest run of connected loop vertices on both sides
-        List<EdgeLoopPoint> longestEdgesRight = findLongestConnectedEdges(inputLoop, true, (float)floorToothPos1.z);
-        List<EdgeLoopPoint> longestEdgesLeft = findLongestConnectedEdges(inputLoop, false, (float)floorToothPos2.z);
+        List<EdgeLoopPoint> longestEdgesRight = tooth1 == null ? new List<EdgeLoopPoint>() : findLongestConnectedEdges(inputLoop, true, (float)floorToothPos1.z);
+        List<EdgeLoopPoint> longestEdgesLeft = tooth2 == null ? new List<EdgeLoopPoint>() : findLongestConnectedEdges(inputLoop, false, (float)floorToothPos2.z);
 
         this.verticalBaseZ = (float)minzValue;
 

@@ -654,7 +654,7 @@ public class JawModelInitializer : MonoBehaviour, IWorkspaceLoadable
         tgc.setTargetToChildren(teethGO);
         ToothKeyboardController tkc = toothGizmoGO.GetComponent<ToothKeyboardController>();
         tkc.setTargetToChildren(GetComponent<StateManager>().
-            GetComponent<KeyboardInputHandler>(), teethGO, teeth, tgc, null, callbackDelegate, JawType.upper);
+            GetComponent<KeyboardInputHandler>(), teethGO, teeth, tgc, teethGO.First().GetComponent<ToothRotateHelper>(), callbackDelegate, JawType.upper);
 
         // Handle transformation events from gizmo handles
         foreach (var dtaax in toothGizmoGO.GetComponentsInChildren<LeanDragTranslateAlongAxis>())

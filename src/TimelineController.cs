@@ -1015,6 +1015,8 @@ public class TimelineController : MonoBehaviour, AlignerSpeedDelegate, ExportDel
     {
         setUpperJawPositionByTimelineStep(synchronous);
         setLowerJawPositionByTimelineStep(synchronous);
+        // Removed teeth are shown or hidden for the new step.
+        stateManager.jawVisibilityController.reapplyCurrentMode();
     }
 
     /// <summary>

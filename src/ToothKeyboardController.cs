@@ -98,9 +98,7 @@ public class ToothKeyboardController : MonoBehaviour
 
         switch(gizmoVisibility)
         {
-            case GizmoVisibility.RED:
-            case GizmoVisibility.BLUE:
-            case GizmoVisibility.GREEN:
+            case GizmoVisibility.ALL:
                 // Each view axis contributes only when it lines up with the camera's up or right,
                 // so arrow keys follow screen directions whatever the view angle.
                 movement+=getUpMovement(cameraUp)*(cameraUp)*keyboardInputHandler.isHoldingUpDownAxis();

@@ -22,14 +22,16 @@ public class AlignmentJobsTests : IDisposable
         backend.Dispose();
     }
 
-    // A segmented lower jaw in the Workspace with the edit grant, entered into aligner planning by its button (G1),
-    // seen from the top view button.
-    void EnterAlignment(Action beforeOpening = null)
+    // A segmented lower jaw (withUpper: beside an upper scan) in the Workspace with the edit grant, entered into aligner
+    // planning by its button (G1), seen from the top view button.
+    void EnterAlignment(Action beforeOpening = null, bool withUpper = false)
     {
         Fixtures.Boot(backend.Url);
         Fixtures.RunUntil(() => UnityEngine.Object.FindAnyObjectByType<TransitionHelper>() != null, 600);
         beforeOpening?.Invoke();
-        ModelHandler mh = Fixtures.OpenJawScan(Fixtures.JawScanStl(Fixtures.TempFolder("scan")));
+        string scans = Fixtures.TempFolder("scan");
+        ModelHandler mh = withUpper ? Fixtures.OpenJawScans(Fixtures.UpperJawScanStl(scans), Fixtures.JawScanStl(scans)).lower
+            : Fixtures.OpenJawScan(Fixtures.JawScanStl(scans));
         jc = Fixtures.SegmentJaw(mh);
         Fixtures.GrantEdit();
         sm = UnityEngine.Object.FindAnyObjectByType<StateManager>();
@@ -162,6 +164,44 @@ public class AlignmentJobsTests : IDisposable
         Assert.Equal(0f, Quaternion.Angle(Tooth(1).localRotation, LastMovement(1).toRot), 2);
         Undo();
         Assert.Equal(0f, Quaternion.Angle(start, LastMovement(1).toRot), 2);
+    }
+
+    [Fact]
+    public void ArrowKeysMoveTheSelectedToothAsOneUndoStep()
+    {
+        EnterAlignment();
+        TapTooth(1);
+        Vector3 start = Tooth(1).localPosition;
+        // The view tilted from the top by a drag on empty space, where the gizmo shows all its arrows.
+        Fixtures.Do("drag 1700 300, 1700 390");
+        Assert.True(Fixtures.RunUntil(() => Gizmo.getGizmoVisibility() == GizmoVisibility.ALL, 120));
+
+        Fixtures.Do("press LeftArrow");
+        Frames(9);
+        Fixtures.Do("release LeftArrow");
+
+        Assert.True(Vector3.Distance(start, Tooth(1).localPosition) > 0.05f);
+        AssertNear(Tooth(1).localPosition, LastMovement(1).toPos);
+        Undo();
+        AssertNear(start, Tooth(1).localPosition);
+    }
+
+    [Fact]
+    public void OptionArrowKeysTurnTwoSelectedTeethTogether()
+    {
+        EnterAlignment();
+        TapTooth(0);
+        TapTooth(1);
+        Quaternion start0 = Tooth(0).localRotation, start1 = Tooth(1).localRotation;
+
+        Fixtures.Do("press LeftAlt+RightArrow");
+        Frames(9);
+        Fixtures.Do("release RightArrow");
+        Fixtures.Do("release LeftAlt");
+
+        Assert.True(Quaternion.Angle(start0, Tooth(0).localRotation) > 0.5f);
+        Assert.Equal(Quaternion.Angle(start0, Tooth(0).localRotation), Quaternion.Angle(start1, Tooth(1).localRotation), 2);
+        Assert.Equal(0f, Quaternion.Angle(Tooth(1).localRotation, LastMovement(1).toRot), 2);
     }
 
     [Fact]
@@ -343,6 +383,30 @@ public class AlignmentJobsTests : IDisposable
         Undo();
         Frames(1);
         Assert.Equal(-1, jc.teethModels[2].removedAtStep);
+        Assert.True(Tooth(2).GetComponent<MeshRenderer>().enabled);
+    }
+
+    [Fact]
+    public void RemovedToothShowsBeforeItsStepAndIsHiddenAfterItAlsoWhenReopened()
+    {
+        EnterAlignment(withUpper: true);
+        // The upper jaw hidden, so that the lower tooth is tapped from the top.
+        Fixtures.Do("click StateManager/jawVisibilityController/noTopOpaqueBottomHandler");
+        TapTooth(2);
+        Fixtures.Do("click " + Tools + "onRemoveToothButton");
+        Fixtures.Do("click Canvas/CreditConfirmOverlay/Card/Btn_Remove");
+
+        Fixtures.Do("click TimelineController/setFirstTimelineStep");
+        Assert.True(Tooth(2).GetComponent<MeshRenderer>().enabled);
+        Fixtures.Do("click TimelineController/endCellSelectable");
+        Assert.False(Tooth(2).GetComponent<MeshRenderer>().enabled);
+
+        sm.GetComponent<WorkspaceLoader>().saveWorkspace();
+        Fixtures.OpenJawScan(Fixtures.JawScanStl(Fixtures.TempFolder("scan")), sm.GetComponent<WorkspaceLoader>().getIosAppInfo().visFileUrl);
+        var jaws = UnityEngine.Object.FindAnyObjectByType<JawModelInitializer>();
+        Assert.True(Fixtures.RunUntil(() => !jaws.GetComponent<WorkspaceLoader>().loaderGO.activeSelf && (jc = jaws.getJCByJawType(ModelHandler.ModelJawType.LOWER)).teethModels.Count == 4, 600));
+        Assert.False(Tooth(2).GetComponent<MeshRenderer>().enabled);
+        Fixtures.Do("click TimelineController/setFirstTimelineStep");
         Assert.True(Tooth(2).GetComponent<MeshRenderer>().enabled);
     }
 

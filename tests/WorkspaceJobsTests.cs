@@ -424,8 +424,7 @@ public class WorkspaceJobsTests : IDisposable
         Assert.Equal(StateManager.ActiveStage.ADD_BASE_TRIM, Sm.activeStage);
     }
 
-    // The base is built around the jaw's teeth (JawBase's vertical print base takes the last tooth on each side), so it
-    // is added to a segmented jaw.
+    // The base of a segmented jaw (its vertical print base is flattened behind the last tooth on each side).
     [Fact]
     public void BaseIsAddedWithTheEmbossedNameAndCanBeEditedAgain()
     {
@@ -458,6 +457,20 @@ public class WorkspaceJobsTests : IDisposable
         Settle();
         Assert.Equal(StateManager.ActiveStage.OCCLUSAL_PLANE_ADD_BASE, Sm.activeStage);
         Assert.True(Sm.occlusalPlaneAddBaseStageController.isStageActive);
+    }
+
+    [Fact]
+    public void BaseIsAddedToAJawWithNoTeeth()
+    {
+        ModelHandler mh = OpenInModelMode();
+        LevelByThreeTaps(mh);
+        Do("click " + BaseTrim + "doneButton");
+        Settle();
+        Do("click StateManager/OcclusalPlaneAddBaseStageController/uiStageGameObject/_applyAddBaseInOcclusalPlane");
+        Settle();
+
+        Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, Sm.activeStage);
+        Assert.True(mh.jawBase.baseModelHolderGO.GetComponent<MeshFilter>().mesh.vertexCount > 0);
     }
 
     [Fact]
