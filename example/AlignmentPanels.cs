@@ -160,7 +160,7 @@ namespace Example
             Scenes.PrefabButton(marker.addButton, marker, nameof(marker.odAddClick), null);
             Scenes.PrefabButton(marker.hideButton, marker, nameof(marker.onHideClick), null);
             // The timeline: play, first step, the start and end cells, the add-goal buttons; each cell's tap, long tap and right
-            // click; the context menu's buttons.
+            // click; the context menu's buttons (the extend-left ones, which the menu names no field for, beside the others).
             var timeline = align.timelineController;
             Listen(timeline.playButton.gameObject, timeline.togglePlaying);
             Tap(timeline.gameObject, "setFirstTimelineStep", timeline.setFirstTimelineStep);
@@ -175,7 +175,8 @@ namespace Example
             var menu = timeline.contextPanel;
             foreach (var (button, action) in new (GameObject, UnityAction)[] { (menu.setUpper, menu.setUpperGoalTapped), (menu.setLower, menu.setLowerGoalTapped),
                 (menu.deleteUpper, menu.deleteUpperGoalTapped), (menu.deleteLower, menu.deleteLowerGoalTapped),
-                (menu.extendUpperRight, menu.extendUpperGoalRightTapped), (menu.extendLowerRight, menu.extendLowerGoalRightTapped) })
+                (menu.extendUpperRight, menu.extendUpperGoalRightTapped), (menu.extendLowerRight, menu.extendLowerGoalRightTapped),
+                (UI(menu.gameObject, "extendUpperLeft"), menu.extendUpperGoalLeftTapped), (UI(menu.gameObject, "extendLowerLeft"), menu.extendLowerGoalLeftTapped) })
             {
                 var text = button.AddComponent<TextButton>();
                 text.onClick = new UnityEvent(); text.onLongClick = new UnityEvent(); text.onRightClick = new UnityEvent();

@@ -46,6 +46,7 @@ namespace Example
             var stlPanel = stl.GetComponent<ExportStlPanelController>();
             Tap(stl, "exportAllButton", stlPanel.exportAll);
             Tap(stl, "exportFinalButton", stlPanel.exportFinal);
+            Tap(stl, "closeButton", () => stl.SetActive(false));
             // ApplicationAction finds the .vis export beside the workspace loader; the print settings that the case keeps are the workspace's.
             workspace.AddComponent<VisFileExport>();
             workspace.AddComponent<PrintSettingsRepository>();

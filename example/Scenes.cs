@@ -133,6 +133,9 @@ namespace Example
             professions.itemText = Child(template, "Item Label", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
             professions.options = (List<TMP_Dropdown.OptionData>)typeof(SignUpViewController).Assembly.GetType("ProffesionsMethods").GetMethod("getDropdownOption").Invoke(null, null);
             professions.itemText.text = professions.options[0].text;
+            // The category picker's button template carries the label that each copy's category is written into, on itself: the
+            // picker is still hidden when ShowPicker looks it up, and a hidden copy's children are not searched.
+            router.categoryPicker.buttonTemplate.gameObject.AddComponent<TextMeshProUGUI>();
             var loader = router.viewerDragAndDropScreen.GetComponent<ViewerModelLoader>();
             loader.tooManyFilesDialog.SetActive(false);
             loader.unsupportedFileDialog.SetActive(false);
@@ -188,7 +191,9 @@ namespace Example
         {
             // The camera rig: an orthographic camera on a pivot that the user orbits (LeanRotate), zooms (scroll, pinch) and resets.
             var pivot = Root("CameraCenter", null, typeof(CameraController), typeof(Lean.Touch.LeanRotate));
-            var camera = Child(pivot, "Main Camera", typeof(Camera), typeof(MouseZoomCamera), typeof(Lean.Touch.LeanPinchScaleOrtho));
+            // Its viewport keeps a left margin beside the canvas, wider on a read-only case (the licence-dependent margin).
+            var camera = Child(pivot, "Main Camera", typeof(Camera), typeof(MouseZoomCamera), typeof(Lean.Touch.LeanPinchScaleOrtho),
+                typeof(CameraViewportWithCalculatedMargin), typeof(CameraViewportWithMarginBasedOnLicense));
             camera.tag = "MainCamera";
             camera.transform.localPosition = new Vector3(0, 0, -200);
             camera.GetComponent<Camera>().orthographic = true;
@@ -269,6 +274,8 @@ namespace Example
             foreach (var t in ws.GetComponentsInChildren<Transform>(true)) if (t.name == "loaderGO") t.gameObject.SetActive(false);
             // The jaw loading progress shows only while scans load (a case file's load shows the workspace loader instead).
             ws.GetComponent<JawModelInitializer>().progressBar.SetActive(false);
+            // A new case's scans open in model mode, the stage that StateManager.activeStage starts at (the scene's Inspector value).
+            ws.GetComponent<JawModelInitializer>().isMiniMVPMode = true;
             // The undo and redo buttons (StateManager shows them while there is something to undo or redo).
             (stateManager.undoButtonGO.GetComponent<UnityEngine.UI.Button>() ?? stateManager.undoButtonGO.AddComponent<UnityEngine.UI.Button>()).onClick.AddListener(stateManager.doUndo);
             (stateManager.redoButtonGO.GetComponent<UnityEngine.UI.Button>() ?? stateManager.redoButtonGO.AddComponent<UnityEngine.UI.Button>()).onClick.AddListener(stateManager.doRedo);

@@ -12,11 +12,14 @@ namespace Example
     public static class WorkspaceControls
     {
         // Before the wiring: the top bar with the two mode buttons (which the model idle stage's field names) and the case's category button.
+        // The mode buttons (the ways into editing) show only while the licence is met; the bar starts beside the camera's left margin.
         public static void Build(GameObject canvas)
         {
-            var top = Child(canvas, "topPanel", typeof(RectTransform), typeof(TopPanelHandler)).GetComponent<TopPanelHandler>();
-            top.modelModeButton = Child(top.gameObject, "modelModeButton", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(Lean.Gui.LeanButton), typeof(UIAppModeButton)).GetComponent<UIAppModeButton>();
-            top.alignerModeButton = Child(top.gameObject, "alignerModeButton", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(Lean.Gui.LeanButton), typeof(UIAppModeButton)).GetComponent<UIAppModeButton>();
+            var top = Child(canvas, "topPanel", typeof(RectTransform), typeof(TopPanelHandler), typeof(RectTransformStretchedModifiedOnLicense)).GetComponent<TopPanelHandler>();
+            var stretched = top.GetComponent<RectTransformStretchedModifiedOnLicense>();
+            (stretched.setLeft, stretched.left, stretched.leftOnUnmet) = (true, 16, 100);
+            top.modelModeButton = Child(top.gameObject, "modelModeButton", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(Lean.Gui.LeanButton), typeof(UIAppModeButton), typeof(VisibilityBasedOnLicense)).GetComponent<UIAppModeButton>();
+            top.alignerModeButton = Child(top.gameObject, "alignerModeButton", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(Lean.Gui.LeanButton), typeof(UIAppModeButton), typeof(VisibilityBasedOnLicense)).GetComponent<UIAppModeButton>();
             Child(canvas.transform.Find("nameAndLockPanel").gameObject, "viewerStatusChanger", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button), typeof(ViewerStatusChanger));
         }
 

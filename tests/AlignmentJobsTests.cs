@@ -236,6 +236,20 @@ public class AlignmentJobsTests : IDisposable
     }
 
     [Fact]
+    public void AKeystepIsExtendedLeftFromItsCellsMenu()
+    {
+        EnterAlignment();
+        TapTooth(1);
+        Drag(Gizmo.YPlane, new Vector3(3, 0, 0));
+        int steps = timeline.getLowerKeysteps().Last();
+        Fixtures.Do("click " + Cell + steps);
+        Fixtures.Do("click " + Cell + steps + " right");
+        Fixtures.Do("click " + Menu + "extendLowerLeft");
+        Assert.Equal(2, jc.teethModels[1].movements.Count);
+        Assert.Equal(2, timeline.getLowerKeysteps().Count);
+    }
+
+    [Fact]
     public void MovingAToothOnAStepBetweenKeystepsAsksFirstAndYesMakesTheStepAKeystep()
     {
         EnterAlignment();

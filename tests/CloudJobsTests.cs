@@ -228,8 +228,10 @@ public class CloudJobsTests
             Assert.True(Fixtures.RunUntil(() => Card("Adam Bily") != null, 600));
             Player.Click(Card("Adam Bily").gameObject);
             Player.Click(Card("Adam Bily").statusButton.gameObject);
-            // The one choice for a new case: "Active Cases" (Demo, Local Only and its own category are never offered).
-            Player.Click(Router.categoryPicker.buttonContainer.GetComponentsInChildren<UnityEngine.UI.Button>().Single().gameObject);
+            // The one choice for a new case, its button labelled "Active Cases" (Demo, Local Only and its own category are never offered).
+            Assert.Single(Router.categoryPicker.buttonContainer.GetComponentsInChildren<UnityEngine.UI.Button>());
+            Assert.Equal("Active Cases", Text("MainRouter/categoryPicker/buttonContainer/buttonTemplate(Clone)"));
+            Do("click MainRouter/categoryPicker/buttonContainer/buttonTemplate(Clone)");
             Assert.True(Fixtures.RunUntil(() => (string)Row(b, "patients", id)["category"] == "Active Cases", 300));
             Assert.Equal("Active Cases", Dep<PatientRepository>().getPatients().Single().category);
         }

@@ -187,6 +187,21 @@ public class ExportJobsTests : IDisposable
     }
 
     [Fact]
+    public void StlPageIsClosedAndReopened()
+    {
+        Open();
+        // A case with the closed gum: the open STL page shows the base height handle.
+        jc.useWideGumDeform = true;
+        OpenStlPage();
+        Assert.True(mh.jawBase.jawHeightSetterGO.activeInHierarchy);
+        Do("click Canvas/exportStlPanel/closeButton");
+        Assert.Null(GameObject.Find("/Canvas/exportStlPanel"));
+        Assert.False(mh.jawBase.jawHeightSetterGO.activeInHierarchy);
+        OpenStlPage();
+        Assert.True(mh.jawBase.jawHeightSetterGO.activeInHierarchy);
+    }
+
+    [Fact]
     public void PrintSettingsSwitchesSetTheBaseAndAreKeptInTheCaseFile()
     {
         Open();

@@ -42,14 +42,6 @@ public class WorkspaceJobsTests : IDisposable
         return mh;
     }
 
-    // The same, then model mode by its button (a new case starts at the jaw selection of aligner mode), where its tools show.
-    ModelHandler OpenInModelMode()
-    {
-        ModelHandler mh = OpenForEditing();
-        Do("click " + Top + "modelModeButton");
-        return mh;
-    }
-
     // Frames until the workspace's background jobs are done: no loader shown, no jaw waiting for its new mesh.
     static void Settle()
     {
@@ -110,7 +102,10 @@ public class WorkspaceJobsTests : IDisposable
         int scanTriangles = Fixtures.JawScan().TriangleCount;
         Assert.Equal(new[] { ModelHandler.ModelJawType.UPPER, ModelHandler.ModelJawType.LOWER }, Jaws.modelHandlers.Select(m => m.jawType));
         Assert.All(Jaws.modelHandlers, m => Assert.Equal(scanTriangles * 3, m.GetComponent<MeshFilter>().mesh.triangles.Length));
-        Assert.True(Sm.separationIdleStageController.isStageActive);
+        // A new case starts in model mode, with no control of the jaw selection live.
+        Assert.True(Sm.idleModelStageController.isStageActive);
+        Assert.False(Sm.separationIdleStageController.isStageActive);
+        Assert.Null(GameObject.Find("/StateManager/SeparationIdleStageController/uiStageGameObject/separationBeginButtonGO"));
     }
 
     [Fact]
@@ -129,23 +124,17 @@ public class WorkspaceJobsTests : IDisposable
     public void DroppedCaseOpensReadOnlyInTheViewer()
     {
         string vis = SavedCase();
-        // The read-only look: a badge of the workspace scene, shown only while the licence is not met.
-        GameObject badge = null;
-        Action<UnityEngine.SceneManagement.Scene, UnityEngine.SceneManagement.LoadSceneMode> addBadge = (scene, mode) =>
-        {
-            badge = new GameObject("readOnlyBadge", typeof(VisibilityBasedOnLicense));
-            badge.GetComponent<VisibilityBasedOnLicense>().visibilityTarget = VisibilityBasedOnLicense.VisibilityTarget.HIDDEN;
-            badge.SetActive(false);
-        };
-        UnityEngine.SceneManagement.SceneManager.sceneLoaded += addBadge;
 
         Do("drop " + vis);
         Assert.True(Fixtures.RunUntil(() => Sm != null && Sm.activeStage == StateManager.ActiveStage.UNIVERSAL_VIEWER && Jaws.modelHandlers.Count == 1
             && Sm.universalViewerStageController.isStageActive, 1200));
-        UnityEngine.SceneManagement.SceneManager.sceneLoaded -= addBadge;
         Assert.True(Loader.getIosAppInfo().isReadOnly);
         Assert.False(Loader.canSave);
-        Assert.True(badge.activeSelf);
+        // The read-only look: no mode button leads into editing, the view and the top bar keep the wider left margin.
+        Assert.Null(GameObject.Find("/" + Top + "modelModeButton"));
+        Assert.Null(GameObject.Find("/" + Top + "alignerModeButton"));
+        Assert.Equal(100, Cam.pixelRect.x, 2);
+        Assert.Equal(100, ((RectTransform)GameObject.Find("/" + Top.TrimEnd('/')).transform).offsetMin.x);
         Assert.Equal("Test patient", Sm.universalViewerStageController.nameAndLock.nameText.text);
         Assert.False(Jaws.modelHandlers[0].jawBase.baseModelHolderGO.activeSelf);
         // Nothing of the saved history can be undone in the viewer.
@@ -176,6 +165,12 @@ public class WorkspaceJobsTests : IDisposable
         Do("click " + Top + "alignerModeButton");
         Assert.Equal(StateManager.ActiveStage.SEGMENT_OCCLUSAL_PLANE, Sm.activeStage);
         Assert.True(Sm.segmentOcclusalPlaneStageController.isStageActive);
+        // The first switch is undone back to model mode, then redone.
+        Do("key LeftControl+Z");
+        Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, Sm.activeStage);
+        Assert.True(Sm.idleModelStageController.isStageActive);
+        Assert.False(Sm.segmentOcclusalPlaneStageController.isStageActive);
+        Do("key LeftControl+Y");
 
         Do("click " + Top + "modelModeButton");
         Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, Sm.activeStage);
@@ -202,7 +197,6 @@ public class WorkspaceJobsTests : IDisposable
     {
         var (upper, lower) = Fixtures.OpenJawScans(Fixtures.UpperJawScanStl(folder), Fixtures.JawScanStl(folder));
         Fixtures.GrantEdit();
-        Do("click " + Top + "modelModeButton");
         AddBaseButton();
         foreach (double x in new[] { -15.0, 15.0, 5.0 }) Sm._addOcclusalPlanePoint(new Vector3((float)x, (float)Fixtures.ToothHeight, 0));
         Sm._addBaseApplyOcclusalPlaneBeginTrim();
@@ -244,7 +238,7 @@ public class WorkspaceJobsTests : IDisposable
     {
         var patient = new Patient("case-1", "Jane Doe", Fixtures.UpperJawScanStl(folder), Fixtures.JawScanStl(folder, "lower.stl"), Path.Combine(folder, "case.vis"), null);
         UnityEngine.Object.FindAnyObjectByType<TransitionHelper>().showPatient(patient, false);
-        Assert.True(Fixtures.RunUntil(() => Jaws != null && Jaws.modelHandlers.Count == 2 && Sm.separationIdleStageController.isStageActive, 1200));
+        Assert.True(Fixtures.RunUntil(() => Jaws != null && Jaws.modelHandlers.Count == 2 && Sm.idleModelStageController.isStageActive, 1200));
         Player.Frames(1);
         ModelHandler upper = Jaws.getMHByJawType(ModelHandler.ModelJawType.UPPER), lower = Jaws.getMHByJawType(ModelHandler.ModelJawType.LOWER);
 
@@ -308,7 +302,7 @@ public class WorkspaceJobsTests : IDisposable
     [Fact]
     public void MeasuringTheDistanceBetweenTwoTapsOnTheJaw()
     {
-        OpenInModelMode();
+        OpenForEditing();
         Do("click Canvas/viewButtons/top");
         Do("click " + Idle + "__measureDistance");
         Assert.Equal(StateManager.ActiveStage.DISTANCE_MEASUREMENT, Sm.activeStage);
@@ -325,7 +319,7 @@ public class WorkspaceJobsTests : IDisposable
     [Fact]
     public void PlaneTrimCutsTheJawAndUndoRedoRestoreIt()
     {
-        ModelHandler mh = OpenInModelMode();
+        ModelHandler mh = OpenForEditing();
         int before = mh.dMesh.TriangleCount;
         Do("click " + Idle + "_modelIdleBeginTrim");
         Do("click " + Trim + "_trimSetModePlaneCut");
@@ -351,7 +345,7 @@ public class WorkspaceJobsTests : IDisposable
     [Fact]
     public void FreeHandTrimRemovesWhatTheLoopEncloses()
     {
-        ModelHandler mh = OpenInModelMode();
+        ModelHandler mh = OpenForEditing();
         int before = mh.dMesh.TriangleCount;
         Do("click " + Idle + "_modelIdleBeginTrim");
         Do("click " + Trim + "_trimSetModeFreeHandCut");
@@ -394,7 +388,7 @@ public class WorkspaceJobsTests : IDisposable
     [Fact]
     public void OcclusalPlaneFromThreeTapsLevelsAndCentresTheJaw()
     {
-        ModelHandler mh = OpenInModelMode();
+        ModelHandler mh = OpenForEditing();
         int[] tapped = LevelByThreeTaps(mh);
 
         Assert.Equal(StateManager.ActiveStage.ADD_BASE_TRIM, Sm.activeStage);
@@ -407,7 +401,7 @@ public class WorkspaceJobsTests : IDisposable
     [Fact]
     public void TrimBeforeTheBaseCutsTheLevelledJaw()
     {
-        ModelHandler mh = OpenInModelMode();
+        ModelHandler mh = OpenForEditing();
         LevelByThreeTaps(mh);
         int before = mh.dMesh.TriangleCount;
         Do("click Canvas/viewButtons/front");
@@ -429,7 +423,7 @@ public class WorkspaceJobsTests : IDisposable
     [Fact]
     public void BaseIsAddedWithTheEmbossedNameAndCanBeEditedAgain()
     {
-        ModelHandler mh = OpenInModelMode();
+        ModelHandler mh = OpenForEditing();
         mh.rebuildFoundationObjectsFromDmesh(true);
         Fixtures.SegmentJaw(mh);
         // The occlusal plane through three points of the gum (away from the teeth, which take their own taps), tapped from the top.
