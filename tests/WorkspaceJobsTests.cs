@@ -191,7 +191,7 @@ public class WorkspaceJobsTests : IDisposable
     [Fact]
     public void ASwitchToAlignerModeMadeWhileTrimmingIsUndoneAndRedone()
     {
-        OpenInModelMode();
+        OpenForEditing();
         Do("click " + Idle + "_modelIdleBeginTrim");
         Do("click " + Top + "alignerModeButton");
         Do("key LeftControl+Z");
@@ -480,7 +480,7 @@ public class WorkspaceJobsTests : IDisposable
     [Fact]
     public void BaseIsAddedToAJawWithNoTeeth()
     {
-        ModelHandler mh = OpenInModelMode();
+        ModelHandler mh = OpenForEditing();
         LevelByThreeTaps(mh);
         Do("click " + BaseTrim + "doneButton");
         Settle();
