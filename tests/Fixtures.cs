@@ -92,13 +92,14 @@ public static class Fixtures
         subscriptions.isReadOnly = false;
     }
 
-    // Waits until an opened two-jaw case is loaded in the workspace and its file is free.
+    // Waits until an opened two-jaw case is loaded in the workspace (a case file's hand-off done, its loader hidden) and its file is free.
     public static void WaitForJaws()
     {
         JawModelInitializer jaws = null;
+        WorkspaceLoader loader = null;
         Xunit.Assert.True(RunUntil(() => (jaws = UnityEngine.Object.FindAnyObjectByType<JawModelInitializer>()) != null
             && jaws.modelHandlers.Count == 2 && jaws.modelHandlers.All(m => m.dMesh != null) && !jaws.progressBar.activeSelf
-            && !UnityEngine.Object.FindAnyObjectByType<WorkspaceLoader>().visFileBusy, 1200));
+            && !(loader = UnityEngine.Object.FindAnyObjectByType<WorkspaceLoader>()).visFileBusy && !loader.loaderGO.activeSelf, 1200));
     }
 
     // The case list's card of that case.
