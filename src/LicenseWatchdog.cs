@@ -198,11 +198,13 @@ public class LicenseWatchdog : MonoBehaviour
 
     private void HandleLicenseExpired()
     {
+        // Already read-only: the start-up check, racing this one, refused the licence first and its alert stays on screen.
+        bool told = subscriptionRepository.isReadOnly;
         subscriptionRepository.isReadOnly = true;
         foreach (var listener in subscriptionRepository.subscriptionListeners)
             listener?.subscriptionLevelHasChanged(true);
 
-        if (mainRouter != null)
+        if (mainRouter != null && !told)
         {
             mainRouter.showOkAlert(
                 "License expired",

@@ -626,11 +626,10 @@ public class CloudJobsTests
     {
         using (var b = new TestBackend())
         {
-            string data = GrantedCaseList(b);
+            GrantedCaseList(b);
             Assert.False(Dep<SubscriptionRepository>().getLicense());
-            // The native screens' watchdog checks on waking, then every 15 minutes: a relaunch signed in wakes it.
-            Application.Quit();
-            Scenes.Boot(data, b.Url);
+            // The native screens' watchdog checks on waking, then every 15 minutes: they pass in a frame (a relaunch would race the start-up check).
+            UnityEngine.StandIn.Host.FrameSeconds = 900f; Player.Frames(1); UnityEngine.StandIn.Host.FrameSeconds = 1f / 60f;
             Assert.True(Fixtures.RunUntil(() => Text("MainRouter/okAlert/subtitleText")?.Contains("editing and cloud sync are disabled until you renew") == true, 300));
             Assert.True(Dep<SubscriptionRepository>().getLicense());
         }
