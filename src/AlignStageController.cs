@@ -1235,12 +1235,12 @@ public class AlignStageController : _StageController, TeethToolPanelControllerDe
         // Čekáme, až všechny nové modely mají mesh, nebo vyprší timeout.
         float timeout = Time.realtimeSinceStartup + 180f;
         // New handlers are appended after the existing ones, so the load is complete only when the
-        // count reaches baseline plus one per pending jaw and every new handler has a non-empty
-        // mesh.
+        // count reaches baseline plus one per pending jaw, the loader is done (its load threads
+        // still change a mesh they have published) and every new handler has a non-empty mesh.
         int expected = baseline + pending.jaws.Count;
         while (Time.realtimeSinceStartup < timeout)
         {
-            if (jmi.modelHandlers.Count >= expected)
+            if (jmi.modelHandlers.Count >= expected && !jmi.progressBar.activeSelf)
             {
                 bool allReady = true;
                 for (int i = baseline; i < jmi.modelHandlers.Count; i++)
