@@ -14,8 +14,6 @@ public class AlignmentDialsHeatmapTests : IDisposable
 
     public void Dispose() { Input.SetMouseButton(0, false); backend.Dispose(); }
 
-    static void Frames(int n) => Fixtures.RunUntil(() => false, n);
-
     void Boot()
     {
         Fixtures.Boot(backend.Url);
@@ -45,7 +43,7 @@ public class AlignmentDialsHeatmapTests : IDisposable
         var dial = panel.movingGizmoControllers.Single(d => d.teethToolType == TeethTool.UP_DOWN);
 
         Fixtures.Do("click " + AlignmentJobsTests.Tools + "toolHolder/toolUP_DOWN");
-        Fixtures.RunUntil(() => false, 45); // the dial settles on the tooth's value
+        Example.Player.Frames(45); // the dial settles on the tooth's value
         Assert.True(dial.viewPort.activeInHierarchy);
         Vector3 opened = tooth.localPosition;
         float shown = tile.value;

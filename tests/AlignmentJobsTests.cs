@@ -54,7 +54,7 @@ public class AlignmentJobsTests : IDisposable
     internal const string Stage = "StateManager/AlignStageController/uiStageGameObject/", Tools = Stage + "toothToolController/",
         Functions = Stage + "visibilityController/", Cell = "TimelineController/timelineCellsHolder/TimeLineCell", Menu = "TimelineController/contextMenuOverlay/contextPanel/";
 
-    internal static void Frames(int n) => Fixtures.RunUntil(() => false, n);
+    internal static void Frames(int n) => Example.Player.Frames(n);
 
     // A press on the handle's grab area, a drag by the world offset, a release.
     static void Drag(GameObject handle, Vector3 worldOffset)
@@ -261,7 +261,7 @@ public class AlignmentJobsTests : IDisposable
     {
         EnterAlignment();
         Fixtures.Do("click " + Functions + "computeSameJawCollisions");
-        Fixtures.RunUntil(() => false, 30);
+        Frames(30);
         Assert.DoesNotContain(Markers(), p => p.toothIndex + p.toothIndexSecond == 3 && p.text.text.Contains("-"));
 
         TapTooth(1);
@@ -276,7 +276,7 @@ public class AlignmentJobsTests : IDisposable
         // The pair's marker (one per neighbour pair on the jaw) hides it.
         var markers = jc.GetComponentsInChildren<CollisionVisibilityOverrideController>().ToList();
         Fixtures.Do($"click StateManager/templateObject(Clone)/collisionVisibilityOverrideTemplateGO(Clone)[{markers.FindIndex(m => (m.toothIndex, m.toothIndex2) is (1, 2) or (2, 1)) + 1}]/hideButton");
-        Fixtures.RunUntil(() => false, 60);
+        Frames(60);
         // Each tooth steps aside by about half the overlap, along the arch.
         Assert.InRange(Vector3.Distance(Tooth(1).position, Tooth(2).position) - before, 1.5f, 2.5f);
         Assert.DoesNotContain(Markers(), p => p.toothIndex == 1 && p.toothIndexSecond == 2 && p.text.text.StartsWith("-"));

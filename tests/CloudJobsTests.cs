@@ -77,8 +77,7 @@ public class CloudJobsTests
         Do("click MainRouter/okAlert/okButton");
         Grant();
         Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/MainScreen") != null, 60));
-        Player.Frames(120); // the sync the case list starts on return
-
+        Assert.True(Fixtures.CaseListSynced());
     }
 
     // Taps the case's card, then its open button.

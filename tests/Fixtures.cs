@@ -133,8 +133,16 @@ public static class Fixtures
         Grant();
         Xunit.Assert.True(RunUntil(() => Shown("MainRouter/tacAlert") != null, 60));
         Do("click MainRouter/tacAlert/acceptButton");
-        Player.Frames(120);
+        Xunit.Assert.True(CaseListSynced());
         return data;
+    }
+
+    // Waits until the sync cycle that the case list starts has run and is over (a sync asked for while one runs is skipped).
+    public static bool CaseListSynced()
+    {
+        var running = typeof(CaseSyncManager).GetField("syncCycleRunning", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        bool started = false, now = false;
+        return RunUntil(() => (started |= now = (bool)running.GetValue(UnityEngine.Object.FindAnyObjectByType<CaseSyncManager>())) && !now, 600);
     }
 
     // The new-case job from the case list: a name, an upper and a lower scan, save; waits for both jaws in the workspace.
@@ -153,10 +161,12 @@ public static class Fixtures
         WaitForJaws();
     }
 
-    // Runs frames (paced by Player.FrameMilliseconds, so network calls and threads get time) until the condition holds.
+    // Runs frames (paced by Player.FrameMilliseconds, so network calls and threads get time) until the condition holds; gives up
+    // once maxFrames frames have run and ten times their time has passed (on a busy machine threads fall behind the frames).
     public static bool RunUntil(Func<bool> condition, int maxFrames)
     {
-        for (int i = 0; i < maxFrames; i++)
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        for (int i = 0; i < maxFrames || clock.Elapsed.TotalMilliseconds < 10 * maxFrames * Player.FrameMilliseconds; i++)
         {
             if (condition()) return true;
             if (Host.IsQuitting) return false;
