@@ -120,10 +120,10 @@ public class MainScreenController : MonoBehaviour, PatientCellDelegate, Subscrip
         // A plan with no remaining cases is treated as read-only.
         bool isExpired = !string.IsNullOrEmpty(subscriptionRepository.planName) && avCases <= 0;
 
-        setupOnNewLicenseLevel(isExpired);
-
-        // Start listening for category updates from CaseSyncManager
+        // Start listening for category updates from CaseSyncManager (before the sync that addPatients starts)
         CaseSyncManager.OnCategoriesUpdated += RefreshPatientList;
+
+        setupOnNewLicenseLevel(isExpired);
 
         // Make sure CaseSyncManager has received the patient list.
         EnsureSyncHasPatientList();
