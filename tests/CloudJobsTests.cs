@@ -74,10 +74,8 @@ public class CloudJobsTests
         Do("click Canvas/topPanel/exitApp");
         // Back on the native screens the start-up licence check and the watchdog run again and are refused: their alerts, then the grant again.
         Assert.True(Fixtures.LicenceChecksRefused());
-        Do("click MainRouter/okAlert/okButton");
-        Grant();
+        Assert.True(Fixtures.Synced(() => { Do("click MainRouter/okAlert/okButton"); Grant(); }));
         Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/MainScreen") != null, 60));
-        Assert.True(Fixtures.CaseListSynced());
     }
 
     // Taps the case's card, then its open button.

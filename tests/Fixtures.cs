@@ -128,21 +128,28 @@ public static class Fixtures
     public static string GrantedCaseList(TestBackend b, string email, string password)
     {
         string data = SignIn(b, email, password);
-        Do("click MainRouter/okAlert/okButton");
-        Router.showMainScreen();
-        Grant();
-        Xunit.Assert.True(RunUntil(() => Shown("MainRouter/tacAlert") != null, 60));
-        Do("click MainRouter/tacAlert/acceptButton");
-        Xunit.Assert.True(CaseListSynced());
+        Xunit.Assert.True(Synced(() =>
+        {
+            Do("click MainRouter/okAlert/okButton");
+            Router.showMainScreen();
+            Grant();
+            Xunit.Assert.True(RunUntil(() => Shown("MainRouter/tacAlert") != null, 60));
+            Do("click MainRouter/tacAlert/acceptButton");
+        }));
         return data;
     }
 
-    // Waits until the sync cycle that the case list starts has run and is over (a sync asked for while one runs is skipped).
-    public static bool CaseListSynced()
+    // Runs the action that shows the case list, then frames until the sync cycle that the list starts has ended (a sync asked
+    // for while one runs is skipped).
+    public static bool Synced(Action showList)
     {
+        bool ended = false;
+        Action<string, float> progress = (message, value) => ended |= value < 0;
+        CaseSyncManager.OnSyncProgress += progress;
+        showList();
         var running = typeof(CaseSyncManager).GetField("syncCycleRunning", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-        bool started = false, now = false;
-        return RunUntil(() => (started |= now = (bool)running.GetValue(UnityEngine.Object.FindAnyObjectByType<CaseSyncManager>())) && !now, 600);
+        try { return RunUntil(() => ended && !(bool)running.GetValue(UnityEngine.Object.FindAnyObjectByType<CaseSyncManager>()), 600); }
+        finally { CaseSyncManager.OnSyncProgress -= progress; }
     }
 
     // The new-case job from the case list: a name, an upper and a lower scan, save; waits for both jaws in the workspace.
