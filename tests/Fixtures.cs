@@ -145,10 +145,9 @@ public static class Fixtures
     {
         bool ended = false;
         Action<string, float> progress = (message, value) => ended |= value < 0;
-        CaseSyncManager.OnSyncProgress += progress;
-        showList();
         var running = typeof(CaseSyncManager).GetField("syncCycleRunning", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-        try { return RunUntil(() => ended && !(bool)running.GetValue(UnityEngine.Object.FindAnyObjectByType<CaseSyncManager>()), 600); }
+        CaseSyncManager.OnSyncProgress += progress;
+        try { showList(); return RunUntil(() => ended && !(bool)running.GetValue(UnityEngine.Object.FindAnyObjectByType<CaseSyncManager>()), 600); }
         finally { CaseSyncManager.OnSyncProgress -= progress; }
     }
 
