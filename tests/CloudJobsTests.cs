@@ -74,11 +74,8 @@ public class CloudJobsTests
         Do("click Canvas/topPanel/exitApp");
         // Back on the native screens the start-up licence check and the watchdog run again and are refused: their alerts, then the grant again.
         Assert.True(Fixtures.LicenceChecksRefused());
-        Do("click MainRouter/okAlert/okButton");
-        Grant();
+        Assert.True(Fixtures.Synced(() => { Do("click MainRouter/okAlert/okButton"); Grant(); }));
         Assert.True(Fixtures.RunUntil(() => Shown("MainRouter/MainScreen") != null, 60));
-        Player.Frames(120); // the sync the case list starts on return
-
     }
 
     // Taps the case's card, then its open button.
@@ -635,11 +632,10 @@ public class CloudJobsTests
     {
         using (var b = new TestBackend())
         {
-            string data = GrantedCaseList(b);
+            GrantedCaseList(b);
             Assert.False(Dep<SubscriptionRepository>().getLicense());
-            // The native screens' watchdog checks on waking, then every 15 minutes: a relaunch signed in wakes it.
-            Application.Quit();
-            Scenes.Boot(data, b.Url);
+            // The native screens' watchdog checks on waking, then every 15 minutes: they pass in a frame (a relaunch would race the start-up check).
+            UnityEngine.StandIn.Host.FrameSeconds = 900f; Player.Frames(1); UnityEngine.StandIn.Host.FrameSeconds = 1f / 60f;
             Assert.True(Fixtures.RunUntil(() => Text("MainRouter/okAlert/subtitleText")?.Contains("editing and cloud sync are disabled until you renew") == true, 300));
             Assert.True(Dep<SubscriptionRepository>().getLicense());
         }

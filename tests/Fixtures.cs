@@ -129,13 +129,27 @@ public static class Fixtures
     public static string GrantedCaseList(TestBackend b, string email, string password)
     {
         string data = SignIn(b, email, password);
-        Do("click MainRouter/okAlert/okButton");
-        Router.showMainScreen();
-        Grant();
-        Xunit.Assert.True(RunUntil(() => Shown("MainRouter/tacAlert") != null, 60));
-        Do("click MainRouter/tacAlert/acceptButton");
-        Player.Frames(120);
+        Xunit.Assert.True(Synced(() =>
+        {
+            Do("click MainRouter/okAlert/okButton");
+            Router.showMainScreen();
+            Grant();
+            Xunit.Assert.True(RunUntil(() => Shown("MainRouter/tacAlert") != null, 60));
+            Do("click MainRouter/tacAlert/acceptButton");
+        }));
         return data;
+    }
+
+    // Runs the action that shows the case list, then frames until the sync cycle that the list starts has ended (a sync asked
+    // for while one runs is skipped).
+    public static bool Synced(Action showList)
+    {
+        bool ended = false;
+        Action<string, float> progress = (message, value) => ended |= value < 0;
+        var running = typeof(CaseSyncManager).GetField("syncCycleRunning", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        CaseSyncManager.OnSyncProgress += progress;
+        try { showList(); return RunUntil(() => ended && !(bool)running.GetValue(UnityEngine.Object.FindAnyObjectByType<CaseSyncManager>()), 600); }
+        finally { CaseSyncManager.OnSyncProgress -= progress; }
     }
 
     // The new-case job from the case list: a name, an upper and a lower scan, save; waits for both jaws in the workspace.
@@ -154,10 +168,12 @@ public static class Fixtures
         WaitForJaws();
     }
 
-    // Runs frames (paced by Player.FrameMilliseconds, so network calls and threads get time) until the condition holds.
+    // Runs frames (paced by Player.FrameMilliseconds, so network calls and threads get time) until the condition holds; gives up
+    // once maxFrames frames have run and ten times their time has passed (on a busy machine threads fall behind the frames).
     public static bool RunUntil(Func<bool> condition, int maxFrames)
     {
-        for (int i = 0; i < maxFrames; i++)
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        for (int i = 0; i < maxFrames || clock.Elapsed.TotalMilliseconds < 10 * maxFrames * Player.FrameMilliseconds; i++)
         {
             if (condition()) return true;
             if (Host.IsQuitting) return false;
