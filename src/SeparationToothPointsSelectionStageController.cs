@@ -722,8 +722,9 @@ public class SeparationToothPointsSelectionStageController : _StageController
     public void singleColor()
     {
         activeJawModel.GetComponent<ModelColorizer>().applyColorScheme(ModelColorizer.ColorScheme.PLAIN);
-        // Gum triangles come first, then teeth, all in submesh 0, and submesh 1 is emptied; this
-        // requires teethTriIds and gumTriIds to be set or it throws.
+        // With no teeth found yet there are no teeth and gum triangles to merge.
+        if (teethTriIds == null || gumTriIds == null) return;
+        // Gum triangles come first, then teeth, all in submesh 0, and submesh 1 is emptied.
         int[] newDefaultTriIds = new int[teethTriIds.Length + gumTriIds.Length];
         for (int i = 0; i < gumTriIds.Length; i++)
         {

@@ -107,13 +107,19 @@ public class SegmentationJobsTests : IDisposable
         WaitFor(StateManager.ActiveStage.SEPARATION_IDLE);
     }
 
-    // F4 and F5: the jaw chosen by a tap, segmentation begun, a seed tapped on each tooth.
-    void Seeds()
+    // F4: the jaw chosen by a tap, segmentation begun, no tooth found yet.
+    void BeginSegmentation()
     {
         Level();
         Fixtures.Tap(At(tops[0]));
         Click(Stage<SeparationIdleStageController>("separationBeginButtonGO"));
         WaitFor(StateManager.ActiveStage.SEPARATION_TOOTH_POINTS);
+    }
+
+    // F5: a seed tapped on each tooth.
+    void Seeds()
+    {
+        BeginSegmentation();
         foreach (int v in tops) Fixtures.Tap(At(v));
         Assert.True(Fixtures.RunUntil(Idle, 300));
     }
@@ -150,6 +156,34 @@ public class SegmentationJobsTests : IDisposable
         Click("Canvas/topPanel/alignerModeButton");
         Assert.Equal(StateManager.ActiveStage.SEPARATION_IDLE, sm.activeStage);
         Assert.True(sm.separationIdleStageController.isStageActive);
+    }
+
+    // The stages whose panels show.
+    string[] ShownStages() => sm.GetComponentsInChildren<_StageController>(true).Where(s => s.uiStageGameObject.activeInHierarchy).Select(s => s.GetType().Name).ToArray();
+
+    [Fact]
+    public void SegmentationUndoneBeforeAnyToothIsFoundReturnsToJawSelection()
+    {
+        Open();
+        BeginSegmentation();
+        Undo();
+        WaitFor(StateManager.ActiveStage.SEPARATION_IDLE);
+        Assert.Equal(new[] { nameof(SeparationIdleStageController) }, ShownStages());
+    }
+
+    [Fact]
+    public void ModelModeFromSegmentationIsUndoneAndRedoneWithOneStageShown()
+    {
+        Open();
+        BeginSegmentation();
+        Click("Canvas/topPanel/modelModeButton");
+        Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, sm.activeStage);
+        Assert.Equal(new[] { nameof(IdleModelStageController) }, ShownStages());
+        Undo();
+        WaitFor(StateManager.ActiveStage.SEPARATION_IDLE);
+        Redo();
+        Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, sm.activeStage);
+        Assert.Equal(new[] { nameof(IdleModelStageController) }, ShownStages());
     }
 
     [Fact]
@@ -360,11 +394,15 @@ public class SegmentationJobsTests : IDisposable
     {
         Open();
         Teeth();
+        string panel = Stage<SeparationAxisTuneStageController>("selectedToothInfoPanelGO");
+        Assert.Null(Fixtures.Shown(panel));
         TuneAxis(jc.teethModels[2]);
+        Assert.Equal(jc.toothOutlines[sm.separationAxisTuneStageController.selectedToothIndex].name, Fixtures.Text(panel + "/toothNameLabelGO"));
         Vector3 tuned = jc.teethModels[2].longAxis;
-        // The tooth's panel lets it go: the finish button is back.
-        Click(Stage<SeparationAxisTuneStageController>("selectedToothInfoPanelGO/_segmentAxisSetupSelectTooth(-1)"));
+        // The tooth's panel, with its name, lets it go: the finish button is back.
+        Click(panel + "/_segmentAxisSetupSelectTooth(-1)");
         Assert.Equal(-1, sm.separationAxisTuneStageController.selectedToothIndex);
+        Assert.Null(Fixtures.Shown(panel));
         Click(Stage<SeparationAxisTuneStageController>("finishSetupButtonGO"));
         WaitFor(StateManager.ActiveStage.SEGMENT_ADD_BASE);
         Assert.True(Vector3.Angle(tuned, jc.teethModels[2].longAxis) < 0.5f);

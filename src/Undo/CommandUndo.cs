@@ -472,7 +472,7 @@ namespace Undo
 
         public override void doAction(StateManager sm)
         {
-            sm.getStage(previousStage).endStage();
+            sm.getStage(sm.activeStage).endStage();
             sm.idleModelStageController.beginStage();
             sm.setActiveStage(StateManager.ActiveStage.MODEL_IDLE);
         }
