@@ -35,6 +35,16 @@ namespace Example
             Tap(top.gameObject, "exitAppDontSave", exiter.exitAppDontSave);
             Tap(top.gameObject, "showPanel", ws.GetComponent<WorkspaceLoader>().settingsPanelController.showPanel);
             Tap(canvas.transform.Find("viewButtons").gameObject, "resetView", GameObject.Find("/CameraCenter").GetComponent<CameraController>().resetView);
+            // Each stage marks its mode's button: model mode's stages the model button, the segmentation and planning stages the aligner button.
+            foreach (StateManager.ActiveStage stage in Enum.GetValues(typeof(StateManager.ActiveStage)))
+                if (stage != StateManager.ActiveStage.UNIVERSAL_VIEWER && !stage.ToString().StartsWith("_OBSOLETE"))
+                    sm.getStage(stage).assignedAppModeButton = stage == StateManager.ActiveStage.MODEL_IDLE
+                        || (stage >= StateManager.ActiveStage.OCCLUSAL_PLANE_SET_ORIENT && stage <= StateManager.ActiveStage.TRIM) ? top.modelModeButton : top.alignerModeButton;
+            // The alert shown when an edit is refused on a locked case: hidden, with its text; OK hides it.
+            var locked = sm.projectLockedAlert;
+            (locked.titleText.text, locked.subtitleText.text) = ("Case locked", "This case is locked and can't be edited.");
+            Tap(locked.gameObject, "okTapped", locked.okTapped);
+            locked.gameObject.SetActive(false);
 
             var notes = canvas.GetComponentInChildren<PatientDescriptionPanelController>(true);
             Tap(canvas.transform.Find("nameAndLockPanel").gameObject, "showPanel", notes.showPanel);
@@ -102,6 +112,9 @@ namespace Example
             Tap(axes.uiStageGameObject, "_segmentAxisSetupNextTooth", sm._segmentAxisSetupNextTooth);
             Tap(axes.uiStageGameObject, "_segmentAxisSetupPreviousTooth", sm._segmentAxisSetupPreviousTooth);
             Tap(axes.selectedToothInfoPanelGO, "_segmentAxisSetupSelectTooth(-1)", () => sm._segmentAxisSetupSelectTooth(-1));
+            // The selected tooth's panel, with its name, shows only while a tooth is selected.
+            axes.toothNameLabelGO.transform.SetParent(axes.selectedToothInfoPanelGO.transform, false);
+            axes.selectedToothInfoPanelGO.SetActive(false);
             Listen(axes.finishSetupButtonGO, Call(sm, "segmentFinishJaw"));
             var failed = axes.segmentationFailedOnToothDialogHandler.gameObject;
             Tap(failed, "close", axes.segmentationFailedOnToothDialogHandler.close);

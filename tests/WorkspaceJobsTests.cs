@@ -168,13 +168,17 @@ public class WorkspaceJobsTests : IDisposable
         Assert.False(Loader.loaderGO.activeSelf);
     }
 
+    // The top bar's mode buttons: the mode shown is underlined.
+    static bool Marked(string mode) => GameObject.Find("/" + Top + mode + "ModeButton/underlineGO") != null;
+
     [Fact]
-    public void SwitchingToAlignerModeStartsFromTheOcclusalPlaneAndBack()
+    public void SwitchingToAlignerModeStartsFromTheOcclusalPlaneAndBackMarkingTheModeShown()
     {
         OpenForEditing();
         Do("click " + Top + "alignerModeButton");
         Assert.Equal(StateManager.ActiveStage.SEGMENT_OCCLUSAL_PLANE, Sm.activeStage);
         Assert.True(Sm.segmentOcclusalPlaneStageController.isStageActive);
+        Assert.True(Marked("aligner") && !Marked("model"));
         // The first switch is undone back to model mode, then redone.
         Do("key LeftControl+Z");
         Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, Sm.activeStage);
@@ -186,6 +190,24 @@ public class WorkspaceJobsTests : IDisposable
         Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, Sm.activeStage);
         Assert.False(Sm.segmentOcclusalPlaneStageController.isStageActive);
         Assert.True(Sm.idleModelStageController.isStageActive);
+        Assert.True(Marked("model") && !Marked("aligner"));
+    }
+
+    [Fact]
+    public void ALockedCaseRefusesTrimAndBaseWithTheLockedAlert()
+    {
+        OpenForEditing();
+        const string Alert = "StateManager/projectLockedAlert";
+        Assert.Null(GameObject.Find("/" + Alert));
+        Do("click Canvas/nameAndLockPanel/projectLockedSwitch/onButton");
+        foreach (string edit in new[] { "_modelIdleBeginTrim", "_clickOnAddBaseEditButton" })
+        {
+            Do("click " + Idle + edit);
+            Assert.Equal(StateManager.ActiveStage.MODEL_IDLE, Sm.activeStage);
+            Assert.Contains("locked", Fixtures.Text(Alert + "/subtitleText"));
+            Do("click " + Alert + "/okTapped");
+            Assert.Null(GameObject.Find("/" + Alert));
+        }
     }
 
     [Fact]
