@@ -35,10 +35,11 @@ namespace Example
             Tap(top.gameObject, "exitAppDontSave", exiter.exitAppDontSave);
             Tap(top.gameObject, "showPanel", ws.GetComponent<WorkspaceLoader>().settingsPanelController.showPanel);
             Tap(canvas.transform.Find("viewButtons").gameObject, "resetView", GameObject.Find("/CameraCenter").GetComponent<CameraController>().resetView);
-            // Each stage marks its mode's button: model mode's stages the model button, the segmentation and planning stages the aligner button.
+            // Each stage marks its mode's button: model mode's stages the model button, the segmentation and planning stages the aligner
+            // button, the read-only viewer none.
             foreach (StateManager.ActiveStage stage in Enum.GetValues(typeof(StateManager.ActiveStage)))
-                if (stage != StateManager.ActiveStage.UNIVERSAL_VIEWER && !stage.ToString().StartsWith("_OBSOLETE"))
-                    sm.getStage(stage).assignedAppModeButton = stage == StateManager.ActiveStage.MODEL_IDLE
+                if (!stage.ToString().StartsWith("_OBSOLETE"))
+                    sm.getStage(stage).assignedAppModeButton = stage == StateManager.ActiveStage.UNIVERSAL_VIEWER ? null : stage == StateManager.ActiveStage.MODEL_IDLE
                         || (stage >= StateManager.ActiveStage.OCCLUSAL_PLANE_SET_ORIENT && stage <= StateManager.ActiveStage.TRIM) ? top.modelModeButton : top.alignerModeButton;
             // The alert shown when an edit is refused on a locked case: hidden, with its text; OK hides it.
             var locked = sm.projectLockedAlert;
