@@ -74,6 +74,15 @@ public class AlignmentJobsTests : IDisposable
     static ToothGizmoController Gizmo => UnityEngine.Object.FindAnyObjectByType<ToothGizmoController>();
     ToothTimelineMovement LastMovement(int i) => jc.teethModels[i].movements.Last();
 
+    // Planning entered and the second tooth dragged 3 mm by its gizmo; returns the lower jaw's last keystep.
+    int MoveAToothInPlanning()
+    {
+        EnterAlignment();
+        TapTooth(1);
+        Drag(Gizmo.YPlane, new Vector3(3, 0, 0));
+        return timeline.getLowerKeysteps().Last();
+    }
+
     static void AssertNear(Vector3 expected, Vector3 actual, float tolerance = 1e-3f) =>
         Assert.True(Vector3.Distance(expected, actual) <= tolerance, $"expected {expected}, got {actual}");
 
@@ -248,10 +257,7 @@ public class AlignmentJobsTests : IDisposable
     [Fact]
     public void KeystepsAreAddedMidwayDeletedAndExtendedWithUndo()
     {
-        EnterAlignment();
-        TapTooth(1);
-        Drag(Gizmo.YPlane, new Vector3(3, 0, 0));
-        int steps = timeline.getLowerKeysteps().Last();
+        int steps = MoveAToothInPlanning();
         Fixtures.Do("click " + Cell + steps / 2);
 
         Fixtures.Do("click TimelineController/timelineAddLowerGoalButton");
@@ -278,10 +284,7 @@ public class AlignmentJobsTests : IDisposable
     [Fact]
     public void AKeystepIsExtendedLeftFromItsCellsMenu()
     {
-        EnterAlignment();
-        TapTooth(1);
-        Drag(Gizmo.YPlane, new Vector3(3, 0, 0));
-        int steps = timeline.getLowerKeysteps().Last();
+        int steps = MoveAToothInPlanning();
         Fixtures.Do("click " + Cell + steps);
         Fixtures.Do("click " + Cell + steps + " right");
         Fixtures.Do("click " + Menu + "extendLowerLeft");
@@ -292,10 +295,7 @@ public class AlignmentJobsTests : IDisposable
     [Fact]
     public void MovingAToothOnAStepBetweenKeystepsAsksFirstAndYesMakesTheStepAKeystep()
     {
-        EnterAlignment();
-        TapTooth(1);
-        Drag(Gizmo.YPlane, new Vector3(3, 0, 0));
-        int steps = timeline.getLowerKeysteps().Last();
+        int steps = MoveAToothInPlanning();
         Fixtures.Do("click " + Cell + steps / 2);
 
         Drag(Gizmo.YPlane, new Vector3(0, 0, 1));
@@ -559,10 +559,7 @@ public class AlignmentJobsTests : IDisposable
         TeldezoFeatureFlags.Refinement = true; // the refinement feature, off by default
         try
         {
-            EnterAlignment();
-            TapTooth(1);
-            Drag(Gizmo.YPlane, new Vector3(3, 0, 0));
-            int step = timeline.getLowerKeysteps().Last() / 2;
+            int step = MoveAToothInPlanning() / 2;
 
             // The step's cell, selected, opens its context menu by a right click.
             Fixtures.Do("click " + Cell + step);
