@@ -24,6 +24,8 @@ public class AddNewPatientController : StlJawLoadable, FilePickerDelegate
     private bool isSelectingLowerJaw = false;
     private string upperJawUrl = null;
     private string lowerJawUrl = null;
+    private bool upperJawRemoved = false;
+    private bool lowerJawRemoved = false;
     private Patient editPatient;
     private int numberOfLoading = 0;
 
@@ -62,6 +64,8 @@ public class AddNewPatientController : StlJawLoadable, FilePickerDelegate
         upperJawUrl = null;
         lowerJawUrl = null;
         editPatient = null;
+        upperJawRemoved = false;
+        lowerJawRemoved = false;
 
     }
 
@@ -79,7 +83,7 @@ public class AddNewPatientController : StlJawLoadable, FilePickerDelegate
             if (isPatientNameValid())
             {
                 // Jaws left unpicked keep their current urls. This path never contacts the server.
-                patientRepository.updatePatient(editPatient.id, patientNameField.text, upperJawUrl ?? editPatient.upperJawUrl, lowerJawUrl ?? editPatient.lowerJawUrl);
+                patientRepository.updatePatient(editPatient.id, patientNameField.text, upperJawRemoved ? upperJawUrl : (upperJawUrl ?? editPatient.upperJawUrl), lowerJawRemoved ? lowerJawUrl : (lowerJawUrl ?? editPatient.lowerJawUrl));
                 mainRouter.showMainScreen();
             }
         } else if (isPatientNameValid() && hasAtLeastOneJawChosen())
@@ -224,6 +228,7 @@ public class AddNewPatientController : StlJawLoadable, FilePickerDelegate
     {
         upperJawPicker.clearSelected();
         upperJawUrl = null;
+        upperJawRemoved = true;
         setSaveButtonAppereance();
     }
 
@@ -231,6 +236,7 @@ public class AddNewPatientController : StlJawLoadable, FilePickerDelegate
     {
         lowerJawPicker.clearSelected();
         lowerJawUrl = null;
+        lowerJawRemoved = true;
         setSaveButtonAppereance();
 
     }
