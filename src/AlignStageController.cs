@@ -849,7 +849,7 @@ public class AlignStageController : _StageController, TeethToolPanelControllerDe
         // none.
         checkForDeselection(1);
 
-        if (isAnyToothSelected() && !projectStatusRepository.isProjectLocked())
+        if (isAnyToothSelected() && !projectStatusRepository.isProjectLocked() && !isCurrentStepFrozen())
             jawModelInitializer.createGizmoForTooth(firstToothJawIndex, firstToothToothIndex, this);
 
         if (toothToolController != null)
@@ -1384,9 +1384,9 @@ public class AlignStageController : _StageController, TeethToolPanelControllerDe
         int currentStep = timelineController != null ? timelineController.currentPlayingStep : 0;
         foreach (var jc in jawModelInitializer.jawComposites)
         {
-            // A step is frozen when it lies before the refinement start step of any jaw, so a
+            // A step is frozen when it lies at or before the refinement start step of any jaw, so a
             // freeze on one jaw blocks the gizmo for both.
-            if (jc != null && jc.refinementStartStep >= 0 && currentStep < jc.refinementStartStep) return true;
+            if (jc != null && jc.refinementStartStep >= 0 && currentStep <= jc.refinementStartStep) return true;
         }
         return false;
     }
