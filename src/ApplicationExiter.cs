@@ -181,6 +181,7 @@ public class ApplicationExiter : MonoBehaviour, CaptureDelegate
         catch (Exception e)
         {
             Debug.LogWarning("[ApplicationExiter] Upload failed: " + e.Message);
+            throw;
         }
     }
 
