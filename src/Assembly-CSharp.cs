@@ -574,7 +574,7 @@ public class ToothControlPoints : IWorkspaceLoadable {
             UnityEngine.Vector3 axisPosition = vfr.readVector3(getVisDataName("LongAxisPosition"));
             longAxisVector = vfr.readVector3(getVisDataName("LongAxisVector"));
             UnityEngine.Quaternion axisRotation = vfr.readQuaternion(getVisDataName("LongAxisRotation"));
-            setLongAxis(axisPosition, axisRotation);
+            setLongAxis(axisPosition, controlPointsGroupGO.transform.rotation * axisRotation);
         }
     }
 
