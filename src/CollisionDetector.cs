@@ -259,7 +259,7 @@ public class CollisionDetector : MonoBehaviour
                 // With the budget flag on, at most 6 unchecked teeth are processed per frame; for
                 // example 32 unchecked teeth take 6 frames.
                 if (TeldezoFeatureFlags.CollisionFrameBudget && checkedCount >= TOOTH_CHECK_BUDGET_PER_FRAME) break;
-                if (calculatedTeeth[ji][ti] == ToothCollisionStatus.NOT_CHECKED)
+                if (calculatedTeeth[ji][ti] == ToothCollisionStatus.NOT_CHECKED && !(jmi.jawComposites[ji].teethModels[ti]?.isRemovedNow ?? false))
                 {
                     checkToothByFastCheck(ji, ti);
                     somethingWasCompiled = true;
@@ -280,7 +280,7 @@ public class CollisionDetector : MonoBehaviour
         {
             for (int ji = 0; ji < calculatedTeeth.Length; ji++)
                 for (int ti = 0; ti < calculatedTeeth[ji].Length; ti++)
-                    if (calculatedTeeth[ji][ti] == ToothCollisionStatus.NOT_CHECKED)
+                    if (calculatedTeeth[ji][ti] == ToothCollisionStatus.NOT_CHECKED && !(jmi.jawComposites[ji].teethModels[ti]?.isRemovedNow ?? false))
                         return false;
         }
         return somethingWasCompiled;
@@ -326,8 +326,8 @@ public class CollisionDetector : MonoBehaviour
     {
         JawComposite jc = jmi.jawComposites[jawIndex];
         var firstTooth = jc.teethModels[toothIndex];
-        // A removed tooth keeps the NOT_CHECKED status here, so it is revisited every frame and
-        // counts against the per-frame budget.
+        // A removed tooth keeps the NOT_CHECKED status, so it is checked once it is back; until
+        // then checkAllTeethByFastCheck leaves it out of the budget and of the completion.
         if (firstTooth != null && firstTooth.isRemovedNow) return;
         for (int jn = 0; jn < calculatedTeeth.Length; jn++)
             for (int tn = 0; tn < calculatedTeeth[jn].Length; tn++)
@@ -846,9 +846,9 @@ public class CollisionDetector : MonoBehaviour
                 secondagonalClosestPointd = vert;
             }
         }
-        // The returned midpoint mixes local and world positions in one sum, unlike the precise
-        // path, which maps both points into world space first.
-        return ((float)Mathf.Sqrt((float)minDist), (closestPointd + firstMeshPosition + secondMeshPosition + secondagonalClosestPointd) / 2);
+        // Like the precise path, both points are mapped into world space before taking the
+        // midpoint.
+        return ((float)Mathf.Sqrt((float)minDist), (firstMeshRotation * closestPointd + firstMeshPosition + secondMeshRotation * secondagonalClosestPointd + secondMeshPosition) / 2);
     }
 
     /// <summary>
@@ -998,12 +998,13 @@ public class CollisionDetector : MonoBehaviour
 
         var toothMesh3 = new DMesh3(combine.Result, false, true, true, true);
         // The cut normal is perpendicular to both world up and the line between the tooth centers.
-        Vector3d normDir = Vector3d.Cross(Vector3d.AxisY, secondMeshPosition - firstMeshPosition);
+        Vector3d normDir = Vector3d.Cross(Vector3d.AxisY, secondMeshPosition - firstMeshPosition).Normalized;
+        Vector3d centerWorld = firstMeshRotation * (Vector3d)collisionCenter + firstMeshPosition;
         // Two opposite cuts 0.02 each side of the center leave a thin slab of the overlap; its
         // centroid is used as the middle plane.
-        MeshPlaneCut cut = new MeshPlaneCut(toothMesh3, (Vector3d)collisionCenter + firstMeshPosition + normDir * (0.02f), normDir);
+        MeshPlaneCut cut = new MeshPlaneCut(toothMesh3, centerWorld + normDir * (0.02f), normDir);
         cut.Cut();
-        cut.PlaneOrigin = (Vector3d)collisionCenter + firstMeshPosition + normDir * (-0.02f);
+        cut.PlaneOrigin = centerWorld + normDir * (-0.02f);
         cut.PlaneNormal = -normDir;
         cut.Cut();
         var middlePlane = MeshMeasurements.Centroid(cut.Mesh);
