@@ -135,7 +135,7 @@ public static class DMeshEditor
         foreach (var constrain in constrains)
         {
             Vector3f constrainPosition = (Vector3f)dMesh.GetVertex(constrain.Item1);
-            Vector3f constrainPoitionDif = new Vector3f();
+            Vector3f constrainPoitionDif = constrainPosition;
             if (positions.ContainsKey(constrain.Item1))
                 constrainPoitionDif = positions[constrain.Item1];
             totalVDif += (constrainPoitionDif - constrainPosition) * constrain.Item2;
