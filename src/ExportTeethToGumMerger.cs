@@ -167,9 +167,9 @@ public class ExportTeethToGumMerger
 	    int counted = 1;
 	    int left = list[cIndex(startIndex,list.Count)].Item1;
 	    int next = startIndex + 1;
-	    // The Count > 1 check stops the loop only when the list has one element. If every entry
-	    // shares the value and Count is greater than 1, the loop keeps going round the ring.
-	    while (list[cIndex(next,list.Count)].Item1 == left && list.Count > 1)
+	    // The counted < Count check stops the loop once the run covers the whole ring, which also
+	    // covers a list with one element.
+	    while (list[cIndex(next,list.Count)].Item1 == left && list.Count > 1 && counted < list.Count)
 	    {
 		    next++;
 		    counted++;
@@ -182,7 +182,7 @@ public class ExportTeethToGumMerger
 	    int counted = 1;
 	    int right = list[cIndex(startIndex,list.Count)].Item2;
 	    int next = startIndex + 1;
-	    while (list[cIndex(next,list.Count)].Item2 == right && list.Count > 1)
+	    while (list[cIndex(next,list.Count)].Item2 == right && list.Count > 1 && counted < list.Count)
 	    {
 		    next++;
 		    counted++;
