@@ -97,6 +97,7 @@ public class FileLoaderDataSource : MonoBehaviour
         Texture2D tex = RuntimePreviewGenerator.GenerateModelPreview(gameObject.transform, 512, 512, false);
         UnityEngine.Debug.Log($"[preview] render: {totalSw.ElapsedMilliseconds} ms");
         GameObject.Destroy(gameObject);
+        UnityEngine.Object.Destroy(mesh);
         return tex;
     }
 
