@@ -230,7 +230,7 @@ public static class InterproximalReconstruction
         if (debugInterproximalReconstruction)
         {
             Debug.Log($"  Contact patch: center={center} radius={radius}");
-            Debug.DrawLine(pair.closestPointA, pair.closestPointB, Color.cyan, 30f);
+            Debug.DrawLine((Vector3)pair.closestPointA, (Vector3)pair.closestPointB, Color.cyan, 30f);
         }
     }
 
