@@ -371,7 +371,7 @@ public class JawBase : MonoBehaviour
             prevToFloor = newVertexToFloor;
         }
         // vzorkovani obrysu muze stenu zubatet
-        smoothLoopVertices(smoothV, 3, 0.5f);
+        smoothLoopVertices(newVrtxs, 3, 0.5f);
     }
 
     // Pozvolne vyhlazeni bodu obrysu. Kazdy pruchod posune bod k prumeru jeho sousedu.
