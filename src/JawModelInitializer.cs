@@ -818,7 +818,7 @@ public class JawModelInitializer : MonoBehaviour, IWorkspaceLoadable
                     Destroy(gps);
             }
             Destroy(toothGizmoGO);
-            if (cancelHighlight)
+            if (cancelHighlight && toothGizmoJawIndex >= 0 && toothGizmoToothIndex >= 0)
                 jawComposites[toothGizmoJawIndex].cancelHighlightTooth(toothGizmoToothIndex);
         }
     }
