@@ -367,9 +367,9 @@ public class JawVisibilityController : MonoBehaviour
         if (jc == null || jc.teethModels == null) return;
         foreach (ToothModel toothModel in jc.teethModels)
         {
-            // A removedAtStep below zero means the tooth was not removed; others keep their
+            // A tooth not removed at the current step keeps its detector; removed ones keep their
             // detector off even when opaque.
-            if (toothModel == null || toothModel.removedAtStep < 0 || toothModel.boundModelGO == null) continue;
+            if (toothModel == null || !toothModel.isRemovedNow || toothModel.boundModelGO == null) continue;
             ModelPreciseClickDetector removedDetector = toothModel.boundModelGO.GetComponent<ModelPreciseClickDetector>();
             if (removedDetector != null) removedDetector.enabled = false;
         }
