@@ -31,7 +31,7 @@ public class LineIntersection
             }
             else
             {
-                if (intersectionLengthFactor > 0 - epsilon && intersectionLengthFactor < 1 + epsilon && u > 0 - epsilon && u < 1 + epsilon)
+                if (intersectionLengthFactor > 0 + epsilon && intersectionLengthFactor < 1 - epsilon && u > 0 + epsilon && u < 1 - epsilon)
                 {
                     isIntersecting = true;
                 }
