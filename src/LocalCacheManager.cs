@@ -281,9 +281,10 @@ public class LocalCacheManager : MonoBehaviour
     // Evicts least-recently-used .vis files when cache exceeds MaxLocalFiles
     public void PruneOldEntries()
     {
-        // Counts every manifest entry, including ones already pruned to a null path, so the cache
-        // can stay over the limit once only dirty or path-less entries remain.
-        if (manifest.entries.Count <= MaxLocalFiles) return;
+        // Counts only entries that still have a local path, so already-pruned entries do not
+        // push the count over the limit.
+        int localCount = manifest.entries.Count(e => !string.IsNullOrEmpty(e.localVisPath));
+        if (localCount <= MaxLocalFiles) return;
 
         // Entries never opened sort first as DateTime.MinValue. DateTime.Parse throws on a
         // malformed timestamp, which aborts the whole prune.
@@ -295,7 +296,7 @@ public class LocalCacheManager : MonoBehaviour
 
         // Example: 25 entries with a limit of 20 gives 5 to remove, but fewer may go if older
         // entries are dirty or have no path.
-        int toRemove = sorted.Count - MaxLocalFiles;
+        int toRemove = localCount - MaxLocalFiles;
         int removed = 0;
         foreach (var entry in sorted)
         {
