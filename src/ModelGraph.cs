@@ -931,10 +931,10 @@ public class ModelGraph {
                     else {
                         outputs[i*2 + 1].RemoveAt(outputs[i*2 + 1].Count - 1);
                         outputs[i*2 + 1].AddRange(bestRight.path);
-                        // Both arms record into usedVrtxes, so usedVrtxes2, which the right-arm
-                        // search reads, stays empty.
+                        // The right arms record into usedVrtxes2, which the right-arm search
+                        // reads.
                         foreach (Vrtx vrt in bestRight.path)
-                            usedVrtxes.Add(vrt);
+                            usedVrtxes2.Add(vrt);
                     }
                 }
             }
