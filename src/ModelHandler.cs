@@ -729,10 +729,11 @@ public class ModelHandler : MonoBehaviour, IWorkspaceLoadable
     {
         public int Compare(EdgeLoop x, EdgeLoop y)
         {
-            // Sorts longest loop first and never returns 0; the first loop, the outer border, is
+            // Sorts longest loop first; the first loop, the outer border, is
             // skipped by the fill loops that start at index 1.
-            if (y.getEdgeLoopLength() <= x.getEdgeLoopLength()) return -1;
-            return 1;
+            if (y.getEdgeLoopLength() < x.getEdgeLoopLength()) return -1;
+            if (y.getEdgeLoopLength() > x.getEdgeLoopLength()) return 1;
+            return 0;
         }
     }
     /// <summary>
@@ -865,6 +866,11 @@ public class ModelHandler : MonoBehaviour, IWorkspaceLoadable
     {
         (DMesh3 dMesh, IOReadResult) ioResult = StandardMeshReader.ReadMesh(path);
         Debug.Log(ioResult.Item2.message);
+        if (ioResult.Item1 == null)
+        {
+            Debug.LogWarning("StandardMeshReader returned null mesh for '" + path + "' (" + ioResult.Item2.message + ")");
+            return;
+        }
         
         // The comparison mesh is centred on its centroid and the centroid becomes the object
         // position, so the drag gizmos turn it about its own centre.
