@@ -44,9 +44,9 @@ public class ModelPreciseClickDetector : MonoBehaviour
             return new RayHitInfo(false, g3.Vector3d.Zero, -1, -1, -1);
         }
 
-        // The centroid is shifted back to world space but not rescaled, so the plane matches the
-        // hit only when localScale.x is 1.
-        g3.Vector3d triCentroid = assignedMesh.GetTriCentroid(tTestedIndex) + ((g3.Vector3d)this.transform.position);
+        // The centroid is rescaled and shifted back to world space, so the plane passes through
+        // the struck triangle.
+        g3.Vector3d triCentroid = assignedMesh.GetTriCentroid(tTestedIndex) * this.transform.localScale.x + ((g3.Vector3d)this.transform.position);
 
         g3.Vector3d triNormal = assignedMesh.GetTriNormal(tTestedIndex);
 
@@ -61,9 +61,8 @@ public class ModelPreciseClickDetector : MonoBehaviour
         {
             Vector3 newPos = _ray.GetPoint(distance);
 
-            // The nearest vertex is looked up with a world-space point in mesh space, so it only
-            // matches the surface when the transform sits at the origin.
-            int nearestVId = assignedTreeMesh.FindNearestVertex(newPos);
+            // The nearest vertex is looked up with the hit point moved back into mesh space.
+            int nearestVId = assignedTreeMesh.FindNearestVertex((newPos - this.transform.position) / this.transform.localScale.x);
 
             return new RayHitInfo(true, newPos, tTestedIndex, nearestVId,distance);
         }
@@ -148,7 +147,7 @@ public class ModelPreciseClickDetector : MonoBehaviour
         {
             Vector3 newPos = _ray.GetPoint(distance);
 
-            int nearestVId = assignedTreeMesh.FindNearestVertex(newPos);
+            int nearestVId = assignedTreeMesh.FindNearestVertex((g3.Vector3d)newPos - pos);
 
             return new RayHitInfo(true, newPos, tTestedIndex, nearestVId, distance);
         }
