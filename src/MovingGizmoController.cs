@@ -150,6 +150,7 @@ public class MovingGizmoController : MonoBehaviour, LineForMovingGizmoCellDelega
                 {
                     zeroCellIndex = getNumberOfCells() + zeroCellIndex;
                 }
+                zeroCellIndex = zeroCellIndex % getNumberOfCells();
 
                 Debug.Log("index" + zeroCellIndex.ToString());
 
