@@ -48,6 +48,7 @@ public class NamePositionGizmoController : MonoBehaviour
 
 
         GameObject.Destroy(this.nameGO);
+        GameObject.Destroy(this.nameProjectedOnJawGO);
 
 
         this.nameGO = nameGO;
