@@ -218,7 +218,12 @@ public class OcclusalHeatmap : MonoBehaviour
     {
         foreach (var kvp in heatmapOverlays)
         {
-            if (kvp.Value != null) Destroy(kvp.Value);
+            if (kvp.Value != null)
+            {
+                MeshFilter overlayMF = kvp.Value.GetComponent<MeshFilter>();
+                if (overlayMF != null && overlayMF.sharedMesh != null) Destroy(overlayMF.sharedMesh);
+                Destroy(kvp.Value);
+            }
         }
         // Colour buffers in colorBuffers are kept, so a later activation reuses them.
         heatmapOverlays.Clear();
