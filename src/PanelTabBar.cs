@@ -56,8 +56,10 @@ public class PanelTabBar : MonoBehaviour
         barRT.anchoredPosition = Vector2.zero;
         barRT.sizeDelta = new Vector2(0f, TOTAL_HEIGHT);  // height = TOTAL_HEIGHT
 
-        // Add LayoutElement to fix the bar's row height in a layout group
+        // Add LayoutElement to fix the bar's row height in a layout group; a vertical layout
+        // group ignores the bar, which stays anchored at the top above the padding push
         LayoutElement le = barGO.AddComponent<LayoutElement>();
+        le.ignoreLayout = panelParent.GetComponent<VerticalLayoutGroup>() != null;
         le.minHeight = TOTAL_HEIGHT;
         le.preferredHeight = TOTAL_HEIGHT;
         le.flexibleHeight = 0f;

@@ -10,6 +10,7 @@ namespace UnityEngine.UI
     public class LayoutElement : UIBehaviour
     {
         public float minWidth = -1f, minHeight = -1f, preferredWidth = -1f, preferredHeight = -1f, flexibleWidth = -1f, flexibleHeight = -1f;
+        public bool ignoreLayout;
     }
 
     [RequireComponent(typeof(RectTransform))]
