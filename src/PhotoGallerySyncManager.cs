@@ -159,6 +159,7 @@ public class PhotoGallerySyncManager : MonoBehaviour
         try
         {
             string prefix = GetCloudPhotosPrefix();
+            string localId = currentPatientLocalId;
             var remoteFiles = await networkingDataSource.ListStorageFilesAsync(user.token, prefix);
 
             if (remoteFiles == null || remoteFiles.Count == 0)
@@ -173,7 +174,7 @@ public class PhotoGallerySyncManager : MonoBehaviour
             }
 
             // Get local file names for comparison
-            string localDir = GetLocalPhotosDir(currentPatientLocalId);
+            string localDir = GetLocalPhotosDir(localId);
             // Only names are compared, not content or size, so a local file that shares a name
             // with a remote one counts as synced.
             var localFiles = new HashSet<string>(
@@ -310,12 +311,13 @@ public class PhotoGallerySyncManager : MonoBehaviour
         try
         {
             string prefix = GetCloudPhotosPrefix();
+            string localId = currentPatientLocalId;
             var remoteFiles = await networkingDataSource.ListStorageFilesAsync(user.token, prefix);
             // A null listing is treated as an empty cloud folder, so every local jpg gets
             // uploaded.
             var remoteNames = new HashSet<string>(remoteFiles?.Select(f => f.name) ?? new string[0]);
 
-            string localDir = GetLocalPhotosDir(currentPatientLocalId);
+            string localDir = GetLocalPhotosDir(localId);
             // GetLocalPhotosDir has just created the folder, so this check only matters if the
             // folder is removed in between.
             if (!Directory.Exists(localDir)) return;
