@@ -377,11 +377,6 @@ public class PonticSet {
             Vector3 localPosBase = inst.go.transform.localPosition;
             Quaternion localRotBase = inst.go.transform.localRotation;
 
-            Vector3 userOffsetWld = localPosAfter - localPosBase;
-            // The offset is stored in the pontic's own rotated frame, because applyPlacement adds
-            // it back as placementRot * userOffset.
-            Vector3 userOffsetLocal = Quaternion.Inverse(localRotBase) * userOffsetWld;
-
             // Rozdíl rotace přičti k rotationDeg.
             Quaternion relRot = Quaternion.Inverse(localRotBase) * localRotAfter;
             if (Quaternion.Angle(localRotBase, localRotAfter) > 0.5f) {
@@ -389,6 +384,16 @@ public class PonticSet {
                 if (rotAxis.y < 0) rotAngle = -rotAngle;
                 inst.rotationDeg += rotAngle;
             }
+
+            // The base placement is recomputed with the new rotation before taking the offset.
+            applyPlacement(inst);
+            localPosBase = inst.go.transform.localPosition;
+            localRotBase = inst.go.transform.localRotation;
+
+            Vector3 userOffsetWld = localPosAfter - localPosBase;
+            // The offset is stored in the pontic's own rotated frame, because applyPlacement adds
+            // it back as placementRot * userOffset.
+            Vector3 userOffsetLocal = Quaternion.Inverse(localRotBase) * userOffsetWld;
 
             // Aplikuj userOffset a rotaci znovu.
             inst.userOffset = userOffsetLocal.sqrMagnitude < 1e-8f ? oldOffset : userOffsetLocal;
