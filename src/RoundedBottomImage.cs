@@ -31,7 +31,11 @@ public class RoundedBottomImage : MonoBehaviour
     private GameObject shadowGO;
 
     void OnEnable() { Apply(); }
+#if UNITY_EDITOR
+    void OnValidate() { UnityEditor.EditorApplication.delayCall += () => { if (this != null) Apply(); }; }
+#else
     void OnValidate() { Apply(); }
+#endif
 
     void Apply()
     {
