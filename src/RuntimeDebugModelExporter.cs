@@ -22,9 +22,9 @@ public class RuntimeDebugModelExporter : MonoBehaviour
         if (doExport)
         {
             doExport = false;
-            // OpenWrite does not truncate, so a shorter export over a longer file leaves old bytes
+            // Create truncates, so a shorter export over a longer file leaves no old bytes
             // at the end.
-            BinaryWriter writer = new BinaryWriter(File.OpenWrite(destination + "\\" + filename));
+            BinaryWriter writer = new BinaryWriter(File.Create(destination + "\\" + filename));
             List<WriteMesh> wms = new List<WriteMesh>();
             for (int i = 0; i < teethToExport.Length; i++)
             {
