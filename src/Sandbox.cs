@@ -229,7 +229,7 @@ public class Sandbox : MonoBehaviour
                 int index2 = endPairs[cIndex(i, endPairs.Count)].Item2;
                 DMesh3.EdgeCollapseInfo edgeCollapseInfo = new DMesh3.EdgeCollapseInfo();
                 g3.MeshResult meshResult = dmesh.CollapseEdge(index1, index2, out edgeCollapseInfo);
-                endPairs.RemoveAt(i);
+                endPairs.RemoveAt(cIndex(i, endPairs.Count));
                 Debug.Log("Collapsed R: " + i);
                 i--;
             }
@@ -260,9 +260,8 @@ public class Sandbox : MonoBehaviour
         int ans = 1;
         int staticValue = list[cIndex(startIndex, list.Count)].Item1;
         int head = startIndex+1;
-        // Wraps circularly; the Count > 1 guard alone does not stop the loop when every entry
-        // holds the same value.
-        while (list[cIndex(head, list.Count)].Item1 == staticValue && list.Count > 1) {
+        // Wraps circularly; the count stops at list.Count when every entry holds the same value.
+        while (list[cIndex(head, list.Count)].Item1 == staticValue && list.Count > 1 && ans < list.Count) {
             head++;
             ans++;
         }
@@ -274,7 +273,7 @@ public class Sandbox : MonoBehaviour
         int ans = 1;
         int staticValue = list[cIndex(startIndex, list.Count)].Item2;
         int head = startIndex + 1;
-        while (list[cIndex(head, list.Count)].Item2 == staticValue && list.Count > 1) {
+        while (list[cIndex(head, list.Count)].Item2 == staticValue && list.Count > 1 && ans < list.Count) {
             head++;
             ans++;
         }
