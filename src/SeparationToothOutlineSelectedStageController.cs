@@ -210,9 +210,9 @@ public class SeparationToothOutlineSelectedStageController : _StageController
             }
             // Map healthy: a miss here really is empty space.
             OutlineInteriorMap map = this.jawComposite.ensureOutlineInteriorMap();
-            // A map with no leaks is trusted: a miss means the tap was on empty space. Only a
-            // leaky map falls back to the double-tap path.
-            if (map != null && map.leakedOutlines == 0)
+            // A map with no leaks is trusted: a miss means the tap was on empty space. A leaky
+            // map, or a lookup that does not apply (-2), falls back to the double-tap path.
+            if (map != null && map.leakedOutlines == 0 && outlineIndex != -2)
             {
                 return;
             }
@@ -282,20 +282,25 @@ public class SeparationToothOutlineSelectedStageController : _StageController
     }
 
     // Maps a precise hit triangle to the tooth outline whose connectivity component
-    // owns it. Returns -1 when the hit, the mesh or the map is unusable.
+    // owns it. Returns -1 when there is no hit or no map, -2 when the lookup does not apply
+    // to the hit mesh.
     private int outlineIndexByHitTriangle(RayHitInfo rayHitInfo)
     {
-        if (rayHitInfo == null || !rayHitInfo.wasHit || rayHitInfo.tId < 0)
+        if (rayHitInfo == null || !rayHitInfo.wasHit)
         {
             return -1;
         }
+        if (rayHitInfo.tId < 0)
+        {
+            return -2;
+        }
         var modelHandler = this.jawComposite.mh;
         // Triangle ids are only meaningful for the mesh the map was built from. A detector on
-        // another mesh gives no result.
+        // another mesh leaves the tap to the double-tap path.
         if (modelHandler == null || this.modelClickDetector == null ||
             this.modelClickDetector.assignedMesh != modelHandler.dMesh)
         {
-            return -1;
+            return -2;
         }
         OutlineInteriorMap map = this.jawComposite.ensureOutlineInteriorMap();
         if (map == null)
@@ -376,7 +381,7 @@ public class SeparationToothOutlineSelectedStageController : _StageController
     #region selected Tooth Outline Functions - OnDraw
     public void onFingerDown(LeanFinger finger)
     {
-        if (!this.isStageActive || finger.Index == -2 || this.outlineTool != OutlineTool.DRAW)
+        if (!this.isStageActive || finger.Index == -2 || this.outlineTool != OutlineTool.DRAW || this.outlineDrawingActive)
         {
             return;
         }
@@ -400,12 +405,11 @@ public class SeparationToothOutlineSelectedStageController : _StageController
         }
         if (outlineDrawingActive)
         {
-            // A selected control point or a second finger cancels the stroke. cancelDrawOutline
-            // also clears the drawing flag, so the code below runs with the stroke already
-            // cleared.
+            // A selected control point or a second finger cancels the stroke.
             if (LeanSelectable.IsSelectedCount > 0 || LeanTouch.Fingers.Count > 1)
             {
                 this.cancelDrawOutline();
+                return;
             }
             RayHitInfo hitInfo = this.modelClickDetector.getPositionByRay(finger.GetRay());
             if (hitInfo.wasHit)
@@ -440,6 +444,11 @@ public class SeparationToothOutlineSelectedStageController : _StageController
         }
         if (outlineDrawingActive)
         {
+            if (this.outlineDrawVrtxs.Count == 0)
+            {
+                this.cancelDrawOutline();
+                return;
+            }
             this.outlineDrawingActive = false;
             this.applyDrawOutline();
             // The decrease comes after applyDrawOutline. A stroke already cancelled never reaches
@@ -1236,6 +1245,7 @@ public class SeparationToothOutlineSelectedStageController : _StageController
             // currentOutline would point at the new tooth.
             this.currentOutline.outlineControlGO.GetComponent<TubeRenderer>().material = normalLineMaterial;
             this.selectedToothIndex = this.cIndex(index, this.jawComposite.toothOutlines.Count);
+            this.currentOutline.outlineControlGO.GetComponent<TubeRenderer>().material = selectedLineMaterial;
         }
 
         this.toothNameLabelGO.text = this.currentOutline.name;
