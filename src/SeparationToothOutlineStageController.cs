@@ -51,10 +51,10 @@ public class SeparationToothOutlineStageController : _StageController
             if (outlineIndex >= 0) { applicationAction.PERFORM_SegmentationSelectOutline(outlineIndex); return; }
             // If this model has a leaky outline closure, fall back to the polygon test below.
             OutlineInteriorMap map = jawComposite.ensureOutlineInteriorMap();
-            // With a valid map and no leaked outlines, a miss means the click fell outside every
-            // outline, so the polygon test is skipped. It runs only when the map is null or has
-            // leaked outlines.
-            if (map != null && map.leakedOutlines == 0) return;
+            // With a valid map, no leaked outlines and an applicable triangle lookup, a miss means
+            // the click fell outside every outline, so the polygon test is skipped. It runs when
+            // the map is null, has leaked outlines, or the lookup was inapplicable (-2).
+            if (map != null && map.leakedOutlines == 0 && outlineIndex != -2) return;
         }
 
         // Polygon test against each outline's border, projected onto the xz plane.
@@ -82,12 +82,13 @@ public class SeparationToothOutlineStageController : _StageController
 
     private int outlineIndexByHitTriangle(RayHitInfo rayHitInfo)
     {
-        if (rayHitInfo == null || !rayHitInfo.wasHit || rayHitInfo.tId < 0) return -1;
+        if (rayHitInfo == null || !rayHitInfo.wasHit) return -1;
+        if (rayHitInfo.tId < 0) return -2;
         ModelHandler mh = jawComposite.mh;
         ModelPreciseClickDetector click = activeJawModel.GetComponent<ModelPreciseClickDetector>();
         // Triangle ids index the handler's mesh, so the detector must hit that same mesh object.
         // Otherwise the id could point at an unrelated triangle.
-        if (mh == null || click == null || (object)click.assignedMesh != (object)mh.dMesh) return -1;
+        if (mh == null || click == null || (object)click.assignedMesh != (object)mh.dMesh) return -2;
         OutlineInteriorMap map = jawComposite.ensureOutlineInteriorMap();
         if (map == null) return -1;
         return map.outlineAt(rayHitInfo.tId);
