@@ -195,6 +195,10 @@ public class SerializeDatabase : MonoBehaviour {
     public void clearAll() {
         File.Delete(getAbsolutePath(SaveDescription.tac.getPath()));
         File.Delete(getAbsolutePath(SaveDescription.patients.getPath()));
+        // Every account's list goes, as deleteAll wipes the case folders of all accounts.
+        string folder = Application.persistentDataPath + "/" + folderName;
+        if (Directory.Exists(folder))
+            foreach (string file in Directory.GetFiles(folder, "patients_*.save")) File.Delete(file);
         File.Delete(getAbsolutePath(SaveDescription.subscriptionInfo.getPath()));
         File.Delete(getAbsolutePath(SaveDescription.numberOfFreePatients.getPath()));
         File.Delete(getAbsolutePath(SaveDescription.userAuthInfo.getPath()));
