@@ -37,6 +37,7 @@ public static class SocketCapRemesher
     /// </summary>
     public static g3.DMesh3 CapSocket(JawComposite jc, int toothIndex)
     {
+        g3.DMesh3 backup = null;
         try
         {
             ModelHandler mh = jc?.mh;
@@ -113,7 +114,7 @@ public static class SocketCapRemesher
 
             // A full copy is taken before any edit. It is also the key for idBackups, so the
             // caller must keep this exact instance to get the id rollback.
-            g3.DMesh3 backup = new g3.DMesh3(iMesh, true, true, true, true);
+            backup = new g3.DMesh3(iMesh, true, true, true, true);
             g3.MeshEditor editor = new g3.MeshEditor(iMesh);
 
             // Id-snapshot = paired backup: RestoreInto rolls the ID lists back too
@@ -196,6 +197,7 @@ public static class SocketCapRemesher
         }
         catch (Exception ex)
         {
+            if (backup != null) RestoreInto(jc, backup);
             Debug.LogWarning($"[socketCap] Selhalo (non-fatální, mesh nezměněn): {ex.Message}");
             return null;
         }
