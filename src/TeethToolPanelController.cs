@@ -147,7 +147,8 @@ public class TeethToolPanelController : MonoBehaviour, ToothToolControllerDelega
         }
         wingsPanel.transform.SetParent(attachmentsPanel.transform, false);
         // Wings stránka vyplní celý panel.
-        var wingsRt = wingsPanel.GetComponent<RectTransform>() ?? wingsPanel.AddComponent<RectTransform>();
+        var wingsRt = wingsPanel.GetComponent<RectTransform>();
+        if (wingsRt == null) wingsRt = wingsPanel.AddComponent<RectTransform>();
         wingsRt.anchorMin = Vector2.zero; wingsRt.anchorMax = Vector2.one;
         wingsRt.offsetMin = Vector2.zero; wingsRt.offsetMax = Vector2.zero;
         markersPanelTabBar = PanelTabBar.Create(attachmentsPanel.transform, "tooth", "model", firstTo, wingsPanel);
