@@ -188,10 +188,9 @@ public class TimelineCellContextPanel: MonoBehaviour {
 			Vector3 contextMenuPos = gameObject.transform.position;
 			float newX = cellController.transform.position.x;
 			// Move contextMenu to the upper end of the tracked cell
-			float newY = cellController.transform.position.y + cellController.GetComponent<RectTransform>().rect.height / 2;
+			RectTransform cellRt = cellController.GetComponent<RectTransform>();
+			float newY = cellRt.TransformPoint(new Vector3(0f, cellRt.rect.height / 2, 0f)).y;
 			gameObject.transform.position = new Vector3(newX, newY, contextMenuPos.z);
-			RectTransform rt = gameObject.GetComponent<RectTransform>();
-			rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, newY);
 		}
 	}
 }
