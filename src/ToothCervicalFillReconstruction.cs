@@ -271,6 +271,7 @@ public static class ToothCervicalFillReconstruction
             if (sideFilterNormal.Length > 0.001) sideFilterNormal.Normalize(0.0);
 
             var neighbor = teeth[sideClass.neighborIndex];
+            if (neighbor.outlinePositions == null) return;
 
             // Komşuya en yakın olan en geniş (vestibüler) kenar çizgisini bulmak için:
             List<Vector3d> neighborFacingOuterVerts = new List<Vector3d>();
@@ -365,9 +366,9 @@ public static class ToothCervicalFillReconstruction
                     double d = v.Distance(cLocal);
                     if (d > cRadius) continue;
 
-                    // Weight is cos² of the scaled distance. It is 0 at the contact point and 1 at
-                    // 2 mm, so the full extension lands on the rim of the patch.
-                    double factor = Math.Cos((1.0 - (d / cRadius)) * Math.PI * 0.5);
+                    // Weight is cos² of the scaled distance. It is 1 at the contact point and 0 at
+                    // 2 mm, so the full extension lands at the contact point and fades out at the rim.
+                    double factor = Math.Cos((d / cRadius) * Math.PI * 0.5);
                     factor *= factor;
 
                     double desiredExtension;
