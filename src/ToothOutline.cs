@@ -101,6 +101,9 @@ public class ToothOutline : IWorkspaceLoadable
     public ModelHandler mh;
     public GameObject outlineControlGO;
     private Thread outlineComputeThread;
+    // Guards the hand-over between a finishing worker and a new request.
+    private readonly object outlineThreadLock = new object();
+    private bool outlineWorkerActive = false;
     public List<Vrtx> outline;
     public Vector3[] smoothedOutlinePositions;
     public List<Vrtx> controlPoints = new List<Vrtx>();
@@ -229,6 +232,7 @@ public class ToothOutline : IWorkspaceLoadable
     {
         isOutlineThreadRunning = true;
         smoothedOutlinePositions = null;
+        bool finished = false;
 
         // Jakakoli neosetrena vyjimka v detekci se zaloguje a UI jede dal.
         try
@@ -241,7 +245,7 @@ public class ToothOutline : IWorkspaceLoadable
                 computeOutlineFromControlPoints();
                 removeDuplicitiesInOutline();
             }
-            while (outlineRecreateRequested);
+            while (!(finished = finishOutlineWorker()));
         }
         catch (Exception ex)
         {
@@ -249,10 +253,10 @@ public class ToothOutline : IWorkspaceLoadable
         }
         finally
         {
-            // The finally block sets readiness even after an exception, so callers waiting on
+            // After an exception the finally block still sets readiness, so callers waiting on
             // outlineReady never hang. The outline then keeps whatever the failed pass left.
-            outlineReady = true;
-            isOutlineThreadRunning = false;
+            if (!finished)
+                releaseOutlineWorker();
         }
     }
 
@@ -360,8 +364,7 @@ public class ToothOutline : IWorkspaceLoadable
         if (TeldezoFeatureFlags.SegmentCutFollowsDisplayedCurve)
             snapOutlineToDisplayedCurve();
 
-        outlineReady = true;
-        isOutlineThreadRunning = false;
+        // Readiness is set by the caller once its whole pass is done.
     }
  
     /// <summary>
@@ -370,32 +373,43 @@ public class ToothOutline : IWorkspaceLoadable
     /// </summary>
     public void recreateOutlineFromToothPoints()
     {
-        if (outlineComputeThread.ThreadState == ThreadState.Running)
+        lock (outlineThreadLock)
         {
-            outlineRecreateRequested = true;
-        }
-        else
-        {
-            outlineComputeThread = new Thread(computeOutline);
-            outlineComputeThread.Start();
+            if (outlineWorkerActive)
+            {
+                outlineRecreateRequested = true;
+            }
+            else
+            {
+                outlineWorkerActive = true;
+                outlineComputeThread = new Thread(computeOutline);
+                outlineComputeThread.Start();
+            }
         }
     }
 
     public void startComputeOutline()
     {
         if(outlineComputeThread.ThreadState == ThreadState.Unstarted)
+        {
+            lock (outlineThreadLock) outlineWorkerActive = true;
             outlineComputeThread.Start();
+        }
     }
 
     public void startComputeOutlineBlocking()
     {
-        // Runs on the caller's thread, including the recreate loop.
+        // Runs on the caller's thread, including the recreate loop; marked active so that a
+        // request meanwhile queues one more pass instead of starting a second thread.
+        lock (outlineThreadLock) outlineWorkerActive = true;
         computeOutline();
     }
 
     public void startComputeOutlineFromControlPointsBlocking()
     {
         computeOutlineFromControlPoints();
+        outlineReady = true;
+        isOutlineThreadRunning = false;
     }
 
     public void makeOutlineControlPointsEvenlyDistributed()
@@ -702,20 +716,65 @@ public class ToothOutline : IWorkspaceLoadable
 
     public void recomputeOutline()
     {
-        outlineReady = false;
+        lock (outlineThreadLock)
+        {
+            outlineReady = false;
 
-        // A live thread is only asked to restart its detection. A new thread runs
-        // computeOutlineFromControlPoints alone, without the recreate loop or duplicate removal.
-        if (outlineComputeThread.IsAlive)
-        {
-            Debug.Log("Thread restarted");
-            outlineRestartRequested = true;
+            // An active worker is asked to restart its detection and run one more pass. A new
+            // thread runs computeOutlineFromControlPoints without duplicate removal.
+            if (outlineWorkerActive)
+            {
+                Debug.Log("Thread restarted");
+                outlineRestartRequested = true;
+                outlineRecreateRequested = true;
+            }
+            else
+            {
+                Debug.Log("Thread Recreated");
+                outlineWorkerActive = true;
+                outlineComputeThread = new Thread(recomputeOutlineWorker);
+                outlineComputeThread.Start();
+            }
         }
-        else
+    }
+
+    private void recomputeOutlineWorker()
+    {
+        bool finished = false;
+        try
         {
-            Debug.Log("Thread Recreated");
-            outlineComputeThread = new Thread(computeOutlineFromControlPoints);
-            outlineComputeThread.Start();
+            do
+            {
+                outlineRecreateRequested = false;
+                computeOutlineFromControlPoints();
+            }
+            while (!(finished = finishOutlineWorker()));
+        }
+        finally
+        {
+            if (!finished)
+                releaseOutlineWorker();
+        }
+    }
+
+    // Leaves the worker loop only if no request arrived meanwhile.
+    private bool finishOutlineWorker()
+    {
+        lock (outlineThreadLock)
+        {
+            if (outlineRecreateRequested) return false;
+            releaseOutlineWorker();
+            return true;
+        }
+    }
+
+    private void releaseOutlineWorker()
+    {
+        lock (outlineThreadLock)
+        {
+            outlineWorkerActive = false;
+            outlineReady = true;
+            isOutlineThreadRunning = false;
         }
     }
 
