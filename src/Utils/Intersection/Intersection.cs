@@ -12,10 +12,11 @@ namespace Utils.Intersection
         public static Vector3d? triangleCircleIntersection(Plane3d cPlane, Vector3d cOrigin, float cRadius, Triangle3d t)
         {
             // Parallel planes give no intersection line, so the method falls through to null.
-            if (intersectPlanePlaneToNormalRay(cPlane, new Plane3d(t.V0, t.Normal), out Vector3d linearOrigin, out Vector3d linearDirection))
+            if (intersectPlanePlaneToNormalRay(cPlane, new Plane3d(t.Normal, t.V0), out Vector3d linearOrigin, out Vector3d linearDirection))
             {
                 LinearIntersection linearIntersection = new();
                 
+                linearDirection.Normalize();
                 IntersectionUtil.LineSphere(
                     ref linearOrigin,
                     ref linearDirection,
@@ -33,8 +34,8 @@ namespace Utils.Intersection
                 Vector3d bary2 = t.BarycentricCoords(p2);
                 // The first crossing point that lies inside the triangle wins; if neither does,
                 // the result is null.
-                if (bary1.IsNormalized) return p1;
-                else if (bary2.IsNormalized) return p2;
+                if (bary1.x >= 0 && bary1.y >= 0 && bary1.z >= 0) return p1;
+                else if (bary2.x >= 0 && bary2.y >= 0 && bary2.z >= 0) return p2;
             }
 
             return null;
@@ -53,7 +54,7 @@ namespace Utils.Intersection
             {
                 // Closed form for a point on the intersection line of planes n1·x = d1 and n2·x =
                 // d2, divided by |n1×n2|² to scale it correctly.
-                rPoint = (cross.Cross(p2.Normal) * p1.Constant + p1.Normal.Cross(cross) * p2.Constant) / crossSqLength;
+                rPoint = (p2.Normal.Cross(cross) * p1.Constant + cross.Cross(p1.Normal) * p2.Constant) / crossSqLength;
                 rNormal = cross;
 
                 return true;
