@@ -223,7 +223,7 @@ public class ViewerStatusChanger : MonoBehaviour
         cancelLabel.text = "Cancel";
         cancelLabel.fontSize = 16;
         cancelLabel.color = Color.white;
-        cancelLabel.alignment = TextAlignmentOptions.Center | TextAlignmentOptions.Middle;
+        cancelLabel.alignment = TextAlignmentOptions.Center;
         cancelLabel.raycastTarget = false;
         FontLoader.ApplyBold(cancelLabel);
     }

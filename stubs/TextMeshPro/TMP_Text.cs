@@ -15,8 +15,7 @@ namespace TMPro
         BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
         BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052,
         MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
-        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196,
-        Middle = Center
+        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196
     }
 
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
