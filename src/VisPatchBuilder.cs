@@ -121,6 +121,7 @@ public class VisPatchBuilder
                     toc.Add((br.ReadString(), br.ReadInt64()));
 
                 toc.Sort((a, b) => a.offset.CompareTo(b.offset));
+                bool layoutChanged = toc.Count != _snap.Count;
 
                 for (int i = 0; i < toc.Count; i++)
                 {
@@ -135,11 +136,26 @@ public class VisPatchBuilder
                     // A block whose name is not in the snapshot counts as changed and goes into
                     // the patch whole.
                     bool isDirty = true;
+                    bool moved   = true;
                     if (_snap.TryGetValue(name, out var snap))
-                        isDirty = !BytesEqual(snap.data, current);
+                    {
+                        moved   = snap.offset != start || snap.data.Length != current.Length;
+                        isDirty = moved || !BytesEqual(snap.data, current);
+                    }
+                    layoutChanged |= moved;
 
                     if (isDirty)
                         changed.Add((name, start, current));
+                }
+
+                // When blocks moved or resized, the header and table are sent too so the
+                // receiver's layout matches.
+                if (layoutChanged)
+                {
+                    br.BaseStream.Seek(0, SeekOrigin.Begin);
+                    changed.Add(("#header", 0, br.ReadBytes(16)));
+                    br.BaseStream.Seek(tocOffset, SeekOrigin.Begin);
+                    changed.Add(("#toc", tocOffset, br.ReadBytes((int)(br.BaseStream.Length - tocOffset))));
                 }
             }
         }
