@@ -411,6 +411,12 @@ public class WingsManager : MonoBehaviour
         }
         else
         {
+            if (!multiselect)
+            {
+                foreach (var other in selectedWings)
+                    setWingHighlight(other, false);
+                selectedWings.Clear();
+            }
             selectedWings.Add(wing);
             setWingHighlight(wing, true);
         }
