@@ -360,6 +360,7 @@ public class WorkspaceLoader: ILicenseDependent {
 			localCacheManager.OnPatientOpened( iosAppInfo.patientSupabaseId );
 
 		vfr = new VisFileReader( iosAppInfo.visFileUrl );
+		try {
 		vfr.openFile();
 
 		if(vfr.visDataVersion > VIS_DATA_VERSION) {
@@ -394,6 +395,12 @@ public class WorkspaceLoader: ILicenseDependent {
 			iosAppInfo.patientName = vfr.readString( VisConfig.patientNameKey );
 		} catch(System.Collections.Generic.KeyNotFoundException) {
 			Debug.LogWarning("Name not found for patient");
+		}
+		} catch(Exception) {
+			// The reader stays set, so no save writes over the file that could not be read.
+			try { vfr.close(); } catch { }
+			loaderGO.SetActive(false);
+			throw;
 		}
 
 		loadingThread = new Thread( loadThreadProcedure );
