@@ -96,8 +96,8 @@ public class AttachementGizmoDrag : MonoBehaviour
                     beginVector = pos;
                     // The attachment's -forward direction, used as the direction in which
                     // snapToTooth casts toward the tooth.
-                    rayDirection = targetTransform.rotation * -Vector3.forward;
-                    beginRayOrigin = targetTransform.localPosition - 100f * rayDirection;
+                    rayDirection = targetAttachment.tm.boundModelGO.transform.InverseTransformDirection(targetTransform.rotation * -Vector3.forward);
+                    beginRayOrigin = targetAttachment.tm.boundModelGO.transform.InverseTransformPoint(targetTransform.position) - 100f * rayDirection;
                 }
             }
 
