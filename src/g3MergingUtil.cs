@@ -13,7 +13,9 @@ public class g3MergingUtil
 	/// </summary>
 	public static DMesh3 simpleMerge(List<GameObject> objectsToMerge)
 	{
-        MeshEditor editor = new MeshEditor(g3UnityUtils.UnityMeshToDMesh(objectsToMerge[0].GetComponentInChildren<MeshFilter>().mesh));
+        DMesh3 firstMesh = g3UnityUtils.UnityMeshToDMesh(objectsToMerge[0].GetComponentInChildren<MeshFilter>().mesh);
+        g3UnityUtils.convertMeshToWorldSpace(firstMesh, objectsToMerge[0]);
+        MeshEditor editor = new MeshEditor(firstMesh);
         bool first = true;
         foreach(GameObject g in objectsToMerge)
         {
@@ -29,7 +31,9 @@ public class g3MergingUtil
 
     public static DMesh3 simpleMerge(List<MeshFilter> filtersToMerge)
     {
-        MeshEditor editor = new MeshEditor(g3UnityUtils.UnityMeshToDMesh(filtersToMerge[0].mesh));
+        DMesh3 firstMesh = g3UnityUtils.UnityMeshToDMesh(filtersToMerge[0].mesh);
+        g3UnityUtils.convertMeshToWorldSpace(firstMesh, filtersToMerge[0].gameObject);
+        MeshEditor editor = new MeshEditor(firstMesh);
         bool first = true;
         foreach (MeshFilter filter in filtersToMerge)
         {
