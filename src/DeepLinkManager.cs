@@ -88,7 +88,8 @@ public class DeepLinkManager : MonoBehaviour
             return;
         }
 
-        _workspaceLoader = GetComponent<WorkspaceLoader>() ?? FindObjectOfType<WorkspaceLoader>();
+        _workspaceLoader = GetComponent<WorkspaceLoader>();
+        if (_workspaceLoader == null) _workspaceLoader = FindObjectOfType<WorkspaceLoader>();
 
         var go = GameObject.FindGameObjectWithTag("DataSource");
         if (go != null)

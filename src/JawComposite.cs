@@ -81,7 +81,7 @@ public class JawComposite : MonoBehaviour, IWorkspaceLoadable
     private ModelHandler _mh;
     public ModelHandler mh => _mh != null ? _mh : (_mh = GetComponent<ModelHandler>());
     private JawGumDeformer _deformer;
-    public JawGumDeformer deformer => _deformer != null ? _deformer : (_deformer = GetComponent<JawGumDeformer>() ?? gameObject.AddComponent<JawGumDeformer>());
+    public JawGumDeformer deformer => _deformer != null ? _deformer : (_deformer = GetComponent<JawGumDeformer>()) != null ? _deformer : (_deformer = gameObject.AddComponent<JawGumDeformer>());
     public ModifiedOcclusionHandler modifiedOcclusionHandler => GetComponent<ModifiedOcclusionHandler>();
     public bool isSeparated => mh != null && mh.isSeparated;
 

@@ -35,7 +35,8 @@ public class OcclusalPlane : MonoBehaviour
         point.transform.position = pos;
         point.SetActive(true);
 
-        var selectable = point.GetComponent<LeanSelectable>() ?? point.AddComponent<LeanSelectable>();
+        var selectable = point.GetComponent<LeanSelectable>();
+        if (selectable == null) selectable = point.AddComponent<LeanSelectable>();
         selectable.OnSelect.AddListener(finger => onPointSelected(point));
 
         points.Add(point);
