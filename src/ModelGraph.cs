@@ -1358,8 +1358,8 @@ public class ModelGraph {
             ));
         }
 
-        // The comparer never returns 0, so equal angles still sort, but in no fixed order.
-        vrtxs.Sort((a, b) => a.Value > b.Value ? 1 : -1);
+        // Equal angles keep no fixed order.
+        vrtxs.Sort((a, b) => a.Value.CompareTo(b.Value));
 
         return vrtxs;
     } 
