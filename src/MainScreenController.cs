@@ -830,7 +830,16 @@ public class MainScreenController : MonoBehaviour, PatientCellDelegate, Subscrip
     {
         router.showLoading();
         VisFileReader reader = new VisFileReader(visFilePath);
-        reader.openFile();
+        try
+        {
+            reader.openFile();
+        }
+        catch (Exception)
+        {
+            try { reader.close(); } catch { }
+            router.hideLoading();
+            throw;
+        }
 
         int visVersion = reader.visDataVersion;
         // Files with a data version above 13 are refused. Everything else continues to import.
