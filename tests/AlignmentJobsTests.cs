@@ -412,6 +412,7 @@ public class AlignmentJobsTests : IDisposable
 
         Fixtures.Do("click TimelineController/setFirstTimelineStep");
         Assert.True(Tooth(2).GetComponent<MeshRenderer>().enabled);
+        Assert.True(Tooth(2).GetComponent<ModelPreciseClickDetector>().enabled); // shown, it takes taps
         Fixtures.Do("click TimelineController/endCellSelectable");
         Assert.False(Tooth(2).GetComponent<MeshRenderer>().enabled);
 
@@ -575,6 +576,11 @@ public class AlignmentJobsTests : IDisposable
             Fixtures.Tap(new Vector3(0, 0, -30));
             TapTooth(2);
             Assert.Equal(new[] { (0, 2) }, align.selectedTeeth);
+            Assert.Null(Gizmo);
+            // The refinement's own step is frozen too.
+            Fixtures.Do("click " + Cell + step);
+            Fixtures.Tap(new Vector3(0, 0, -30));
+            TapTooth(2);
             Assert.Null(Gizmo);
         }
         finally { TeldezoFeatureFlags.Refinement = flag; }

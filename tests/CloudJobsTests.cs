@@ -246,9 +246,15 @@ public class CloudJobsTests
             CloseCase();
             Patient p = Dep<PatientRepository>().getPatients().Single();
             string folder = Path.GetDirectoryName(FileLoaderDataSource.getAbsolutePath(p.visFileUrl));
+            // The same alert asked first with its own title (free up space, cancelled) leaves the delete prompt its title.
+            Do("click MainRouter/MainScreen/subscriptionScreenButton");
+            Do("click MainRouter/SettingsDropdownMenu/Card/FreeUpSpaceItem");
+            string freeUpTitle = Text("MainRouter/deleteAlert/titleText");
+            Do("click MainRouter/deleteAlert/cancelButton");
             Player.Click(Card("Eva Mala").gameObject);
             Player.Click(Card("Eva Mala").editButton.gameObject);
             Do("click MainRouter/addNewPatientScreen/deleteProfileButton");
+            Assert.NotEqual(freeUpTitle, Text("MainRouter/deleteAlert/titleText"));
             Do("click MainRouter/deleteAlert/deleteButton");
             Assert.True(Fixtures.RunUntil(() => (string)Row(b, "patients", p.supabaseId)["status"] == "pending_archive", 300));
             Assert.Empty(Dep<PatientRepository>().getPatients());

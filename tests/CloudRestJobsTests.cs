@@ -99,6 +99,10 @@ public class CloudRestJobsTests
             Assert.True(File.Exists(Path.Combine(cases, "case3.vis")));
             Assert.Null(LocalCacheManager.instance.GetLocalVisPath("case1"));
             Assert.Equal(Path.Combine(cases, "case3.vis"), LocalCacheManager.instance.GetLocalVisPath("case3"));
+
+            // Pruning again (as the next launch does) drops nothing more: the copies dropped before count no longer.
+            LocalCacheManager.instance.PruneOldEntries();
+            Assert.True(File.Exists(Path.Combine(cases, "case3.vis")));
         }
     }
 
