@@ -43,13 +43,13 @@ public class ExportModelHelper : MonoBehaviour, ExportDelegate
 
         // Reuses the manager already on this object so repeated exports don't stack extra
         // components.
-        ExportJawsManager secondDoor = gameObject.GetComponent<ExportJawsManager>();
-        if (secondDoor == null)
+        ExportJawsManager exportJawsManager = gameObject.GetComponent<ExportJawsManager>();
+        if (exportJawsManager == null)
         {
-            secondDoor = gameObject.AddComponent<ExportJawsManager>();
+            exportJawsManager = gameObject.AddComponent<ExportJawsManager>();
         }
 
-        secondDoor.startExport(jaws.Item1, jaws.Item2, (ExportDelegate)(this), fileName, false);
+        exportJawsManager.startExport(jaws.Item1, jaws.Item2, (ExportDelegate)(this), fileName, false);
     }
 
 

@@ -423,11 +423,11 @@ public class ExportStlPanelController: MonoBehaviour
             // The foot spans 80% of the side's half-width around its centre; the outer profile
             // spans 120%.
             double footMin = cx - fsp * 0.8f, footMax = cx + fsp * 0.8f;
-            double foobbwt = cx - fsp * 1.2f, foobwx = cx + fsp * 1.2f;
-            double foobwz = lt.sMinZ[sideIdx] + 4f;
+            double outerMin = cx - fsp * 1.2f, outerMax = cx + fsp * 1.2f;
+            double farZ = lt.sMinZ[sideIdx] + 4f;
             ClosedGumPrep.BuildFootProfile((footMin + footMax) / 2, (footMax - footMin) / 2,
-                                             (foobbwt + foobwx) / 2, (foobwx - foobbwt) / 2,
-                                             foobwz, planeA, footTanA, footSign, 8.0, bvz, Fn, Fx);
+                                             (outerMin + outerMax) / 2, (outerMax - outerMin) / 2,
+                                             farZ, planeA, footTanA, footSign, 8.0, bvz, Fn, Fx);
             baseIdx = verts.Count;
             for (int k = 0; k <= 10; k++)
             {

@@ -177,8 +177,8 @@ public class GizmoPivotSelector : MonoBehaviour
         Vector3 selfCenter = transform.TransformPoint(boundsCenterLocal);
         // World-space midpoint, taken before mapping back to local space so neighbours with
         // different transforms combine correctly.
-        Vector3 therm = (selfCenter + WorldBoundsCenter(neighbor)) * 0.5f;
-        Vector3 d = transform.InverseTransformPoint(therm) - boundsCenterLocal;
+        Vector3 midpointWorld = (selfCenter + WorldBoundsCenter(neighbor)) * 0.5f;
+        Vector3 d = transform.InverseTransformPoint(midpointWorld) - boundsCenterLocal;
         // Caps the distance at the side offset so a distant neighbour cannot pull the pivot far
         // from the tooth.
         if (d.sqrMagnitude > maxDist * maxDist) d = d.normalized * maxDist;

@@ -27,8 +27,8 @@ public class JawGumModel : IWorkspaceLoadable
 
     public float floorY;
 
-    public Queue<(Vector3f fromPoint, Vector3 toPoint, Color? color)> happyArray = new Queue<(Vector3f, Vector3, Color?)>();
-    public volatile List<(int triangleIndex, int a, int b, Color? color)> happierArray = new List<(int, int, int, Color?)>();
+    public Queue<(Vector3f fromPoint, Vector3 toPoint, Color? color)> debugLines = new Queue<(Vector3f, Vector3, Color?)>();
+    public volatile List<(int triangleIndex, int a, int b, Color? color)> debugTriangles = new List<(int, int, int, Color?)>();
 
     public JawGumModel(SeparatedComposite sc)
     {
@@ -442,12 +442,12 @@ public class JawGumModel : IWorkspaceLoadable
                if (Vector3.Angle(cpVector, (Vector3)bVector) > 90f)
                {
                    gumDmesh.AppendTriangle(d, e, cId);
-                   happierArray.Add((d, e, cId, new Color(1f,.5f,0f,1f)));
+                   debugTriangles.Add((d, e, cId, new Color(1f,.5f,0f,1f)));
                }
                else
                {
                    gumDmesh.AppendTriangle(e, d, cId);
-                   happierArray.Add((d, e, cId, Color.cyan));
+                   debugTriangles.Add((d, e, cId, Color.cyan));
                }
                
 
@@ -466,17 +466,17 @@ public class JawGumModel : IWorkspaceLoadable
                        tPVector = t2c - t1c;
                        bVector = pVrtx.position - vrtx.position;
                        cpVector = Vector3.Cross((Vector3)bVector, (Vector3)tPVector);
-                       happyArray.Enqueue(((Vector3)vrtx.position, (Vector3)vrtx.position + (Vector3) vrtx.normal*0.1f, Color.green));
-                       happyArray.Enqueue(((Vector3)vrtx.position, (Vector3)vrtx.position + cpVector*0.1f, Color.cyan));
+                       debugLines.Enqueue(((Vector3)vrtx.position, (Vector3)vrtx.position + (Vector3) vrtx.normal*0.1f, Color.green));
+                       debugLines.Enqueue(((Vector3)vrtx.position, (Vector3)vrtx.position + cpVector*0.1f, Color.cyan));
                        if (Vector3.Angle(cpVector, vnVector) < 90f)
                        {
                            clockwiseStitches++;
-                           happyArray.Enqueue(((Vector3)vrtx.position, (Vector3)pVrtx.position, Color.yellow));
+                           debugLines.Enqueue(((Vector3)vrtx.position, (Vector3)pVrtx.position, Color.yellow));
                        }
                        else
                        {
                            counterClockwiseStitches++;
-                           happyArray.Enqueue(((Vector3)vrtx.position, (Vector3)pVrtx.position, Color.red));
+                           debugLines.Enqueue(((Vector3)vrtx.position, (Vector3)pVrtx.position, Color.red));
                        }
                    }
 
@@ -586,7 +586,7 @@ public class JawGumModel : IWorkspaceLoadable
                 {
                     // Breadth-first layers over the gum graph, limited by straight-line distance
                     // from the seed vertex rather than by path length.
-                    var asdf = new HashSet<Vrtx>();
+                    var nextLayer = new HashSet<Vrtx>();
                     foreach (var pL in prevlayer)
                     {
                         foreach (var cV in pL.next)
@@ -617,11 +617,11 @@ public class JawGumModel : IWorkspaceLoadable
                             }
 
                             v.Add(cV.id);
-                            asdf.Add(cV);
+                            nextLayer.Add(cV);
                         }
                     }
 
-                    prevlayer = asdf;
+                    prevlayer = nextLayer;
                 }
             }
             

@@ -79,7 +79,7 @@ public class JawNamePositionSetter : MonoBehaviour
 
 
 
-        var munnameGO = nameGO.GetAllChilds();
+        var nameLetterGOs = nameGO.GetAllChilds();
 
 
         nameGO.SetActive(false);
@@ -99,9 +99,9 @@ public class JawNamePositionSetter : MonoBehaviour
 
         // Letter i is paired with projected child i, so both lists must have the same count and
         // order.
-        for (int i = 0; i < munnameGO.Count; i++)
+        for (int i = 0; i < nameLetterGOs.Count; i++)
         {
-            var oneLetter = munnameGO[i].transform;
+            var oneLetter = nameLetterGOs[i].transform;
 
             var originLetter = originNamesPositions[i].transform;
 

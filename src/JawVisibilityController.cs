@@ -384,28 +384,28 @@ public class JawVisibilityController : MonoBehaviour
     {
         // One displayer holds both jaws' step teeth, so only the half matching this jaw type is
         // changed.
-        var gizmoController = jawModelInitializer.GetComponent<JawMarginalPositionDisplayer>();
-        if (gizmoController == null) return;
+        var displayer = jawModelInitializer.GetComponent<JawMarginalPositionDisplayer>();
+        if (displayer == null) return;
 
         if (mh.jawType == ModelHandler.ModelJawType.UPPER)
         {
-            if (gizmoController.upperDisplayer.firstStepTeeth != null)
-                foreach (var mr in gizmoController.upperDisplayer.firstStepTeeth.GetComponentsInChildren<MeshRenderer>(true))
+            if (displayer.upperDisplayer.firstStepTeeth != null)
+                foreach (var mr in displayer.upperDisplayer.firstStepTeeth.GetComponentsInChildren<MeshRenderer>(true))
                     mr.enabled = allowRenderAndTouch;
 
-            if (gizmoController.upperDisplayer.lastStepTeeth != null)
-                foreach (var mr in gizmoController.upperDisplayer.lastStepTeeth.GetComponentsInChildren<MeshRenderer>(true))
+            if (displayer.upperDisplayer.lastStepTeeth != null)
+                foreach (var mr in displayer.upperDisplayer.lastStepTeeth.GetComponentsInChildren<MeshRenderer>(true))
                     mr.enabled = allowRenderAndTouch;
         }
 
         if (mh.jawType == ModelHandler.ModelJawType.LOWER)
         {
-            if (gizmoController.lowerDisplayer.firstStepTeeth != null)
-                foreach (var mr in gizmoController.lowerDisplayer.firstStepTeeth.GetComponentsInChildren<MeshRenderer>(true))
+            if (displayer.lowerDisplayer.firstStepTeeth != null)
+                foreach (var mr in displayer.lowerDisplayer.firstStepTeeth.GetComponentsInChildren<MeshRenderer>(true))
                     mr.enabled = allowRenderAndTouch;
 
-            if (gizmoController.lowerDisplayer.lastStepTeeth != null)
-                foreach (var mr in gizmoController.lowerDisplayer.lastStepTeeth.GetComponentsInChildren<MeshRenderer>(true))
+            if (displayer.lowerDisplayer.lastStepTeeth != null)
+                foreach (var mr in displayer.lowerDisplayer.lastStepTeeth.GetComponentsInChildren<MeshRenderer>(true))
                     mr.enabled = allowRenderAndTouch;
         }
     }

@@ -241,9 +241,9 @@ public class SeparatedComposite : MonoBehaviour, IWorkspaceLoadable
         // otherwise the callback would fire every frame.
         if (!jawGumModel.isRunning && jawGumModel.isGenerated && !jawGumModel.isApplied)
         {
-            while (jawGumModel.happyArray.Count > 0)
+            while (jawGumModel.debugLines.Count > 0)
             {
-                var values = jawGumModel.happyArray.Dequeue();
+                var values = jawGumModel.debugLines.Dequeue();
                 debugDrawPoint(values.fromPoint, values.toPoint, values.color);
             }
 
@@ -254,14 +254,14 @@ public class SeparatedComposite : MonoBehaviour, IWorkspaceLoadable
             OnBuildingDoneCallBack.Invoke();
         }
 
-        if (jawGumModel.isApplied && jawGumModel.happierArray.Count > 0)
+        if (jawGumModel.isApplied && jawGumModel.debugTriangles.Count > 0)
         {
             // Redrawn every frame while the list has entries; entries without a colour get a new
             // random colour each frame.
-            jawGumModel.happierArray.ForEach(tri =>
+            jawGumModel.debugTriangles.ForEach(tri =>
             {
-                var tooth = jawGumModel.boundGO.GetComponent<JawGumDeformer>();
-                tooth.debugDrawTriangle(tri.triangleIndex, tri.a, tri.b, tri.color.HasValue ? tri.color.Value: Random.ColorHSV());
+                var gumDeformer = jawGumModel.boundGO.GetComponent<JawGumDeformer>();
+                gumDeformer.debugDrawTriangle(tri.triangleIndex, tri.a, tri.b, tri.color.HasValue ? tri.color.Value: Random.ColorHSV());
             });
         }
     }

@@ -310,7 +310,7 @@ public static class ToothCervicalFillReconstruction
             double minInterdentalRef = wideContactRef * 0.1; 
             
             var affectedFacingVertices = new List<int>();
-            double funMax = double.MinValue;
+            double maxFacingProjection = double.MinValue;
             foreach (int vLocal in skirtVids)
             {
                 var cand = tooth.dMesh.GetVertex(vLocal);
@@ -318,7 +318,7 @@ public static class ToothCervicalFillReconstruction
                 if (candProj > 0) 
                 {
                     affectedFacingVertices.Add(vLocal);
-                    if (candProj > funMax) funMax = candProj;
+                    if (candProj > maxFacingProjection) maxFacingProjection = candProj;
                 }
             }
 
@@ -330,10 +330,10 @@ public static class ToothCervicalFillReconstruction
                 double proj = v.Dot(contactNormal);
                 
                 // The limit grows from minInterdentalRef to wideContactRef with the vertex's reach toward the neighbor
-                double reachRatio = proj / funMax;
+                double reachRatio = proj / maxFacingProjection;
                 if (reachRatio < 0 || reachRatio > 1) reachRatio = 0;
                 // Example: with wideContactRef 4 mm and minInterdentalRef 0.4 mm, a vertex at half
-                // of funMax gets a limit of 0.4 + 3.6 × 0.5 = 2.2 mm.
+                // of maxFacingProjection gets a limit of 0.4 + 3.6 × 0.5 = 2.2 mm.
                 double limit = minInterdentalRef + (wideContactRef - minInterdentalRef) * reachRatio;
                 if (proj < limit)
                 {
