@@ -848,7 +848,7 @@ public class CollisionDetector : MonoBehaviour
         }
         // Like the precise path, both points are mapped into world space before taking the
         // midpoint.
-        return ((float)Mathf.Sqrt((float)minDist), (firstMeshRotation * closestPointd + firstMeshPosition + secondMeshRotation * secondagonalClosestPointd + secondMeshPosition) / 2);
+        return (Mathf.Sqrt((float)minDist), (firstMeshRotation * closestPointd + firstMeshPosition + secondMeshRotation * secondagonalClosestPointd + secondMeshPosition) / 2);
     }
 
     /// <summary>

@@ -49,7 +49,7 @@ public class ExportModelHelper : MonoBehaviour, ExportDelegate
             exportJawsManager = gameObject.AddComponent<ExportJawsManager>();
         }
 
-        exportJawsManager.startExport(jaws.Item1, jaws.Item2, (ExportDelegate)(this), fileName, false);
+        exportJawsManager.startExport(jaws.Item1, jaws.Item2, this, fileName, false);
     }
 
 

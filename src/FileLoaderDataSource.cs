@@ -71,8 +71,7 @@ public class FileLoaderDataSource : MonoBehaviour
 
     public async Task<Texture2D> loadMesh(string path)
     {
-        Texture2D texture2D = await createPreview(path);
-        return texture2D;
+        return await createPreview(path);
     }
 
     public async static Task<Texture2D> createPreview(string path)

@@ -269,7 +269,7 @@ public class JawBase : MonoBehaviour
             // Solves the plane equation dot(n, p) = dot(n, planePosition) for y with x and z kept,
             // which drops the vertex straight down or up onto the tilted floor plane. This divides
             // by planeNormal.y, so the plane must not be vertical.
-            double npy = (Vector3.Dot(this.planeNormal, this.planePosition) - inputPosition.x * this.planeNormal.x - inputPosition.z * this.planeNormal.z) / (float)this.planeNormal.y;
+            double npy = (Vector3.Dot(this.planeNormal, this.planePosition) - inputPosition.x * this.planeNormal.x - inputPosition.z * this.planeNormal.z) / this.planeNormal.y;
             return new Vector3d(inputPosition.x, npy, inputPosition.z);
         }
     }

@@ -19,7 +19,7 @@ public class MemoryPlotPixelHandler : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
-        float curMemPosition = ((float)memoryCounter.currentMemory / (float)maxMemory) * canvasSize;
+        float curMemPosition = (memoryCounter.currentMemory / (float)maxMemory) * canvasSize;
         this.GetComponent<RectTransform>().anchoredPosition = new Vector2(-1, curMemPosition);
 
     }

@@ -209,9 +209,8 @@ public class ModelGraph {
 
     public DijkstraGraphDistance makeDijkstra(DMesh3 mesh) {
         double[] curv = outlineCurvatureOrNull();
-        DijkstraGraphDistance d = new DijkstraGraphDistance(mesh.MaxVertexID, false,
+        return new DijkstraGraphDistance(mesh.MaxVertexID, false,
             id => true, (int a, int b) => (float)outlineEdgeCost(mesh, curv, a, b), mesh.VtxVerticesItr);
-        return d;
     }
 
     // Lasso-specific Dijkstra: penalizes distance from reference Y.

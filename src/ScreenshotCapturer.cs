@@ -147,7 +147,7 @@ public class ScreenshotCapturer : MonoBehaviour
         float incY = (1.0f / (float)source.height) * ((float)source.height / targetHeight);
 
         for (int px = 0; px < rpixels.Length; px++)
-            rpixels[px] = source.GetPixelBilinear(incX * ((float)px % targetWidth), incY * (float)Mathf.Floor(px / targetWidth));
+            rpixels[px] = source.GetPixelBilinear(incX * ((float)px % targetWidth), incY * Mathf.Floor(px / targetWidth));
 
         result.SetPixels(rpixels, 0);
         result.Apply();

@@ -19,7 +19,7 @@ public class ToothOutline : IWorkspaceLoadable
     public ToothOutline(string name, Vector3 centerPoint, Vector3 longAxis, Quaternion startupRotation, ModelHandler mh, GameObject outlineControlGO, int jawIndex, int outlineIndex)
     {
         this.name = name;
-        this.centerPoint = (Vector3)centerPoint;
+        this.centerPoint = centerPoint;
         longAxisVector = longAxis;
         this.mh = mh;
         this.outlineControlGO = outlineControlGO;
@@ -1073,8 +1073,7 @@ public class ToothOutline : IWorkspaceLoadable
 
     public List<Vrtx> selectFlowUsingoutline()
     {
-        List<Vrtx> ret = mh.modelGraph.flowSelect(outline, (Vector3d)centerPoint, null, null);
-        return ret;
+        return mh.modelGraph.flowSelect(outline, (Vector3d)centerPoint, null, null);
     }
 
     public void closeOutline()

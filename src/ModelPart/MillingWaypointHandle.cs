@@ -79,8 +79,8 @@ namespace ModelPart
                 // screen; without it the point would land at depth zero, on the camera's near
                 // position.
                 Vector3 newWorldPos = mainCamera.ScreenToWorldPoint(new Vector3(
-                    (float)activeFinger.ScreenPosition.x,
-                    (float)activeFinger.ScreenPosition.y,
+                    activeFinger.ScreenPosition.x,
+                    activeFinger.ScreenPosition.y,
                     currentScreenPos.z
                 ));
                 this.transform.position = newWorldPos;
