@@ -373,7 +373,7 @@ public class CaseSyncManager : MonoBehaviour {
     private const string PREF_KEY_MAX_CASES   = "teldezo_max_local_cases";
     public static int MaxLocalCases
     {
-        get => PlayerPrefs.GetInt("teldezo_max_local_cases", 50);
+        get => PlayerPrefs.GetInt(PREF_KEY_MAX_CASES, DEFAULT_MAX_LOCAL_CASES);
         set { PlayerPrefs.SetInt(PREF_KEY_MAX_CASES, value); PlayerPrefs.Save(); }
     }
 
@@ -1710,7 +1710,7 @@ public class CaseSyncManager : MonoBehaviour {
                     // main.
                     cacheManager.MarkConflictPending(patientId, true);
                     if (localPatient != null) SetSyncStatus(localPatient, "update_available");
-                    currentRetryDelay = 30f;
+                    currentRetryDelay = RETRY_BASE_SECONDS;
                     await PruneStoragePathsAsync(token, casResult.pruned_paths);
                     return;
                 }
@@ -1721,7 +1721,7 @@ public class CaseSyncManager : MonoBehaviour {
                 // file.
                 cacheManager.OnUploadSucceeded(patientId, null, null, -1);
                 if (localPatient != null) SetSyncStatus(localPatient, "update_available");
-                currentRetryDelay = 30f;
+                currentRetryDelay = RETRY_BASE_SECONDS;
                 await PruneStoragePathsAsync(token, casResult.pruned_paths);
                 return;
             }
@@ -1743,7 +1743,7 @@ public class CaseSyncManager : MonoBehaviour {
                 cacheManager.MarkDirtyAgain(patientId);
                 Debug.Log($"[CaseSyncManager] Newer local save during upload — case stays dirty.");
             }
-            currentRetryDelay = 30f;
+            currentRetryDelay = RETRY_BASE_SECONDS;
             if (localPatient != null) SetSyncStatus(localPatient, savedAgain ? "pending" : "synced");
             await PruneStoragePathsAsync(token, casResult.pruned_paths);
         }

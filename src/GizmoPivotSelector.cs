@@ -115,7 +115,7 @@ public class GizmoPivotSelector : MonoBehaviour
 
         string[] names = { "PivotSphere_Occlusal", "PivotSphere_Center", "PivotSphere_Mesial", "PivotSphere_Distal" };
         // Loop index doubles as the PivotMode value, so names and enum order must stay aligned.
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < SPHERE_COUNT; i++)
         {
             GameObject sphere = GameObject.CreatePrimitive(PrimitiveType.Sphere);
             sphere.name = names[i];
@@ -207,7 +207,7 @@ public class GizmoPivotSelector : MonoBehaviour
     private void ApplyPivotMode(PivotMode mode)
     {
         int selIdx = (int)mode;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < SPHERE_COUNT; i++)
         {
             if (spheres[i] != null)
             {
@@ -236,7 +236,7 @@ public class GizmoPivotSelector : MonoBehaviour
         // Restores the default pivot so the tooth does not keep a side pivot after this selector
         // goes away.
         if (targetRotateHelper != null) targetRotateHelper.resetPivot();
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < SPHERE_COUNT; i++)
         {
             if (spheres[i] != null) Destroy(spheres[i]);
         }

@@ -169,7 +169,7 @@ public class SegmentationController : MonoBehaviour
     {
         mg.init(modelHandler.dMesh, modelHandler.treeMesh);
         // Graph steps depend on each other and must run in this order on the same graph.
-        mg.computeHeight(middlePoint, 6);
+        mg.computeHeight(middlePoint, HEIGHT_DISTANCE_COUNT);
         mg.computeSpreads();
         mg.computeDijkstra();
 

@@ -397,8 +397,8 @@ public class WingsAttachmentUI : MonoBehaviour {
         // The first row goes below the Add button and a 10 px gap. With two models that is -238 -
         // 22 - 6 - 52 - 10 = -328, and row i sits at -328 - i * 62.
         float rowsTop = ponticSectionTop - HEADER_HEIGHT - 6f - PONTIC_ROW_H - 10f;
-        // This must equal PONTIC_ROW_H plus the 10 px gap. Change it together with that constant.
-        const float ROW_PITCH = 52 + 10;   // PONTIC_ROW_H + mezera
+        // PONTIC_ROW_H plus the 10 px gap.
+        const float ROW_PITCH = PONTIC_ROW_H + 10;
         for (int i = 0; i < ponticEntries.Count; i++) {
             PonticEntry e = ponticEntries[i];
             float rowY = rowsTop - i * ROW_PITCH;
