@@ -248,7 +248,7 @@ public class CollisionDetector : MonoBehaviour
         if (calculatedTeeth == null) return false;
         bool somethingWasCompiled = false;
 
-        // Perf P3 B1: budget — допустим только N ToothCollisionStatus.NOT_CHECKED-проверок
+        // Budget — допустим только N ToothCollisionStatus.NOT_CHECKED-проверок
         // за один Update.
         const int TOOTH_CHECK_BUDGET_PER_FRAME = 6;
         int checkedCount = 0;
@@ -819,7 +819,7 @@ public class CollisionDetector : MonoBehaviour
 
     private (float, Vector3d) getPositiveCollision(ToothModel firstTooth, ToothModel secondTooth, Vector3d firstMeshPosition, Quaterniond firstMeshRotation, Vector3d secondMeshPosition, Quaterniond secondMeshRotation)
     {
-        // P0-D: precise path via closest-point distance.
+        // Precise path via closest-point distance.
         if (TeldezoFeatureFlags.CollisionPreciseGaps)
         {
             var precise = getPreciseGap(firstTooth, secondTooth, firstMeshPosition, firstMeshRotation, secondMeshPosition, secondMeshRotation);
@@ -852,7 +852,7 @@ public class CollisionDetector : MonoBehaviour
     }
 
     /// <summary>
-    /// P0-D: prefer the crown DMesh + its AABB tree when enabled and available; otherwise
+    /// Prefers the crown DMesh + its AABB tree when enabled and available; otherwise
     /// the full DMesh and its fresh tree.
     /// </summary>
     private (DMesh3, DMeshAABBTree3) getCollisionMeshAndTree(ToothModel tooth)
@@ -867,7 +867,7 @@ public class CollisionDetector : MonoBehaviour
     }
 
     /// <summary>
-    /// P0-D precise gap: for each vertex of the second tooth's lite mesh, compute the
+    /// Precise gap: for each vertex of the second tooth's lite mesh, compute the
     /// distance to the closest point on the first tooth's collision mesh; the minimum over
     /// all vertices gives the gap. Returns null when a mesh / tree is unavailable or nothing
     /// was found — caller falls back to the legacy path.
@@ -932,7 +932,7 @@ public class CollisionDetector : MonoBehaviour
     }
 
     /// <summary>
-    /// P0-C: uses the true penetration depth when its flag is on and both teeth have meshes;
+    /// Uses the true penetration depth when its flag is on and both teeth have meshes;
     /// otherwise the projection algorithm, falling back to the middle-plane cut.
     /// </summary>
     private float getCollisionSize(Vector3 collisionCenter, Vector3d firstMeshPosition, Quaterniond firstMeshRotation, Vector3d secondMeshPosition, Quaterniond secondMeshRotation, ModelPreciseClickDetector mpcd1, ModelPreciseClickDetector mpcd2,
@@ -1026,7 +1026,7 @@ public class CollisionDetector : MonoBehaviour
     }
 
     // ============================================================
-    // P0-C: TRUE PENETRATION.
+    // TRUE PENETRATION.
     // Bidirectional maximum of the one-way kernel: rays from the vertices of each
     // tooth that lie inside the other tooth, measured in mesh-local units.
     // ============================================================
@@ -1180,7 +1180,7 @@ public class CollisionDetector : MonoBehaviour
     {
         var firstTooth = jmi.jawComposites[firstJawIndex].teethModels[firstModelIndex];
         var secondTooth = jmi.jawComposites[secondJawIndex].teethModels[secondModelIndex];
-        // P0-D: prefer crown-only trees when both are available; otherwise full-mesh trees.
+        // Prefer crown-only trees when both are available; otherwise full-mesh trees.
         var tree = firstTooth.getFreshFullTree();
         var tree2 = secondTooth.getFreshFullTree();
         // The crown trees are used only when both teeth have one; a mix of crown and full trees is

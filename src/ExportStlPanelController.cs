@@ -99,7 +99,7 @@ public class ExportStlPanelController: MonoBehaviour
 
 
 
-    // #HOLLOW-BASE-PANEL: panel-env port — hollowBaseEnabled gates the hollow preview; false → inert.
+    // hollowBaseEnabled gates the hollow preview; false → inert.
     private class LiveTrim
     {
         public ModelHandler mh;

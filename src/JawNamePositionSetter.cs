@@ -157,7 +157,7 @@ public class JawNamePositionSetter : MonoBehaviour
 
         if (hitInfo == null)
         {
-            // Finding-to-closed-gum S4 + S5: kterákoliv vrstva, které se nepodařilo
+            // Kterákoliv vrstva, které se nepodařilo
             // paprsek chytit (typicky jméno hozené na tenký okraj čelisti mimo trojúhelníky
             // meshe), zůstane nepromítnutá magenta gizmo (NamePositionGizmoController.setNameGo)
             // → i by se vyexportovala kamkoli do vzduchu. Hard fail nahrazen warningem;
