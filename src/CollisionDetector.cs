@@ -259,7 +259,7 @@ public class CollisionDetector : MonoBehaviour
                 // With the budget flag on, at most 6 unchecked teeth are processed per frame; for
                 // example 32 unchecked teeth take 6 frames.
                 if (TeldezoFeatureFlags.CollisionFrameBudget && checkedCount >= TOOTH_CHECK_BUDGET_PER_FRAME) break;
-                if (calculatedTeeth[ji][ti] == ToothCollisionStatus.NOT_CHECKED && !(jmi.jawComposites[ji].teethModels[ti]?.isRemovedNow ?? false))
+                if (waitsForCheck(ji, ti))
                 {
                     checkToothByFastCheck(ji, ti);
                     somethingWasCompiled = true;
@@ -280,7 +280,7 @@ public class CollisionDetector : MonoBehaviour
         {
             for (int ji = 0; ji < calculatedTeeth.Length; ji++)
                 for (int ti = 0; ti < calculatedTeeth[ji].Length; ti++)
-                    if (calculatedTeeth[ji][ti] == ToothCollisionStatus.NOT_CHECKED && !(jmi.jawComposites[ji].teethModels[ti]?.isRemovedNow ?? false))
+                    if (waitsForCheck(ji, ti))
                         return false;
         }
         return somethingWasCompiled;
@@ -322,13 +322,15 @@ public class CollisionDetector : MonoBehaviour
         return true;
     }
 
+    // A removed tooth keeps the NOT_CHECKED status, so it is checked once it is back; until then it
+    // costs no budget and holds back no completion.
+    private bool waitsForCheck(int ji, int ti) =>
+        calculatedTeeth[ji][ti] == ToothCollisionStatus.NOT_CHECKED && !(jmi.jawComposites[ji].teethModels[ti]?.isRemovedNow ?? false);
+
     private void checkToothByFastCheck(int jawIndex, int toothIndex)
     {
         JawComposite jc = jmi.jawComposites[jawIndex];
         var firstTooth = jc.teethModels[toothIndex];
-        // A removed tooth keeps the NOT_CHECKED status, so it is checked once it is back; until
-        // then checkAllTeethByFastCheck leaves it out of the budget and of the completion.
-        if (firstTooth != null && firstTooth.isRemovedNow) return;
         for (int jn = 0; jn < calculatedTeeth.Length; jn++)
             for (int tn = 0; tn < calculatedTeeth[jn].Length; tn++)
                 if (!(jawIndex == jn && toothIndex == tn))
