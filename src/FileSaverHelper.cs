@@ -110,17 +110,12 @@ public class FileSaverHelper : FileSaverInterface
             }
 
             Debug.Log("save file to path" + path);
-            // The copy runs only when the chosen path does not exist yet, so picking an existing
-            // file leaves that file unchanged.
-            if (!File.Exists(path))
-            {
-                File.Copy(filePath, path, true);
-            }
+            // An existing file at the chosen path is overwritten; the dialog has confirmed it.
+            File.Copy(filePath, path, true);
 
             try
             {
-                // The folder is remembered even when the copy was skipped, and a failure while
-                // remembering it is ignored.
+                // A failure while remembering the folder is ignored.
                 var dir = System.IO.Path.GetDirectoryName(path);
                 if (!string.IsNullOrEmpty(dir))
                 {

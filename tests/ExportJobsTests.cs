@@ -153,6 +153,8 @@ public class ExportJobsTests : IDisposable
     {
         Open();
         string saved = Path.Combine(output, "copy.vis");
+        // An earlier file of that name, which the save dialog's answer overwrites.
+        File.WriteAllText(saved, "old");
         Do("click Canvas/exportOpenButton", "click Canvas/exportPanel/typeSelector/visPanel/panelButton", "pick " + saved, "click Canvas/exportPanel/exportButton");
 
         Assert.True(File.Exists(saved));
