@@ -525,11 +525,10 @@ public class PhotoGalleryUI : MonoBehaviour
     private void OnDeleteCurrent()
     {
         if (fullScreenIndex < 0 || fullScreenIndex >= photoFiles.Count) return;
+        // Captured before the dialog, so the confirmed photo is the one that was on screen.
+        string pathToDelete = photoFiles[fullScreenIndex];
         ShowConfirmDialog("Delete this photo permanently?\nThis action cannot be undone.", async () =>
         {
-            // The path is read when Yes is pressed, not when the dialog opened. It relies on
-            // fullScreenIndex and photoFiles being unchanged while the dialog is up.
-            string pathToDelete = photoFiles[fullScreenIndex];
             var mgr = GetSyncManager();
             if (mgr != null)
             {

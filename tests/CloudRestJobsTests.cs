@@ -122,15 +122,23 @@ public class CloudRestJobsTests
                 string photo = gallery.GetLocalPhotoFiles(p.id)[0], name = Path.GetFileName(photo);
                 Assert.True(Fixtures.RunUntil(() => File.Exists(StoredPhoto(b, p.supabaseId, name)), 300));
 
+                // An older photo of the case, next to the newest one.
+                string older = Path.Combine(Path.GetDirectoryName(photo), "older.jpg");
+                File.Copy(photo, older);
+                File.SetLastWriteTimeUtc(older, DateTime.UtcNow.AddDays(-1));
+
                 Do("click Canvas/galleryButton");
                 ClickNamed("PhotoCell_0");
                 ClickNamed("Btn_★ Avatar");
                 ClickNamed("Btn_Yes");
                 Assert.True(Fixtures.RunUntil(() => (string)Row(b, "patients", p.supabaseId)["avatar_photo"] == name, 300));
 
+                // The arrow pages on behind the prompt; Yes deletes the photo that was shown when Delete was pressed.
                 ClickNamed("Btn_Delete");
+                Do("key RightArrow");
                 ClickNamed("Btn_Yes");
                 Assert.True(Fixtures.RunUntil(() => !File.Exists(photo) && !File.Exists(StoredPhoto(b, p.supabaseId, name)), 300));
+                Assert.True(File.Exists(older));
             }
         }
         finally { TeldezoFeatureFlags.GalleryEnabled = TeldezoFeatureFlags.CloudPhotosEnabled = false; }
