@@ -19,15 +19,14 @@ public class OkAlertController: MonoBehaviour
     }
 
     /// <summary>
-    /// Runs the callback before hiding, so the callback can show another alert that then gets
-    /// hidden.
+    /// Hides before running the callback, so an alert that the callback shows stays on screen.
     /// </summary>
     public void okTapped(){
+        gameObject.SetActive(false);
+
         if (okACallback != null){
             okACallback();
         }
-
-        gameObject.SetActive(false);
         
     }
 
