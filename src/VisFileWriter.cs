@@ -329,7 +329,7 @@ public class VisFileWriter
     public void write(DateTime datetime, string name)
     {
         savePositionAndWriteDataType(name,VisDataType.DATE_TIME);
-        bw.Write(datetime.ToLongTimeString());
+        bw.Write(datetime.ToString("o"));
     }
     
     public void write(string text, string name)
