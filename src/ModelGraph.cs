@@ -730,6 +730,13 @@ public class ModelGraph {
             }
         }
 
+        // Same swap-and-restore pattern as the owned variant: the outline cost, lowered by the
+        // mean discount of the edge's two vertices.
+        DijkstraGraphDistance originalDj = this.d;
+        double[] curv = outlineCurvatureOrNull();
+        this.d = new DijkstraGraphDistance(dMesh.MaxVertexID, false, id => true,
+            (int a, int b) => outlineEdgeCost(dMesh, curv, a, b)
+                * (1f - (vertices[a].dijkstraScoreDiscount + vertices[b].dijkstraScoreDiscount) * 0.5f), dMesh.VtxVerticesItr);
         List<Vrtx> output = new List<Vrtx>();
         for (int i = 0; i < controlPoints.Count; i++) {
             VrtxPath vrtxPath = getPathToPointDj(controlPoints[i % controlPoints.Count], 
@@ -737,6 +744,7 @@ public class ModelGraph {
             output.AddRange(vrtxPath.path);
             if (stop) break;
         }
+        this.d = originalDj;
 
         // Cleanup temporary discount properties
         if (scores != null) {
